@@ -14,7 +14,7 @@ public sealed class Bot
     private const float Grado = MathF.PI / 180f;
     private const float RadioParry = 130f;
 
-    public Bot(int indice, int rival)
+    public Bot(int indice, int rival = 0)
     {
         js = indice;
         jt = rival;
@@ -124,7 +124,7 @@ public sealed class Bot
         // While out or paralysed, the bot sends only its current aim, so the facing does not jump
         // once control returns.
         if (yo.Fuera || yo.Paralisis > 0f) return new EntradaJugador { Mira = yo.Mira };
-        if (Dificultad == Dificultad.Nivel0)
+        if (Dificultad == Dificultad.Practica)
         {
             if (Torreta) return Disparar(sim, ref yo, dt);
             if (Estatua) return Clavar(ref yo, dt);

@@ -60,7 +60,7 @@ public static class Glifos
 
   /// Draws the icon/label. x,y = top-left of the icon. `sobreClaro` = true if
   /// the text goes on a light background.
-  public static void Dibujar(float x, float y, string letraMando, Dispositivos.TipoControl tipo, bool sobreClaro)
+  public static void Dibujar(float x, float y, string letraMando, Dispositivos.TipoControl tipo, bool sobreClaro = false)
   {
     if (EsDireccion(letraMando)) { Direccion(x, y, letraMando, sobreClaro); return; }
     // Direction keys are checked first because they look the same on every family. On a

@@ -172,7 +172,7 @@ public static class HojaSprites
                                bool invulnerable = false, bool esquivando = false, bool caminando = false)
     {
         Pinceles.Jugador(Vector2.Zero, MathF.PI / 2f, tono, sombrero, armado, invulnerable, esquivando, t,
-                         balanceo: caminando ? 0.35f : 0f, caminando: caminando);
+                         relojAnim: caminando ? 0.35f : 0f, caminando: caminando);
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ public static class HojaSprites
 
     private static void Encabezado()
     {
-        Logo.Dibujar(Ancho * 0.5f, 54, 76, conGema: true, conSombra: true);
+        Logo.Dibujar(Ancho * 0.5f, 54, 76, conTajo: true, conSub: true);
         Centrado("HOJA DE SPRITES", Ancho * 0.5f, 156, 26, Paleta.Texto);
         // At y=194 this line sits just past the 190 px header band, inside the 48 px top margin
         // offset.

@@ -180,7 +180,7 @@ namespace Stab
             {
                 int izquierdo = 1 - v.Yo, derecho = v.Duo ? 0 : v.Yo;
                 int abajoIzq = v.Duo ? 1 : izquierdo;
-                if (sim.Modo == ModoDeJuego.Interiores)
+                if (sim.Modo == ModoDeJuego.Clasico)
                     PipsMejorDe3(sim, ancho, alto, v.Tiempo);
                 else
                 {
@@ -190,11 +190,11 @@ namespace Stab
             }
             else FranjaJugadores(sim, v, ancho);
             if (v.Ping > 0 && sim.Modo != ModoDeJuego.Rondas) Ping(v.Ping, alto);
-            if (sim.Modo != ModoDeJuego.Interiores && sim.Modo != ModoDeJuego.Rondas && !v.Duo) ComboPropio(sim, v, ancho);
+            if (sim.Modo != ModoDeJuego.Clasico && sim.Modo != ModoDeJuego.Rondas && !v.Duo) ComboPropio(sim, v, ancho);
 
-            if (sim.Fase == FasePartida.Cuenta) CuentaRegresiva(sim, v, ancho, alto);
+            if (sim.Fase == FasePartida.CuentaRegresiva) CuentaRegresiva(sim, v, ancho, alto);
             else if (sim.Fase == FasePartida.Terminada)
-            { if (v.FinalListo) Final(sim, v, ancho, alto); }
+            { if (v.FinalListo) Campeon(sim, v, ancho, alto); }
             else if (sim.Fase == FasePartida.EntreRondas) CartelEntreRondas(sim, v, ancho, alto);
         }
 
@@ -480,7 +480,7 @@ namespace Stab
             string quien = vivo >= 0 && v.Nombres != null && vivo < v.Nombres.Length
                 ? v.Nombres[vivo] : Idioma.T("JUGADOR") + " " + (vivo + 1);
             var tono = vivo >= 0 ? Paleta.Personaje(sim.Jugadores[vivo].Color).Tono : Paleta.Acento;
-            string marcador = sim.Modo == ModoDeJuego.Interiores ? $"{sim.Goles[0]} - {sim.Goles[1]}" : "";
+            string marcador = sim.Modo == ModoDeJuego.Clasico ? $"{sim.Goles[0]} - {sim.Goles[1]}" : "";
             string lema = Idioma.T("GANA LA RONDA");
             if (sim.PorEquipos)
             {
@@ -512,7 +512,7 @@ namespace Stab
                 Cartel(marcador, ancho, alto / 2 + 30, 46, Paleta.Acento);
                 y = alto / 2f + 92f;
             }
-            if (sim.Modo != ModoDeJuego.Interiores)
+            if (sim.Modo != ModoDeJuego.Clasico)
                 Cartel(Idioma.T("RONDA") + " " + (sim.Ronda + 1) + " " + Idioma.T("EN CAMINO..."), ancho, (int)y, 18, Paleta.Texto);
         }
 
@@ -564,7 +564,7 @@ namespace Stab
                 rl.DrawCircleV(centro, r * .8f, Paleta.ConAlfa(color, .16f * pulso));
             }
             Carteles.TextoGrueso("x" + combo, centro, grande,
-                new Pinta(color, Paleta.Mezclar(color, Color.Black, .78f)), ladeo: ladeo);
+                new Pinta(color, Paleta.Mezclar(color, Color.Black, .78f)), giro: ladeo);
         }
 
         static float _vidaDesde = -99f, _brilloVida = -99f, _brilloDash = -99f;

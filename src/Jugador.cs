@@ -110,9 +110,9 @@ public struct DatosCuchillo
     public bool Ardiendo;
 
     /// <summary>
-    /// A dead knife also counts as on the ground.
+    /// A knife stuck in a wall also counts as on the ground.
     /// </summary>
-    public readonly bool EnElPiso => Estado == EstadoCuchillo.EnSuelo || Estado == EstadoCuchillo.Muerto;
+    public readonly bool EnElPiso => Estado == EstadoCuchillo.EnSuelo || Estado == EstadoCuchillo.Clavado;
 }
 
 /// <summary>

@@ -7,6 +7,8 @@ public sealed class Mapa
 {
     public const int Columnas = 32;
     public const int Filas = 18;
+    /// <summary>El tamano del mundo en unidades: 50 por celda.</summary>
+    public const int Ancho = Columnas * 50, Alto = Filas * 50;
     public const int GrosorBorde = 2;
 
     public const int SalaTutorial = -7;

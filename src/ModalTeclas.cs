@@ -378,7 +378,7 @@ public static class ModalTeclas
         {
             BotonPad boton = Atajos.Pad[(int)accion];
             // Only primary bindings get a legend; alternate bindings are only highlighted.
-            if (boton == BotonPad.NoEspecifica)
+            if (boton == BotonPad.Ninguno)
                 continue;
             Vector2 p = PuntoDe(boton, c, s);
             // The legend points outward on the button's side, ending 132 px (times the scale) from
@@ -470,7 +470,7 @@ public static class ModalTeclas
                 return;
             }
             var boton = Atajos.EscucharPad(pad, flancoLT, flancoRT);
-            if (boton == BotonPad.NoEspecifica)
+            if (boton == BotonPad.Ninguno)
                 return;
             Atajos.AsignarPad(accion, _escuchaAlterna, boton);
         }

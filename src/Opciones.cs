@@ -408,9 +408,9 @@ public sealed record Opciones
 
     static Vista AbrirAvisoPrivada()
     {
-        // Forces the private-room notice closed, then sends the run to the online gate at the
-        // "crear" zone.
-        ModalSalaPrivada.Forzar(abierta: false);
+        // Forces the private-room notice up (in its plain wording, not the leader's), then sends
+        // the run to the online gate at the "crear" zone.
+        ModalSalaPrivada.Forzar(porElLider: false);
         // La compuerta del online: el aviso solo se ve desde ahí.
         return MaquetaOnline("stabonline-crear");
     }

@@ -48,8 +48,8 @@ public sealed class PantallaMapa
         if (!_selector.Escribiendo && _nav.Volver()) { juego.VolverAlMenu(); return; }
 
         // BOTONES ABAJO: jugar y regresar.
-        int pick = _barra.Correr(new Rectangle(90, Ui.Alto - 78, 0, 0), cursor: -1, pendiente: false,
-            new AccionBarra("JUGAR", "A", enfocado: true), new AccionBarra("VOLVER", "B"));
+        int pick = _barra.Correr(new Rectangle(90, Ui.Alto - 78, 0, 0), foco: -1, confirmar: false,
+            new AccionBarra("JUGAR", "A", Principal: true), new AccionBarra("VOLVER", "B", false));
         // JUGAR takes whatever cell has focus; Elegir turns any out-of-range focus into a random
         // arena.
         if (pick == 0) { Elegir(juego, _selector.Enfocado); return; }

@@ -133,8 +133,8 @@ public sealed class PantallaModosLocal
 
     private static readonly int[] ModosLocales =
         [
-            (int)ModoDeJuego.DeathMatch, (int)ModoDeJuego.Elim, (int)ModoDeJuego.Equipos,
-            (int)ModoDeJuego.Futbol, (int)ModoDeJuego.Final
+            (int)ModoDeJuego.Clasico, (int)ModoDeJuego.Supervivencia, (int)ModoDeJuego.Equipos,
+            (int)ModoDeJuego.Futbol, (int)ModoDeJuego.Rondas
         ];
 
     private readonly SelectorMapas _selectorArena = new();

@@ -183,7 +183,7 @@ public sealed partial class PantallaOnline
 
             Texto.Dibujar($"{desde + i + 1}", (int)caja.X + 8, dTexto, altoTexto, Paleta.Medalla(desde + i + 1) ?? Paleta.TextoTenue);
 
-            var sobre = Raylib.CheckCollisionPointRec(Ui.Mouse, fondo);
+            bool sobre = Raylib.CheckCollisionPointRec(Ui.Mouse, fondo);
             if (sobre && Ui.MouseSeMovio) _filaRanking = fila;
             // UNA SOLA FILA MARCADA, Y LA DEL TECLADO CEDE APENAS EL MOUSE SE PASA A OTRA.
             var activa = fila == _filaRanking && (Ui.MandaElMouse ? sobre : _ordenAbierto < 0);

@@ -189,7 +189,7 @@ public sealed class PantallaPartida
         if (_entreacto == Entreacto.Nada) return;
         // If the phase has already moved past the round end (a new round started), the
         // intermission is dropped and the ready marks are cleared so they don't carry over.
-        if (sesion.Sim.Fase is not (FasePartida.FinDeRonda or FasePartida.Terminada))
+        if (sesion.Sim.Fase is not (FasePartida.EntreRondas or FasePartida.Terminada))
         {
             _entreacto = Entreacto.Nada;
             sesion.ReiniciarListos();
@@ -328,9 +328,9 @@ public sealed class PantallaPartida
     /// </summary>
     private void Cantar(ISesion sesion)
     {
-        // Outside Running the mark resets to -1, so the next countdown sounds from its first
+        // Outside the countdown the mark resets to -1, so the next countdown sounds from its first
         // second.
-        if (sesion.Sim.Fase != FasePartida.Running) { _cantado = -1; return; }
+        if (sesion.Sim.Fase != FasePartida.CuentaRegresiva) { _cantado = -1; return; }
         // Ceiling turns the clock into whole seconds left, so each second sounds once. For
         // example, 2.3 becomes 3 and 0.4 becomes 1; at 0 or below it plays "ya".
         int sigue = (int)MathF.Ceiling(sesion.Sim.Reloj);

@@ -49,7 +49,7 @@ public sealed class PantallaReconectar
         float y = Ui.Alto / 2f + 60f;
 
         bool reintentar = Ui.BotonConGlifo(new Rectangle(x, y, ancho, 46), "VOLVER A LA SALA", "A", true);
-        bool menu = Ui.BotonConGlifo(new Rectangle(x + ancho + 16, y, ancho2, 46), "AL MENU", "B");
+        bool menu = Ui.BotonConGlifo(new Rectangle(x + ancho + 16, y, ancho2, 46), "AL MENU", "B", false);
 
         reintentar |= Raylib.IsKeyPressed(KeyboardKey.Enter) || Raylib.IsKeyPressed(KeyboardKey.KpEnter) || BotonA();
         menu |= Dispositivos.PidenVolver();

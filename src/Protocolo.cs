@@ -136,7 +136,7 @@ public static class Protocolo
         var modo = (ModoDeJuego)lector.Byte();
         int cuantos = lector.Byte();
         if (cuantos < 2 || cuantos > 8) return;
-        if ((byte)modo > (byte)ModoDeJuego.TarroFutbol || (byte)fase > 3 || (byte)escudo > (byte)EstadoEscudo.Enfriando) return;
+        if ((byte)modo > (byte)ModoDeJuego.Rondas || (byte)fase > 3 || (byte)escudo > (byte)EstadoEscudo.Libre) return;
         if (origen.Length < CabeceraEstado + cuantos * PorJugador) return;
 
         sim.Tick = tick;
@@ -249,7 +249,7 @@ public static class Protocolo
             var estado = (EstadoEscudo)lector.Byte();
             float tiempo = lector.Flotante();
             byte poderCristal = lector.Byte();
-            if (i < sim.Escudos.Length && (byte)estado <= (byte)EstadoEscudo.Enfriando)
+            if (i < sim.Escudos.Length && (byte)estado <= (byte)EstadoEscudo.Libre)
             {
                 sim.Escudos[i] = estado;
                 sim.EscudosReloj[i] = tiempo;

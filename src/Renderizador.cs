@@ -189,7 +189,7 @@ public sealed class Renderizador
                 else
                     cola = Paleta.Personaje(sim.Jugadores[c.Lanzador].Color).Tono;
                 if (c.Ardiendo) cola = Pinceles.ColorPoder(Poder.DanoExtra);
-                Efectos.Estela(i, c.Pos, c.Vel, cola, c.Ardiendo ? Efectos.SaborDeCola.Llamas : Efectos.SaborDeCola.Normal);
+                Efectos.Estela(i, c.Pos, c.Vel, cola, c.Ardiendo ? Efectos.SaborDeCola.Fuego : Efectos.SaborDeCola.Normal);
                 var aura = AuraDevolver(sim, c);
                 if (aura is not null)
                 {
@@ -565,7 +565,7 @@ public sealed class Renderizador
         {
             Hud.Flotantes(sim, Camara, v.Nombres, v.Espectador ? -1 : v.Yo, v.Duo);
             if (Tutorial.Muestra(Tutorial.PiezaHud.Arriba)) Hud.Dibujar(sim, v);
-            else if (sim.Fase == FasePartida.Preparando) Hud.SoloCuentaRegresiva(sim, v);
+            else if (sim.Fase == FasePartida.CuentaRegresiva) Hud.SoloCuentaRegresiva(sim, v);
         }
         if (Tutorial.Corriendo && (sim.Fase == FasePartida.Jugando || sim.Fase == FasePartida.EntreRondas))
             Hud.Mision();
@@ -591,9 +591,9 @@ public sealed class Renderizador
         if (sim.Fase == FasePartida.Terminada) return;
         // In duo mode, the blood effect follows the more hurt of players 0 and 1.
         float herida = v.Duo ? MathF.Max(Efectos.Herido(0), Efectos.Herido(1)) : Efectos.Herido(v.Yo);
-        // The last-life pulse applies only in Libre and Arena modes, when the watched player (or
-        // either duo player) has exactly one life.
-        bool ultimoAliento = sim.Modo is ModoDeJuego.Libre or ModoDeJuego.Arena
+        // The last-life pulse applies only in Clasico and Supervivencia modes, when the watched
+        // player (or either duo player) has exactly one life.
+        bool ultimoAliento = sim.Modo is ModoDeJuego.Clasico or ModoDeJuego.Supervivencia
             && (v.Duo ? sim.Jugadores[0].Vidas == 1 || sim.Jugadores[1].Vidas == 1
                       : sim.Jugadores[v.Yo].Vidas == 1);
         if (ultimoAliento)

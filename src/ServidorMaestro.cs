@@ -177,7 +177,7 @@ public static class ServidorMaestro
 
         // Modo is clamped to the defined range, so a value out of range becomes the first or last
         // mode instead of an undefined enum.
-        ModoDeJuego modo = (ModoDeJuego)(byte)Math.Clamp(p.Modo, 0, (int)ModoDeJuego.Bloqueo);
+        ModoDeJuego modo = (ModoDeJuego)(byte)Math.Clamp(p.Modo, 0, (int)ModoDeJuego.Rondas);
         // Cada sala nace en un escenario al azar: cancha si es fútbol, arena si no.
         int igual = modo == ModoDeJuego.Futbol ? Mapa.CanchaAlAzar() : Mapa.ArenaAlAzar();
         // Blank or whitespace-only names fall back to "SALA".

@@ -281,7 +281,7 @@ public sealed partial class Simulacion
 
     /// <summary>Empieza una partida de dos.</summary>
     public void Reiniciar(Aspecto a, Aspecto b, int mapa = 0)
-        => Reiniciar(new[] { a, b }, mapa, ModoDeJuego.Tutorial);
+        => Reiniciar(new[] { a, b }, mapa, ModoDeJuego.Clasico);
     public void PonerColoresEquipo(int c0, int c1)
     {
         ColoresEquipo = new[] { c0, c1 };
@@ -591,10 +591,10 @@ public sealed partial class Simulacion
         if (Fase == FasePartida.EntreRondas)
         {
             Reloj -= DT;
-            // In the tutorial, timed-round and Futbol modes, the next round waits for SeguirRonda
+            // In Clasico, timed-round and Futbol modes, the next round waits for SeguirRonda
             // or a 60-second timeout. Other modes start when the clock reaches 0. Rondas rotates
             // the map with the round number.
-            if (Modo == ModoDeJuego.Tutorial || ModosDeJuego.PorRondasConReloj(Modo) || Modo == ModoDeJuego.Futbol ? SeguirRonda || Reloj < -60f : Reloj <= 0) { SeguirRonda = false; Ronda++; if (Modo == ModoDeJuego.Rondas) CambiarMapa((_mapaBase + Ronda - 1) % Mapa.Cuantos); ArmarRonda(false); }
+            if (Modo == ModoDeJuego.Clasico || ModosDeJuego.PorRondasConReloj(Modo) || Modo == ModoDeJuego.Futbol ? SeguirRonda || Reloj < -60f : Reloj <= 0) { SeguirRonda = false; Ronda++; if (Modo == ModoDeJuego.Rondas) CambiarMapa((_mapaBase + Ronda - 1) % Mapa.Cuantos); ArmarRonda(false); }
             return;
         }
 
@@ -1425,8 +1425,8 @@ public sealed partial class Simulacion
 
         switch (Modo)
         {
-            // Eliminación y Supervivencia: sin vidas, queda afuera.
-            case ModoDeJuego.Eliminacion:
+            // Equipos y Supervivencia: sin vidas, queda afuera.
+            case ModoDeJuego.Equipos:
             case ModoDeJuego.Supervivencia:
                 v.Vidas = Math.Max(0, v.Vidas - golpe);
                 if (v.Vidas > 0) return;
@@ -1516,9 +1516,9 @@ public sealed partial class Simulacion
             if (TiempoRestante > 0 || EmpateEnLaPunta()) { Fase = FasePartida.EntreRondas; Reloj = 1.8f; Eventos.Add(new Evento(TipoEvento.FinRonda, donde, quedoVivo, 0f)); return; }
         }
         // De a dos, gana el primero que llega a dos rondas.
-        if (Modo == ModoDeJuego.Tutorial && quedoVivo >= 0 && Jugadores.Length == 2)
+        if (Modo == ModoDeJuego.Clasico && quedoVivo >= 0 && Jugadores.Length == 2)
         {
-            // In the two-player tutorial, Goles counts rounds won per player index. Two wins end
+            // In two-player Clasico, Goles counts rounds won per player index. Two wins end
             // the match.
             Goles[quedoVivo]++;
             if (Goles[quedoVivo] < 2)
@@ -1610,7 +1610,7 @@ public sealed partial class Simulacion
         Reloj = 0;
         Ganador = quienQueda;
         PremiarPodio(quienQueda);
-        Eventos.Add(new Evento(TipoEvento.SeFue, quienQueda >= 0 && quienQueda < Jugadores.Length ? Jugadores[quienQueda].Pos : Mapa.Centro, quienQueda, 0f));
+        Eventos.Add(new Evento(TipoEvento.Fin, quienQueda >= 0 && quienQueda < Jugadores.Length ? Jugadores[quienQueda].Pos : Mapa.Centro, quienQueda, 0f));
     }
 
     public int ElDeMasPuntos()

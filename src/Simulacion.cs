@@ -22,8 +22,8 @@ public struct Aspecto
 public static class Poderes
 {
     /// <summary>
-    /// Must match the number of Poder values; Nombre sends any value without its own case to
-    /// "LENTIN".
+    /// Must match the number of real Poder values (Ninguno, the last, is not one); Nombre sends
+    /// any value without its own case to "LENTIN".
     /// </summary>
     public const int Cuantos = 9;
     /// <summary>Si no es null, el poder que sale siempre.</summary>
@@ -38,6 +38,22 @@ public static class Poderes
         ModoDeJuego.Rondas => p != Poder.DanoExtra,
         _ => true,
     };
+
+    /// <summary>
+    /// Un poder al azar de los que salen en ese modo, sin repetir <paramref name="salvo"/>.
+    /// Si hay uno forzado, sale siempre ese.
+    /// </summary>
+    public static Poder AlAzar(ModoDeJuego modo, Poder? salvo = null)
+    {
+        if (Forzado is Poder forzado) return forzado;
+        var posibles = new List<Poder>();
+        for (int i = 0; i < Cuantos; i++)
+        {
+            var p = (Poder)i;
+            if (p != salvo && SaleEn(p, modo)) posibles.Add(p);
+        }
+        return posibles[Random.Shared.Next(posibles.Count)];
+    }
 
     /// <summary>Nombre del poder en pantalla.</summary>
     public static string Nombre(Poder p) => p switch

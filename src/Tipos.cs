@@ -18,6 +18,27 @@ public enum Accion : byte
     Bloquear,
 }
 
+/// <summary>
+/// Los botones del mando que se pueden asignar. Se guardan por numero (0 a 12), asi que el orden
+/// no se toca.
+/// </summary>
+public enum BotonPad : byte
+{
+    Ninguno,
+    A,
+    B,
+    X,
+    Y,
+    LB,
+    RB,
+    LT,
+    RT,
+    L3,
+    R3,
+    Start,
+    Select,
+}
+
 public enum Dificultad : byte
 {
     Practica,
@@ -87,6 +108,7 @@ public enum Poder : byte
     DanoExtra,
     TiempoExtra,
     Lentin,
+    Ninguno,
 }
 
 /// <summary>
@@ -152,6 +174,9 @@ public struct RanuraProp
     public FamiliaProp Familia;
     public byte Sprite;
 }
+
+/// <summary>Un rival al que se puede apuntar: su asiento y donde esta.</summary>
+public readonly record struct Blanco(int Quien, Vector2 Pos);
 
 /// <summary>Una fuente de entrada para un asiento: teclado, mando o bot.</summary>
 public interface IMando

@@ -159,7 +159,7 @@ public static class Tutorial
         new(Acto.Decir, "ESTE ES TU INDICADOR DE ESQUIVA", "se recarga cada poco luego de usarlo, pruebalo!", Segundos: 3.8f),
         new(Acto.Alejar),
         new(Acto.Soltar),
-        new(Acto.Mision, "HAZ 3 ESQUIVAS", "pulsa {} hacia donde te estes moviendo", Evento: TipoEvento.Dash, Meta: 3, Boton: Accion.Dash),
+        new(Acto.Mision, "HAZ 3 ESQUIVAS", "pulsa {} hacia donde te estes moviendo", Evento: TipoEvento.Esquiva, Meta: 3, Boton: Accion.Esquivar),
 
         // EL CUCHILLO.
         new(Acto.CaeCuchillo),
@@ -169,26 +169,26 @@ public static class Tutorial
         new(Acto.Decir, "QUE OPORTUNO", "ve por ella", Segundos: 2.6f),
         new(Acto.Alejar),
         new(Acto.Soltar),
-        new(Acto.Mision, "RECOGE EL CUCHILLO", "se levanta caminandole encima", Evento: TipoEvento.Recogido, Meta: 1),
+        new(Acto.Mision, "RECOGE EL CUCHILLO", "se levanta caminandole encima", Evento: TipoEvento.Recoge, Meta: 1),
         new(Acto.Decir, "ESE ES TU CUCHILLO", "usa {} para tirarlo y no te olvides de recogerlo, tambien puedes recoger el arma de tus enemigos", Segundos: 5f, Boton: Accion.Lanzar),
         new(Acto.CaeRival),
-        new(Acto.Mision, "LANZA Y RECOGE 3 VECES", "apunta y lanza con {}", Evento: TipoEvento.Lanzado, Meta: 3, Evento2: TipoEvento.Recogido, Meta2: 3, Boton: Accion.Lanzar),
+        new(Acto.Mision, "LANZA Y RECOGE 3 VECES", "apunta y lanza con {}", Evento: TipoEvento.Lanza, Meta: 3, Evento2: TipoEvento.Recoge, Meta2: 3, Boton: Accion.Lanzar),
 
         // EL PARRY, contra la torreta.
         new(Acto.Cambiar, Escena: 1),
         new(Acto.Congelar),
         new(Acto.Acercar),
         new(Acto.Hud, Piezas: PiezaHud.Parry),
-        new(Acto.Decir, "ESTE ES TU PARRY", "pulsa {} para devolver los ataques enemigos, tambien puedes chocar cuchillos en el aire!", Segundos: 5f, Boton: Accion.Devolver),
+        new(Acto.Decir, "ESTE ES TU PARRY", "pulsa {} para devolver los ataques enemigos, tambien puedes chocar cuchillos en el aire!", Segundos: 5f, Boton: Accion.Bloquear),
         new(Acto.Alejar),
         new(Acto.Soltar),
-        new(Acto.Mision, "3 PARRYS Y UN CHOQUE EN EL AIRE", "pulsa {} justo antes de que te llegue", Evento: TipoEvento.Parry, Meta: 3, Evento2: TipoEvento.ChoqueEnAire, Meta2: 1, Boton: Accion.Devolver),
+        new(Acto.Mision, "3 PARRYS Y UN CHOQUE EN EL AIRE", "pulsa {} justo antes de que te llegue", Evento: TipoEvento.Rebote, Meta: 3, Evento2: TipoEvento.ChoqueAereo, Meta2: 1, Boton: Accion.Bloquear),
 
         // LOS CUCHILLOS CLAVADOS, con la estatua al centro.
         new(Acto.Cambiar, Escena: 2),
         new(Acto.Decir, Segundos: 1.8f),
         new(Acto.Decir, "MIRA LOS CUCHILLOS CLAVADOS", "puedes tirarle el tuyo a uno clavado en la pared y hacer que el otro salga disparado hacia un enemigo cercano, pruebalo!", Segundos: 5.5f),
-        new(Acto.Mision, "SACA 3 CUCHILLOS CLAVADOS", "pegale a uno clavado en la pared", Evento: TipoEvento.DasheoCuchillo, Meta: 3),
+        new(Acto.Mision, "SACA 3 CUCHILLOS CLAVADOS", "pegale a uno clavado en la pared", Evento: TipoEvento.Relevo, Meta: 3),
 
         // EL ROBO.
         new(Acto.Cambiar, Escena: 3),
@@ -417,7 +417,7 @@ public static class Tutorial
 
         if (Termino) return;
         // Nothing in the script advances until the match has started.
-        if (sim.Fase == FasePartida.SinIniciar) return;
+        if (sim.Fase == FasePartida.CuentaRegresiva) return;
 
         CuidarRival(sesion, sim, dt);
 

@@ -172,7 +172,7 @@ public static class Prueba
                     falla = "nadie apuñalo a nadie";
                 else if (modo == ModoDeJuego.Futbol && cuentas.GetValueOrDefault(TipoEvento.PelotaGolpe) == 0)
                     falla = "nadie toco la pelota";
-                else if (modo == ModoDeJuego.Rondas && rondaMax < 2 && cuentas.GetValueOrDefault(TipoEvento.Ronda) == 0)
+                else if (modo == ModoDeJuego.Rondas && rondaMax < 2 && cuentas.GetValueOrDefault(TipoEvento.FinRonda) == 0)
                     falla = "no paso de la primera ronda";
 
                 string resumen = modo switch
@@ -378,7 +378,7 @@ public static class Prueba
             if (sim.Mapa.PuntoEnPared(d.Pos)) { problema = $"el jugador {i} quedo dentro de una pared en {d.Pos}"; return false; }
             // A knife index of 0 or more means the player holds that knife, and the knife must
             // then be in the in-hand state.
-            if (d.Cuchillo >= 0 && sim.Cuchillos[d.Cuchillo].Estado != Cuchillo.EnMano) { problema = $"el jugador {i} dice llevar un cuchillo que no esta en mano"; return false; }
+            if (d.Cuchillo >= 0 && sim.Cuchillos[d.Cuchillo].Estado != EstadoCuchillo.EnMano) { problema = $"el jugador {i} dice llevar un cuchillo que no esta en mano"; return false; }
         }
 
         if (sim.Jugadores[0].Cuchillo >= 0 && sim.Jugadores[0].Cuchillo == sim.Jugadores[1].Cuchillo)
@@ -389,7 +389,7 @@ public static class Prueba
         for (int i = 0; i < 2; i++)
         {
             bool llevado = sim.Jugadores[0].Cuchillo == i || sim.Jugadores[1].Cuchillo == i;
-            if (sim.Cuchillos[i].Estado == Cuchillo.EnMano && !llevado)
+            if (sim.Cuchillos[i].Estado == EstadoCuchillo.EnMano && !llevado)
             { problema = $"el cuchillo {i} dice estar en mano pero nadie lo lleva"; return false; }
         }
         return true;
