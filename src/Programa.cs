@@ -154,7 +154,7 @@ public static class Programa
         // replaced by the saved level.
         if (!opciones.SinSonido) Sonidos.AplicarVolumen(AjustesVivos.VolumenEfectos / 10f);
         Musica.AplicarVolumen(opciones.SinSonido ? 0f : AjustesVivos.VolumenMusica / 10f);
-        Licencia.Cargar();
+        Licencia.Cargar(opciones.Libreta);
         CuentaLocal.Cargar();
         PerfilLocal.Cargar();
         Historial.Cargar();

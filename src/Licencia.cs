@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace Stab;
+
+/// <summary>
+/// La licencia de esta PC: la llave guardada en licencia.json, si el servidor ya la
+/// valido, y el numero de esta maquina. La llave se mira y se valida siempre contra el
+/// servidor, en la carpeta de la libreta que se este usando.
+/// </summary>
+public static class Licencia
+{
+    private sealed class Datos
+    {
+        public string Llave { get; set; } = "";
+        public bool Validada { get; set; }
+    }
+
+    /// <summary>El servidor acepto la llave de esta maquina.</summary>
+    public static bool Validada { get; private set; }
+    /// <summary>La llave guardada, ya limpia ("STAB-XXXX-XXXX"), o "" si no hay.</summary>
+    public static string Llave { get; private set; } = "";
+    /// <summary>El numero de esta PC: siempre el mismo, y viaja tal cual en la direccion.</summary>
+    public static string Maquina { get; private set; } = Huella();
+    /// <summary>Por que fallo la ultima validacion.</summary>
+    public static string Problema { get; private set; } = "";
+
+    /// <summary>La libreta que se usa (la de --libreta); null si es la de siempre.</summary>
+    private static string? _libreta;
+
+    private static string Archivo => Path.Combine(Instalacion.CarpetaDatos, "licencia.json");
+
+    /// <summary>
+    /// One shared client. Eight seconds, like the account requests, so a dead server never holds
+    /// the key screen for long.
+    /// </summary>
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
+
+    /// <summary>Lee la licencia guardada y anota la libreta que se usa.</summary>
+    public static void Cargar(string? libreta = null)
+    {
+        _libreta = libreta;
+        Maquina = Huella();
+        try
+        {
+            if (!File.Exists(Archivo)) return;
+            var datos = JsonSerializer.Deserialize<Datos>(File.ReadAllText(Archivo)) ?? new Datos();
+            Llave = LimpiarLlave(datos.Llave ?? "");
+            // Without a key there is nothing the flag could stand for.
+            Validada = Llave != "" && datos.Validada;
+        }
+        catch { /* sin licencia guardada */ }
+    }
+
+    /// <summary>
+    /// La carpeta de la libreta que se usa, sin la barra final: ahi viven cuentas.php y
+    /// version.php. Sin --libreta es la carpeta de <paramref name="urlPorDefecto"/>.
+    /// </summary>
+    public static string Raiz(string urlPorDefecto)
+    {
+        string url = _libreta ?? urlPorDefecto;
+        // The query, if any, goes first; then the file name after the last slash.
+        int q = url.IndexOf('?');
+        if (q >= 0) url = url[..q];
+        int barra = url.LastIndexOf('/');
+        return barra > url.IndexOf("//", StringComparison.Ordinal) + 1 ? url[..barra] : url.TrimEnd('/');
+    }
+
+    /// <summary>
+    /// Lo que se escribio o pego, en la forma de la llave: "54ds-4na3" → "STAB-54DS-4NA3".
+    /// A medio escribir sale a medias ("54D" → "STAB-54D"), y "" sigue siendo "".
+    /// </summary>
+    public static string LimpiarLlave(string llave)
+    {
+        string limpio = new(llave.ToUpperInvariant().Where(char.IsAsciiLetterOrDigit).ToArray());
+        // Same rule as the paste on the key screen, so cleaning twice gives the same key.
+        if (limpio.StartsWith("STAB", StringComparison.Ordinal)) limpio = limpio[4..];
+        if (limpio.Length > 8) limpio = limpio[..8];
+        if (limpio.Length == 0) return "";
+        return limpio.Length <= 4 ? "STAB-" + limpio : "STAB-" + limpio[..4] + "-" + limpio[4..];
+    }
+
+    /// <summary>
+    /// Pregunta al servidor si la llave existe y se puede usar, sin canjearla ni abrir nada.
+    /// Devuelve "" si sirve o el motivo para mostrar.
+    /// </summary>
+    public static async Task<string> Ver(string llave)
+    {
+        try
+        {
+            var campos = new Dictionary<string, string>
+            { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina, ["k"] = "CLAVE_APP" };
+            var resp = await Http.PostAsync(Raiz(Ajustes.UrlLibreta) + "/cuentas.php", new FormUrlEncodedContent(campos));
+            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+            // Only an answer without "error" says yes; anything else keeps the key screen shut.
+            if (!doc.RootElement.TryGetProperty("error", out var err)) return "";
+            return (err.ValueKind == JsonValueKind.String ? err.GetString() : null) switch
+            {
+                "llave"    => "esa llave no existe",
+                "revocada" => "esa llave fue dada de baja",
+                "canjeada" => "esa llave ya esta canjeada en otra cuenta",
+                _          => "el servidor no entendio el pedido",
+            };
+        }
+        catch (Exception e)
+        {
+            return e is TaskCanceledException
+                ? "el servidor no contesta: prueba de nuevo"
+                : "no pude llegar al servidor: revisa tu internet";
+        }
+    }
+
+    /// <summary>
+    /// Valida la llave de esta maquina contra la libreta. Si el servidor la acepta queda
+    /// guardada y validada; si no, el motivo queda en <see cref="Problema"/>.
+    /// </summary>
+    public static async Task<bool> Validar(string llave, string urlLibreta)
+    {
+        llave = LimpiarLlave(llave);
+        try
+        {
+            string k = Actualizacion.DePrueba ? Ajustes.LlaveLibretaPruebas : Ajustes.LlaveLibreta;
+            using var doc = JsonDocument.Parse(await Http.GetStringAsync(
+                $"{urlLibreta}?a=validar&k={k}&l={Uri.EscapeDataString(llave)}&m={Maquina}"));
+            if (doc.RootElement.TryGetProperty("error", out var err))
+            {
+                // The same words the room directory uses when it turns a key down.
+                Problema = (err.GetString() == "llave" && doc.RootElement.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
+                {
+                    "desconocida" => "Tu llave no existe",
+                    "revocada" => "Tu llave fue dada de baja",
+                    "otra_maquina" => "Tu llave ya se usa en otra PC",
+                    _ => "Hace falta una llave para jugar online",
+                };
+                return false;
+            }
+        }
+        catch (Exception ex)
+        {
+            Problema = ex is TaskCanceledException ? "La libreta no contesta" : "No pude llegar a la libreta";
+            return false;
+        }
+        Problema = "";
+        Llave = llave;
+        Validada = true;
+        Guardar();
+        return true;
+    }
+
+    private static void Guardar()
+    {
+        try
+        {
+            Directory.CreateDirectory(Instalacion.CarpetaDatos);
+            File.WriteAllText(Archivo, JsonSerializer.Serialize(new Datos { Llave = Llave, Validada = Validada },
+                new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch { /* si no se puede guardar, se queda en memoria */ }
+    }
+
+    /// <summary>
+    /// Huella de la maquina y su usuario: 32 cifras hexadecimales, sin nada que haya que
+    /// escapar en una direccion.
+    /// </summary>
+    private static string Huella()
+    {
+        string idLinux = "";
+        try { if (File.Exists("/etc/machine-id")) idLinux = File.ReadAllText("/etc/machine-id").Trim(); }
+        catch { }
+        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes($"{Environment.MachineName}|{Environment.UserName}|{idLinux}"));
+        return Convert.ToHexString(bytes, 0, 16).ToLowerInvariant();
+    }
+}
