@@ -27,7 +27,7 @@ public static class Licencia
     /// <summary>La llave guardada, ya limpia ("STAB-XXXX-XXXX"), o "" si no hay.</summary>
     public static string Llave { get; private set; } = "";
     /// <summary>El numero de esta PC: siempre el mismo, y viaja tal cual en la direccion.</summary>
-    public static string Maquina { get; private set; } = Huella();
+    public static string Maquina { get; } = Huella();
     /// <summary>Por que fallo la ultima validacion.</summary>
     public static string Problema { get; private set; } = "";
 
@@ -46,7 +46,6 @@ public static class Licencia
     public static void Cargar(string? libreta = null)
     {
         _libreta = libreta;
-        Maquina = Huella();
         try
         {
             if (!File.Exists(Archivo)) return;
