@@ -28,11 +28,6 @@ public static class AmigosRed
     public static Task<List<Jugador>> Buscar(string termino) =>
         PedirLista(new() { ["a"] = "buscar", ["q"] = termino });
 
-    /// Quién se llama exactamente así (sin mirar mayúsculas); null si nadie.
-    public static async Task<Jugador?> BuscarPorNombre(string nombre) =>
-        (await Buscar(nombre)).Where(j => j.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase))
-            .Select(j => (Jugador?)j).FirstOrDefault();
-
     /// A quiénes te quieren tener de amigo y aún no has contestado.
     public static Task<List<Jugador>> Pendientes() =>
         PedirLista(new() { ["a"] = "pendientes" });

@@ -52,7 +52,7 @@ public sealed partial class PantallaOnline
             var para = await AmigosRed.BuscarPorNombre(busco);
             if (para != null)
             {
-                await AmigosRed.Solicitar(para.Value.Id);
+                await AmigosRed.Solicitar(para.Id);
             }
         });
         // Stored in upper case so later checks against this set don't depend on how the name was

@@ -25,13 +25,6 @@ public static class RankingRed
         public int Partidas { get; init; }
     }
 
-    /// La ficha de una cuenta: su fila y su puesto en la tabla.
-    public sealed class Perfil
-    {
-        public Fila Fila { get; init; }
-        public int Puesto { get; init; }
-    }
-
     public sealed class Tabla
     {
         /// <summary>Las filas desde <see cref="Desde"/>, por puntos.</summary>
@@ -43,8 +36,6 @@ public static class RankingRed
         public int Total { get; init; }
         /// <summary>Tu puesto, si se pidio y el servidor sabe quien eres.</summary>
         public Puesto? Yo { get; init; }
-        /// <summary>La fila y el puesto de la primera cuenta pedida (o la tuya).</summary>
-        public Perfil? MiFila { get; init; }
     }
 
     /// <summary>
@@ -97,28 +88,9 @@ public static class RankingRed
                         Partidas = Numero(yo, "partidas"),
                     }
                     : null,
-                MiFila = r.TryGetProperty("mi", out var mi) && mi.ValueKind == JsonValueKind.Object
-                    ? new Perfil { Fila = LeerFila(mi), Puesto = Numero(mi, "puesto") }
-                    : null,
             };
         }
         catch { return null; }
-    }
-
-    /// <summary>
-    /// La ficha de quien se llama asi: se busca la cuenta por su nombre exacto y se trae su
-    /// fila de la tabla de siempre. Null si no hay cuenta o no tiene fila.
-    /// </summary>
-    public static async Task<Perfil?> PedirPerfilPorNombre(string nombre)
-    {
-        var jugador = await AmigosRed.BuscarPorNombre(nombre);
-        if (jugador == null || jugador.Value.Id.Length == 0) return null;
-        string id = jugador.Value.Id;
-        var tabla = await PedirTabla("total", -1, false, id, 0, 50);
-        if (tabla == null) return null;
-        foreach (var fila in tabla.Amigos)
-            if (fila.Id == id) return new Perfil { Fila = fila };
-        return null;
     }
 
     static List<Fila> Filas(JsonElement r, string campo)
