@@ -205,5 +205,3 @@ public sealed class Encuentro
         }
     }
 }
-
-public enum EstadoEncuentro { Buscando, Listo, Fallo }

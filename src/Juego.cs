@@ -277,7 +277,7 @@ namespace Stab
                 _tickPartida = vivo.Sim.Tick;
                 // Waits for any transition to finish so the return to the online lobby is not
                 // requested again on every frame while the screen is covered.
-                if (vivo.EnLobby || vivo.Estado == EstadoSesion.Terminada) { if (!Transicion.Activa) VolverALaEspera(); }
+                if (vivo.EnLobby || vivo.Estado == EstadoSesion.Esperando) { if (!Transicion.Activa) VolverALaEspera(); }
             }
             switch (Actual)
             {

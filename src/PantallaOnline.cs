@@ -491,7 +491,7 @@ public sealed partial class PantallaOnline
         {
             switch (sesion.Estado)
             {
-                case EstadoSesion.Buscando:
+                case EstadoSesion.EnSala:
                 case EstadoSesion.Esperando:
                     sesion.Avanzar(dt, default, default);
                     break;

@@ -522,7 +522,7 @@ public sealed class PantallaPartida
             && Dispositivos.PidenVolver())
         {
             // El anfitrión que todavía está en su sala la cierra y vuelve a crear una.
-            if (sesion.Estado is EstadoSesion.Reservando or EstadoSesion.EnSala
+            if (sesion.Estado is EstadoSesion.Esperando or EstadoSesion.EnSala
                 && sesion is SesionAnfitrion)
                 juego.CerrarSalaYVolverACrear();
             else juego.VolverAlMenu();

@@ -25,7 +25,7 @@ public sealed class PantallaSala
     /// Rounds up so a partial last row of letters still gets a row, e.g. 30 letters in 8 columns
     /// give 4 rows.
     /// </summary>
-    private static int FilasLetras => (Codigo.Alfabeto.Length + Columnas - 1) / Columnas;
+    private static int FilasLetras => (CodigoSala.Alfabeto.Length + Columnas - 1) / Columnas;
 
     public void Reiniciar() { _codigo = ""; _fila = 0; _columna = 0; }
 
@@ -76,11 +76,11 @@ public sealed class PantallaSala
     {
         int cp;
         // GetCharPressed drains a queue and returns 0 when it is empty, so every character typed
-        // this frame is read. Anything past Codigo.Largo is dropped.
+        // this frame is read. Anything past CodigoSala.Largo is dropped.
         while ((cp = (int)Raylib.GetCharPressed()) > 0)
         {
             char c = char.ToUpperInvariant((char)cp);
-            if (Codigo.Alfabeto.Contains(c) && _codigo.Length < Codigo.Largo)
+            if (CodigoSala.Alfabeto.Contains(c) && _codigo.Length < CodigoSala.Largo)
                 _codigo += c;
         }
 
@@ -110,14 +110,14 @@ public sealed class PantallaSala
         {
             int i = _fila * Columnas + _columna;
             // On a short last letter row the index can go past the alphabet, and the code never
-            // grows past Codigo.Largo.
-            if (i < Codigo.Alfabeto.Length && _codigo.Length < Codigo.Largo)
+            // grows past CodigoSala.Largo.
+            if (i < CodigoSala.Alfabeto.Length && _codigo.Length < CodigoSala.Largo)
             {
-                _codigo += Codigo.Alfabeto[i];
+                _codigo += CodigoSala.Alfabeto[i];
 
                 // Al completar el código salta a ENTRAR: es lo que el jugador casi siempre quiere hacer, y
                 // dejarlo parado sobre la letra le obliga a bajar hasta la fila de acciones sin necesidad.
-                if (_codigo.Length == Codigo.Largo) { _fila = FilasLetras; _columna = 1; }
+                if (_codigo.Length == CodigoSala.Largo) { _fila = FilasLetras; _columna = 1; }
             }
         }
         else if (_columna == 0)
@@ -136,7 +136,7 @@ public sealed class PantallaSala
         // Any row below the letters is the action row: BORRAR and ENTRAR.
         if (fila >= FilasLetras)
             return 2;
-        return Math.Min(Columnas, Codigo.Alfabeto.Length - fila * Columnas);
+        return Math.Min(Columnas, CodigoSala.Alfabeto.Length - fila * Columnas);
     }
 
     // ----- dibujo ------------------------------------------------------------------------------
@@ -153,8 +153,8 @@ public sealed class PantallaSala
 
         // 26 px are kept for the gap after the second slot. The rest is split evenly, e.g. (520 -
         // 26) / 5 = 98.8 each.
-        float ranura = (caja.Width - 26f) / Codigo.Largo;
-        for (int i = 0; i < Codigo.Largo; i++)
+        float ranura = (caja.Width - 26f) / CodigoSala.Largo;
+        for (int i = 0; i < CodigoSala.Largo; i++)
         {
             float extra = i < 2 ? 0f : 26f;           // respira entre la dirección y el número
             bool tiene = i < _codigo.Length;
@@ -173,7 +173,7 @@ public sealed class PantallaSala
 
     private void Letras(float x0, float y0, float celda, float hueco, float tiempo)
     {
-        for (int i = 0; i < Codigo.Alfabeto.Length; i++)
+        for (int i = 0; i < CodigoSala.Alfabeto.Length; i++)
         {
             int fila = i / Columnas;
             int col = i % Columnas;
@@ -182,15 +182,15 @@ public sealed class PantallaSala
             bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
             bool foco = _fila == fila && _columna == col;
 
-            if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && _codigo.Length < Codigo.Largo)
+            if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && _codigo.Length < CodigoSala.Largo)
             {
-                _codigo += Codigo.Alfabeto[i];
+                _codigo += CodigoSala.Alfabeto[i];
                 // Mouse entry jumps to ENTRAR on completion too, the same as the gamepad path in
                 // Navegar.
-                if (_codigo.Length == Codigo.Largo) { _fila = FilasLetras; _columna = 1; }
+                if (_codigo.Length == CodigoSala.Largo) { _fila = FilasLetras; _columna = 1; }
             }
 
-            Tecla(caja, Codigo.Alfabeto[i].ToString(), foco, encima, 26, tiempo);
+            Tecla(caja, CodigoSala.Alfabeto[i].ToString(), foco, encima, 26, tiempo);
         }
     }
 

@@ -175,7 +175,7 @@ namespace Stab
 
         public bool SoyAnfitrion => true;
 
-        public int Cupo => Estado != EstadoSesion.EnSala && Estado != EstadoSesion.EnPausa ? Sim.Jugadores.Length : _cupoLleno;
+        public int Cupo => Estado != EstadoSesion.EnSala && Estado != EstadoSesion.Esperando ? Sim.Jugadores.Length : _cupoLleno;
         public bool RivalPresente => _invitados.Count > 0;
         public bool SePuedePausar => false;
         public bool PuedeArrancarConEstos()
@@ -341,7 +341,7 @@ namespace Stab
                 _ofertaCambio = null;
             }
 
-            if (Estado is EstadoSesion.EnSala or EstadoSesion.EnPausa) MandarLobby();
+            if (Estado is EstadoSesion.EnSala or EstadoSesion.Esperando) MandarLobby();
         }
 
         //Compacts seats so each team occupies the lower part of its slots: team 0 takes even seats, team 1
@@ -501,7 +501,7 @@ namespace Stab
         private void Preparar(float dt)
         {
             _preparando += dt;
-            if (_encuentro.Estado == EstadoEncuentro.Cerrado && _preparando < EsperaRouter)
+            if (_encuentro.Estado == EstadoEncuentro.Buscando && _preparando < EsperaRouter)
             {
                 Mensaje = _encuentro.Detalle;
                 return;
@@ -525,7 +525,7 @@ namespace Stab
 
             //solo cortesía: abre nuestro router hacia ellos si hay uno; nunca entra en JOIN/WELCOME
             Span<byte> apr = stackalloc byte[1];
-            apr[0] = (byte)Paquete.Apreton;
+            apr[0] = (byte)Paquete.Latido;
             _transporte.EnviarA(apr, pareja);
         }
 
@@ -549,7 +549,7 @@ namespace Stab
                                 break;
                             } //reenvío: responder sin duplicar
 
-                            if (Estado is EstadoSesion.EnSala or EstadoSesion.EnPausa)
+                            if (Estado is EstadoSesion.EnSala or EstadoSesion.Esperando)
                                 AceptarInvitado(_buffer.AsSpan(0, bytes), remitente);
                             break;
 
@@ -655,7 +655,7 @@ namespace Stab
                             if (chau != null) SoltarInvitado(chau, "adios");
                             break;
                         case Paquete.Aspecto:
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 4) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 4) break;
                             Invitado asp = DesdeRemitente(remitente);
                             if (asp == null) break;
                             asp.SinNoticias = 0;
@@ -670,7 +670,7 @@ namespace Stab
                             break;
 
                         case Paquete.PedirAsiento:
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 2) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 2) break;
                             Invitado pide = DesdeRemitente(remitente);
                             if (pide == null) break;
                             pide.SinNoticias = 0;
@@ -679,7 +679,7 @@ namespace Stab
 
                         case Paquete.CambioAsiento:
                             //2=answer to a swap offer.
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 3 || _buffer[1] != 2) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 3 || _buffer[1] != 2) break;
                             Invitado resp = DesdeRemitente(remitente);
                             if (resp == null) break;
                             resp.SinNoticias = 0;
@@ -688,7 +688,7 @@ namespace Stab
 
                         case Paquete.Expulsar:
                             //Only the master does it, and only from the room.
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 2) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 2) break;
                             Invitado echa = DesdeRemitente(remitente);
                             if (echa == null || echa != MasterDedicado) break;
                             echa.SinNoticias = 0;
@@ -697,7 +697,7 @@ namespace Stab
 
                         case Paquete.DarMaster:
                             //The master hands the rank to another seat.
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 2) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 2) break;
                             Invitado manda = DesdeRemitente(remitente);
                             if (manda == null || manda != MasterDedicado) break;
                             manda.SinNoticias = 0;
@@ -705,7 +705,7 @@ namespace Stab
                             break;
 
                         case Paquete.Arena:
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 2) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 2) break;
                             Invitado pa2 = DesdeRemitente(remitente);
                             if (pa2 == null || pa2 != MasterDedicado) break;
                             pa2.SinNoticias = 0;
@@ -714,7 +714,7 @@ namespace Stab
 
                         case Paquete.Bot:
                             //toggle or repaint (old 2 bytes), or difficulty (byte 3 = dificultad).
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 3) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 3) break;
                             Invitado bot = DesdeRemitente(remitente);
                             if (bot == null || bot != MasterDedicado)
                                 break;
@@ -725,7 +725,7 @@ namespace Stab
                             break;
 
                         case Paquete.AlternarPublica:
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa)) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando)) break;
                             Invitado pu = DesdeRemitente(remitente);
                             if (pu == null || pu != MasterDedicado)
                                 break;
@@ -735,7 +735,7 @@ namespace Stab
 
                         case Paquete.ColorEquipo:
                             //El master pinta los dos bandos; el capitán de cada bando, el suyo.
-                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.EnPausa) || bytes < 3) break;
+                            if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 3) break;
                             Invitado paint = DesdeRemitente(remitente);
                             if (paint == null) break;
                             paint.SinNoticias = 0;
@@ -816,7 +816,7 @@ namespace Stab
 
         public void Arrancar()
         {
-            if (Estado != EstadoSesion.EnSala && Estado != EstadoSesion.EnPausa) return;
+            if (Estado != EstadoSesion.EnSala && Estado != EstadoSesion.Esperando) return;
 
             if (_dedicado)
             {
@@ -868,7 +868,7 @@ namespace Stab
             if (a == null) return; //un BOT o nadie
             if (_dedicado && a == MasterDedicado) return; //el master no se echa a sí mismo
             Span<byte> adios = stackalloc byte[1];
-            adios[0] = (byte)Paquete.BotVengo;
+            adios[0] = (byte)Paquete.Expulsado;
             _transporte.EnviarA(adios, a.EndPoint);
             SoltarInvitado(a, "expulsado");
         }
@@ -981,7 +981,7 @@ namespace Stab
         private void MandarArrancar()
         {
             Span<byte> datos = stackalloc byte[1];
-            datos[0] = (byte)Paquete.Start;
+            datos[0] = (byte)Paquete.Arrancar;
             Difundir(datos);
         }
 
@@ -1132,7 +1132,7 @@ namespace Stab
         {
             Span<byte> datos = stackalloc byte[1024];
             var w = new Escritor(datos);
-            w.Byte((byte)Paquete.Welcome);
+            w.Byte((byte)Paquete.Bienvenido);
             w.Byte((byte)invitado
                 .Asiento); //where they sit NOW
             w.Byte((byte)_mio.Color);
