@@ -99,10 +99,11 @@ namespace Stab
 
             _mios.Anotar(local0);
             int pasos = _reloj.Pendientes(dt);
-            for (int p = 0; p < pasos && Estado == EstadoSesion.Jugando; p++)
+            int n = Sim.Jugadores.Length;
+            Span<EntradaJugador> entradas = stackalloc EntradaJugador[n];
+            for (int p = 0; p < pasos && Estado == EstadoSesion.Jugando && Sim.Jugadores.Length == n; p++)
             {
-                int n = Sim.Jugadores.Length;
-                Span<EntradaJugador> entradas = stackalloc EntradaJugador[n];
+                entradas.Clear();
                 if (!_dedicado)
                 {
                     EntradaJugador mia = local0;

@@ -847,6 +847,7 @@ namespace Stab
                 for (int i = 0; i < _bots.Length; i++) _bots[i] = new Bot(i + 1, 0);
             }
 
+            MandarLobby(); //los asientos compactados: que cada uno sepa quién quedó dónde
             MandarArrancar();
             RearmarPartida(); //recién ahora la simulación usa el aspecto FINAL (después de Bienvenido y compactado de asientos)
             _reloj.Reiniciar();

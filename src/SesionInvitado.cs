@@ -28,6 +28,7 @@ namespace Stab
         //whoever answered with Bienvenido: from then on only they are heard
         private IPEndPoint _host;
         private float _proximoHola;
+        private int _turnoHola;
         private float _buscando;
         private float _proximoLatido;
         private float _proximoAspecto;
@@ -312,9 +313,15 @@ namespace Stab
                 w.Codigo(_codigoSala);
                 w.Nombre(_nombre);
                 w.IdCuenta(CuentaLocal.Id);
-                if (_directo != null) _transporte.EnviarA(hola.Slice(0, w.Largo), _directo);
-                if (lan != null) _transporte.EnviarA(hola.Slice(0, w.Largo), lan);
-                if (pareja != null && !pareja.Equals(lan)) _transporte.EnviarA(hola.Slice(0, w.Largo), pareja);
+                //one way at a time, taking turns: two at once could sit us twice in the same room
+                IPEndPoint[] caminos = { _directo, lan, pareja };
+                for (int k = 0; k < caminos.Length; k++)
+                {
+                    IPEndPoint a = caminos[_turnoHola++ % caminos.Length];
+                    if (a == null) continue;
+                    _transporte.EnviarA(hola.Slice(0, w.Largo), a);
+                    break;
+                }
             }
 
             if (alguno) Mensaje = "Conectando con la sala...";
@@ -335,7 +342,13 @@ namespace Stab
             {
                 int bytes = _transporte.Recibir(_buffer, out IPEndPoint remitente);
                 if (bytes < 1) break;
-                if (_host != null && !_host.Equals(remitente)) continue; //otro que no es la sala
+                if (_host != null && !_host.Equals(remitente))
+                {
+                    //the same room answering by another way: that second seat is let go at once
+                    if (_buffer[0] == (byte)Paquete.Bienvenido && remitente != null)
+                        _transporte.EnviarA(stackalloc byte[] { (byte)Paquete.Adios }, remitente);
+                    continue;
+                }
                 try
                 {
                     Atender(_buffer.AsSpan(0, bytes), remitente);
@@ -532,6 +545,7 @@ namespace Stab
             bool nueva = _ultimoTick != int.MinValue && tick < _ultimoTick - 60;
             _ultimoTick = tick;
             if (nueva) OlvidarLaPartida();
+            EnPausa = false; //the host only simulates out of the pause
 
             Antes();
             Protocolo.LeerEstado(d, Sim);
@@ -709,7 +723,10 @@ namespace Stab
         {
             //que el asiento se libere ya, sin esperar a que la sala se dé cuenta sola
             if (_host != null && Estado != EstadoSesion.Cortada)
-                for (int i = 0; i < 3; i++) _transporte.EnviarA(stackalloc byte[] { (byte)Paquete.Adios }, _host);
+            {
+                Span<byte> adios = stackalloc byte[] { (byte)Paquete.Adios };
+                for (int i = 0; i < 3; i++) _transporte.EnviarA(adios, _host);
+            }
             _encuentro?.Terminar();
             _transporte.Dispose();
             _directorio?.Dispose();

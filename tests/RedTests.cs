@@ -1,0 +1,126 @@
+using System.Net;
+using System.Net.Sockets;
+using Stab;
+using Xunit;
+
+namespace Stab.Tests;
+
+/// Network play on 127.0.0.1: a host and its guests in one process, and a room of the master server,
+/// with the stand-ins of the "Red local" collection for STUN and the room directory.
+[Collection("Red local")]
+public sealed class RedTests(RedLocal red)
+{
+    private const float Dt = 1f / 60f;
+
+    private static int PuertoLibre()
+    {
+        using var s = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.Client.LocalEndPoint!).Port;
+    }
+
+    /// Runs every session a step (1/60 s) until the condition holds; false after that many real seconds.
+    private static bool Hasta(Func<bool> listo, float segundos, Action paso)
+    {
+        var reloj = System.Diagnostics.Stopwatch.StartNew();
+        while (reloj.Elapsed.TotalSeconds < segundos)
+        {
+            if (listo()) return true;
+            paso();
+            Thread.Sleep(1);
+        }
+        return listo();
+    }
+
+    [Fact]
+    public void UnInvitadoEntraJuegaYLoQueMandaVuelveEnLaFoto()
+    {
+        int puerto = PuertoLibre();
+        using var host = new SesionAnfitrion(new Aspecto(1, 1, -1), "Hosty", "TEST2", "http://127.0.0.1:1/sala.php",
+            0, ModoDeJuego.Clasico, null, true, true, 0, false, puerto, "");
+        using var inv = new SesionInvitado("TEST2", new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
+        var entrada = default(EntradaJugador);
+        void Paso() { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, entrada, default); }
+
+        // joins and the roster reaches it
+        Assert.True(Hasta(() => inv.AsientoOcupado(0) && inv.AsientoOcupado(1), 5f, Paso));
+        Assert.Equal(EstadoSesion.EnSala, inv.Estado);
+        Assert.Equal(1, inv.Yo);
+        Assert.Equal("TEST2", inv.Codigo);
+        Assert.Equal(host.Nombres[0], inv.Nombres[0]);
+        Assert.Equal("GUESTY", host.Nombres[1].ToUpperInvariant());
+
+        host.Arrancar();
+        Assert.True(Hasta(() => inv.Estado == EstadoSesion.Jugando && host.Sim.Fase == FasePartida.Jugando, 10f, Paso));
+
+        // the guest's input moves its player on the host, and the snapshot brings it back
+        float antes = host.Sim.Jugadores[1].Pos.X;
+        entrada = new EntradaJugador { EjeX = antes < host.Sim.Mapa.Centro.X ? 1f : -1f };
+        for (int i = 0; i < 40; i++) Paso();
+        entrada = default;
+        Assert.True(Hasta(() => MathF.Abs(host.Sim.Jugadores[1].Pos.X - antes) > 20f, 2f, Paso));
+        Assert.True(Hasta(() => inv.Sim.Jugadores[1].Pos == host.Sim.Jugadores[1].Pos, 2f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(1); }));
+    }
+
+    [Fact]
+    public void EnUnaSalaDedicadaElVotoVuelveALaSalaYElExpulsadoQuedaAfuera()
+    {
+        string url = red.Libreta;
+        int puerto = PuertoLibre();
+        using var host = new SesionAnfitrion(new Aspecto(2, 0, -1), "SERVIDOR", "ABCDE", url, 0, ModoDeJuego.Supervivencia,
+            "sala", false, true, 4, true, puerto, "");
+        // the room is published first (STUN and the room directory, in real time)
+        Assert.True(Hasta(() => !host.Preparando, 10f, () => { host.Avanzar(Dt, default, default); Thread.Sleep(15); }));
+        Assert.Equal(EstadoEncuentro.Listo, host.Internet);
+        var sala = new IPEndPoint(IPAddress.Loopback, puerto);
+        using var a = new SesionInvitado("ABCDE", new Aspecto(3, 2, 0), "Ana", sala, url, false);
+        Assert.True(Hasta(() => a.Estado == EstadoSesion.EnSala, 5f, () => { host.Avanzar(Dt, default, default); a.Avanzar(Dt, default, default); }));
+        using var b = new SesionInvitado("ABCDE", new Aspecto(4, 1, 1), "Bob", sala, url, false);
+        void Paso()
+        {
+            host.Avanzar(Dt, default, default);
+            a.Avanzar(Dt, default, default);
+            b.Avanzar(Dt, default, default);
+            // what the master server does with a room whose players are ready
+            if (host.Estado == EstadoSesion.EnSala && host.PuedeArrancarConEstos() && host.RivalListo) host.Arrancar();
+        }
+
+        Assert.True(Hasta(() => b.AsientoOcupado(a.Yo) && a.AsientoOcupado(b.Yo), 5f, Paso));
+        Assert.True(a.SoyMaster);
+        a.CambiarListo();
+        b.CambiarListo();
+        Assert.True(Hasta(() => a.Estado == EstadoSesion.Jugando && b.Estado == EstadoSesion.Jugando, 5f, Paso));
+
+        // the match ends; one asks for the room, the other for a rematch: back to the room
+        host.Sim.TerminarPorAbandono(0);
+        Assert.True(Hasta(() => b.Sim.Fase == FasePartida.Terminada, 3f, Paso));
+        a.VolverALaSala();
+        b.Revancha();
+        Assert.True(Hasta(() => host.Estado == EstadoSesion.EnSala && a.Estado == EstadoSesion.EnSala && b.Estado == EstadoSesion.EnSala, 5f, Paso));
+        Assert.False(a.EstoyListo);
+        Assert.False(host.RivalListo);
+
+        // the master turns Bob away
+        a.Expulsar(b.Yo);
+        Assert.True(Hasta(() => b.Estado == EstadoSesion.Cortada, 3f, Paso));
+        Assert.Equal("Te expulsaron de la sala", b.Mensaje);
+        Assert.Equal(1, host.Presentes);
+        Assert.True(Hasta(() => !a.AsientoOcupado(b.Yo), 3f, Paso));
+    }
+
+    [Fact]
+    public async Task ElServidorMaestroAbreLaSalaPedidaYUnInvitadoLlegaPorLaLibreta()
+    {
+        string url = red.Libreta;
+        new Thread(() => ServidorMaestro.Correr(url)) { IsBackground = true }.Start();
+
+        Assert.True(await new Libreta(url).PedirSala("QWERT", (byte)ModoDeJuego.Clasico, 2, "la sala", true, "Ana"));
+        using var inv = new SesionInvitado("QWERT", new Aspecto(3, 2, 0), "Ana", null, url, true);
+        Assert.True(Hasta(() => inv.Estado != EstadoSesion.Esperando, 40f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(15); }));
+        Assert.Equal(EstadoSesion.EnSala, inv.Estado);
+        Assert.Equal("QWERT", inv.Codigo);
+        // the room directory knows where the room is, the way the guest asked for it
+        Assert.NotNull(await new Libreta(url).Entrar("QWERT", new IPEndPoint(IPAddress.Loopback, 9)));
+        // the owner who asked for the room is its master
+        Assert.True(Hasta(() => inv.SoyMaster, 3f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(15); }));
+    }
+}
