@@ -24,6 +24,7 @@ namespace Stab
         private readonly Latencia _latencia = new();
         private readonly List<Evento> _eventos = new();
         private readonly byte[] _buffer = new byte[1024];
+        private static readonly byte[] Adios = { (byte)Paquete.Adios };
 
         //whoever answered with Bienvenido: from then on only they are heard
         private IPEndPoint _host;
@@ -273,15 +274,17 @@ namespace Stab
                 }
             }
 
-            //every press counts once, and goes in every packet until the next one
-            if (local0.Lanzar) _cntLanzar++;
-            if (local0.Esquivar) _cntEsquivar++;
-            if (local0.Bloquear) _cntBloquear++;
+            //the host throws away what was pressed during the pause; so does this end
             if (EnPausa)
             {
                 _reloj.Reiniciar();
                 return;
             }
+
+            //every press counts once, and goes in every packet until the next one
+            if (local0.Lanzar) _cntLanzar++;
+            if (local0.Esquivar) _cntEsquivar++;
+            if (local0.Bloquear) _cntBloquear++;
 
             int pasos = _reloj.Pendientes(dt);
             Span<byte> datos = stackalloc byte[16];
@@ -346,7 +349,7 @@ namespace Stab
                 {
                     //the same room answering by another way: that second seat is let go at once
                     if (_buffer[0] == (byte)Paquete.Bienvenido && remitente != null)
-                        _transporte.EnviarA(stackalloc byte[] { (byte)Paquete.Adios }, remitente);
+                        _transporte.EnviarA(Adios, remitente);
                     continue;
                 }
                 try
@@ -723,10 +726,7 @@ namespace Stab
         {
             //que el asiento se libere ya, sin esperar a que la sala se dé cuenta sola
             if (_host != null && Estado != EstadoSesion.Cortada)
-            {
-                Span<byte> adios = stackalloc byte[] { (byte)Paquete.Adios };
-                for (int i = 0; i < 3; i++) _transporte.EnviarA(adios, _host);
-            }
+                for (int i = 0; i < 3; i++) _transporte.EnviarA(Adios, _host);
             _encuentro?.Terminar();
             _transporte.Dispose();
             _directorio?.Dispose();
