@@ -145,7 +145,7 @@ public sealed class PantallaMenu
             Raylib_cs.Color? medalla = Paleta.Medalla(i + 1);
             if (medalla.HasValue) { Raylib.DrawRectangleRec(fila, Paleta.ConAlfa(medalla.Value, 0.07f)); Raylib.DrawRectangleLinesEx(fila, 1, Paleta.ConAlfa(medalla.Value, 0.8f)); }
             Texto.Dibujar($"{i + 1}", (int)fila.X + 6, (int)fila.Y + 15, primero ? 18 : 14, Paleta.Medalla(i + 1) ?? Paleta.TextoTenue);
-            Ui.Vitrina(new Vector2(fila.X + 42, fila.Y + 23), f.AspColor, f.AspSkin, f.AspSombrero, juego.Tiempo, 0.48f, clipY: fila.Y + fila.Height - 1);
+            Ui.Vitrina(new Vector2(fila.X + 42, fila.Y + 23), f.AspColor, f.AspSkin, f.AspSombrero, juego.Tiempo, 0.48f, reflejoTope: fila.Y + fila.Height - 1);
             Texto.Dibujar(f.Nombre, (int)fila.X + 68, (int)fila.Y + 7, 12, Paleta.Texto);
             Texto.Dibujar(Maqueta.Miles(f.Puntos) + " " + Idioma.Pts, (int)fila.X + 68, (int)fila.Y + 25, 11, primero ? Paleta.Acento : Paleta.TextoTenue);
             y += 50;
@@ -292,8 +292,8 @@ public sealed class PantallaMenu
         }
         bool pinta = enElPersonaje && _editandoGrilla;
         int cual = _pinta.Correr(panelPintura, ref color, ref skin, ref sombrero,
-            pinta ? _nav : null, verRecolectables: true, verCaminar: true, juego.Tiempo, compacto: false,
-            pidioEditar: !Dispositivos.HayControl);
+            pinta ? _nav : null, activo: true, conMouse: true, juego.Tiempo, envolver: false,
+            conTeclado: !Dispositivos.HayControl);
         juego.Color = color;
         juego.Skin = skin;
         juego.Sombrero = sombrero;

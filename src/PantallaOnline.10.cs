@@ -171,7 +171,7 @@ public sealed partial class PantallaOnline
         // The row count must match the drawing order below: the search box, then the requests,
         // then the friends.
         int n = 1 + _solicitudes.Count + amigos.Length;
-        Navegar(n, arriba: true); NavegarBotones(amigos.Length == 0 ? 2 : 3);
+        Navegar(n, conBotones: true); NavegarBotones(amigos.Length == 0 ? 2 : 3);
         float y = c.Y + 44;
         Texto.Dibujar("BUSCAR", (int)c.X, (int)y + 2, 12, Paleta.TextoTenue);
         _buscarAmigo = CampoEditable(new Rectangle(c.X + 76, y - 8, 320, 36), _buscarAmigo, !_enAccion && _fila == 0, false, "nombre del jugador", out bool tocado, out bool cerrado);
@@ -346,5 +346,5 @@ public sealed partial class PantallaOnline
         public string Nombre = "";
     }
 
-    private readonly record struct BotonAccion(string Texto, string Letra, bool Principal, bool Peligro = false, bool Deshabilitado = false, string Motivo = "", bool Info = false);
+    private readonly record struct BotonAccion(string Texto, string Letra, bool Principal = false, bool Peligro = false, bool Deshabilitado = false, string Motivo = "", bool Info = false);
 }

@@ -380,42 +380,83 @@ public sealed partial class PantallaOnline
         int elegidoAhora = elegido;                             // el que toca mientras se dibuja
         Ui.Recortar(tira, () =>
         {
+            // Each chip sits at its own offset from the slide, wrapped round the cycle; the chosen
+            // one is drawn last, on top of the rest.
             for (int k = 0; k < etiquetas.Length; k++)
-            {
-                // Chips are placed relative to the chosen one, and the slide value moves the whole
-                // row; the slide cancels out the chosen chip's offset once it has settled.
-                float xCentro = centroTira + desplazado + (k - elegidoAhora) * anchoPaso;
-                int metroW = Texto.Medir(etiquetas[k], 20);
-                int cajaW = metroW + (k == sinIcono ? 10 : 50) + 28;
-                var caja = new Rectangle(xCentro - cajaW / 2, zona.Y - 2, cajaW, hChip + 4);
-                bool elegido0 = k == elegidoAhora;
-                if (elegido0 && ParpadeaHoy) DrawRectangleRec(caja, Paleta.ConAlfa(Color.White, 0.04f));
-                if (k != sinIcono)
-                {
-                    // Only a first character in the Unicode private use area (0xE000 to 0xF8FF) is
-                    // shown as the chip's icon; an empty label or any other first character gets
-                    // "?".
-                    string icono = etiquetas[k].Length > 0
-                        ? ((int)etiquetas[k][0] is >= 0xE000 and <= 0xF8FF ? char.ConvertFromUtf32(etiquetas[k][0]) : "?") : "?";
-                    int w = Texto.Medir(icono, 13);
-                    Texto.Dibujar(icono, (int)(caja.X + 16 - w / 2), (int)caja.Y + (int)(hChip / 2) - 5, 13,
-                        elegido0 ? Paleta.Texto : Paleta.TextoTenue);
-                }
-                int wr = Texto.Medir(etiquetas[k], 20);
-                float xr = k == sinIcono ? caja.X + 10 : caja.X + 48;
-                Texto.Dibujar(etiquetas[k], (int)xr, (int)caja.Y + (int)(hChip / 2) - (elegido0 ? 11 : 10),
-                    elegido0 ? 22 : 20, elegido0 ? Paleta.Texto : Paleta.TextoTenue);
-                // Chips can overlap the pointer together, so the one whose centre lies nearest the
-                // pointer's X wins the click.
-                if ((bool)CheckCollisionPointRec(Ui.Mouse, caja))
-                {
-                    float dist = MathF.Abs(caja.X + caja.Width / 2 - Ui.Mouse.X);
-                    if (dist < clicCerca) { clicCerca = dist; clicEn = k; }
-                }
-            }
+                if (k != elegidoAhora) DibujarChip(k, centroTira + Envuelto(k), false);
+            DibujarChip(elegidoAhora, centroTira + Envuelto(elegidoAhora), true);
         });
         if (clicEn >= 0) { elegido = clicEn; Sonidos.Reproducir("mover"); }
         return elegido;
+
+        float Envuelto(int k) => ((desplazado + k * anchoPaso + cicloPx / 2) % cicloPx + cicloPx) % cicloPx - cicloPx / 2;
+
+        void DibujarChip(int i, float cxChip, bool activa)
+        {
+            // Distance from the strip centre in chip widths: 134 px away gives 1, and anything
+            // beyond that counts as fully far.
+            float distancia = MathF.Abs(cxChip - centroTira) / 134f;
+            float cercania = Math.Clamp(1f - distancia, 0f, 1f);
+            // Smoothstep of closeness (3c² − 2c³), so the size change eases in and out. At c =
+            // 0.5 this gives 0.5, and at c = 0.9 it gives 0.972.
+            float suave = cercania * cercania * (3f - 2f * cercania);
+            // Scale runs from 0.7 at the edges to 1.0 at the centre. For example, a chip 67 px
+            // off centre has suave = 0.5, giving scale 0.85 and a width of 129.2 px.
+            float escala = 0.7f + 0.3f * suave;
+            float ancho = 152f * escala;
+            float alto = hChip * escala;
+            Rectangle rect = new Rectangle(cxChip - ancho / 2f, zona.Y + (hChip - alto) / 2f, ancho, alto);
+            // Chips lying wholly outside the visible strip are neither drawn nor clickable.
+            if (rect.X > tira.X + tira.Width || rect.X + rect.Width < tira.X)
+                return;
+
+            // The mouse must also be inside the strip, so the clipped part of a chip that
+            // hangs past the strip edge does not take hover or clicks.
+            bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, rect) && Raylib.CheckCollisionPointRec(Ui.Mouse, tira);
+            // The first sinIcono chips have no mode icon and use the accent colour. Later
+            // chips index TonoModo from zero by subtracting sinIcono.
+            Color tono = i < sinIcono ? Paleta.Acento : TonoModo[i - sinIcono];
+            // Inactive chips fade with distance but keep at least 0.28 opacity. At distance 1
+            // this gives max(0.28, 0.55) = 0.55.
+            float opacidad = activa ? 1f : MathF.Max(0.28f, 1f - distancia * 0.45f);
+
+            if (activa)
+            {
+                // The glow breathes between 0.6 and 1.0 over about 1.57 s, since sin(4t) has a
+                // period of 2π/4.
+                float pulso = 0.8f + 0.2f * MathF.Sin(tiempo * 4f);
+                for (int v = 1; v <= 3; v++)
+                {
+                    // Three outlines at 3, 6 and 9 px out. Their alpha falls as 0.22/v, so the
+                    // outer rings are fainter.
+                    Raylib.DrawRectangleLinesEx(new Rectangle(rect.X - v * 3, rect.Y - v * 3, rect.Width + v * 6, rect.Height + v * 6), 1f, Paleta.ConAlfa(tono, 0.22f / v * pulso * suave));
+                }
+            }
+            Raylib.DrawRectangleRec(rect, activa ? Paleta.ConAlfa(tono, 0.16f + 0.1f * suave) : Paleta.ConAlfa(Paleta.Fondo, 0.92f));
+            if (!activa && encima)
+                Raylib.DrawRectangleRec(rect, Paleta.ConAlfa(tono, 0.07f));
+            Raylib.DrawRectangleLinesEx(rect, activa ? 2f : 1f, Paleta.ConAlfa(activa ? tono : i < sinIcono ? Paleta.Pared : tono, activa ? 1f : 0.45f * opacidad));
+
+            int tamLetra = (int)MathF.Round(17f * escala);
+            float tamIcono = 19f * escala;
+            // Icon chips shift the text right by the icon size plus a 7 px gap, and the icon
+            // plus text block is centred as one unit.
+            float sangria = i < sinIcono ? 0f : tamIcono + 7f;
+            int anchoTexto = Texto.Medir(etiquetas[i], tamLetra);
+            float x = rect.X + (rect.Width - anchoTexto - sangria) / 2f;
+            if (i >= sinIcono)
+                IconoModo(new Rectangle(x, rect.Y + (rect.Height - tamIcono) / 2f, tamIcono, tamIcono), i - sinIcono, Paleta.ConAlfa(tono, opacidad));
+            Texto.Dibujar(etiquetas[i], (int)(x + sangria), (int)(rect.Y + (rect.Height - tamLetra) / 2f), tamLetra, Paleta.ConAlfa(activa ? Paleta.Texto : Paleta.TextoTenue, opacidad));
+
+            // Chips overlap when scaled, so several can be under the mouse in the same frame.
+            // Only the one nearest the centre wins. clicCerca must start above any real
+            // distance each frame for this comparison to work.
+            if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && distancia < clicCerca)
+            {
+                clicCerca = distancia;
+                clicEn = i;
+            }
+        }
     }
 
     static bool Flecha(Rectangle caja, int dir)

@@ -49,11 +49,14 @@ public sealed partial class PantallaOnline
         // up right away, even if no player by that name is found.
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
-            var para = await AmigosRed.BuscarPorNombre(busco);
-            if (para != null)
-            {
-                await AmigosRed.Solicitar(para.Id);
-            }
+            List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(busco);
+            // The match is the exact name, ignoring case.
+            AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(busco, StringComparison.OrdinalIgnoreCase));
+            // Reading Id directly relies on FirstOrDefault returning default when nothing
+            // matches. An empty Id then skips the request.
+            string id = jugador.Id;
+            if (!string.IsNullOrEmpty(id))
+                await AmigosRed.Solicitar(jugador.Id);
         });
         // Stored in upper case so later checks against this set don't depend on how the name was
         // typed.

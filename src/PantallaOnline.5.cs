@@ -127,7 +127,7 @@ public sealed partial class PantallaOnline
         // seats indices 0-3 are blue and 4-7 fuchsia; Max keeps the modulo below from dividing by
         // zero when cupo is 1.
         int mitad = Math.Max(1, cupo / 2);
-        Navegar(_mesa.Count, scroll: true);
+        Navegar(_mesa.Count, conBotones: true);
         NavegarBotones(3);   // los tres de abajo traen A, no el mouse
         for (int i = 0; i < _mesa.Count; i++)
         {
@@ -226,9 +226,9 @@ public sealed partial class PantallaOnline
         // filled, 1 not ready gives 8 - 6 + 1 = 3.
         int faltan = cupo - lleno + _mesa.Count(p => p != null && !p.Listo);
         int b = BarraAccion([
-            new("EMPEZAR", "A", dispuestos, disabled: !dispuestos, motivo: dispuestos ? "" : $"{Idioma.T("FALTA")} {faltan}"),
+            new("EMPEZAR", "A", dispuestos, Deshabilitado: !dispuestos, Motivo: dispuestos ? "" : $"{Idioma.T("FALTA")} {faltan}"),
             new("COPIAR CODIGO", "X"),
-            new(Idioma.Salir, "B", MuestraVolver: true),
+            new(Idioma.Salir, "B", Peligro: true),
         ]);
         if (b == 0 && dispuestos) Avisar("hasta aqui llega la interfaz: los modos online se juegan cuando este el servidor");
         if (b == 1) { Raylib.SetClipboardText(_codigoSala); Avisar($"{Idioma.T("codigo")} {_codigoSala} {Idioma.T("copiado")}"); }

@@ -81,7 +81,7 @@ public sealed partial class PantallaOnline
 
         // Whether this end is the host is read once here and used for the rest of the frame.
         bool anfitrion = sesion.SoyAnfitrion;
-        BarraSuperior(juego, "SALA DE ESPERA", static () => { }, null, true);
+        BarraSuperior(juego, "SALA DE ESPERA", () => _confirmarSalir = true, null, true);
 
         // === Sin sala: el host todavia se esta creando la partida ==============
         if (string.IsNullOrEmpty(sesion.Codigo))
@@ -1219,5 +1219,147 @@ public sealed partial class PantallaOnline
 
         // La oferta de asiento va por encima de todo lo online.
         ModalOfertaAsiento(sesion as SesionInvitado);
+
+        // === Funciones de la sala ===========================================
+        void ConfirmarSalida()
+        {
+            // Every room modal and per-room flag is reset before leaving, so none of them leak
+            // into the next room.
+            _confirmarSalir = false;
+            _confirmarPrivada = false;
+            _avisoPrivadaEnSala = false;
+            _modalMapas = false;
+            _perfilSala = "";
+            _amigoPedidoEnSala.Clear();
+            // A large timer value makes the room list refresh right away on return.
+            _relojSalas = 99f;
+            string cod = sesion.Codigo;
+            if (!string.IsNullOrEmpty(cod))
+                _salasReales.RemoveAll(s => s.Codigo == cod);
+            // The host returns to the create screen. A guest returns to where they came from,
+            // or to the room list when that origin is empty.
+            juego.CerrarSalaYVolverA(anfitrion ? "crear" : _origenEspera == "" ? "salas" : _origenEspera);
+        }
+
+        void Hacer(string cual, int m, bool ocupadoM, string nombreM)
+        {
+            SesionInvitado? invitado = sesion as SesionInvitado;
+            SesionAnfitrion? anfSesion = sesion as SesionAnfitrion;
+            switch (cual)
+            {
+                case "sentarme":
+                case "pedir":
+                    // The same request covers sitting in an empty seat and asking for an
+                    // occupied one. The only difference is the notice text.
+                    invitado?.PedirAsiento(m);
+                    _ultimoCambio = juego.Tiempo;
+                    Avisar(ocupadoM ? Idioma.T("le pediste el puesto a") + " " + nombreM + "..." : "cambiando de asiento...");
+                    break;
+                case "perfil":
+                    AbrirPerfilSala(nombreM);
+                    break;
+                case "dificultad":
+                    // The host applies the change directly, while a guest sends it to the
+                    // host. A null invitado makes the guest branch do nothing.
+                    if (anfSesion != null)
+                        anfSesion.CambiarDificultadBot(m, _difElegida);
+                    else
+                        invitado?.MandarDificultadBot(m, _difElegida);
+                    Avisar(Idioma.T("el bot ahora es") + " " + Idioma.T(Dificultades.Nombre(_difElegida)).ToLowerInvariant());
+                    break;
+                case "repintar":
+                case "sinbot":
+                case "bot":
+                    if (anfSesion != null)
+                        anfSesion.AlternarBot(m, cual == "repintar", _difElegida);
+                    else
+                        invitado?.MandarBot(m, cual == "repintar", _difElegida);
+                    string aviso;
+                    switch (cual)
+                    {
+                        case "bot":
+                            aviso = Idioma.T("bot") + " " + Idioma.T(Dificultades.Nombre(_difElegida)).ToLowerInvariant() + " " + Idioma.T("agregado - con bots la sala no puntua");
+                            break;
+                        case "sinbot":
+                            aviso = "bot retirado";
+                            break;
+                        default:
+                            aviso = "el bot cambio de aspecto";
+                            break;
+                    }
+                    Avisar(aviso);
+                    break;
+                case "amigo":
+                    if (CuentaLocal.SesionAbierta)
+                    {
+                        // The friend request runs in the background without being awaited. The
+                        // name is marked as requested right away, whether or not the lookup
+                        // finds anyone.
+                        Task.Run(async () =>
+                        {
+                            List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(nombreM);
+                            AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(nombreM, StringComparison.OrdinalIgnoreCase));
+                            string id = jugador.Id;
+                            if (!string.IsNullOrEmpty(id))
+                                await AmigosRed.Solicitar(jugador.Id);
+                        });
+                        _amigoPedidoEnSala.Add(nombreM.ToUpperInvariant());
+                        Avisar(Idioma.T("le mandaste solicitud de amistad a") + " " + nombreM);
+                        break;
+                    }
+                    AvisarSinCuenta();
+                    break;
+                case "corona":
+                    if (anfSesion != null)
+                        anfSesion.DarElMaster(m);
+                    else
+                        invitado?.DarMaster(m);
+                    Avisar(nombreM + " " + Idioma.T("es el nuevo master"));
+                    break;
+                case "expulsar":
+                    if (anfSesion != null)
+                        anfSesion.ExpulsarAsiento(m);
+                    else
+                        invitado?.Expulsar(m);
+                    Avisar(Idioma.T("expulsaste a") + " " + nombreM);
+                    break;
+            }
+            // Every action, including unknown ones, closes the seat menu and plays the pick
+            // sound.
+            _menuAsiento = -1;
+            Sonidos.Reproducir("elegir");
+        }
+
+        // In two-column layout seats fill row by row: seat 5 is column 1, row 2, and AsientosDeChip(1,
+        // 2) gives 5 back. In one column the seat number is the row.
+        int NumeroFilaPublico(int s) => dosColumnas ? s % 2 : 0;
+
+        int ColumnaPublica(int s) => dosColumnas ? s / 2 : s;
+
+        int AsientosDeChip(int col, int f) => dosColumnas ? f * 2 + col : f;
+
+        // Eligible seats are those within capacity other than the local player's own seat.
+        bool PuedoActuar(int s) => s >= 0 && s < cupo && s != sesion.Yo;
+
+        int PrimerAsientoMio()
+        {
+            for (int s = 0; s < cupo; s++)
+            {
+                if (PuedoActuar(s))
+                    return s;
+            }
+            // -1 means there is no other seat, for example when cupo is 1 or 0.
+            return -1;
+        }
+
+        int FocoInicio()
+        {
+            for (int s = cupo - 1; s >= 0; s--)
+            {
+                if (PuedoActuar(s))
+                    return s;
+            }
+            return -1;
+        }
     }
 }

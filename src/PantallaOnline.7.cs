@@ -44,10 +44,10 @@ namespace Stab
             var xNo = no.X + no.Width / 2 - (wNo + (gNo > 0 ? gNo + 8 : 0)) / 2f;
             Raylib.DrawRectangleRec(si, encimaSi ? Paleta.Acento : Paleta.ConAlfa(Paleta.Acento, 0.85f));
             Texto.Dibujar("ACEPTAR", (int)xSi, (int)si.Y + 13, 18, Paleta.Fondo);
-            Glifos.Atajo(xSi + wSi + 8, si.Y + 9, "A", enteroSur: true);
+            Glifos.Atajo(xSi + wSi + 8, si.Y + 9, "A", sobreClaro: true);
             Raylib.DrawRectangleLinesEx(no, encimaNo ? 2f : 1f, Paleta.Peligro);
             Texto.Dibujar("NO", (int)xNo, (int)no.Y + 13, 18, Paleta.Peligro);
-            Glifos.Atajo(xNo + wNo + 8, no.Y + 9, "B", enteroSur: false);
+            Glifos.Atajo(xNo + wNo + 8, no.Y + 9, "B", sobreClaro: false);
             // The accept check runs first, so if both fire in the same frame, the offer is
             // accepted. Both paths only call ResponderCambio; clearing the offer is left to the
             // session.
@@ -76,8 +76,8 @@ namespace Stab
             var encimaNo = Raylib.CheckCollisionPointRec(Ui.Mouse, no);
             var gSi = Glifos.AnchoAtajo("A");
             var gNo = Glifos.AnchoAtajo("B");
-            BotonConAtajo(si, Idioma.Salir, encimaSi, Paleta.Peligro, "A", gSi);
-            BotonConAtajo(no, "QUEDARME", encimaNo, Paleta.Acento, "B", gNo);
+            BotonModal(si, Idioma.Salir, encimaSi, Paleta.Peligro, "A", gSi);
+            BotonModal(no, "QUEDARME", encimaNo, Paleta.Acento, "B", gNo);
             var clic = Raylib.IsMouseButtonPressed(MouseButton.Left);
             // abiertaAlEmpezar keeps the input that opened this modal from also answering it in
             // the same frame. Closing happens by clearing _confirmarSalir, and only the confirm
@@ -158,7 +158,7 @@ namespace Stab
             Raylib.DrawRectangleLinesEx(r, encima ? 2f : 1f, color);
             Texto.Dibujar(texto, (int)x, (int)r.Y + 14, 18, color);
             // Unlike the accept button in the seat offer, this always passes enteroSur false.
-            Glifos.Atajo(x + w + 8, r.Y + 10, boton, enteroSur: false);
+            Glifos.Atajo(x + w + 8, r.Y + 10, boton, sobreClaro: false);
         }
 
         /// <summary>Modal de la sala ABIERTA: invitar amigos logueados (los que están en línea primero,
@@ -263,7 +263,7 @@ namespace Stab
             var xC = cerrar.X + cerrar.Width / 2f - (wC + (gB > 0 ? gB + 8 : 0)) / 2f;
             Raylib.DrawRectangleLinesEx(cerrar, encCerrar ? 2f : 1f, encCerrar ? Paleta.Texto : Paleta.Pared);
             Texto.Dibujar("CERRAR", (int)xC, (int)cerrar.Y + 11, 16, encCerrar ? Paleta.Texto : Paleta.TextoTenue);
-            Glifos.Atajo(xC + wC + 8, cerrar.Y + 8, "B", enteroSur: false);
+            Glifos.Atajo(xC + wC + 8, cerrar.Y + 8, "B", sobreClaro: false);
             if ((encCerrar && Raylib.IsMouseButtonPressed(MouseButton.Left)) || _nav.Volver())
             {
                 _modalInvitar = false;

@@ -363,16 +363,34 @@ public sealed partial class PantallaOnline
         {
             try
             {
-                var p = await RankingRed.PedirPerfilPorNombre(nombre);
-                // With no server profile the local row, if any, stays and loading ends through the
-                // finally.
-                if (p == null) return;
-                _perfilSalaFila = p.Fila;
-                // The position comes from the account's own row in a one-row table request.
-                var t = await RankingRed.PedirTabla("total", -1, true, p.Fila.Id, 0, 1);
-                if (t != null && t.MiFila != null) _perfilSalaPuesto = t.MiFila.Puesto;
+                List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(nombre);
+                AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase));
+                string id = jugador.Id;
+                if (string.IsNullOrEmpty(id))
+                    return;
+                // The player's id is passed in and the rows are then searched in tabla.Amigos
+                // for a matching Id. If none matches, _perfilSalaFila is left unchanged.
+                RankingRed.Tabla tabla = await RankingRed.PedirTabla("total", -1, false, jugador.Id, 0, 50);
+                if (tabla == null)
+                    return;
+                foreach (RankingRed.Fila fila in tabla.Amigos)
+                {
+                    if (fila.Id == jugador.Id)
+                    {
+                        _perfilSalaFila = fila;
+                        return;
+                    }
+                }
             }
-            finally { _perfilSalaCargando = false; }
+            catch
+            {
+            }
+            finally
+            {
+                // The loading flag is cleared on every path, including an early return and a
+                // swallowed exception, so the profile view never stays stuck loading.
+                _perfilSalaCargando = false;
+            }
         });
     }
 

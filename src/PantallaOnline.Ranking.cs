@@ -51,9 +51,16 @@ public sealed partial class PantallaOnline
         if (Maqueta.Demo)
         {
             var puntajes = _tablaRanking == 1 ? RankingVisible().Where(r => r.Amigo).ToArray() : RankingVisible();
-            // In demo mode only the first row gets a character model. Rank numbers there start at
-            // 1 because desde stays 0.
-            filas = [.. puntajes.Select((r, i) => (r.Nombre, $"x{r.Combo}", $"{r.Victorias}", $"{r.Partidas}", r.Puntos, new Aspecto(r.Color, r.Skin, r.Sombrero), i == 0, r.Amigo))];
+            // Demo rows derive wins and looks from the weekly games and the name. Rank numbers
+            // there start at 1 because desde stays 0.
+            filas = [.. puntajes.Select((r, i) => (r.Nombre,
+                    $"x{r.Combo}",
+                    $"{r.PartidasSemana * Math.Max(40, 62 - i * 2) / 100}",
+                    $"{r.PartidasSemana}",
+                    r.Puntos,
+                    new Aspecto(r.Nombre.Length % 6, r.Nombre.Length / 2 % 4, r.Nombre.Length % 4),
+                    true,
+                    r.Amigo && _tablaRanking != 1))];
             puestosTotal = filas.Length;
         }
         else
@@ -113,7 +120,13 @@ public sealed partial class PantallaOnline
 
         var orden = Enumerable.Range(0, filas.Length).ToArray();
         if (_ordenRanking > 0)
-            Array.Sort(orden, (a, b) => ValorOrden(b).CompareTo(ValorOrden(a)));
+            Array.Sort(orden, (a, b) =>
+            {
+                // Sorting is descending by the chosen column. Ties keep the original index order,
+                // which makes the sort stable.
+                int c = ValorOrden(b).CompareTo(ValorOrden(a));
+                return c == 0 ? a.CompareTo(b) : c;
+            });
 
         // A sorted list is pushed down 26 px to make room for the "sorted by" caption.
         var y = caja.Y + (_ordenRanking > 0 ? 88 : 62);

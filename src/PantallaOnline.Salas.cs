@@ -123,14 +123,14 @@ public sealed partial class PantallaOnline
             if (_colaFallo) { Rayada(err, Paleta.Peligro); Texto.Dibujar(_libretaSalas?.Problema is { Length: > 0 } pb ? pb : "No pude llegar al servidor. Revisa tu internet.", (int)err.X + 12, (int)err.Y + 13, 13, Paleta.Peligro); }
             else Texto.Dibujar(Idioma.T("Esperando el cupo completo: la partida arranca con") + " " + cupo + " " + Idioma.T("jugadores."), (int)err.X + 12, (int)err.Y + 13, 14, Paleta.TextoTenue);
         }
-        else if (adentro >= cupo) { ArmarMesa(_modoElegido, false); Ir(Zona.Espera); return; }
+        else if (adentro >= cupo) { ArmarMesa(_modoElegido, false, false); Ir(Zona.Espera); return; }
 
         // Pushing right jumps the focus to the side card, but only while no text field is being
         // edited.
         if (!_editando && !_focoFicha && _nav.Horizontal() > 0) { _focoFicha = true; _fichaSeccion = 0; _fichaGrilla = false; }
         _enAccion = true;
         NavegarBotones(2);
-        int sel = BarraAccion(new("CANCELAR BUSQUEDA", "B", false, Volver: true), new("MIRAR SALAS", "X"));
+        int sel = BarraAccion(new("CANCELAR BUSQUEDA", "B", false, Peligro: true), new("MIRAR SALAS", "X"));
         if (sel == 0 || _nav.Volver()) { SalirDeCola(juego); Ir(Zona.Modos); return; }
         if (sel == 1) { SalirDeCola(juego); Ir(Zona.Salas); return; }
         Hints("ESC o B: cancelar la busqueda");
@@ -159,7 +159,7 @@ public sealed partial class PantallaOnline
     }
     private void VistaSalas(Juego juego)
     {
-        BarraSuperior(juego, "SALAS", () => Ir(Zona.Modos), refrescar: true);
+        BarraSuperior(juego, "SALAS", () => Ir(Zona.Modos), conLogo: true);
         bool dialogo = TecladoModal.Activo || _editando;
         if (!_editando && _nav.Horizontal() > 0) { _focoFicha = true; _fichaSeccion = 0; _fichaGrilla = false; }
         Rectangle a = Contenido;
@@ -276,8 +276,8 @@ public sealed partial class PantallaOnline
         }
 
         BotonAccion[] acciones = salas.Count == 0
-            ? [new("CREAR SALA", "A", Primario: true), new("VOLVER", "B")]
-            : [new(Idioma.Entrar, "A", Primario: true), new("CREAR SALA", "X"), new("ACTUALIZAR", "Y")];
+            ? [new("CREAR SALA", "A", Principal: true), new("VOLVER", "B")]
+            : [new(Idioma.Entrar, "A", Principal: true), new("CREAR SALA", "X"), new("ACTUALIZAR", "Y")];
         int sel2 = BarraAccion(acciones);
         // With the list focused, confirm acts as the first button, which is CREAR SALA or entering
         // depending on whether the list is empty.
@@ -323,10 +323,10 @@ public sealed partial class PantallaOnline
 
     private void VistaCrear(Juego juego)
     {
-        BarraSuperior(juego, "CREAR SALA", () => Ir(Zona.Salas), refrescar: true);
+        BarraSuperior(juego, "CREAR SALA", () => Ir(Zona.Salas), conLogo: true);
         if (_modalMapas) { ModalMapas(juego); return; }
         Rectangle a = Contenido;
-        Navegar(4, grilla: true);
+        Navegar(4, conBotones: true);
         NavegarBotones(2);
 
         // El modo se elige con una pastilla en carrusel (izquierda/derecha), no como lista: son seis y se ven enteros de un golpe, con el
@@ -361,7 +361,7 @@ public sealed partial class PantallaOnline
         bool arenaUp = !_enAccion && _fila == 2;
         Texto.Dibujar("ARENA", (int)a.X, (int)y0, 12, Paleta.TextoTenue);
         // FUTBOL se juega solo en canchas y el resto en los mapas comunes: si la arena elegida no es del tipo, vuelve a ALEATORIO.
-        bool futbol = (Modo)_crearModo == Modo.Futbol;
+        bool futbol = (ModoDeJuego)(byte)_crearModo == ModoDeJuego.Futbol;
         // Fields are the designs from Mapa.Cuantos to the end; every other mode uses the first
         // Mapa.Cuantos designs.
         int desdeUsual = futbol ? Mapa.Cuantos : 0;
@@ -429,7 +429,7 @@ public sealed partial class PantallaOnline
         if (Raylib.CheckCollisionPointRec(Ui.Mouse, pub) && Raylib.IsMouseButtonPressed(MouseButton.Left) && _crearPrivada) CambiarTipo();
         if (Raylib.CheckCollisionPointRec(Ui.Mouse, prv) && Raylib.IsMouseButtonPressed(MouseButton.Left) && !_crearPrivada) CambiarTipo();
 
-        int sel = BarraAccion(new("CREAR Y ENTRAR", "A", Primario: true), new("VOLVER", "B"));
+        int sel = BarraAccion(new("CREAR Y ENTRAR", "A", Principal: true), new("VOLVER", "B"));
         // Confirm only creates from the arena or access rows, so pressing confirm on the name
         // field does not create the room by mistake.
         if (!_enAccion && !_editando && _fila > 1 && _nav.Confirmar()) sel = 0;

@@ -543,9 +543,9 @@ public static class Ui
         void Cuerpo(Color tonoCuerpo)
         {
             float alfa = tonoCuerpo.A / 255f;
-            Pinceles.Jugador(Vector2.Zero, MathF.PI, tonoCuerpo, sombrero, swinging: true, useStatePerspective: false, false, tiempo, tiempo, false, false, 1f, 1f);
+            Pinceles.Jugador(Vector2.Zero, MathF.PI, tonoCuerpo, sombrero, armado: true, invulnerable: false, false, tiempo, tiempo, false, false, 1f, 1f);
             Pinceles.Mano(agarre, MathF.PI, tonoCuerpo);
-            Pinceles.Cuchillo(Pinceles.PuntoDeAgarre(agarre, MathF.PI, 1f), -MathF.PI / 2f, Paleta.Cuchillo(skin), grounded: false, 1f, alfa);
+            Pinceles.Cuchillo(Pinceles.PuntoDeAgarre(agarre, MathF.PI, 1f), -MathF.PI / 2f, Paleta.Cuchillo(skin), sombra: false, 1f, alfa);
         }
 
         void Reflejo(float alfa)
