@@ -6,7 +6,7 @@ namespace Stab;
 
 /// Pantalla de partida, multijugador.
 
-public sealed class PantallaPartida
+public sealed partial class PantallaPartida
 {
     private readonly Renderizador _render = new();
     private IMando[] _mandos = [new MandoTeclado()];

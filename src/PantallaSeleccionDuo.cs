@@ -135,6 +135,53 @@ public sealed partial class PantallaSeleccionDuo
             juego.VolverAlMenu();
     }
 
+    /// <summary>
+    /// La columna de un bando: su personaje en la vitrina, el chip de su mando, su panel de pinta
+    /// (que se maneja con su propio mando) y el LISTO. Confirmar con su mando, o el clic en el
+    /// botón, lo marca o lo desmarca; listo, el panel queda quieto.
+    /// </summary>
+    private void Panel(Juego juego, int quien, float centroX)
+    {
+        var mando = _mandos[quien];
+        var nav = _navegadores[quien];
+        bool listo = _listo[quien];
+        bool conTeclado = mando is MandoTeclado;
+        int color = quien == 0 ? juego.Color : juego.Color2;
+        int skin = quien == 0 ? juego.Skin : juego.Skin2;
+        int sombrero = quien == 0 ? juego.Sombrero : juego.Sombrero2;
+        var tono = Paleta.Personaje(color).Tono;
+
+        Ui.TextoEn(quien == 0 ? "JUGADOR 1" : "JUGADOR 2", centroX, (int)(Ui.Alto * 0.09f), 22, tono);
+        float zoom = Ui.ZoomQueEntra(Ui.Alto * 0.3f, ZoomVitrina);
+        Ui.Vitrina(new Vector2(centroX, Ui.Alto * 0.27f), color, skin, sombrero, juego.Tiempo, zoom);
+
+        float yChip = Ui.Alto * 0.43f;
+        ChipDeMando(centroX, yChip, mando, quien, listo);
+        // ChipDeMando may have swapped the devices; the rest of the panel uses the new ones.
+        mando = _mandos[quien];
+        nav = _navegadores[quien];
+        conTeclado = mando is MandoTeclado;
+
+        float ancho = MathF.Min(460f, Ui.Ancho * 0.44f);
+        var caja = new Rectangle(centroX - ancho / 2f, yChip + 40f, ancho, 0);
+        var pinta = _pintas[quien];
+        // The cells shrink on short windows so the ready button still fits below.
+        pinta.LadoMaximo = Math.Clamp((Ui.Alto - 120f - caja.Y - 76f - 42f) / 3f - 6f, 24f, 52f);
+        // Ready, the panel is only drawn: no navigator, no mouse.
+        int que = pinta.Correr(caja, ref color, ref skin, ref sombrero, listo ? null : nav,
+            !listo, !listo && conTeclado, juego.Tiempo, true, conTeclado);
+        if (quien == 0) { juego.Color = color; juego.Skin = skin; juego.Sombrero = sombrero; }
+        else { juego.Color2 = color; juego.Skin2 = skin; juego.Sombrero2 = sombrero; }
+
+        float y = caja.Y + pinta.Alto(caja) + 12f;
+        var boton = new Rectangle(centroX - ancho / 2f, y, ancho, 44);
+        bool click = Ui.Boton(boton, listo ? "LISTO" : "CONFIRMAR", listo, 24, false, listo,
+            Ui.Id("listoDuo", quien), listo ? Paleta.Bueno : null);
+        // The same press that the panel took this frame does not also toggle ready.
+        if (click || que == 3 || (!pinta.TomoConfirmar && nav.Confirmar()))
+            _listo[quien] = !listo;
+    }
+
     /// <summary>La caja clicable con el botón que le toca y qué mando juega.</summary>
     private void ChipDeMando(float centroX, float y, IMando mando, int quien, bool listo)
     {

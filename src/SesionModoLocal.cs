@@ -98,6 +98,38 @@ public sealed partial class SesionModoLocal : ISesion
         Avanzar(dt, (ReadOnlySpan<EntradaJugador>)locales);
     }
 
+    /// <summary>
+    /// Un cuadro con las entradas de los que juegan aquí: cada paso fijo usa la última entrada de
+    /// cada uno, con los botones que se apretaron entre medio, y los bots piensan lo suyo.
+    /// </summary>
+    public void Avanzar(float dt, ReadOnlySpan<EntradaJugador> locales)
+    {
+        _eventos.Clear();
+        if (EnPausa) return;
+        for (int i = 0; i < _humanos; i++)
+        {
+            // A seat with no input this frame stands still rather than keep walking.
+            _ultimas[i] = i < locales.Length ? locales[i] : EntradaJugador.Nada;
+            _botones[i].Anotar(_ultimas[i]);
+        }
+        int pasos = _reloj.Pendientes(dt);
+        Span<EntradaJugador> entradas = stackalloc EntradaJugador[_sim.Jugadores.Length];
+        for (int p = 0; p < pasos; p++)
+        {
+            for (int i = 0; i < _humanos && i < entradas.Length; i++)
+            {
+                entradas[i] = _ultimas[i];
+                _botones[i].Aplicar(ref entradas[i]);
+            }
+            // Con el piloto, el asiento 0 también lo juega un bot.
+            if (_piloto != null) entradas[0] = _piloto.Pensar(_sim, 1f / 60f);
+            for (int i = 0; i < _bots.Length && i + _humanos < entradas.Length; i++)
+                entradas[i + _humanos] = _bots[i].Pensar(_sim, 1f / 60f);
+            _sim.Avanzar(entradas);
+            _eventos.AddRange(_sim.Eventos);
+        }
+    }
+
     public void Revancha() { _sim.Reiniciar(_aspectos, _mapa, _modoJuego, _equiposElegidos, _coloresEquipo, _vidasMax); _reloj.Reiniciar(); }
     public void Dispose() { }
 }
