@@ -19,6 +19,9 @@ public sealed class DirectorioLan : IDirectorio, IDisposable
 
     private float _proximaPregunta;
 
+    /// <summary>Adonde va la pregunta de la red local. `--red-local IP` la manda a esa PC.</summary>
+    public static IPAddress Difusion = IPAddress.Broadcast;
+
     public DirectorioLan(bool escuchar)
     {
         _socket = new UdpClient(AddressFamily.InterNetwork);
@@ -80,7 +83,7 @@ public sealed class DirectorioLan : IDirectorio, IDisposable
         esc.Byte((byte)Paquete.Buscar);
         esc.Codigo(_codigo!);
         // Al broadcast de la red local.
-        Mandar(paquete[..esc.Largo], new IPEndPoint(IPAddress.Broadcast, 7778));
+        Mandar(paquete[..esc.Largo], new IPEndPoint(Difusion, 7778));
 
         // Y a esta misma PC, por si el host corre aqui.
         Mandar(paquete[..esc.Largo], new IPEndPoint(IPAddress.Loopback, 7778));

@@ -136,13 +136,18 @@ public sealed class Enrutador : IDisposable
     }
 
     /// <summary>
+    /// Adonde va la busqueda SSDP. `--red-local IP` la manda a esa maquina.
+    /// </summary>
+    public static IPEndPoint Busqueda = new(IPAddress.Parse("239.255.255.250"), 1900);
+
+    /// <summary>
     /// Busca el router por SSDP y devuelve la direccion de su descripcion.
     /// </summary>
     private static async Task<Uri?> Descubrir()
     {
-        // This is the standard SSDP multicast group and port; MX 2 lets devices wait up to two
+        // By default the standard SSDP multicast group and port; MX 2 lets devices wait up to two
         // seconds before answering.
-        var destino = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+        var destino = Busqueda;
         // Each WAN service type is tried first, and then the whole gateway device, for routers
         // that answer only one kind of search.
         foreach (string buscado in Servicios.Append("urn:schemas-upnp-org:device:InternetGatewayDevice:1"))

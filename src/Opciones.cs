@@ -358,6 +358,15 @@ public sealed record Opciones
                 case "--libreta":
                     if (i + 1 < a.Length) o.Libreta = a[++i];
                     break;
+                case "--red-local":
+                    // STUN, router y red local en esa máquina, en sus puertos de siempre.
+                    if (i + 1 < a.Length && IPAddress.TryParse(a[++i], out var aqui))
+                    {
+                        Stun.Servidores = [(aqui.ToString(), 3478)];
+                        Enrutador.Busqueda = new IPEndPoint(aqui, 1900);
+                        DirectorioLan.Difusion = aqui;
+                    }
+                    break;
                 case "--pantalla":
                     // Escenas fuera del menú para poder retratarlas. El nombre va en minúsculas.
                     if (i + 1 < a.Length) o.Pantalla = a[++i].ToLowerInvariant() switch

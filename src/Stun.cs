@@ -18,7 +18,8 @@ public static class Stun
     private const uint Galleta = 0x2112A442;
 
     /// Servidores STUN públicos. Se prueban en orden hasta que uno conteste.
-    private static readonly (string Host, int Puerto)[] Servidores =
+    /// `--red-local IP` los cambia por el de esa máquina.
+    public static (string Host, int Puerto)[] Servidores =
     {
         // Dos de Google, uno de Cloudflare y uno de Nextcloud, por si alguna red filtra a
         // uno en particular.
