@@ -1,0 +1,189 @@
+using System.Net;
+using System.Net.Sockets;
+using Stab.Servidores;
+using Xunit;
+
+namespace Stab.Tests;
+
+/// <summary>
+/// Los clientes de red del juego (cuentas, amigos, libreta de salas, STUN, router) contra los
+/// suplentes de stubs/, en esta maquina.
+/// </summary>
+[Collection("Red local")]
+public sealed class ClientesRedTests(RedLocal red)
+{
+    private static string Correo() => $"p{Guid.NewGuid():N}"[..12] + "@prueba.example";
+    private static string Nombre() => "J" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+
+    [Fact]
+    public async Task Cuenta_amistad_y_chat_entre_dos_jugadores()
+    {
+        // B crea su cuenta y sale; A crea la suya, busca a B y le pide amistad.
+        string correoB = Correo(), nombreB = Nombre(), nombreA = Nombre(), correoA = Correo();
+        Assert.Equal("", await CuentaLocal.Crear(correoB, "clave-b", nombreB, "ABCD1234"));
+        string idB = CuentaLocal.Id;
+        CuentaLocal.CerrarSesion();
+        Assert.Equal("", await CuentaLocal.Crear(correoA, "clave-a", nombreA, "ABCD1234"));
+        string idA = CuentaLocal.Id;
+        Assert.True(CuentaLocal.SesionAbierta);
+        var hallados = await AmigosRed.Buscar(nombreB.ToLowerInvariant());
+        Assert.Equal(idB, Assert.Single(hallados).Id);
+        Assert.True(await AmigosRed.Solicitar(idB));
+        CuentaLocal.CerrarSesion();
+
+        // B entra con su contraseña, ve la solicitud, la acepta y le escribe.
+        Assert.Equal("", await CuentaLocal.Entrar(correoB.ToUpperInvariant(), "clave-b"));
+        Assert.Equal(nombreB, CuentaLocal.Nombre);
+        await CuentaLocal.Latido();
+        Assert.Equal(1, CuentaLocal.Solicitudes);
+        Assert.Equal(idA, Assert.Single(await AmigosRed.Pendientes()).Id);
+        Assert.True(await AmigosRed.Aceptar(idA));
+        Assert.Equal(nombreA, Assert.Single(await AmigosRed.Lista()).Nombre);
+        Assert.True(await AmigosRed.Mandar(idA, "hola, juegas?"));
+        Assert.True(await AmigosRed.Invitar(idA, "K7RQ2"));
+        CuentaLocal.CerrarSesion();
+
+        // A vuelve: tiene el mensaje sin leer, la invitacion, y al leer el chat queda leido.
+        Assert.Equal("", await CuentaLocal.Entrar(correoA, "clave-a"));
+        await CuentaLocal.Latido();
+        Assert.Equal(2, CuentaLocal.MensajesNuevos);
+        Assert.Equal<(string, string)?>(("K7RQ2", nombreB), CuentaLocal.TomarInvitacion());
+        var charla = Assert.Single(await AmigosRed.Charlas());
+        Assert.Equal((idB, 2, "/inv K7RQ2"), (charla.Id, charla.Nuevos, charla.Ultimo));
+        var chat = await AmigosRed.Chat(idB);
+        Assert.Equal(new[] { "hola, juegas?", "/inv K7RQ2" }, chat.Select(m => m.Texto));
+        Assert.All(chat, m => Assert.Equal(idB, m.De));
+        await CuentaLocal.Latido();
+        Assert.Equal(0, CuentaLocal.MensajesNuevos);
+        Assert.Null(CuentaLocal.TomarInvitacion());
+
+        // Ninguna de las dos tiene llave: la cuenta no abre el candado.
+        Assert.False(CuentaLocal.LlaveOk);
+        CuentaLocal.CerrarSesion();
+    }
+
+    [Fact]
+    public async Task Los_errores_de_la_cuenta_llegan_con_su_motivo_y_sin_sesion()
+    {
+        string correo = Correo();
+        Assert.Equal("", await CuentaLocal.Crear(correo, "buena", Nombre(), "ABCD1234"));
+        CuentaLocal.CerrarSesion();
+
+        Assert.Equal("ya hay una cuenta con ese correo: entra con ella", await CuentaLocal.Crear(correo, "otra", Nombre(), "ABCD1234"));
+        Assert.Equal("la contraseña no es (o es muy corta)", await CuentaLocal.Entrar(correo, "mala"));
+        Assert.False(CuentaLocal.SesionAbierta);
+        Assert.Equal("no hay ninguna cuenta con ese correo: crea una", await CuentaLocal.Entrar(Correo(), "buena"));
+        // Sin sesion, los amigos no preguntan nada.
+        Assert.Empty(await AmigosRed.Buscar("J"));
+        Assert.False(await AmigosRed.Solicitar("x"));
+
+        // La contraseña olvidada se cambia con el codigo del correo, y la vieja deja de servir.
+        Assert.Equal("", await CuentaLocal.Olvide(correo));
+        Assert.Equal("el codigo no es", await CuentaLocal.Resetear(correo, "x", "nueva"));
+        Assert.Equal("", await CuentaLocal.Resetear(correo, red.Web.CodigoMandado(correo)!, "nueva"));
+        Assert.Equal("la contraseña no es (o es muy corta)", await CuentaLocal.Entrar(correo, "buena"));
+        Assert.Equal("", await CuentaLocal.Entrar(correo, "nueva"));
+
+        // La llave no se canjea nunca.
+        Assert.NotEqual("", await CuentaLocal.Canjear("ABCD1234"));
+        await CuentaLocal.Latido();
+        Assert.False(CuentaLocal.LlaveOk);
+        CuentaLocal.CerrarSesion();
+    }
+
+    [Fact]
+    public async Task La_libreta_une_al_anfitrion_con_el_invitado()
+    {
+        var libreta = new Libreta(red.Libreta);
+        var anfitrion = new IPEndPoint(IPAddress.Loopback, 40001);
+        var invitado = new IPEndPoint(IPAddress.Loopback, 40002);
+        Assert.True(await libreta.Abrir("HJK23", anfitrion, "MI SALA", 2, false, 4));
+        var ficha = Assert.Single(await libreta.Buscar("mi sala"));
+        Assert.Equal(("HJK23", 2, 4, true), (ficha.Codigo, ficha.Modo, ficha.Cupo, ficha.Privada));
+
+        Assert.Equal(anfitrion, await libreta.Entrar("HJK23", invitado));
+        Assert.Equal(invitado, await libreta.Mirar("HJK23"));
+        Assert.Null(await libreta.Mirar("HJK23"));
+
+        Assert.True(await libreta.Cerrar("HJK23"));
+        Assert.Null(await libreta.Entrar("HJK23", invitado));
+        Assert.Equal("Ese codigo no existe o ya se cerro", libreta.Problema);
+    }
+
+    [Fact]
+    public async Task La_cola_llena_una_sala_y_el_maestro_la_recibe_una_vez()
+    {
+        var libreta = new Libreta(red.Libreta);
+        string uno = Guid.NewGuid().ToString("N"), dos = Guid.NewGuid().ToString("N");
+        // Modo 5 con cupo 2: nadie mas de estas pruebas usa esa cola.
+        Assert.Equal(new Libreta.EstadoCola(1, 2, ""), await libreta.Encolar(uno, 5, 2));
+        var lleno = await libreta.Encolar(dos, 5, 2);
+        Assert.NotNull(lleno);
+        Assert.Equal(2, lleno.Value.Cuantos);
+        Assert.True(CodigoSala.EsValido(lleno.Value.Sala));
+        Assert.Equal(lleno.Value.Sala, (await libreta.Encolar(uno, 5, 2))!.Value.Sala);
+
+        var pedido = Assert.Single(await libreta.LeerPedidos(), p => p.Codigo == lleno.Value.Sala);
+        Assert.Equal((5, 2), (pedido.Modo, pedido.Cupo));
+        Assert.DoesNotContain(await libreta.LeerPedidos(), p => p.Codigo == lleno.Value.Sala);
+        Assert.True(await libreta.Desencolar(uno));
+    }
+
+    [Fact]
+    public void Stun_devuelve_la_direccion_desde_la_que_pregunta_el_socket()
+    {
+        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        socket.Blocking = false;
+        Assert.Equal(socket.LocalEndPoint, Stun.Consultar(socket));
+    }
+
+    [Fact]
+    public async Task El_enrutador_abre_el_puerto_y_lo_cierra_al_terminar()
+    {
+        var enrutador = new Enrutador();
+        enrutador.AbrirPuerto(7791);
+        for (int i = 0; i < 100 && enrutador.Estado == EstadoPuerto.Abriendo; i++) await Task.Delay(50);
+        Assert.Equal(EstadoPuerto.Abierto, enrutador.Estado);
+        Assert.Equal(red.Router.IpExterna, enrutador.IpPublica);
+        var mapeo = Assert.Single(red.Router.Mapeos, m => m.PuertoExterno == 7791);
+        Assert.Equal(("UDP", Direcciones.Local()!.ToString(), 7791), (mapeo.Protocolo, mapeo.Cliente, mapeo.PuertoInterno));
+
+        enrutador.Dispose();
+        Assert.DoesNotContain(red.Router.Mapeos, m => m.PuertoExterno == 7791);
+    }
+}
+
+/// <summary>
+/// Los suplentes de los servidores de afuera, uno de cada uno para todas las pruebas de la
+/// coleccion "Red local", y el juego apuntado a ellos: el STUN, la busqueda del router, la red
+/// local, la libreta (y con ella cuentas.php) y la carpeta de datos, que va a una temporal.
+/// </summary>
+public sealed class RedLocal : IDisposable
+{
+    public ServidorWeb Web { get; } = new();
+    public ServidorStun ServidorStun { get; } = new();
+    public ServidorEnrutador Router { get; } = new();
+    /// <summary>La URL de sala.php.</summary>
+    public string Libreta { get; }
+
+    public RedLocal()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("stab-pruebas-").FullName);
+        Libreta = Web.Iniciar();
+        Stun.Servidores = [("127.0.0.1", ServidorStun.Iniciar().Port)];
+        Enrutador.Busqueda = Router.Iniciar();
+        DirectorioLan.Difusion = IPAddress.Loopback;
+        Licencia.Cargar(Libreta);
+    }
+
+    public void Dispose()
+    {
+        Web.Dispose();
+        ServidorStun.Dispose();
+        Router.Dispose();
+    }
+}
+
+[CollectionDefinition("Red local")]
+public sealed class ColeccionRedLocal : ICollectionFixture<RedLocal> { }
