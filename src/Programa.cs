@@ -319,6 +319,8 @@ public static class Programa
             Sonidos.Descargar();
             Pinceles.Descargar();
             PincelesHud.Descargar();
+            // Textures go back while the window (and its GL context) still exists.
+            (juego as IDisposable)?.Dispose();
             Raylib.CloseWindow();
             return 0;
         }
