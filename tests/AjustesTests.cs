@@ -6,7 +6,8 @@ namespace Stab.Tests;
 
 /// <summary>
 /// Los ajustes y los atajos guardados en jugador.json, leidos como los lee un arranque nuevo
-/// (Preferencias.Cargar y luego Atajos.Cargar). La carpeta de datos va a un directorio temporal.
+/// (Preferencias.Cargar y luego Atajos.Cargar). La carpeta de datos va a un directorio temporal;
+/// como eso se hace cambiando variables del proceso, estas pruebas corren solas.
 /// </summary>
 [Collection("CarpetaDatos")]
 public sealed class AjustesTests : IDisposable
@@ -16,10 +17,11 @@ public sealed class AjustesTests : IDisposable
 
     public AjustesTests()
     {
-        foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "APPDATA", "LOCALAPPDATA" })
+        // La carpeta de datos sigue a XDG_CONFIG_HOME (o a HOME/.config).
+        foreach (var v in new[] { "HOME", "XDG_CONFIG_HOME" })
         {
             _antes[v] = Environment.GetEnvironmentVariable(v);
-            Environment.SetEnvironmentVariable(v, v == "HOME" ? _carpeta : null);
+            Environment.SetEnvironmentVariable(v, _carpeta);
         }
         Atajos.DeFabrica();
     }
@@ -129,6 +131,9 @@ public sealed class AjustesTests : IDisposable
         Assert.Equal(BotonPad.Ninguno, Atajos.Pad[(int)Accion.Arriba]);
     }
 }
+
+[CollectionDefinition("CarpetaDatos", DisableParallelization = true)]
+public sealed class ColeccionCarpetaDatos { }
 
 /// <summary>Las reglas de Opciones.Leer de las que viven los trabajos de la linea de comando.</summary>
 public sealed class OpcionesTests
