@@ -3,7 +3,7 @@
 //
 //   dotnet run --project stubs -- [--web 8080] [--stun 3478] [--ssdp 1900]
 //       [--version 1.0.0] [--minima 0.0.0] [--notas TEXTO] [--descarga URL] [--discord URL]
-//       [--ip-externa 203.0.113.1]
+//       [--ip-externa 203.0.113.1] [--semilla N]
 
 namespace Stab.Servidores;
 
@@ -13,6 +13,7 @@ public static class Programa
     {
         int web = 8080, stun = 3478, ssdp = 1900;
         string version = "1.0.0", minima = "0.0.0", notas = "", descarga = "", discord = "", ipExterna = "203.0.113.1";
+        int semilla = 0;
         for (int i = 0; i + 1 < a.Length; i += 2)
         {
             string v = a[i + 1];
@@ -27,6 +28,7 @@ public static class Programa
                 case "--descarga": descarga = v; break;
                 case "--discord": discord = v; break;
                 case "--ip-externa": ipExterna = v; break;
+                case "--semilla": semilla = int.Parse(v); break;
                 default:
                     Console.Error.WriteLine("No conozco " + a[i]);
                     return 2;
@@ -34,6 +36,7 @@ public static class Programa
         }
 
         using var servidorWeb = new ServidorWeb(web, version, minima, notas, descarga, discord);
+        Sembrar(servidorWeb, semilla);
         using var servidorStun = new ServidorStun(stun);
         using var enrutador = new ServidorEnrutador(ssdp, ipExterna);
         Console.WriteLine($"[servidores] web    : {servidorWeb.Iniciar()}  (cuentas.php y version.php al lado)");
@@ -49,5 +52,27 @@ public static class Programa
         AppDomain.CurrentDomain.ProcessExit += (_, _) => fin.Set();
         fin.Wait();
         return 0;
+    }
+
+    /// <summary>
+    /// N jugadores con partidas al azar en el ranking (nadie manda puntos desde el juego), para
+    /// ver las tablas con algo.
+    /// </summary>
+    private static void Sembrar(ServidorWeb web, int cuantos)
+    {
+        var azar = new Random(cuantos);
+        for (int i = 0; i < cuantos; i++)
+        {
+            string nombre = "JUGADOR" + (i + 1);
+            int color = azar.Next(8), skin = azar.Next(6), sombrero = azar.Next(10);
+            for (int modo = 0; modo < 6; modo++)
+            {
+                int partidas = azar.Next(0, 12);
+                int victorias = azar.Next(0, partidas + 1);
+                web.Anotar(nombre, azar.Next(2) == 0 ? "semana" : "total", modo, victorias * 50 + partidas * 10,
+                    partidas, victorias, azar.Next(0, 8), color, skin, sombrero);
+            }
+        }
+        if (cuantos > 0) Console.WriteLine($"[servidores] ranking sembrado con {cuantos} jugadores");
     }
 }

@@ -92,6 +92,35 @@ public sealed partial class ServidorWeb
         };
     }
 
+    /// <summary>
+    /// Anota partidas a un jugador (nadie las manda desde el juego, asi que la tabla se siembra
+    /// con esto). Si no hay cuenta con ese nombre se crea una que no sirve para entrar (sin correo).
+    /// Lo anotado en "semana" cuenta tambien en "total". Devuelve el id de la cuenta.
+    /// </summary>
+    public string Anotar(string nombre, string tabla, int modo, int puntos, int partidas, int victorias, int combo,
+        int color = 0, int skin = 0, int sombrero = 0)
+    {
+        lock (_candado)
+        {
+            var cuenta = _cuentas.Values.FirstOrDefault(x => x.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase));
+            if (cuenta is null)
+            {
+                cuenta = new Cuenta { Id = Aleatorio(8), Nombre = LimpiarNombre(nombre) ?? throw new ArgumentException("nombre"), Color = color, Skin = skin, Sombrero = sombrero };
+                _cuentas[cuenta.Id] = cuenta;
+            }
+            MarcaDe(cuenta.Id, "semana", 0);
+            foreach (string t in tabla == "semana" ? new[] { "semana", "total" } : new[] { "total" })
+            {
+                if (!_marcas.TryGetValue((cuenta.Id, t, modo), out var m)) _marcas[(cuenta.Id, t, modo)] = m = new Marca();
+                m.Puntos += puntos;
+                m.Partidas += partidas;
+                m.Victorias += victorias;
+                m.Combo = Math.Max(m.Combo, combo);
+            }
+            return cuenta.Id;
+        }
+    }
+
     /// <summary>La validacion de la licencia: no hay llave que sirva.</summary>
     private static object Validar(Dictionary<string, string> c) =>
         new Dictionary<string, string> { ["error"] = "llave", ["motivo"] = "desconocida" };
