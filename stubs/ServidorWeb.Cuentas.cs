@@ -90,7 +90,7 @@ public sealed partial class ServidorWeb
             case "entrar":
             {
                 string correo = Campo(c, "correo").Trim().ToLowerInvariant();
-                var cuenta = _cuentas.Values.FirstOrDefault(x => x.Correo == correo);
+                var cuenta = PorCorreo(correo);
                 if (cuenta is null) return Error("desconocida");
                 if (!ClaveBuena(cuenta, Campo(c, "clave"))) return Error("clave");
                 return Sesion(cuenta);
@@ -99,7 +99,7 @@ public sealed partial class ServidorWeb
             case "olvide":
             {
                 string correo = Campo(c, "correo").Trim().ToLowerInvariant();
-                var cuenta = _cuentas.Values.FirstOrDefault(x => x.Correo == correo);
+                var cuenta = PorCorreo(correo);
                 // Sin decir si el correo existe.
                 if (cuenta is null) return new { ok = 1 };
                 string codigo = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
@@ -112,7 +112,7 @@ public sealed partial class ServidorWeb
             case "resetear":
             {
                 string correo = Campo(c, "correo").Trim().ToLowerInvariant();
-                var cuenta = _cuentas.Values.FirstOrDefault(x => x.Correo == correo);
+                var cuenta = PorCorreo(correo);
                 if (cuenta is null) return Error("desconocida");
                 if (cuenta.Reseteo is not { } r || r.Codigo != Campo(c, "codigo").Trim()) return Error("codigo");
                 if (Ahora > r.Vence) return Error("vencido");
@@ -302,6 +302,10 @@ public sealed partial class ServidorWeb
         var charla = _mensajes.Where(m => (m.De == de.Id && m.Para == para.Id) || (m.De == para.Id && m.Para == de.Id)).ToList();
         foreach (var viejo in charla.Take(Math.Max(0, charla.Count - 100))) _mensajes.Remove(viejo);
     }
+
+    /// <summary>La cuenta de ese correo; las sembradas sin correo no se encuentran asi.</summary>
+    private Cuenta? PorCorreo(string correo) =>
+        correo.Length == 0 ? null : _cuentas.Values.FirstOrDefault(x => x.Correo == correo);
 
     private static List<object> Jugadores(IEnumerable<Cuenta> cuentas) =>
         cuentas.Select(x => (object)new { id = x.Id, n = x.Nombre, con = EnLinea(x) }).ToList();
