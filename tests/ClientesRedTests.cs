@@ -3,6 +3,10 @@ using System.Net.Sockets;
 using Stab.Servidores;
 using Xunit;
 
+// The data folder (XDG_CONFIG_HOME / HOME) and the network settings are process-wide: test
+// collections that change them must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Stab.Tests;
 
 /// <summary>
@@ -166,10 +170,12 @@ public sealed class RedLocal : IDisposable
     public ServidorEnrutador Router { get; } = new();
     /// <summary>La URL de sala.php.</summary>
     public string Libreta { get; }
+    private readonly string _datos = Directory.CreateTempSubdirectory("stab-pruebas-").FullName;
+    private readonly string? _antes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
     public RedLocal()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("stab-pruebas-").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _datos);
         Libreta = Web.Iniciar();
         Stun.Servidores = [("127.0.0.1", ServidorStun.Iniciar().Port)];
         Enrutador.Busqueda = Router.Iniciar();
@@ -182,6 +188,8 @@ public sealed class RedLocal : IDisposable
         Web.Dispose();
         ServidorStun.Dispose();
         Router.Dispose();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _antes);
+        try { Directory.Delete(_datos, true); } catch (IOException) { }
     }
 }
 
