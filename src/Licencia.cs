@@ -91,28 +91,18 @@ public static class Licencia
     /// </summary>
     public static async Task<string> Ver(string llave)
     {
+        llave = LimpiarLlave(llave);
+        if (llave == "") return "Escribe tu llave para poder jugar online.";
         try
         {
             var campos = new Dictionary<string, string>
-            { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina, ["k"] = "CLAVE_APP" };
+            { ["a"] = "ver", ["l"] = llave, ["m"] = Maquina, ["k"] = "CLAVE_APP" };
             var resp = await Http.PostAsync(Raiz(Ajustes.UrlLibreta) + "/cuentas.php", new FormUrlEncodedContent(campos));
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             // Only an answer without "error" says yes; anything else keeps the key screen shut.
-            if (!doc.RootElement.TryGetProperty("error", out var err)) return "";
-            return (err.ValueKind == JsonValueKind.String ? err.GetString() : null) switch
-            {
-                "llave"    => "esa llave no existe",
-                "revocada" => "esa llave fue dada de baja",
-                "canjeada" => "esa llave ya esta canjeada en otra cuenta",
-                _          => "el servidor no entendio el pedido",
-            };
+            return Motivo(doc.RootElement) ?? "";
         }
-        catch (Exception e)
-        {
-            return e is TaskCanceledException
-                ? "el servidor no contesta: prueba de nuevo"
-                : "no pude llegar al servidor: revisa tu internet";
-        }
+        catch { return "No pude hablar con el servidor. Revisa la conexion."; }
     }
 
     /// <summary>
@@ -122,27 +112,17 @@ public static class Licencia
     public static async Task<bool> Validar(string llave, string urlLibreta)
     {
         llave = LimpiarLlave(llave);
+        if (llave == "") { Problema = "Escribe tu llave para poder jugar online."; return false; }
         try
         {
             string k = Actualizacion.DePrueba ? Ajustes.LlaveLibretaPruebas : Ajustes.LlaveLibreta;
             using var doc = JsonDocument.Parse(await Http.GetStringAsync(
                 $"{urlLibreta}?a=validar&k={k}&l={Uri.EscapeDataString(llave)}&m={Maquina}"));
-            if (doc.RootElement.TryGetProperty("error", out var err))
-            {
-                // The same words the room directory uses when it turns a key down.
-                Problema = (err.GetString() == "llave" && doc.RootElement.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
-                {
-                    "desconocida" => "Tu llave no existe",
-                    "revocada" => "Tu llave fue dada de baja",
-                    "otra_maquina" => "Tu llave ya se usa en otra PC",
-                    _ => "Hace falta una llave para jugar online",
-                };
-                return false;
-            }
+            if (Motivo(doc.RootElement) is { } motivo) { Problema = motivo; return false; }
         }
-        catch (Exception ex)
+        catch
         {
-            Problema = ex is TaskCanceledException ? "La libreta no contesta" : "No pude llegar a la libreta";
+            Problema = "No pude hablar con el servidor. Revisa la conexion.";
             return false;
         }
         Problema = "";
@@ -150,6 +130,24 @@ public static class Licencia
         Validada = true;
         Guardar();
         return true;
+    }
+
+    /// <summary>
+    /// Lo que dice el servidor cuando no acepta la llave, en claro; null si la acepto.
+    /// The reasons are the room directory's: "llave" with a "motivo", or "canjeada".
+    /// </summary>
+    private static string? Motivo(JsonElement json)
+    {
+        if (!json.TryGetProperty("error", out var error)) return null;
+        string? motivo = json.TryGetProperty("motivo", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
+        return (error.ValueKind == JsonValueKind.String ? error.GetString() : null, motivo) switch
+        {
+            ("canjeada", _) => "Esa llave ya esta canjeada en una cuenta: entra con esa cuenta.",
+            (_, "desconocida") => "Esa llave no existe. Revisa que este bien escrita.",
+            (_, "revocada") => "Esa llave fue dada de baja.",
+            (_, "otra_maquina") => "Esa llave ya se esta usando en otra PC.",
+            _ => "El servidor no acepto la llave.",
+        };
     }
 
     private static void Guardar()
