@@ -891,6 +891,9 @@ public sealed class Efectos
                 _destello = 1;
                 _destelloPos = e.Pos;
                 _sacudida = MathF.Max(_sacudida, 34);
+                _golReloj = 3;
+                _golEquipo = e.Quien == 0 ? 0 : 1;
+                _golFrase = FrasesGol[_azar.Next(FrasesGol.Length)];
                 break;
             case TipoEvento.PropRoto:   // un trasto explota con su propio material
                 // Quien carries the prop family here, not a player.
@@ -1239,7 +1242,6 @@ public sealed class Efectos
     /// </summary>
     public void DibujarCelebracionGol()
     {
-        // _golReloj, _golEquipo and _golFrase are never set in this class.
         if (_golReloj <= 0) return;
         const string gol = "G O O O L";
         // t counts the seconds since the celebration started, assuming it starts with a _golReloj
