@@ -89,7 +89,12 @@ public sealed partial class Simulacion
         // than either move lasts.
         if ((dash || parry) && !recien)
         {
-            Vector2 dir = dash ? j.EsquiveDir : Angulos.ADireccion(j.Mira);
+            // The ball leaves along the contact, turned at most so far from where the move aims:
+            // the dash opens wide, the parry sends it closer to its aim.
+            Vector2 apunta = dash ? j.EsquiveDir : Angulos.ADireccion(j.Mira);
+            float abre = dash ? Ajustes.AperturaDesvio : Ajustes.AperturaRebote;
+            float desvio = MathF.IEEERemainder(Angulos.DeVector(n) - Angulos.DeVector(apunta), MathF.Tau);
+            Vector2 dir = Angulos.ADireccion(Angulos.DeVector(apunta) + Math.Clamp(desvio, -abre, abre));
             float fuerza = dash ? Ajustes.PelotazoDash : Ajustes.PelotazoParry;
             if (Pelota.Pateada > 0) fuerza += Pelota.Vel.Length() * Ajustes.ImpulsoEncadenado;
             Pelota.Vel = dir * fuerza;
@@ -97,8 +102,9 @@ public sealed partial class Simulacion
             Eventos.Add(new Evento(TipoEvento.PelotaGolpe, Pelota.Pos, i, 0f));
             return;
         }
-        // Con el cuerpo: rebota en el jugador y sale al menos con el empuje mínimo.
-        Rebotar(n, 0.5f);
+        if (d >= cuerpo) return;
+        // Con el cuerpo la tapa: rebota en el jugador y sale al menos con el empuje mínimo.
+        Rebotar(n, Ajustes.ReboteTapada);
         float sale = Vector2.Dot(Pelota.Vel, n);
         if (sale < Ajustes.VelocidadMinimaRebote) Pelota.Vel += n * (Ajustes.VelocidadMinimaRebote - sale);
     }
