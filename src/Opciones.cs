@@ -358,6 +358,15 @@ public sealed record Opciones
                 case "--libreta":
                     if (i + 1 < a.Length) o.Libreta = a[++i];
                     break;
+                case "--red-local":
+                    // STUN, router y red local en esa máquina, en sus puertos de siempre.
+                    if (i + 1 < a.Length && IPAddress.TryParse(a[++i], out var aqui))
+                    {
+                        Stun.Servidores = [(aqui.ToString(), 3478)];
+                        Enrutador.Busqueda = new IPEndPoint(aqui, 1900);
+                        DirectorioLan.Difusion = aqui;
+                    }
+                    break;
                 case "--pantalla":
                     // Escenas fuera del menú para poder retratarlas. El nombre va en minúsculas.
                     if (i + 1 < a.Length) o.Pantalla = a[++i].ToLowerInvariant() switch
@@ -408,9 +417,9 @@ public sealed record Opciones
 
     static Vista AbrirAvisoPrivada()
     {
-        // Forces the private-room notice closed, then sends the run to the online gate at the
-        // "crear" zone.
-        ModalSalaPrivada.Forzar(abierta: false);
+        // Forces the private-room notice up (in its plain wording, not the leader's), then sends
+        // the run to the online gate at the "crear" zone.
+        ModalSalaPrivada.Forzar(porElLider: false);
         // La compuerta del online: el aviso solo se ve desde ahí.
         return MaquetaOnline("stabonline-crear");
     }
