@@ -33,6 +33,7 @@ namespace Stab
         private float _buscando;
         private float _proximoLatido;
         private float _proximoAspecto;
+        private float _proximoListo;
         private float _proximoPedido;
         private int _cupoLleno = 2;
         private ModoDeJuego _modo;
@@ -250,9 +251,13 @@ namespace Stab
             {
                 _proximoLatido = 0.5f;
                 Mandar(stackalloc byte[] { (byte)Paquete.Latido });
-                if (Estado == EstadoSesion.EnSala && _hayLobby && Yo < MaxAsientos && _tipo[Yo] >= 0 && (_tipo[Yo] == 1) != _quieroListo)
-                    MandarListo();
             }
+
+            //the room echoes "ready" in its next roster: only a wish still unheard after a second goes again
+            _proximoListo -= dt;
+            if (Estado == EstadoSesion.EnSala && _proximoListo <= 0 && _hayLobby && Yo < MaxAsientos && _tipo[Yo] >= 0
+                && (_tipo[Yo] == 1) != _quieroListo)
+                MandarListo();
 
             if (OfertaAsiento != null)
             {
@@ -703,7 +708,11 @@ namespace Stab
             _transporte.EnviarA(datos, _host);
         }
 
-        private void MandarListo() => Mandar(stackalloc byte[] { (byte)Paquete.Listo, (byte)(_quieroListo ? 1 : 0) });
+        private void MandarListo()
+        {
+            _proximoListo = 1f;
+            Mandar(stackalloc byte[] { (byte)Paquete.Listo, (byte)(_quieroListo ? 1 : 0) });
+        }
         private void MandarSiguienteRonda() => Mandar(stackalloc byte[] { (byte)Paquete.SiguienteRonda, (byte)Sim.Ronda });
 
         private void MandarMarca(Paquete tipo, int marca)
