@@ -59,6 +59,28 @@ public sealed class RedTests(RedLocal red)
         entrada = default;
         Assert.True(Hasta(() => MathF.Abs(host.Sim.Jugadores[1].Pos.X - antes) > 20f, 2f, Paso));
         Assert.True(Hasta(() => inv.Sim.Jugadores[1].Pos == host.Sim.Jugadores[1].Pos, 2f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(1); }));
+
+        // the guest's pause stops the whole match, on both ends
+        inv.Pausar(true);
+        Assert.True(Hasta(() => host.EnPausa && inv.EnPausa, 2f, Paso));
+        int tick = host.Sim.Tick;
+        for (int i = 0; i < 30; i++) Paso();
+        Assert.Equal(tick, host.Sim.Tick);
+        inv.Pausar(false);
+        Assert.True(Hasta(() => !inv.EnPausa && host.Sim.Tick > tick, 2f, Paso));
+    }
+
+    [Fact]
+    public void UnInvitadoConOtroCodigoNoEntraYSeCansaDeEsperar()
+    {
+        int puerto = PuertoLibre();
+        using var host = new SesionAnfitrion(new Aspecto(1, 1, -1), "Hosty", "TEST2", "http://127.0.0.1:1/sala.php",
+            0, ModoDeJuego.Clasico, null, true, true, 0, false, puerto, "");
+        using var inv = new SesionInvitado("ZZZZZ", new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
+        Assert.True(Hasta(() => inv.Estado == EstadoSesion.Cortada, 5f, () => { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); }));
+        Assert.Equal("No encontre esa sala", inv.Mensaje);
+        Assert.Null(inv.Codigo);
+        Assert.Equal(0, host.Presentes);
     }
 
     [Fact]
