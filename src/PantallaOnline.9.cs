@@ -310,7 +310,7 @@ public sealed partial class PantallaOnline
                 if (!yaSol && ((manoI && IsMouseButtonPressed(MouseButton.Left))
                                || (focoI && !_editando && _nav.Confirmar())))    accSel = acc[j];
             }
-            if (accSel == "chat")   { AbrirCharlaReal(idR, fila.nom, fila.b); return; }
+            if (accSel == "chat")   { IrAModulo(Zona.Chats); AbrirCharlaReal(idR, fila.nom, fila.b); return; }
             if (accSel == "perfil") { AbrirPerfilAmigo(idR, fila.nom, fila.b); return; }
             // Removal only records who is being removed here; ModalQuitarAmigo at the end of the
             // frame asks for confirmation.
