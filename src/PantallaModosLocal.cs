@@ -133,7 +133,7 @@ public sealed class PantallaModosLocal
 
     private static readonly int[] ModosLocales =
         [
-            (int)ModoDeJuego.Clasico, (int)ModoDeJuego.Supervivencia, (int)ModoDeJuego.Equipos,
+            (int)ModoDeJuego.Clasico, (int)ModoDeJuego.Supervivencia, (int)ModoDeJuego.EquiposTrio,
             (int)ModoDeJuego.Futbol, (int)ModoDeJuego.Rondas
         ];
 
@@ -615,7 +615,7 @@ public sealed class PantallaModosLocal
 
     private static string NombreModo(int m) => (ModoDeJuego)m switch
     {
-        ModoDeJuego.Equipos => Idioma.T("EQUIPOS"),
+        ModoDeJuego.EquiposTrio => Idioma.T("EQUIPOS"),
         ModoDeJuego.Futbol => Idioma.T("FUTBOL"),
         _ => Idioma.T(Maqueta.Modos[m].Nombre)
     };
