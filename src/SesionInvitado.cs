@@ -46,6 +46,7 @@ namespace Stab
         private readonly string[] _ids = new string[MaxAsientos];
         private bool _hayLobby;
         private readonly int[] _capitan = { -1, -1 };
+        private int[] _coloresEq;
 
         //what this end wants and repeats until the host agrees
         private bool _quieroListo;
@@ -531,7 +532,11 @@ namespace Stab
                     Sim.Jugadores[i].Sombrero = _aspecto[i].Sombrero;
                 }
 
-            if (c0 < Paleta.Personajes.Length && c1 < Paleta.Personajes.Length) Sim.PonerColoresEquipo(c0, c1);
+            if (c0 < Paleta.Personajes.Length && c1 < Paleta.Personajes.Length)
+            {
+                _coloresEq = new[] { c0, c1 };
+                Sim.PonerColoresEquipo(c0, c1);
+            }
             if (mapa != Sim.Mapa.Indice && Stab.Mapa.Existe(mapa)) Sim.CambiarMapa(mapa);
             _mapa = mapa;
         }
@@ -557,6 +562,9 @@ namespace Stab
 
             Antes();
             Protocolo.LeerEstado(d, Sim);
+            //the snapshot has no team colours: a match rebuilt from it keeps the room's
+            if (_coloresEq != null && (Sim.ColoresEquipo[0] != _coloresEq[0] || Sim.ColoresEquipo[1] != _coloresEq[1]))
+                Sim.PonerColoresEquipo(_coloresEq[0], _coloresEq[1]);
             Despues(nueva);
         }
 
@@ -592,7 +600,7 @@ namespace Stab
             SegundosParaVolver = 0;
             var aspectos = new Aspecto[_cupoLleno];
             for (int i = 0; i < _cupoLleno; i++) aspectos[i] = AspectoDeAsiento(i);
-            Sim.Reiniciar(aspectos, _mapa, _modo);
+            Sim.Reiniciar(aspectos, _mapa, _modo, null, _coloresEq);
         }
 
         private void Cortar(string motivo)
