@@ -1,0 +1,200 @@
+using System.Numerics;
+using Xunit;
+
+namespace Stab.Tests;
+
+/// <summary>
+/// Los trabajos sin ventana de la partida, por las mismas entradas que usa Programa
+/// (Prueba.*), leyendo su código de salida y lo que escriben. Escriben en la consola, así que
+/// estas pruebas corren solas.
+/// </summary>
+[Collection("Consola")]
+public sealed class PartidaTrabajosTests
+{
+    private static (int Codigo, string Salida) Correr(Func<int> trabajo)
+    {
+        var antes = Console.Out;
+        var salida = new StringWriter();
+        Console.SetOut(salida);
+        try { return (trabajo(), salida.ToString()); }
+        finally { Console.SetOut(antes); }
+    }
+
+    [Fact]
+    public void LosModosCorrenYSuCodigoDiceSiFallaronPartidas()
+    {
+        var (codigo, salida) = Correr(() => Prueba.CorrerModos(1));
+        foreach (var modo in Enum.GetValues<ModoDeJuego>())
+            Assert.Contains($"=== {ModosDeJuego.Nombre(modo)} ({ModosDeJuego.Cupo(modo)} bots) ===", salida);
+        // Every match line says OK or FALLA, and the exit code follows the closing line.
+        Assert.Equal(6, salida.Split('\n').Count(l => l.StartsWith("  1: ")));
+        Assert.Equal(codigo == 0, salida.Contains("Todos los modos funcionan."));
+        Assert.Equal(codigo == 1, salida.Contains("partidas fallaron."));
+        // Outside football (whose clock the extra-time power can keep alive) no match may fail.
+        foreach (var linea in salida.Split('\n').Where(l => l.StartsWith("  1: ")).Take(4))
+            Assert.StartsWith("  1: OK", linea);
+    }
+
+    [Fact]
+    public void LasEstadisticasEscribenUnaFilaPorAsientoYPartida()
+    {
+        string csv = Path.Combine(Path.GetTempPath(), $"stab-estadisticas-{Guid.NewGuid():N}.csv");
+        try
+        {
+            var (codigo, salida) = Correr(() => Prueba.Estadisticas(1, csv));
+            Assert.Equal(0, codigo);
+            int asientos = Enum.GetValues<ModoDeJuego>().Sum(ModosDeJuego.Cupo);
+            var filas = File.ReadAllLines(csv);
+            Assert.StartsWith("modo,partida,arena,asiento,equipo,gano", filas[0]);
+            Assert.Equal(asientos + 1, filas.Length);
+            Assert.Contains($"{asientos} filas en {csv}", salida);
+        }
+        finally { File.Delete(csv); }
+    }
+
+    [Fact]
+    public void ElFutbolDaSuResumenDeGoles()
+    {
+        var (codigo, salida) = Correr(() => Prueba.CorrerFutbol(1));
+        Assert.Equal(0, codigo);
+        Assert.Contains("FUTBOL: 1 partidos de 6 bots (Normal)", salida);
+        Assert.Matches(@"RESUMEN: goles/partido \d+[.,]\d\d", salida);
+    }
+
+    [Fact]
+    public void LasPartidasDeDosTerminanConGanadorYEstadoCoherente()
+    {
+        var (codigo, salida) = Correr(() => Prueba.Correr(2, true));
+        Assert.Equal(0, codigo);
+        Assert.Contains("arena: PASILLOS", salida);
+        Assert.Contains("2/2 partidas terminaron con un ganador.", salida);
+        Assert.DoesNotContain("ERROR DE ESTADO", salida);
+        // --detallado prints every event of the match.
+        Assert.Contains(" Lanza ", salida);
+    }
+}
+
+[CollectionDefinition("Consola", DisableParallelization = true)]
+public sealed class ConsolaColeccion { }
+
+/// <summary>Las reglas de la partida sobre las que se apoyan esos trabajos.</summary>
+public sealed class PartidaReglasTests
+{
+    /// <summary>Una partida ya en juego, pasada la cuenta regresiva sin que nadie haga nada.</summary>
+    private static Simulacion EnJuego(ModoDeJuego modo, int cuantos, int mapa = 0)
+    {
+        var sim = new Simulacion();
+        var aspectos = new Aspecto[cuantos];
+        for (int i = 0; i < cuantos; i++) aspectos[i] = new Aspecto(i, i, -1);
+        sim.Reiniciar(aspectos, mapa, modo);
+        var nada = new EntradaJugador[cuantos];
+        while (sim.Fase == FasePartida.CuentaRegresiva) sim.Avanzar(nada);
+        return sim;
+    }
+
+    [Theory]
+    [InlineData(1500f, 2400f, 0)]   // team 0 attacks toward the right-hand goal
+    [InlineData(100f, -2400f, 1)]
+    public void UnGolCierraLaRondaYCuentaParaElEquipoQueAtaca(float x, float vel, int equipo)
+    {
+        var sim = EnJuego(ModoDeJuego.Futbol, 6);
+        int autor = Array.FindIndex(sim.Jugadores, j => j.Equipo == equipo);
+        // Everyone out of the ball's way.
+        for (int i = 0; i < sim.Jugadores.Length; i++) sim.Jugadores[i].Pos = new Vector2(700 + i * 40, 200);
+        sim.Pelota = new DatosPelota { Pos = new Vector2(x, 450), Vel = new Vector2(vel, 0), Duenio = (sbyte)autor };
+        int puntos = sim.Jugadores[autor].Puntos;
+
+        var nada = new EntradaJugador[6];
+        var eventos = new List<Evento>();
+        for (int t = 0; t < 60 && sim.Fase == FasePartida.Jugando; t++)
+        {
+            sim.Avanzar(nada);
+            eventos.AddRange(sim.Eventos);
+        }
+
+        Assert.Equal(FasePartida.EntreRondas, sim.Fase);
+        Assert.Contains(eventos, e => e.Tipo == TipoEvento.Gol && e.Quien == equipo);
+        Assert.Contains(eventos, e => e.Tipo == TipoEvento.FinRonda && e.Quien == equipo);
+        Assert.Equal(1, sim.Goles[equipo]);
+        Assert.Equal(0, sim.Goles[1 - equipo]);
+        Assert.Equal(equipo, sim.UltimoGol);
+        Assert.Equal(1, sim.Jugadores[autor].Goles);
+        Assert.True(sim.Jugadores[autor].Puntos >= puntos + Ajustes.PuntosPorGol);
+    }
+
+    [Fact]
+    public void ElPoderAlAzarSoloSaleDeLosQueElModoDeja()
+    {
+        Poderes.Forzado = null;
+        foreach (var modo in Enum.GetValues<ModoDeJuego>())
+            for (int k = 0; k < 300; k++)
+            {
+                var p = Poderes.AlAzar(modo);
+                Assert.True(Poderes.SaleEn(p, modo), $"{p} en {modo}");
+                Assert.NotEqual(Poder.Ninguno, p);
+                // The crystal's next power is drawn passing the current one.
+                Assert.NotEqual(p, Poderes.AlAzar(modo, p));
+            }
+    }
+
+    [Fact]
+    public void UnCuchilloClavadoSePuedeRecoger()
+    {
+        var sim = EnJuego(ModoDeJuego.Clasico, 2);
+        var yo = sim.Jugadores[0].Pos;
+        sim.Jugadores[0].Cuchillo = -1;
+        ref var c = ref sim.Cuchillos[0];
+        c.Estado = EstadoCuchillo.Clavado;
+        c.Pos = yo + new Vector2(20, 0);
+        c.DemoraRecoger = 0f;
+
+        sim.Avanzar(new EntradaJugador { Mira = 0f }, default);
+
+        Assert.Equal(0, sim.Jugadores[0].Cuchillo);
+        Assert.Equal(EstadoCuchillo.EnMano, sim.Cuchillos[0].Estado);
+        Assert.Contains(sim.Eventos, e => e.Tipo == TipoEvento.Recoge && e.Quien == 0);
+    }
+
+    [Fact]
+    public void LaFotoDeLaPartidaVaYVuelveIgual()
+    {
+        var sim = EnJuego(ModoDeJuego.Futbol, 6, Mapa.Cancha);
+        var bots = Enumerable.Range(0, 6).Select(i => new Bot(i, (i + 1) % 6)).ToArray();
+        var ents = new EntradaJugador[6];
+        for (int t = 0; t < 600; t++)
+        {
+            for (int i = 0; i < 6; i++) ents[i] = bots[i].Pensar(sim, 1f / 60f);
+            sim.SeguirRonda = true;
+            sim.Avanzar(ents);
+        }
+
+        var foto = new byte[1024];
+        int largo = Protocolo.EscribirEstado(foto, sim);
+        // The receiver already plays the same mode with the same seats, as the program's own
+        // receivers do (Prueba.CorrerModos, the guest once the room starts).
+        var otra = EnJuego(ModoDeJuego.Futbol, 6);
+        Protocolo.LeerEstado(foto.AsSpan(0, largo), otra);
+
+        Assert.Equal(sim.Tick, otra.Tick);
+        Assert.Equal(ModoDeJuego.Futbol, otra.Modo);
+        Assert.Equal(sim.Fase, otra.Fase);
+        Assert.Equal(sim.Goles, otra.Goles);
+        Assert.Equal(sim.Pelota.Pos, otra.Pelota.Pos);
+        Assert.Equal(sim.Pelota.Duenio, otra.Pelota.Duenio);
+        Assert.Equal(6, otra.Jugadores.Length);
+        for (int i = 0; i < 6; i++)
+        {
+            Assert.Equal(sim.Jugadores[i].Pos, otra.Jugadores[i].Pos);
+            Assert.Equal(sim.Jugadores[i].Equipo, otra.Jugadores[i].Equipo);
+            Assert.Equal(sim.Jugadores[i].Cuchillo, otra.Jugadores[i].Cuchillo);
+            Assert.Equal(sim.Cuchillos[i].Estado, otra.Cuchillos[i].Estado);
+            Assert.Equal(sim.Cuchillos[i].Pos, otra.Cuchillos[i].Pos);
+        }
+
+        // A cut snapshot is refused and leaves the receiving match as it was.
+        var tercera = EnJuego(ModoDeJuego.Futbol, 6);
+        int antes = tercera.Tick;
+        Protocolo.LeerEstado(foto.AsSpan(0, 20), tercera);
+        Assert.Equal(antes, tercera.Tick);
+    }
+}
