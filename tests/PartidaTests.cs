@@ -123,6 +123,22 @@ public sealed class PartidaReglasTests
     }
 
     [Fact]
+    public void ElTercerGolTerminaElPartido()
+    {
+        var sim = EnJuego(ModoDeJuego.Futbol, 6);
+        sim.Goles[1] = Ajustes.GolesParaGanar - 1;
+        for (int i = 0; i < sim.Jugadores.Length; i++) sim.Jugadores[i].Pos = new Vector2(700 + i * 40, 200);
+        sim.Pelota = new DatosPelota { Pos = new Vector2(100, 450), Vel = new Vector2(-2400, 0), Duenio = -1 };
+
+        var nada = new EntradaJugador[6];
+        for (int t = 0; t < 60 && sim.Fase == FasePartida.Jugando; t++) sim.Avanzar(nada);
+
+        Assert.Equal(FasePartida.Terminada, sim.Fase);
+        Assert.Equal(1, sim.Ganador);
+        Assert.Contains(sim.Eventos, e => e.Tipo == TipoEvento.Fin && e.Quien == 1);
+    }
+
+    [Fact]
     public void ElPoderAlAzarSoloSaleDeLosQueElModoDeja()
     {
         Poderes.Forzado = null;
