@@ -42,9 +42,6 @@ public sealed partial class ServidorWeb
     private readonly Dictionary<string, Cuenta> _cuentas = new();
     private readonly List<Mensaje> _mensajes = new();
 
-    /// <summary>El ultimo codigo para cambiar la contraseña de cada correo (el "correo" que se manda).</summary>
-    private readonly Dictionary<string, string> _correos = new();
-
     /// <summary>Cuanto dura en linea una cuenta tras su ultimo pedido (el latido es cada 15 s).</summary>
     private const int VidaEnLinea = 45;
     private const int VidaInvitacion = 60;
@@ -52,11 +49,11 @@ public sealed partial class ServidorWeb
 
     /// <summary>
     /// El codigo de cambio de contraseña que se le "mando" a ese correo, o null. No hay correo de
-    /// verdad: el servidor lo escribe en la consola y lo deja aqui.
+    /// verdad: el servidor lo escribe en la consola y lo guarda en la cuenta.
     /// </summary>
     public string? CodigoMandado(string correo)
     {
-        lock (_candado) return _correos.TryGetValue(correo.Trim().ToLowerInvariant(), out var c) ? c : null;
+        lock (_candado) return PorCorreo(correo.Trim().ToLowerInvariant())?.Reseteo?.Codigo;
     }
 
     private object Cuentas(Dictionary<string, string> c)
@@ -66,10 +63,7 @@ public sealed partial class ServidorWeb
         {
             // La llave se mira sin cuenta: nunca sirve.
             case "ver":
-                return Ver(c);
-
-            case "validar":
-                return Validar(c);
+                return LlaveRechazada;
 
             case "crear":
             {
@@ -104,7 +98,6 @@ public sealed partial class ServidorWeb
                 if (cuenta is null) return new { ok = 1 };
                 string codigo = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
                 cuenta.Reseteo = (codigo, Ahora + VidaCodigo);
-                _correos[correo] = codigo;
                 Console.WriteLine($"[cuentas] codigo para {correo}: {codigo}");
                 return new { ok = 1 };
             }
@@ -203,9 +196,6 @@ public sealed partial class ServidorWeb
 
             case "charlas":
                 return Charlas(yo);
-
-            case "ranking":
-                return Ranking(c);
         }
 
         // Lo que sigue es con otro jugador.
@@ -260,7 +250,7 @@ public sealed partial class ServidorWeb
             {
                 string t = Campo(c, "t").Trim();
                 if (t.Length == 0) return Error("no");
-                Anotar(yo, otro, t.Length > 200 ? t[..200] : t);
+                Anotar(yo, otro, t);
                 return new { ok = 1 };
             }
 
@@ -295,13 +285,8 @@ public sealed partial class ServidorWeb
             .ToList(),
     };
 
-    private void Anotar(Cuenta de, Cuenta para, string texto)
-    {
+    private void Anotar(Cuenta de, Cuenta para, string texto) =>
         _mensajes.Add(new Mensaje { De = de.Id, Para = para.Id, Texto = texto, Ts = Ahora });
-        // Cada charla guarda los ultimos 100.
-        var charla = _mensajes.Where(m => (m.De == de.Id && m.Para == para.Id) || (m.De == para.Id && m.Para == de.Id)).ToList();
-        foreach (var viejo in charla.Take(Math.Max(0, charla.Count - 100))) _mensajes.Remove(viejo);
-    }
 
     /// <summary>La cuenta de ese correo; las sembradas sin correo no se encuentran asi.</summary>
     private Cuenta? PorCorreo(string correo) =>

@@ -21,7 +21,6 @@ public sealed partial class ServidorWeb
         public int Modo;
         public bool Publica = true;
         public int Cupo = 2;
-        public bool Servidor;
         public int Jugadores = 1;
         /// <summary>Los invitados que llegaron por entrar y el anfitrion aun no miro.</summary>
         public readonly Queue<IPEndPoint> Invitados = new();
@@ -74,7 +73,6 @@ public sealed partial class ServidorWeb
                 s.Modo = Entero(c, "modo", s.Modo);
                 if (c.ContainsKey("pub")) s.Publica = Entero(c, "pub", 1) != 0;
                 s.Cupo = Entero(c, "cupo", s.Cupo);
-                if (c.ContainsKey("srv")) s.Servidor = Entero(c, "srv", 0) != 0;
                 s.Jugadores = Entero(c, "jug", s.Jugadores);
                 // Ya abierta: el pedido de este codigo, si quedaba, ya no hace falta.
                 l.Pedidos.RemoveAll(p => p.Codigo == codigo);
@@ -148,10 +146,7 @@ public sealed partial class ServidorWeb
                 return Ranking(c);
 
             case "validar":
-                return Validar(c);
-
-            case "ver":
-                return Ver(c);
+                return LlaveRechazada;
 
             default:
                 return Error("pedido");

@@ -19,32 +19,19 @@ public sealed partial class ServidorWeb : IDisposable
     private readonly object _candado = new();
 
     /// <summary>Lo que version.php contesta.</summary>
-    public string Version { get; set; }
-    public string Minima { get; set; }
-    public string Notas { get; set; }
-    public string Descarga { get; set; }
-    public string Discord { get; set; }
+    private readonly object _version;
 
     /// <param name="puerto">0 = uno libre.</param>
     /// <param name="minima">Por defecto 0.0.0: nunca pide una version mas nueva que la del cliente.</param>
     public ServidorWeb(int puerto = 0, string version = "1.0.0", string minima = "0.0.0",
         string notas = "", string descarga = "", string discord = "")
     {
-        Version = version;
-        Minima = minima;
-        Notas = notas;
-        Descarga = descarga;
-        Discord = discord;
+        _version = new { version, minima, notas, url = descarga, discord };
         _http = new Escucha(puerto, Manejar);
     }
 
-    public int Puerto => _http.Puerto;
-
-    /// <summary>La carpeta donde viven los .php, sin barra al final.</summary>
-    public string Raiz => _http.Base + "/stab";
-
-    /// <summary>La direccion de la libreta para --libreta.</summary>
-    public string UrlLibreta => Raiz + "/sala.php";
+    /// <summary>La direccion de la libreta para --libreta; los demas .php viven a su lado.</summary>
+    public string UrlLibreta => _http.Base + "/stab/sala.php";
 
     /// <summary>Empieza a atender y devuelve la URL de la libreta (sala.php).</summary>
     public string Iniciar()
@@ -72,10 +59,7 @@ public sealed partial class ServidorWeb : IDisposable
                 "sala.php" => AtenderLibreta(LaLibreta(false), campos),
                 "sala-pruebas.php" => AtenderLibreta(LaLibreta(true), campos),
                 "cuentas.php" => Cuentas(campos),
-                "version.php" or "version-pruebas.php" => new
-                {
-                    version = Version, minima = Minima, notas = Notas, url = Descarga, discord = Discord,
-                },
+                "version.php" or "version-pruebas.php" => _version,
                 _ => null,
             };
         }
