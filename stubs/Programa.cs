@@ -1,9 +1,9 @@
 // Starts the three stand-ins for the outside servers on 127.0.0.1: the maker's web server
-// (sala.php, cuentas.php, version.php), a STUN server and a UPnP router. Until Ctrl+C.
+// (sala.php, cuentas.php, version.php), a STUN server on 3478 and a UPnP router on 1900, the ports
+// the game's --red-local looks for. Until Ctrl+C.
 //
-//   dotnet run --project stubs -- [--web 8080] [--stun 3478] [--ssdp 1900]
+//   dotnet run --project stubs -- [--web 8080]
 //       [--version 1.0.0] [--minima 0.0.0] [--notas TEXTO] [--descarga URL] [--discord URL]
-//       [--ip-externa 203.0.113.1] [--semilla N]
 
 namespace Stab.Servidores;
 
@@ -11,24 +11,19 @@ public static class Programa
 {
     public static int Main(string[] a)
     {
-        int web = 8080, stun = 3478, ssdp = 1900;
-        string version = "1.0.0", minima = "0.0.0", notas = "", descarga = "", discord = "", ipExterna = "203.0.113.1";
-        int semilla = 0;
+        int web = 8080;
+        string version = "1.0.0", minima = "0.0.0", notas = "", descarga = "", discord = "";
         for (int i = 0; i + 1 < a.Length; i += 2)
         {
             string v = a[i + 1];
             switch (a[i])
             {
                 case "--web": web = int.Parse(v); break;
-                case "--stun": stun = int.Parse(v); break;
-                case "--ssdp": ssdp = int.Parse(v); break;
                 case "--version": version = v; break;
                 case "--minima": minima = v; break;
                 case "--notas": notas = v; break;
                 case "--descarga": descarga = v; break;
                 case "--discord": discord = v; break;
-                case "--ip-externa": ipExterna = v; break;
-                case "--semilla": semilla = int.Parse(v); break;
                 default:
                     Console.Error.WriteLine("No conozco " + a[i]);
                     return 2;
@@ -36,16 +31,13 @@ public static class Programa
         }
 
         using var servidorWeb = new ServidorWeb(web, version, minima, notas, descarga, discord);
-        Sembrar(servidorWeb, semilla);
-        using var servidorStun = new ServidorStun(stun);
-        using var enrutador = new ServidorEnrutador(ssdp, ipExterna);
+        Sembrar(servidorWeb);
+        using var servidorStun = new ServidorStun(3478);
+        using var enrutador = new ServidorEnrutador(1900);
         Console.WriteLine($"[servidores] web    : {servidorWeb.Iniciar()}  (cuentas.php y version.php al lado)");
         Console.WriteLine($"[servidores] stun   : {servidorStun.Iniciar()}");
         Console.WriteLine($"[servidores] router : {enrutador.Iniciar()}  (descripcion {enrutador.Descripcion})");
         Console.WriteLine($"[servidores] el juego: --libreta {servidorWeb.UrlLibreta} --red-local 127.0.0.1");
-        // --red-local busca el STUN en el 3478 y el router en el 1900.
-        if (stun != 3478 || ssdp != 1900)
-            Console.WriteLine("[servidores] ojo: --red-local del juego espera el STUN en 3478 y el router en 1900");
 
         using var fin = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; fin.Set(); };
@@ -55,13 +47,13 @@ public static class Programa
     }
 
     /// <summary>
-    /// N jugadores con partidas al azar en el ranking (nadie manda puntos desde el juego), para
-    /// ver las tablas con algo.
+    /// Doce jugadores con partidas al azar en el ranking: nadie manda puntos desde el juego, y sin
+    /// ellos las tablas saldrian vacias.
     /// </summary>
-    private static void Sembrar(ServidorWeb web, int cuantos)
+    private static void Sembrar(ServidorWeb web)
     {
-        var azar = new Random(cuantos);
-        for (int i = 0; i < cuantos; i++)
+        var azar = new Random(12);
+        for (int i = 0; i < 12; i++)
         {
             string nombre = "JUGADOR" + (i + 1);
             int color = azar.Next(8), skin = azar.Next(6), sombrero = azar.Next(10);
@@ -73,6 +65,5 @@ public static class Programa
                     partidas, victorias, azar.Next(0, 8), color, skin, sombrero);
             }
         }
-        if (cuantos > 0) Console.WriteLine($"[servidores] ranking sembrado con {cuantos} jugadores");
     }
 }

@@ -5,7 +5,6 @@
 
 using System.Net;
 using System.Net.Sockets;
-using System.Security;
 using System.Text;
 using System.Xml.Linq;
 
@@ -19,38 +18,27 @@ public sealed class ServidorEnrutador : IDisposable
 {
     private const string Servicio = "urn:schemas-upnp-org:service:WANIPConnection:1";
 
-    /// <summary>Lo que se busca por SSDP y este router contesta.</summary>
-    private static readonly string[] Contesta =
-    {
-        "ssdp:all",
-        "upnp:rootdevice",
-        "urn:schemas-upnp-org:device:InternetGatewayDevice:1",
-        "urn:schemas-upnp-org:device:WANDevice:1",
-        "urn:schemas-upnp-org:device:WANConnectionDevice:1",
-        Servicio,
-    };
+    /// <summary>Lo que se busca por SSDP y este router contesta: el servicio o el router entero.</summary>
+    private static readonly string[] Contesta = { Servicio, "urn:schemas-upnp-org:device:InternetGatewayDevice:1" };
 
     /// <summary>Un puerto abierto: a que PC y puerto de adentro va.</summary>
-    public readonly record struct Mapeo(int PuertoExterno, string Protocolo, string Cliente, int PuertoInterno, string Descripcion, int Duracion);
+    public readonly record struct Mapeo(int PuertoExterno, string Protocolo, string Cliente, int PuertoInterno);
 
     private readonly Socket _ssdp = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
     private readonly Escucha _http;
     private readonly CancellationTokenSource _corte = new();
     private readonly Dictionary<(int, string), Mapeo> _mapeos = new();
-    private readonly string _uuid = Guid.NewGuid().ToString();
     private Task? _bucle;
 
-    /// <summary>La IP de afuera que dice tener.</summary>
-    public IPAddress IpExterna { get; }
+    /// <summary>La IP de afuera que dice tener: una de documentacion.</summary>
+    public IPAddress IpExterna { get; } = IPAddress.Parse("203.0.113.1");
 
     /// <param name="puertoSsdp">Donde escucha las busquedas (0 = uno libre).</param>
-    /// <param name="ipExterna">La que contesta en GetExternalIPAddress; por defecto una de documentacion.</param>
-    public ServidorEnrutador(int puertoSsdp = 0, string ipExterna = "203.0.113.1", int puertoHttp = 0)
+    public ServidorEnrutador(int puertoSsdp = 0)
     {
-        IpExterna = IPAddress.Parse(ipExterna);
         _ssdp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         _ssdp.Bind(new IPEndPoint(IPAddress.Loopback, puertoSsdp));
-        _http = new Escucha(puertoHttp, Manejar);
+        _http = new Escucha(0, Manejar);
     }
 
     /// <summary>Donde escucha la busqueda SSDP.</summary>
@@ -106,13 +94,7 @@ public sealed class ServidorEnrutador : IDisposable
         if (Cabecera("MAN") != "\"ssdp:discover\"") return null;
         string? st = Cabecera("ST");
         if (st is null || !Contesta.Contains(st)) return null;
-        return "HTTP/1.1 200 OK\r\n" +
-               "CACHE-CONTROL: max-age=1800\r\n" +
-               "EXT:\r\n" +
-              $"LOCATION: {Descripcion}\r\n" +
-               "SERVER: Linux/6 UPnP/1.1 Enrutador/1.0\r\n" +
-              $"ST: {st}\r\n" +
-              $"USN: uuid:{_uuid}::{st}\r\n\r\n";
+        return $"HTTP/1.1 200 OK\r\nLOCATION: {Descripcion}\r\nST: {st}\r\n\r\n";
     }
 
     private async Task Manejar(HttpListenerContext ctx)
@@ -125,31 +107,25 @@ public sealed class ServidorEnrutador : IDisposable
         }
         if (ctx.Request.HttpMethod == "POST" && ruta == "/ctl/IPConn")
         {
-            var (estado, xml) = Soap(ctx.Request.Headers["SOAPAction"], await Escucha.Cuerpo(ctx.Request));
+            var (estado, xml) = Soap(await Escucha.Cuerpo(ctx.Request));
             Escucha.Responder(ctx, estado, "text/xml", xml);
             return;
         }
         Escucha.Responder(ctx, 404, "text/plain", "no existe");
     }
 
-    private string DescripcionXml() =>
+    private static string DescripcionXml() =>
         "<?xml version=\"1.0\"?>\n" +
         "<root xmlns=\"urn:schemas-upnp-org:device-1-0\">\n" +
-        "<specVersion><major>1</major><minor>0</minor></specVersion>\n" +
         "<device>\n" +
         "<deviceType>urn:schemas-upnp-org:device:InternetGatewayDevice:1</deviceType>\n" +
-        "<friendlyName>Enrutador</friendlyName>\n" +
-       $"<UDN>uuid:{_uuid}</UDN>\n" +
         "<deviceList><device>\n" +
         "<deviceType>urn:schemas-upnp-org:device:WANDevice:1</deviceType>\n" +
         "<deviceList><device>\n" +
         "<deviceType>urn:schemas-upnp-org:device:WANConnectionDevice:1</deviceType>\n" +
         "<serviceList><service>\n" +
        $"<serviceType>{Servicio}</serviceType>\n" +
-        "<serviceId>urn:upnp-org:serviceId:WANIPConn1</serviceId>\n" +
         "<controlURL>/ctl/IPConn</controlURL>\n" +
-        "<eventSubURL>/evt/IPConn</eventSubURL>\n" +
-        "<SCPDURL>/WANIPCn.xml</SCPDURL>\n" +
         "</service></serviceList>\n" +
         "</device></deviceList>\n" +
         "</device></deviceList>\n" +
@@ -157,57 +133,34 @@ public sealed class ServidorEnrutador : IDisposable
         "</root>\n";
 
     /// <summary>Hace la accion SOAP: el estado HTTP y el sobre de la respuesta.</summary>
-    private (int, string) Soap(string? soapAction, string cuerpo)
+    private (int, string) Soap(string cuerpo)
     {
-        XElement? accion;
-        try
-        {
-            accion = XDocument.Parse(cuerpo).Descendants()
-                .FirstOrDefault(e => e.Name.LocalName == "Body")?.Elements().FirstOrDefault();
-        }
-        catch { return Falla(402, "Invalid Args"); }
-        if (accion is null || accion.Name.NamespaceName != Servicio) return Falla(401, "Invalid Action");
-        // La cabecera dice la misma accion que el cuerpo: "servicio#Accion", entre comillas.
-        if (soapAction?.Trim('"') != $"{Servicio}#{accion.Name.LocalName}") return Falla(401, "Invalid Action");
-        string? Arg(string nombre) => accion.Elements().FirstOrDefault(e => e.Name.LocalName == nombre)?.Value.Trim();
+        XElement accion = XDocument.Parse(cuerpo).Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
+        string Arg(string nombre) => accion.Elements().First(e => e.Name.LocalName == nombre).Value.Trim();
 
-        switch (accion.Name.LocalName)
+        lock (_mapeos)
         {
-            case "GetExternalIPAddress":
-                return Bien("GetExternalIPAddress", $"<NewExternalIPAddress>{IpExterna}</NewExternalIPAddress>");
-
-            case "AddPortMapping":
+            switch (accion.Name.LocalName)
             {
-                if (!int.TryParse(Arg("NewExternalPort"), out int externo) || externo is < 1 or > 65535
-                    || !int.TryParse(Arg("NewInternalPort"), out int interno) || interno is < 1 or > 65535
-                    || Arg("NewProtocol") is not ("UDP" or "TCP")
-                    || !IPAddress.TryParse(Arg("NewInternalClient"), out var cliente) || cliente.AddressFamily != AddressFamily.InterNetwork)
-                    return Falla(402, "Invalid Args");
-                // Solo mapeos sin vencimiento o con uno: un numero.
-                int duracion = int.TryParse(Arg("NewLeaseDuration"), out int d) ? d : 0;
-                var mapeo = new Mapeo(externo, Arg("NewProtocol")!, cliente.ToString(), interno, Arg("NewPortMappingDescription") ?? "", duracion);
-                lock (_mapeos)
+                case "GetExternalIPAddress":
+                    return Bien("GetExternalIPAddress", $"<NewExternalIPAddress>{IpExterna}</NewExternalIPAddress>");
+
+                case "AddPortMapping":
                 {
-                    // El mismo puerto de afuera ya lleva a otra PC.
-                    if (_mapeos.TryGetValue((externo, mapeo.Protocolo), out var otro) && otro.Cliente != mapeo.Cliente)
-                        return Falla(718, "ConflictInMappingEntry");
-                    _mapeos[(externo, mapeo.Protocolo)] = mapeo;
+                    var mapeo = new Mapeo(int.Parse(Arg("NewExternalPort")), Arg("NewProtocol"), Arg("NewInternalClient"),
+                        int.Parse(Arg("NewInternalPort")));
+                    _mapeos[(mapeo.PuertoExterno, mapeo.Protocolo)] = mapeo;
+                    return Bien("AddPortMapping", "");
                 }
-                return Bien("AddPortMapping", "");
-            }
 
-            case "DeletePortMapping":
-            {
-                if (!int.TryParse(Arg("NewExternalPort"), out int externo) || Arg("NewProtocol") is not ("UDP" or "TCP"))
-                    return Falla(402, "Invalid Args");
-                lock (_mapeos)
-                    if (!_mapeos.Remove((externo, Arg("NewProtocol")!)))
-                        return Falla(714, "NoSuchEntryInArray");
-                return Bien("DeletePortMapping", "");
-            }
+                case "DeletePortMapping":
+                    // Sin ese mapeo, el error de UPnP (el cliente solo mira que no salio bien).
+                    return _mapeos.Remove((int.Parse(Arg("NewExternalPort")), Arg("NewProtocol")))
+                        ? Bien("DeletePortMapping", "") : (500, "");
 
-            default:
-                return Falla(401, "Invalid Action");
+                default:
+                    return (500, "");
+            }
         }
     }
 
@@ -215,13 +168,6 @@ public sealed class ServidorEnrutador : IDisposable
         "<?xml version=\"1.0\"?>\n" +
         "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">" +
        $"<s:Body><u:{accion}Response xmlns:u=\"{Servicio}\">{argumentos}</u:{accion}Response></s:Body></s:Envelope>");
-
-    private static (int, string) Falla(int codigo, string texto) => (500,
-        "<?xml version=\"1.0\"?>\n" +
-        "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">" +
-        "<s:Body><s:Fault><faultcode>s:Client</faultcode><faultstring>UPnPError</faultstring><detail>" +
-       $"<UPnPError xmlns=\"urn:schemas-upnp-org:control-1-0\"><errorCode>{codigo}</errorCode><errorDescription>{SecurityElement.Escape(texto)}</errorDescription></UPnPError>" +
-        "</detail></s:Fault></s:Body></s:Envelope>");
 
     public void Dispose()
     {

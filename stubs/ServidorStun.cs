@@ -28,9 +28,6 @@ public sealed class ServidorStun : IDisposable
     /// <summary>Donde escucha.</summary>
     public IPEndPoint Direccion => (IPEndPoint)_socket.LocalEndPoint!;
 
-    /// <summary>Cuantos pedidos contesto.</summary>
-    public int Contestados { get; private set; }
-
     /// <summary>Empieza a contestar en segundo plano y devuelve donde escucha.</summary>
     public IPEndPoint Iniciar()
     {
@@ -54,11 +51,7 @@ public sealed class ServidorStun : IDisposable
 
             var respuesta = Responder(buffer.AsSpan(0, r.ReceivedBytes), (IPEndPoint)r.RemoteEndPoint);
             if (respuesta is null) continue;
-            try
-            {
-                await _socket.SendToAsync(respuesta, SocketFlags.None, r.RemoteEndPoint);
-                Contestados++;
-            }
+            try { await _socket.SendToAsync(respuesta, SocketFlags.None, r.RemoteEndPoint); }
             catch (SocketException) { }
             catch (ObjectDisposedException) { break; }
         }
@@ -67,12 +60,11 @@ public sealed class ServidorStun : IDisposable
     /// <summary>
     /// La respuesta a un Binding Request (tipo 0x0001, con la galleta), o null si no lo es.
     /// </summary>
-    public static byte[]? Responder(ReadOnlySpan<byte> pedido, IPEndPoint desde)
+    private static byte[]? Responder(ReadOnlySpan<byte> pedido, IPEndPoint desde)
     {
         if (pedido.Length < 20) return null;
         if (BinaryPrimitives.ReadUInt16BigEndian(pedido) != 0x0001) return null;
         if (BinaryPrimitives.ReadUInt32BigEndian(pedido[4..]) != Galleta) return null;
-        if (desde.AddressFamily != AddressFamily.InterNetwork) return null;
 
         // Cabecera de 20 bytes y un atributo XOR-MAPPED-ADDRESS de 4 + 8 bytes.
         var r = new byte[32];
