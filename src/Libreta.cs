@@ -141,7 +141,7 @@ public sealed class Libreta(string baseUrl)
     /// <summary>
     /// La libreta dice en claro qué no te dejó jugar.
     /// </summary>
-    private static string Motivo(JsonElement json) => (json.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
+    internal static string Motivo(JsonElement json) => (json.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
     {
         "desconocida" => "Tu llave no existe",
         "revocada" => "Tu llave fue dada de baja",
@@ -154,7 +154,7 @@ public sealed class Libreta(string baseUrl)
     /// Manda la consulta con la llave, la licencia, la máquina y la sesión. Si la libreta
     /// contesta con un error o no contesta, deja el motivo en <see cref="Problema"/> y devuelve null.
     /// </summary>
-    private async Task<JsonElement?> Pedir(string consulta)
+    internal async Task<JsonElement?> Pedir(string consulta)
     {
         try
         {

@@ -64,11 +64,7 @@ public static class Licencia
     public static string Raiz(string urlPorDefecto)
     {
         string url = _libreta ?? urlPorDefecto;
-        // The query, if any, goes first; then the file name after the last slash.
-        int q = url.IndexOf('?');
-        if (q >= 0) url = url[..q];
-        int barra = url.LastIndexOf('/');
-        return barra > url.IndexOf("//", StringComparison.Ordinal) + 1 ? url[..barra] : url.TrimEnd('/');
+        return url[..url.LastIndexOf('/')];
     }
 
     /// <summary>
@@ -91,63 +87,34 @@ public static class Licencia
     /// </summary>
     public static async Task<string> Ver(string llave)
     {
-        llave = LimpiarLlave(llave);
-        if (llave == "") return "Escribe tu llave para poder jugar online.";
         try
         {
             var campos = new Dictionary<string, string>
-            { ["a"] = "ver", ["l"] = llave, ["m"] = Maquina, ["k"] = "CLAVE_APP" };
+            { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina, ["k"] = "CLAVE_APP" };
             var resp = await Http.PostAsync(Raiz(Ajustes.UrlLibreta) + "/cuentas.php", new FormUrlEncodedContent(campos));
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            // Only an answer without "error" says yes; anything else keeps the key screen shut.
-            return Motivo(doc.RootElement) ?? "";
+            // Only an answer without "error" says yes; anything else keeps the key screen shut, with
+            // the reason in the room directory's words.
+            return doc.RootElement.TryGetProperty("error", out _) ? Libreta.Motivo(doc.RootElement) : "";
         }
         catch { return "No pude hablar con el servidor. Revisa la conexion."; }
     }
 
     /// <summary>
     /// Valida la llave de esta maquina contra la libreta. Si el servidor la acepta queda
-    /// guardada y validada; si no, el motivo queda en <see cref="Problema"/>.
+    /// validada y guardada; si no, el motivo queda en <see cref="Problema"/>.
     /// </summary>
     public static async Task<bool> Validar(string llave, string urlLibreta)
     {
-        llave = LimpiarLlave(llave);
-        if (llave == "") { Problema = "Escribe tu llave para poder jugar online."; return false; }
-        try
-        {
-            string k = Actualizacion.DePrueba ? Ajustes.LlaveLibretaPruebas : Ajustes.LlaveLibreta;
-            using var doc = JsonDocument.Parse(await Http.GetStringAsync(
-                $"{urlLibreta}?a=validar&k={k}&l={Uri.EscapeDataString(llave)}&m={Maquina}"));
-            if (Motivo(doc.RootElement) is { } motivo) { Problema = motivo; return false; }
-        }
-        catch
-        {
-            Problema = "No pude hablar con el servidor. Revisa la conexion.";
-            return false;
-        }
-        Problema = "";
-        Llave = llave;
+        // The key goes as l=, like on every request to the libreta, and from here on it is this one.
+        Llave = LimpiarLlave(llave);
+        var libreta = new Libreta(urlLibreta);
+        bool ok = await libreta.Pedir("a=validar") is not null;
+        Problema = libreta.Problema;
+        if (!ok) return false;
         Validada = true;
         Guardar();
         return true;
-    }
-
-    /// <summary>
-    /// Lo que dice el servidor cuando no acepta la llave, en claro; null si la acepto.
-    /// The reasons are the room directory's: "llave" with a "motivo", or "canjeada".
-    /// </summary>
-    private static string? Motivo(JsonElement json)
-    {
-        if (!json.TryGetProperty("error", out var error)) return null;
-        string? motivo = json.TryGetProperty("motivo", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
-        return (error.ValueKind == JsonValueKind.String ? error.GetString() : null, motivo) switch
-        {
-            ("canjeada", _) => "Esa llave ya esta canjeada en una cuenta: entra con esa cuenta.",
-            (_, "desconocida") => "Esa llave no existe. Revisa que este bien escrita.",
-            (_, "revocada") => "Esa llave fue dada de baja.",
-            (_, "otra_maquina") => "Esa llave ya se esta usando en otra PC.",
-            _ => "El servidor no acepto la llave.",
-        };
     }
 
     private static void Guardar()

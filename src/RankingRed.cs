@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.Json;
 
 namespace Stab;
@@ -38,11 +37,6 @@ public static class RankingRed
         public Puesto? Yo { get; init; }
     }
 
-    /// <summary>
-    /// One shared client; like the room directory, five seconds is enough for a table.
-    /// </summary>
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
-
     /// <summary>La libreta de hoy, en la carpeta de la que se usa.</summary>
     static string Url
     {
@@ -60,19 +54,13 @@ public static class RankingRed
     /// </summary>
     public static async Task<Tabla?> PedirTabla(string tabla, int modo, bool conYo, string ids, int desde, int cuantos)
     {
+        // The libreta adds the keys and the session, when there is one, so the server knows who "yo" is.
+        if (await new Libreta(Url).Pedir(
+                $"a=ranking&tabla={Uri.EscapeDataString(tabla)}&modo={modo}&yo={(conYo ? 1 : 0)}" +
+                $"&ids={Uri.EscapeDataString(ids)}&desde={desde}&cuantos={cuantos}") is not { } r)
+            return null;
         try
         {
-            string k = Actualizacion.DePrueba ? Ajustes.LlaveLibretaPruebas : Ajustes.LlaveLibreta;
-            // The session travels when there is one, so the server knows who "yo" is.
-            string sesion = CuentaLocal.SesionAbierta
-                ? "&u=" + Uri.EscapeDataString(CuentaLocal.Id) + "&t=" + Uri.EscapeDataString(CuentaLocal.Token)
-                : "";
-            using var doc = JsonDocument.Parse(await Http.GetStringAsync(
-                $"{Url}?a=ranking&tabla={Uri.EscapeDataString(tabla)}&modo={modo}&yo={(conYo ? 1 : 0)}" +
-                $"&ids={Uri.EscapeDataString(ids)}&desde={desde}&cuantos={cuantos}" +
-                $"&k={k}&l={Uri.EscapeDataString(Licencia.Llave)}&m={Licencia.Maquina}{sesion}"));
-            var r = doc.RootElement;
-            if (r.TryGetProperty("error", out _)) return null;
             return new Tabla
             {
                 Top = Filas(r, "top"),

@@ -63,10 +63,10 @@ public sealed class BackendTests : IDisposable
 
         // The key screen's check: the refusal comes back as a message to show.
         string motivo = await Licencia.Ver("TESTTEST");
-        Assert.Equal("Esa llave no existe. Revisa que este bien escrita.", motivo);
+        Assert.Equal("Tu llave no existe", motivo);
         // The master's validation: refused, with the reason, nothing saved.
         Assert.False(await Licencia.Validar("STAB-XXXX-XXXX", libreta));
-        Assert.Equal("Esa llave no existe. Revisa que este bien escrita.", Licencia.Problema);
+        Assert.Equal("Tu llave no existe", Licencia.Problema);
         Assert.False(Licencia.Validada);
         Assert.False(File.Exists(Path.Combine(Instalacion.CarpetaDatos, "licencia.json")));
         // An account made with a typed key opens a session, but not the lock.
