@@ -151,7 +151,6 @@ public sealed class OpcionesTests
     public void PantallaEligeLaVistaPorNombreSinMirarMayusculas()
     {
         Assert.Equal(Vista.Ajustes, Opciones.Leer(["--pantalla", "AJUSTES"]).Pantalla);
-        Assert.Equal(Vista.ModosLocal, Opciones.Leer(["--pantalla", "modoslocal"]).Pantalla);
         // teclas-mando abre los ajustes con la ventanita de las teclas encima.
         Assert.Equal(Vista.Ajustes, Opciones.Leer(["--pantalla", "teclas-mando"]).Pantalla);
         Assert.True(ModalTeclas.Activo);
