@@ -1,5 +1,6 @@
-// Plumbing shared by the HTTP stand-ins (the maker's web server and the router's description and
-// control URLs): an HttpListener on 127.0.0.1 only, on a given or a free port.
+// Plumbing shared by the stand-ins: an HttpListener on 127.0.0.1 only, on a given or a free port
+// (the maker's web server and the router's description and control URLs), and the answer loop of
+// the UDP ones (STUN and the router's SSDP search).
 
 using System.Net;
 using System.Net.Sockets;
@@ -82,6 +83,32 @@ internal sealed class Escucha : IDisposable
         if (!pedido.HasEntityBody) return "";
         using var lector = new StreamReader(pedido.InputStream, Encoding.UTF8);
         return await lector.ReadToEndAsync();
+    }
+
+    /// <summary>
+    /// Contesta cada datagrama que llega al socket con lo que diga <paramref name="responder"/>
+    /// (null: nada), hasta el corte o hasta que se cierre el socket.
+    /// </summary>
+    public static async Task AtenderUdp(Socket socket, Func<byte[], IPEndPoint, byte[]?> responder, CancellationToken corte)
+    {
+        var buffer = new byte[2048];
+        while (!corte.IsCancellationRequested)
+        {
+            SocketReceiveFromResult r;
+            try
+            {
+                r = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), corte);
+            }
+            catch (OperationCanceledException) { break; }
+            catch (ObjectDisposedException) { break; }
+            catch (SocketException) { continue; }
+
+            var respuesta = responder(buffer[..r.ReceivedBytes], (IPEndPoint)r.RemoteEndPoint);
+            if (respuesta is null) continue;
+            try { await socket.SendToAsync(respuesta, SocketFlags.None, r.RemoteEndPoint); }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { break; }
+        }
     }
 
     public void Dispose()

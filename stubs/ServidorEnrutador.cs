@@ -57,30 +57,10 @@ public sealed class ServidorEnrutador : IDisposable
     public IPEndPoint Iniciar()
     {
         _http.Iniciar();
-        _bucle ??= Task.Run(AtenderSsdp);
+        _bucle ??= Task.Run(() => Escucha.AtenderUdp(_ssdp,
+            (datos, _) => ResponderBusqueda(Encoding.ASCII.GetString(datos)) is { } texto ? Encoding.ASCII.GetBytes(texto) : null,
+            _corte.Token));
         return Direccion;
-    }
-
-    private async Task AtenderSsdp()
-    {
-        var buffer = new byte[2048];
-        while (!_corte.IsCancellationRequested)
-        {
-            SocketReceiveFromResult r;
-            try
-            {
-                r = await _ssdp.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), _corte.Token);
-            }
-            catch (OperationCanceledException) { break; }
-            catch (ObjectDisposedException) { break; }
-            catch (SocketException) { continue; }
-
-            string? respuesta = ResponderBusqueda(Encoding.ASCII.GetString(buffer, 0, r.ReceivedBytes));
-            if (respuesta is null) continue;
-            try { await _ssdp.SendToAsync(Encoding.ASCII.GetBytes(respuesta), SocketFlags.None, r.RemoteEndPoint); }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { break; }
-        }
     }
 
     /// <summary>La respuesta a un M-SEARCH de algo que este router tiene, o null.</summary>

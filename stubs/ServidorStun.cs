@@ -31,37 +31,16 @@ public sealed class ServidorStun : IDisposable
     /// <summary>Empieza a contestar en segundo plano y devuelve donde escucha.</summary>
     public IPEndPoint Iniciar()
     {
-        _bucle ??= Task.Run(Atender);
+        _bucle ??= Task.Run(() => Escucha.AtenderUdp(_socket, Responder, _corte.Token));
         return Direccion;
-    }
-
-    private async Task Atender()
-    {
-        var buffer = new byte[1500];
-        while (!_corte.IsCancellationRequested)
-        {
-            SocketReceiveFromResult r;
-            try
-            {
-                r = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), _corte.Token);
-            }
-            catch (OperationCanceledException) { break; }
-            catch (ObjectDisposedException) { break; }
-            catch (SocketException) { continue; }
-
-            var respuesta = Responder(buffer.AsSpan(0, r.ReceivedBytes), (IPEndPoint)r.RemoteEndPoint);
-            if (respuesta is null) continue;
-            try { await _socket.SendToAsync(respuesta, SocketFlags.None, r.RemoteEndPoint); }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { break; }
-        }
     }
 
     /// <summary>
     /// La respuesta a un Binding Request (tipo 0x0001, con la galleta), o null si no lo es.
     /// </summary>
-    private static byte[]? Responder(ReadOnlySpan<byte> pedido, IPEndPoint desde)
+    private static byte[]? Responder(byte[] datos, IPEndPoint desde)
     {
+        ReadOnlySpan<byte> pedido = datos;
         if (pedido.Length < 20) return null;
         if (BinaryPrimitives.ReadUInt16BigEndian(pedido) != 0x0001) return null;
         if (BinaryPrimitives.ReadUInt32BigEndian(pedido[4..]) != Galleta) return null;
