@@ -33,8 +33,8 @@ public sealed partial class PantallaPartida
         // The camera is set up before sampling, so the mouse aim is read in this frame's world.
         _render.Preparar(Ui.Ancho, Ui.Alto);
         int yo = sesion.Yo;
-        // With the match frozen by the other side, ESC or B is the way out of the room.
-        bool congelado = sesion.EnPausa && !_enMenu && !Tutorial.Corriendo && sesion.Codigo != null;
+        // With the match frozen by the other side (only a room has one), ESC or B is the way out.
+        bool congelado = sesion.EnPausa && !_enMenu && !Tutorial.Corriendo && sesion is (SesionAnfitrion or SesionInvitado);
         if (congelado && Dispositivos.PidenVolver()) { juego.VolverAlMenu(); return; }
         if (!_enMenu && sim.Fase != FasePartida.Terminada && sesion.Estado != EstadoSesion.Cortada && PidenMenu())
             Abrir(sesion);
