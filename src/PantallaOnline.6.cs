@@ -610,7 +610,7 @@ public sealed partial class PantallaOnline
                     // colour.
                     int cartaColor = porEquipos ? sesion.Sim.ColoresEquipo[i % 2] : cartaAsp.Color;
 
-                    Ui.Vitrina(new Vector2(carta.X + 36f, carta.Y + cartaAlto * 0.52f), cartaColor, cartaAsp.Skin, cartaAsp.Sombrero, juego.Tiempo);
+                    Ui.Vitrina(new Vector2(carta.X + 36f, carta.Y + cartaAlto * 0.52f), cartaColor, cartaAsp.Skin, cartaAsp.Sombrero, juego.Tiempo, 0.48f, reflejoTope: carta.Y + cartaAlto - 1);
                 }
 
                 Texto.Dibujar(nombre, (int)carta.X + 68, (int)carta.Y + 9, 20, Paleta.Texto);
