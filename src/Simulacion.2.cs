@@ -1572,8 +1572,9 @@ public sealed partial class Simulacion
         Goles[equipo]++;
         PremiarSupervivientes();
         // The match ends when time is up and the score is not tied, or when a team reaches
-        // MetaToques. A MetaToques of 0 or less turns the second condition off.
-        bool termina = (TiempoRestante <= 0 && Goles[0] != Goles[1]) || (MetaToques > 0 && Goles[equipo] >= MetaToques);
+        // MetaToques. Without a MetaToques (0 or less), football is won at GolesParaGanar goals.
+        bool termina = (TiempoRestante <= 0 && Goles[0] != Goles[1]) || (MetaToques > 0 && Goles[equipo] >= MetaToques)
+            || (MetaToques <= 0 && Modo == ModoDeJuego.Futbol && Goles[equipo] >= Ajustes.GolesParaGanar);
         if (!termina)
         {
             Fase = FasePartida.EntreRondas;

@@ -136,14 +136,6 @@ public sealed partial class Simulacion
         EscudoLado = (sbyte)(1 - equipo);
         Pelota.Vel = Vector2.Zero;
         TerminarRondaEquipos(equipo, p);
-        // Sin otra meta, el fútbol es a tres goles (o el que gana cuando se acaba el reloj).
-        if (Fase == FasePartida.EntreRondas && MetaToques <= 0 && Goles[equipo] >= Ajustes.GolesParaGanar)
-        {
-            Fase = FasePartida.Terminada;
-            Reloj = 0f;
-            Ganador = equipo;
-            Eventos.Add(new Evento(TipoEvento.Fin, p, Ganador, 0f));
-        }
         return true;
     }
 }
