@@ -1287,6 +1287,7 @@ namespace Stab
             int ganador = PrimerAsientoPresente(null);
             if (ganador < 0) return;
             Console.WriteLine($"[srv] se quedo sin rival: gana el asiento {ganador} por abandono");
+            if (EnPausa) Pausar(false); //the one who paused may be the one who left
             Sim.TerminarPorAbandono(ganador);
         }
 
