@@ -68,7 +68,7 @@ public sealed class PantallaLlave
         if (!Cerradura.Abierta)
         {
             // no hay a dónde volver, solo se elige entre escribirla o salir
-            if (Ui.Boton(new Rectangle(Ui.Ancho - 150, 20, 130, 40), "SALIR", true, 16))
+            if (Ui.Boton(new Rectangle(Ui.Ancho - 150, 20, 130, 40), "SALIR", true, 16, false))
             { juego.Salir = true; return; }
         }
         else if (Ui.BotonVolverEsquina())
@@ -134,7 +134,7 @@ public sealed class PantallaLlave
         var caja2 = new Rectangle(Ui.Ancho / 2f - 330, 330, 660, 62);
         Raylib.DrawRectangleLinesEx(caja2, 1, Paleta.ConAlfa(Paleta.Pared, 0.8f));
         Texto.Dibujar("¿YA CANJEASTE TU LLAVE EN UNA CUENTA?", (int)caja2.X + 20, (int)caja2.Y + 22, 15, Paleta.Texto);
-        if (Ui.Boton(new Rectangle(caja2.X + 440, caja2.Y + 11, 200, 40), "ENTRAR", !_ocupado, 17))
+        if (Ui.Boton(new Rectangle(caja2.X + 440, caja2.Y + 11, 200, 40), "ENTRAR", !_ocupado, 17, false))
         { _llave = ""; Pendiente = ""; Ir(Paso.Entrar); }
 
         // sin llave: el canal de Discord, que es donde se piden
@@ -219,7 +219,7 @@ public sealed class PantallaLlave
             (puede && _nav.Confirmar() && !TecladoModal.Activo)) && puede)
             Entrar(juego);
 
-        if (Ui.Boton(new Rectangle(box.X + 20, box.Y + 182, 260, 48), "OLVIDE MI CONTRASEÑA", !_ocupado, 14))
+        if (Ui.Boton(new Rectangle(box.X + 20, box.Y + 182, 260, 48), "OLVIDE MI CONTRASEÑA", !_ocupado, 14, false))
             Ir(Paso.Olvide);
         // con llave escrita se vuelve a la pregunta de la cuenta; sin llave, a escribirla
         if (_nav.Volver() && !TecladoModal.Activo) Ir(_llave.Length > 0 ? Paso.Cuenta : Paso.Llave);
