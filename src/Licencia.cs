@@ -93,11 +93,28 @@ public static class Licencia
             { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina, ["k"] = "CLAVE_APP" };
             var resp = await Http.PostAsync(Raiz(Ajustes.UrlLibreta) + "/cuentas.php", new FormUrlEncodedContent(campos));
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            // Only an answer without "error" says yes; anything else keeps the key screen shut, with
-            // the reason in the room directory's words.
-            return doc.RootElement.TryGetProperty("error", out _) ? Libreta.Motivo(doc.RootElement) : "";
+            // Only an answer without "error" says yes; anything else keeps the key screen shut.
+            return Motivo(doc.RootElement) ?? "";
         }
         catch { return "No pude hablar con el servidor. Revisa la conexion."; }
+    }
+
+    /// <summary>
+    /// Lo que dice el servidor cuando no acepta la llave, en claro; null si la acepto.
+    /// The reasons are the room directory's: "llave" with a "motivo", or "canjeada".
+    /// </summary>
+    private static string? Motivo(JsonElement json)
+    {
+        if (!json.TryGetProperty("error", out var error)) return null;
+        string? motivo = json.TryGetProperty("motivo", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
+        return (error.ValueKind == JsonValueKind.String ? error.GetString() : null, motivo) switch
+        {
+            ("canjeada", _) => "Esa llave ya esta canjeada en una cuenta: entra con esa cuenta.",
+            (_, "desconocida") => "Esa llave no existe. Revisa que este bien escrita.",
+            (_, "revocada") => "Esa llave fue dada de baja.",
+            (_, "otra_maquina") => "Esa llave ya se esta usando en otra PC.",
+            _ => "El servidor no acepto la llave.",
+        };
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ public sealed class BackendTests : IDisposable
 
         // The key screen's check: the refusal comes back as a message to show.
         string motivo = await Licencia.Ver("TESTTEST");
-        Assert.Equal("Tu llave no existe", motivo);
+        Assert.Equal("Esa llave no existe. Revisa que este bien escrita.", motivo);
         // The master's validation: refused, with the reason, nothing saved.
         Assert.False(await Licencia.Validar("STAB-XXXX-XXXX", libreta));
         Assert.Equal("Tu llave no existe", Licencia.Problema);
