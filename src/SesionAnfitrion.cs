@@ -1122,7 +1122,7 @@ namespace Stab
             _transporte.EnviarA(datos.Slice(0, w.Largo), destino);
         }
 
-        private static int LeerMarca(ReadOnlySpan<byte> datos)
+        internal static int LeerMarca(ReadOnlySpan<byte> datos)
         {
             var r = new Lector(datos);
             r.Byte();

@@ -26,8 +26,6 @@ namespace Stab
         private readonly byte[] _buffer = new byte[1024];
         private static readonly byte[] Adios = { (byte)Paquete.Adios };
 
-        //whoever answered with Bienvenido: from then on only they are heard
-        private IPEndPoint _host;
         private float _proximoHola;
         private int _turnoHola;
         private float _buscando;
@@ -351,7 +349,7 @@ namespace Stab
             {
                 int bytes = _transporte.Recibir(_buffer, out IPEndPoint remitente);
                 if (bytes < 1) break;
-                if (_host != null && !_host.Equals(remitente))
+                if (_transporte.Destino != null && !_transporte.Destino.Equals(remitente))
                 {
                     //the same room answering by another way: that second seat is let go at once
                     if (_buffer[0] == (byte)Paquete.Bienvenido && remitente != null)
@@ -374,11 +372,11 @@ namespace Stab
         private void Atender(ReadOnlySpan<byte> d, IPEndPoint remitente)
         {
             var tipo = (Paquete)d[0];
-            if (_host == null)
+            if (_transporte.Destino == null)
             {
-                //before the welcome, only the welcome matters
+                //before the welcome, only the welcome matters; from then on only whoever sent it is heard
                 if (tipo != Paquete.Bienvenido || d.Length < 18) return;
-                _host = remitente;
+                _transporte.Destino = remitente;
             }
 
             SinSenal = 0;
@@ -403,10 +401,10 @@ namespace Stab
                     SegundosParaVolver = d.Length >= 4 ? d[3] : 0;
                     break;
                 case Paquete.Ping:
-                    if (d.Length >= 5) MandarMarca(Paquete.Pong, LeerMarca(d));
+                    if (d.Length >= 5) MandarMarca(Paquete.Pong, SesionAnfitrion.LeerMarca(d));
                     break;
                 case Paquete.Pong:
-                    if (d.Length >= 5) _latencia.Anotar(LeerMarca(d));
+                    if (d.Length >= 5) _latencia.Anotar(SesionAnfitrion.LeerMarca(d));
                     break;
                 case Paquete.CambioAsiento:
                     if (d.Length >= 16 && d[1] == 1)
@@ -470,7 +468,7 @@ namespace Stab
             var aspectos = new Aspecto[cupo];
             for (int i = 0; i < cupo; i++) aspectos[i] = i == Yo ? _mio : new Aspecto(i % Paleta.Personajes.Length, i % Paleta.Cuchillos.Length, -1);
             Sim.Reiniciar(aspectos, mapa, modo);
-            Console.WriteLine($"[stab] en la sala {Codigo} desde {_host}: asiento {Yo} de {cupo}");
+            Console.WriteLine($"[stab] en la sala {Codigo} desde {_transporte.Destino}: asiento {Yo} de {cupo}");
         }
 
         private void LeerLobby(ReadOnlySpan<byte> d)
@@ -560,7 +558,6 @@ namespace Stab
             if (nueva) OlvidarLaPartida();
             EnPausa = false; //the host only simulates out of the pause
 
-            Antes();
             Protocolo.LeerEstado(d, Sim);
             //the snapshot has no team colours: a match rebuilt from it keeps the room's
             if (_coloresEq != null && (Sim.ColoresEquipo[0] != _coloresEq[0] || Sim.ColoresEquipo[1] != _coloresEq[1]))
@@ -616,7 +613,7 @@ namespace Stab
         {
             public FasePartida Fase;
             public int Goles0, Goles1;
-            public int[] Vidas, Equipo;
+            public int[] Vidas;
             public bool[] Fuera;
             public float[] Esquive, Bloqueo;
             public EstadoCuchillo[] Cuchillo;
@@ -625,15 +622,9 @@ namespace Stab
 
         private Foto _previo;
 
-        private void Antes()
-        {
-            if (_previo != null) return;
-            _previo = new Foto();
-        }
-
         private void Despues(bool nueva)
         {
-            Foto f = _previo;
+            Foto f = _previo ??= new Foto();
             int n = Sim.Jugadores.Length, nc = Sim.Cuchillos.Length, np = Sim.Props.Length;
             bool comparable = !nueva && f.Vidas != null && f.Vidas.Length == n && f.Cuchillo.Length == nc && f.Rotos.Length == np;
             if (comparable)
@@ -688,7 +679,6 @@ namespace Stab
             if (f.Vidas == null || f.Vidas.Length != n)
             {
                 f.Vidas = new int[n];
-                f.Equipo = new int[n];
                 f.Fuera = new bool[n];
                 f.Esquive = new float[n];
                 f.Bloqueo = new float[n];
@@ -712,8 +702,7 @@ namespace Stab
 
         private void Mandar(ReadOnlySpan<byte> datos)
         {
-            if (_host == null || Estado == EstadoSesion.Cortada) return;
-            _transporte.EnviarA(datos, _host);
+            if (Estado != EstadoSesion.Cortada) _transporte.Enviar(datos);
         }
 
         private void MandarListo()
@@ -732,18 +721,11 @@ namespace Stab
             Mandar(datos.Slice(0, w.Largo));
         }
 
-        private static int LeerMarca(ReadOnlySpan<byte> datos)
-        {
-            var r = new Lector(datos);
-            r.Byte();
-            return r.Entero();
-        }
-
         public void Dispose()
         {
             //que el asiento se libere ya, sin esperar a que la sala se dé cuenta sola
-            if (_host != null && Estado != EstadoSesion.Cortada)
-                for (int i = 0; i < 3; i++) _transporte.EnviarA(Adios, _host);
+            if (Estado != EstadoSesion.Cortada)
+                for (int i = 0; i < 3; i++) _transporte.Enviar(Adios);
             _encuentro?.Terminar();
             _transporte.Dispose();
             _directorio?.Dispose();
