@@ -41,7 +41,6 @@ namespace Stab
         private readonly int[] _tipo = new int[MaxAsientos];
         private readonly Aspecto[] _aspecto = new Aspecto[MaxAsientos];
         private readonly Dificultad[] _dificultad = new Dificultad[MaxAsientos];
-        private readonly string[] _ids = new string[MaxAsientos];
         private bool _hayLobby;
         private readonly int[] _capitan = { -1, -1 };
         private int[] _coloresEq;
@@ -66,11 +65,7 @@ namespace Stab
             _nombre = Aspectos.LimpiarNombre(nombre, "TU"); //as the owner of the room is written down
             _directo = destinoDirecto;
             _esperarCreacion = esperarCreacion;
-            for (int i = 0; i < MaxAsientos; i++)
-            {
-                _tipo[i] = -1;
-                _ids[i] = "";
-            }
+            for (int i = 0; i < MaxAsientos; i++) _tipo[i] = -1;
 
             Nombres = new string[MaxAsientos];
             for (int i = 0; i < Nombres.Length; i++) Nombres[i] = "";
@@ -98,7 +93,6 @@ namespace Stab
         public EstadoSesion Estado { get; private set; } = EstadoSesion.Esperando;
         public string Mensaje { get; private set; } = "";
         public IReadOnlyList<Evento> Eventos => _eventos;
-        public string[] IdsCuenta => _ids;
         public float SinSenal { get; private set; }
         public int Ping => _latencia.Ms;
         public bool EnPausa { get; private set; }
@@ -114,8 +108,6 @@ namespace Stab
         public int Cupo => Estado == EstadoSesion.Jugando ? Sim.Jugadores.Length : _cupoLleno;
         public bool AsientoOcupado(int i) => i >= 0 && i < MaxAsientos && _tipo[i] >= 0;
         public bool AsientoListo(int i) => i >= 0 && i < MaxAsientos && _tipo[i] == 1;
-        public bool ConBots => Array.IndexOf(_tipo, 2) >= 0;
-        public bool AsientoEsMaquina(int i) => AsientoEsBotSala(i);
 
         public Aspecto AspectoDeAsiento(int i)
         {
@@ -487,7 +479,6 @@ namespace Stab
             for (int i = 0; i < MaxAsientos; i++)
             {
                 _tipo[i] = -1;
-                _ids[i] = "";
                 Nombres[i] = "";
             }
 
@@ -498,13 +489,12 @@ namespace Stab
                 var asp = new Aspecto(r.Byte(), r.Byte(), r.Byte() - 1);
                 int extra = r.Byte();
                 string nombre = r.Nombre();
-                string id = r.IdCuenta();
+                r.IdCuenta();
                 if (asiento >= MaxAsientos) continue;
                 _tipo[asiento] = tipo;
                 _aspecto[asiento] = asp;
                 _dificultad[asiento] = Dificultades.DeByte(extra);
                 Nombres[asiento] = nombre;
-                _ids[asiento] = id;
             }
 
             AsientoMaster = r.Byte() - 1;
