@@ -44,9 +44,19 @@ public sealed partial class PantallaOnline
             AvisarSinCuenta();
             return;
         }
-        var busco = nombre;
         // The name lookup and request run in the background. The notice and the marker below come
         // up right away, even if no player by that name is found.
+        SolicitarPorNombre(nombre);
+        // Stored in upper case so later checks against this set don't depend on how the name was
+        // typed.
+        _amigoPedidoEnSala.Add(nombre.ToUpperInvariant());
+        Sonidos.Reproducir("elegir");
+        Avisar(Idioma.T("le mandaste solicitud de amistad a") + " " + nombre);
+    }
+
+    // La búsqueda del nombre y la solicitud, en segundo plano y sin esperarlas.
+    static void SolicitarPorNombre(string busco)
+    {
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
             List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(busco);
@@ -58,11 +68,6 @@ public sealed partial class PantallaOnline
             if (!string.IsNullOrEmpty(id))
                 await AmigosRed.Solicitar(jugador.Id);
         });
-        // Stored in upper case so later checks against this set don't depend on how the name was
-        // typed.
-        _amigoPedidoEnSala.Add(nombre.ToUpperInvariant());
-        Sonidos.Reproducir("elegir");
-        Avisar(Idioma.T("le mandaste solicitud de amistad a") + " " + nombre);
     }
 
     // Abre la solicitud contra el ID que ya viene en la fila

@@ -1295,14 +1295,7 @@ public sealed partial class PantallaOnline
                         // The friend request runs in the background without being awaited. The
                         // name is marked as requested right away, whether or not the lookup
                         // finds anyone.
-                        Task.Run(async () =>
-                        {
-                            List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(nombreM);
-                            AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(nombreM, StringComparison.OrdinalIgnoreCase));
-                            string id = jugador.Id;
-                            if (!string.IsNullOrEmpty(id))
-                                await AmigosRed.Solicitar(jugador.Id);
-                        });
+                        SolicitarPorNombre(nombreM);
                         _amigoPedidoEnSala.Add(nombreM.ToUpperInvariant());
                         Avisar(Idioma.T("le mandaste solicitud de amistad a") + " " + nombreM);
                         break;
