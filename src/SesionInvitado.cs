@@ -29,7 +29,6 @@ namespace Stab
         private float _proximoHola;
         private int _turnoHola;
         private float _buscando;
-        private float _proximoLatido;
         private float _proximoAspecto;
         private float _proximoListo;
         private float _proximoPedido;
@@ -234,15 +233,10 @@ namespace Stab
                 return;
             }
 
+            //the ping, every half second, is also what tells the host this end is still there
             if (_latencia.Toca(dt)) MandarMarca(Paquete.Ping, _latencia.Marca);
 
             //lo que se repite hasta que el host diga que sí
-            _proximoLatido -= dt;
-            if (_proximoLatido <= 0)
-            {
-                _proximoLatido = 0.5f;
-                Mandar(stackalloc byte[] { (byte)Paquete.Latido });
-            }
 
             //the room echoes "ready" in its next roster: only a wish still unheard after a second goes again
             _proximoListo -= dt;
