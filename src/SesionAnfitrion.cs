@@ -1317,8 +1317,7 @@ namespace Stab
             if (!_dedicado || _invitados.Count == 0) return;
 
             //Tell the room how many agree to a rematch, whenever it changes and once a second.
-            int votos = 0;
-            foreach (Invitado g in _invitados) if (g.QuiereRevancha) votos++;
+            int votos = QuierenRevancha;
             _relojAvisoRevanchas += 1f / 60f;
             if (votos != _avisoVotos || _invitados.Count != _avisoCuantos || _relojAvisoRevanchas >= 1f)
             {
