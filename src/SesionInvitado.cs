@@ -40,7 +40,6 @@ namespace Stab
         private readonly int[] _tipo = new int[MaxAsientos];
         private readonly Aspecto[] _aspecto = new Aspecto[MaxAsientos];
         private readonly Dificultad[] _dificultad = new Dificultad[MaxAsientos];
-        private bool _hayLobby;
         private readonly int[] _capitan = { -1, -1 };
         private int[] _coloresEq;
 
@@ -142,7 +141,7 @@ namespace Stab
         public int AsientoMaster { get; private set; } = -1;
         public bool SoyMaster => AsientoMaster >= 0 && AsientoMaster == Yo;
         public bool SoyCapitan(int eq) => eq is 0 or 1 && _capitan[eq] >= 0 && _capitan[eq] == Yo;
-        public Aspecto MiAspecto => _hayLobby && Yo < MaxAsientos && _tipo[Yo] >= 0 ? _aspecto[Yo] : _mio;
+        public Aspecto MiAspecto => AsientoOcupado(Yo) ? _aspecto[Yo] : _mio;
         public (string Nombre, Aspecto Asp, int Pj)? OfertaAsiento { get; private set; }
         public Dificultad DificultadDeBot(int i) => AsientoEsBotSala(i) ? _dificultad[i] : Dificultad.Normal;
         public bool AsientoEsBotSala(int i) => i >= 0 && i < MaxAsientos && _tipo[i] == 2;
@@ -237,11 +236,9 @@ namespace Stab
             if (_latencia.Toca(dt)) MandarMarca(Paquete.Ping, _latencia.Marca);
 
             //lo que se repite hasta que el host diga que sí
-
             //the room echoes "ready" in its next roster: only a wish still unheard after a second goes again
             _proximoListo -= dt;
-            if (Estado == EstadoSesion.EnSala && _proximoListo <= 0 && _hayLobby && Yo < MaxAsientos && _tipo[Yo] >= 0
-                && (_tipo[Yo] == 1) != _quieroListo)
+            if (Estado == EstadoSesion.EnSala && _proximoListo <= 0 && AsientoOcupado(Yo) && AsientoListo(Yo) != _quieroListo)
                 MandarListo();
 
             if (OfertaAsiento != null)
@@ -497,7 +494,6 @@ namespace Stab
             _capitan[0] = r.Byte() - 1;
             _capitan[1] = r.Byte() - 1;
             int mapa = r.Byte();
-            _hayLobby = true;
 
             if (Sim.Jugadores.Length != cupo)
             {
