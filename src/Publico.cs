@@ -159,17 +159,8 @@ public static class Publico
     };
 
     /// <summary>Dibuja lo que se le pasa con el encuadre de la grada: el mundo entero en la vista, sin zoom ni temblor.</summary>
-    public static void ConLaCamara(Rectangle vista, Action dibujar)
-    {
-        var camara = new Camera2D
-        {
-            Offset = new Vector2(vista.X, vista.Y),
-            Target = Vector2.Zero,
-            Rotation = 0f,
-            Zoom = vista.Width / 1600f,
-        };
-        Lienzo.ConCamara(camara, dibujar);
-    }
+    public static void ConLaCamara(Rectangle vista, Action dibujar) =>
+        Lienzo.ConLupa(new Vector2(vista.X, vista.Y), vista.Width / 1600f, dibujar);
 
     public static void Dibujar(float tiempo)
     {
