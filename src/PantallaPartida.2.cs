@@ -113,7 +113,7 @@ public sealed partial class PantallaPartida
             _anotoFinal = true;
             // Bots driving, the tutorial and the captures leave the history alone.
             bool jugue = !juego.GuardadoBloqueado && _pilotos == null && !Tutorial.Corriendo;
-            Historial.Anotar(jugue, LosQueGanaron(sim).Contains(yo), (int)sim.Modo,
+            Historial.Anotar(jugue, LosQueGanaron(sim, sim.Ganador).Contains(yo), (int)sim.Modo,
                 EsJugador(sim, yo) ? sim.Jugadores[yo].ComboMax : 0);
         }
 
@@ -232,9 +232,7 @@ public sealed partial class PantallaPartida
         bool final = sim.Fase == FasePartida.Terminada;
         if (final) _ganadorFestejo = sim.Ganador;
         // Los que ganaron: un asiento, o todo un equipo.
-        var ganaron = final ? LosQueGanaron(sim)
-            : sim.PorEquipos ? MiembrosDe(sim, _ganadorFestejo)
-            : EsJugador(sim, _ganadorFestejo) ? new List<int> { _ganadorFestejo } : new List<int>();
+        var ganaron = LosQueGanaron(sim, _ganadorFestejo);
         foreach (int i in ganaron) Publico.Festejan(i);
         Diario($"RONDA {sim.Ronda} {(final ? "FINAL" : "cerrada")}: gana {_ganadorFestejo}");
 

@@ -45,19 +45,19 @@ public sealed partial class PantallaPartida
     }
 
     /// <summary>Quienes ganaron, tenga la forma que tenga el ganador: un asiento o un equipo.</summary>
-    private static List<int> LosQueGanaron(Simulacion sim)
+    private static List<int> LosQueGanaron(Simulacion sim, int ganador)
     {
         var lista = new List<int>(6);
         // A negative winner means the round had none, and the list comes back empty.
-        if (sim.Ganador < 0) return lista;
+        if (ganador < 0) return lista;
         if (sim.PorEquipos)
         {
             for (int i = 0; i < sim.Jugadores.Length; i++)
-                if (sim.Jugadores[i].Equipo == sim.Ganador) lista.Add(i);
+                if (sim.Jugadores[i].Equipo == ganador) lista.Add(i);
         }
-        else if (EsJugador(sim, sim.Ganador))
+        else if (EsJugador(sim, ganador))
         {
-            lista.Add(sim.Ganador);
+            lista.Add(ganador);
         }
         return lista;
     }
