@@ -142,10 +142,7 @@ public sealed partial class PantallaSeleccionDuo
     /// </summary>
     private void Panel(Juego juego, int quien, float centroX)
     {
-        var mando = _mandos[quien];
-        var nav = _navegadores[quien];
         bool listo = _listo[quien];
-        bool conTeclado = mando is MandoTeclado;
         int color = quien == 0 ? juego.Color : juego.Color2;
         int skin = quien == 0 ? juego.Skin : juego.Skin2;
         int sombrero = quien == 0 ? juego.Sombrero : juego.Sombrero2;
@@ -156,11 +153,10 @@ public sealed partial class PantallaSeleccionDuo
         Ui.Vitrina(new Vector2(centroX, Ui.Alto * 0.27f), color, skin, sombrero, juego.Tiempo, zoom);
 
         float yChip = Ui.Alto * 0.43f;
-        ChipDeMando(centroX, yChip, mando, quien, listo);
+        ChipDeMando(centroX, yChip, _mandos[quien], quien, listo);
         // ChipDeMando may have swapped the devices; the rest of the panel uses the new ones.
-        mando = _mandos[quien];
-        nav = _navegadores[quien];
-        conTeclado = mando is MandoTeclado;
+        var nav = _navegadores[quien];
+        bool conTeclado = _mandos[quien] is MandoTeclado;
 
         float ancho = MathF.Min(460f, Ui.Ancho * 0.44f);
         var caja = new Rectangle(centroX - ancho / 2f, yChip + 40f, ancho, 0);
