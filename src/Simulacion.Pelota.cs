@@ -35,8 +35,9 @@ public sealed partial class Simulacion
         int pedazos = Math.Max(1, (int)MathF.Ceiling(mover.Length() / 20f));
         for (int p = 0; p < pedazos; p++)
         {
-            Vector2 quiere = Pelota.Pos + Pelota.Vel * (dt / pedazos);
-            Vector2 queda = Colisiones.MoverCirculo(Mapa, Pelota.Pos, Pelota.Vel * (dt / pedazos), Ajustes.RadioPelota);
+            Vector2 paso = Pelota.Vel * (dt / pedazos);
+            Vector2 quiere = Pelota.Pos + paso;
+            Vector2 queda = Colisiones.MoverCirculo(Mapa, Pelota.Pos, paso, Ajustes.RadioPelota);
             Pelota.Pos = queda;
             // Whatever the wall took back is the direction it pushed from.
             Vector2 empuje = queda - quiere;
