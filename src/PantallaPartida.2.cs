@@ -125,7 +125,7 @@ public sealed partial class PantallaPartida
         // With bots driving, the local seats have seen enough once the clip has played through.
         if (_pilotos != null && _entreacto == Entreacto.Repeticion && _repe.Vueltas > 0)
         {
-            for (int i = 0; i < _vioSuficiente.Length; i++) _vioSuficiente[i] = true;
+            Array.Fill(_vioSuficiente, true);
             AvisarListoUnaVez(sesion);
         }
         CorrerEntreacto(sesion, dt);
