@@ -11,18 +11,12 @@ public sealed class OnlineTests(RedLocal red)
 {
     private const float Dt = 1f / 60f;
 
-    /// Runs the sessions a step until the condition holds; false after that many real seconds.
-    private static bool Hasta(Func<bool> listo, float segundos, params SesionInvitado[] sesiones)
+    /// A step (1/60 s) of each session, paced like the master server's own thread.
+    private static Action Pasos(params SesionInvitado[] sesiones) => () =>
     {
-        var reloj = System.Diagnostics.Stopwatch.StartNew();
-        while (reloj.Elapsed.TotalSeconds < segundos)
-        {
-            if (listo()) return true;
-            foreach (var s in sesiones) s.Avanzar(Dt, default, default);
-            Thread.Sleep(15);
-        }
-        return listo();
-    }
+        foreach (var s in sesiones) s.Avanzar(Dt, default, default);
+        Thread.Sleep(14);
+    };
 
     [Fact]
     public async Task LaColaLlenaDaLaSalaQueAbreElMaestroYLosDeLaColaEntran()
@@ -47,8 +41,8 @@ public sealed class OnlineTests(RedLocal red)
         foreach (var id in ids) await libreta.Desencolar(id);
         using var ana = new SesionInvitado(primero.Sala, new Aspecto(1, 0, -1), "Ana", null, url, true);
         using var bob = new SesionInvitado(lleno.Sala, new Aspecto(3, 2, 0), "Bob", null, url, true);
-        Assert.True(Hasta(() => ana.Estado == EstadoSesion.EnSala && bob.Estado == EstadoSesion.EnSala
-            && ana.AsientoOcupado(bob.Yo) && bob.AsientoOcupado(ana.Yo), 40f, ana, bob));
+        Assert.True(RedTests.Hasta(() => ana.Estado == EstadoSesion.EnSala && bob.Estado == EstadoSesion.EnSala
+            && ana.AsientoOcupado(bob.Yo) && bob.AsientoOcupado(ana.Yo), 40f, Pasos(ana, bob)));
         Assert.Equal((lleno.Sala, ModoDeJuego.Rondas, cupo), (ana.Codigo, ana.Sim.Modo, ana.Cupo));
     }
 
@@ -58,7 +52,7 @@ public sealed class OnlineTests(RedLocal red)
         // The room code screen and a chat invitation join without waiting for the room to be made.
         using var inv = new SesionInvitado("ZZZZZ", new Aspecto(2, 1, 0), "Ana", null, red.Libreta, false);
         // The waiting room shows the session's message while it has no room.
-        Assert.True(Hasta(() => inv.Mensaje == "Ese codigo no existe o ya se cerro", 10f, inv));
+        Assert.True(RedTests.Hasta(() => inv.Mensaje == "Ese codigo no existe o ya se cerro", 10f, Pasos(inv)));
         Assert.True(string.IsNullOrEmpty(inv.Codigo));
     }
 }

@@ -19,7 +19,7 @@ public sealed class RedTests(RedLocal red)
     }
 
     /// Runs every session a step (1/60 s) until the condition holds; false after that many real seconds.
-    private static bool Hasta(Func<bool> listo, float segundos, Action paso)
+    internal static bool Hasta(Func<bool> listo, float segundos, Action paso)
     {
         var reloj = System.Diagnostics.Stopwatch.StartNew();
         while (reloj.Elapsed.TotalSeconds < segundos)
