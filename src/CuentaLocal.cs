@@ -275,7 +275,7 @@ public static class CuentaLocal
 
     /// <summary>Manda un pedido al servidor y devuelve la respuesta, o null si
     /// no pudo llegar; el motivo queda para mostrar en la pantalla.</summary>
-    private static async Task<JsonElement?> Pedir(Dictionary<string, string> campos)
+    internal static async Task<JsonElement?> Pedir(Dictionary<string, string> campos)
     {
         campos["k"] = "CLAVE_APP";
         try

@@ -141,7 +141,7 @@ public sealed class Libreta(string baseUrl)
     /// <summary>
     /// La libreta dice en claro qué no te dejó jugar.
     /// </summary>
-    internal static string Motivo(JsonElement json) => (json.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
+    private static string Motivo(JsonElement json) => (json.TryGetProperty("motivo", out var t) ? t.GetString() : null) switch
     {
         "desconocida" => "Tu llave no existe",
         "revocada" => "Tu llave fue dada de baja",

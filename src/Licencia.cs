@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -10,8 +9,8 @@ using System.Threading.Tasks;
 namespace Stab;
 
 /// <summary>
-/// La licencia de esta PC: la llave guardada en licencia.json, si el servidor ya la
-/// valido, y el numero de esta maquina. La llave se mira y se valida siempre contra el
+/// La licencia de esta PC: la llave guardada en licencia.json, si el servidor la valido
+/// en esta corrida, y el numero de esta maquina. La llave se mira y se valida siempre contra el
 /// servidor, en la carpeta de la libreta que se este usando.
 /// </summary>
 public static class Licencia
@@ -19,10 +18,9 @@ public static class Licencia
     private sealed class Datos
     {
         public string Llave { get; set; } = "";
-        public bool Validada { get; set; }
     }
 
-    /// <summary>El servidor acepto la llave de esta maquina.</summary>
+    /// <summary>El servidor acepto la llave de esta maquina en esta corrida; no se guarda.</summary>
     public static bool Validada { get; private set; }
     /// <summary>La llave guardada, ya limpia ("STAB-XXXX-XXXX"), o "" si no hay.</summary>
     public static string Llave { get; private set; } = "";
@@ -36,12 +34,6 @@ public static class Licencia
 
     private static string Archivo => Path.Combine(Instalacion.CarpetaDatos, "licencia.json");
 
-    /// <summary>
-    /// One shared client. Eight seconds, like the account requests, so a dead server never holds
-    /// the key screen for long.
-    /// </summary>
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
-
     /// <summary>Lee la licencia guardada y anota la libreta que se usa.</summary>
     public static void Cargar(string? libreta = null)
     {
@@ -51,8 +43,6 @@ public static class Licencia
             if (!File.Exists(Archivo)) return;
             var datos = JsonSerializer.Deserialize<Datos>(File.ReadAllText(Archivo)) ?? new Datos();
             Llave = LimpiarLlave(datos.Llave ?? "");
-            // Without a key there is nothing the flag could stand for.
-            Validada = Llave != "" && datos.Validada;
         }
         catch { /* sin licencia guardada */ }
     }
@@ -73,10 +63,8 @@ public static class Licencia
     /// </summary>
     public static string LimpiarLlave(string llave)
     {
-        string limpio = new(llave.ToUpperInvariant().Where(char.IsAsciiLetterOrDigit).ToArray());
         // Same rule as the paste on the key screen, so cleaning twice gives the same key.
-        if (limpio.StartsWith("STAB", StringComparison.Ordinal)) limpio = limpio[4..];
-        if (limpio.Length > 8) limpio = limpio[..8];
+        string limpio = PantallaLlave.SoloLlave(llave);
         if (limpio.Length == 0) return "";
         return limpio.Length <= 4 ? "STAB-" + limpio : "STAB-" + limpio[..4] + "-" + limpio[4..];
     }
@@ -87,16 +75,10 @@ public static class Licencia
     /// </summary>
     public static async Task<string> Ver(string llave)
     {
-        try
-        {
-            var campos = new Dictionary<string, string>
-            { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina, ["k"] = "CLAVE_APP" };
-            var resp = await Http.PostAsync(Raiz(Ajustes.UrlLibreta) + "/cuentas.php", new FormUrlEncodedContent(campos));
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            // Only an answer without "error" says yes; anything else keeps the key screen shut.
-            return Motivo(doc.RootElement) ?? "";
-        }
-        catch { return "No pude hablar con el servidor. Revisa la conexion."; }
+        var json = await CuentaLocal.Pedir(new Dictionary<string, string>
+        { ["a"] = "ver", ["l"] = LimpiarLlave(llave), ["m"] = Maquina });
+        // Only an answer without "error" says yes; anything else keeps the key screen shut.
+        return json is { } r ? Motivo(r) ?? "" : "No pude hablar con el servidor. Revisa la conexion.";
     }
 
     /// <summary>
@@ -139,7 +121,7 @@ public static class Licencia
         try
         {
             Directory.CreateDirectory(Instalacion.CarpetaDatos);
-            File.WriteAllText(Archivo, JsonSerializer.Serialize(new Datos { Llave = Llave, Validada = Validada },
+            File.WriteAllText(Archivo, JsonSerializer.Serialize(new Datos { Llave = Llave },
                 new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { /* si no se puede guardar, se queda en memoria */ }

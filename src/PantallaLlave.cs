@@ -508,7 +508,7 @@ public sealed class PantallaLlave
 
     /// <summary>Recoge del pegado solo lo que sirve ("STAB-54DS-4NA3" → "54DS4NA3"): letras y
     /// números en mayúsculas, sin el prefijo de marca y sin pasarse de largo.</summary>
-    private static string SoloLlave(string pegado)
+    internal static string SoloLlave(string pegado)
     {
         string limpio = new(pegado.ToUpperInvariant().Where(char.IsAsciiLetterOrDigit).ToArray());
         // The prefix is stripped only after removing dashes and uppercasing, so "stab-54ds-4na3"

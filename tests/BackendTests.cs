@@ -79,6 +79,18 @@ public sealed class BackendTests : IDisposable
     }
 
     [Fact]
+    public void UnaLicenciaEscritaAManoNoAbreLaCerradura()
+    {
+        // Only the server's own answer in this run opens the lock; a file saying so does not.
+        Directory.CreateDirectory(Instalacion.CarpetaDatos);
+        File.WriteAllText(Path.Combine(Instalacion.CarpetaDatos, "licencia.json"),
+            """{ "Llave": "STAB-ABCD-EFGH", "Validada": true }""");
+        Licencia.Cargar();
+        CuentaLocal.Cargar();
+        Assert.False(Cerradura.Abierta);
+    }
+
+    [Fact]
     public void LimpiarLlaveDaLaFormaEscrita()
     {
         Assert.Equal("", Licencia.LimpiarLlave(""));
