@@ -170,7 +170,7 @@ public static class Instalacion
         File.WriteAllText(archivo,
             "[Desktop Entry]\n" +
             "Type=Application\n" +
-            "Name=STAB YOUR FRIENDS\n" +
+            $"Name={Ajustes.Titulo}\n" +
             $"Exec=\"{Ejecutable}\"\n" +
             $"Path={Carpeta}\n" +
             (File.Exists(icono) ? $"Icon={icono}\n" : "") +

@@ -99,14 +99,14 @@ public static class Publico
             && vista.X == _vistaArmada.X && vista.Y == _vistaArmada.Y) return;
         _asientosArmados = _asientos;
         _vistaArmada = vista;
-        Armar(vista, ancho, alto);
+        Armar(vista, alto);
     }
 
     /// <summary>
     /// Reparte los hinchas en los márgenes alrededor de la arena, en unidades del mundo: arriba,
     /// abajo y a los costados, lo que entre.
     /// </summary>
-    private static void Armar(Rectangle vista, int ancho, int alto)
+    private static void Armar(Rectangle vista, int alto)
     {
         var lista = new List<Hincha>();
         float escala = MathF.Max(0.01f, vista.Width / 1600f);
