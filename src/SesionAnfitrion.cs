@@ -565,7 +565,7 @@ namespace Stab
                             Invitado p = DesdeRemitente(remitente);
                             if (p != null) p.SinNoticias = 0;
                             if (bytes >= 5 && remitente != null)
-                                MandarMarcaA(Paquete.Pong, LeerMarca(_buffer.AsSpan(0, bytes)), remitente);
+                                MandarMarcaA(_transporte, Paquete.Pong, LeerMarca(_buffer.AsSpan(0, bytes)), remitente);
                             break;
 
                         case Paquete.Pong:
@@ -1113,13 +1113,13 @@ namespace Stab
             Difundir(datos.Slice(0, w.Largo));
         }
 
-        private void MandarMarcaA(Paquete tipo, int marca, System.Net.IPEndPoint destino)
+        internal static void MandarMarcaA(TransporteUdp transporte, Paquete tipo, int marca, System.Net.IPEndPoint destino)
         {
             Span<byte> datos = stackalloc byte[5];
             var w = new Escritor(datos);
             w.Byte((byte)tipo);
             w.Entero(marca);
-            _transporte.EnviarA(datos.Slice(0, w.Largo), destino);
+            transporte.EnviarA(datos.Slice(0, w.Largo), destino);
         }
 
         internal static int LeerMarca(ReadOnlySpan<byte> datos)

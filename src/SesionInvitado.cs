@@ -694,11 +694,7 @@ namespace Stab
 
         private void MandarMarca(Paquete tipo, int marca)
         {
-            Span<byte> datos = stackalloc byte[5];
-            var w = new Escritor(datos);
-            w.Byte((byte)tipo);
-            w.Entero(marca);
-            Mandar(datos.Slice(0, w.Largo));
+            if (Estado != EstadoSesion.Cortada) SesionAnfitrion.MandarMarcaA(_transporte, tipo, marca, _transporte.Destino);
         }
 
         public void Dispose()
