@@ -21,8 +21,9 @@ public sealed class PantallaReconectar
         _reloj += dt;
         int quedan = SalaPendiente.Quedan();
 
-        // Se venció el tiempo: ya no hay nada que esperar, nos vamos al menú.
-        if (quedan <= 0)
+        // Se venció el tiempo: ya no hay nada que esperar, nos vamos al menú. Not while the screen is
+        // being left: a choice already made forgot the room (0 s left) and goes on under the transition.
+        if (quedan <= 0 && !Transicion.Activa)
         {
             // Forget the pending room before leaving, so the menu does not bring this screen back
             // for a room whose wait already ran out.
