@@ -22,6 +22,8 @@ public sealed partial class ServidorWeb
         public bool Publica = true;
         public int Cupo = 2;
         public int Jugadores = 1;
+        /// <summary>Cuando se anoto o renovo por ultima vez (abrir, o mirar de su anfitrion).</summary>
+        public long Renovada;
         /// <summary>Los invitados que llegaron por entrar y el anfitrion aun no miro.</summary>
         public readonly Queue<IPEndPoint> Invitados = new();
     }
@@ -56,9 +58,15 @@ public sealed partial class ServidorWeb
     /// <summary>Cuanto sigue uno en la cola sin volver a preguntar (el cliente pregunta cada segundo).</summary>
     private const int VidaEnCola = 5;
 
+    /// <summary>Cuanto sigue anotada una sala que nadie renueva: unas cuantas vueltas de las de 8 s del maestro.</summary>
+    private const int VidaSala = 30;
+
     private object AtenderLibreta(Libreta l, Dictionary<string, string> c)
     {
         string codigo = Campo(c, "c").ToUpperInvariant();
+        // Las salas que dejaron de renovarse ya no estan.
+        foreach (var vieja in l.Salas.Values.Where(s => Ahora - s.Renovada > VidaSala).Select(s => s.Codigo).ToList())
+            l.Salas.Remove(vieja);
         switch (Campo(c, "a"))
         {
             case "abrir":
@@ -68,6 +76,7 @@ public sealed partial class ServidorWeb
                 if (!l.Salas.TryGetValue(codigo, out var s))
                     l.Salas[codigo] = s = new Sala { Codigo = codigo };
                 s.Anfitrion = anfitrion;
+                s.Renovada = Ahora;
                 // La forma corta solo renueva la direccion; la larga trae la ficha.
                 if (c.ContainsKey("n")) s.Nombre = Campo(c, "n");
                 s.Modo = Entero(c, "modo", s.Modo);
@@ -137,6 +146,8 @@ public sealed partial class ServidorWeb
             case "mirar":
             {
                 if (!l.Salas.TryGetValue(codigo, out var s)) return Error("sala");
+                // Un anfitrion que pregunta por sus invitados sigue ahi, aunque no republique.
+                s.Renovada = Ahora;
                 if (s.Invitados.Count == 0) return new { ok = 1 };
                 var i = s.Invitados.Dequeue();
                 return new { invitado = new { ip = i.Address.ToString(), p = i.Port } };
