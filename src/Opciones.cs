@@ -362,7 +362,7 @@ public sealed record Opciones
                     // STUN, router y red local en esa máquina, en sus puertos de siempre.
                     if (i + 1 < a.Length && IPAddress.TryParse(a[++i], out var aqui))
                     {
-                        Stun.Servidores = [(aqui.ToString(), 3478)];
+                        Stun.Servidores = [(aqui.ToString(), 3478), (aqui.ToString(), 3479)];
                         Enrutador.Busqueda = new IPEndPoint(aqui, 1900);
                         DirectorioLan.Difusion = aqui;
                     }

@@ -18,7 +18,7 @@ public static class Stun
     private const uint Galleta = 0x2112A442;
 
     /// Servidores STUN públicos. Se prueban en orden hasta que uno conteste.
-    /// `--red-local IP` los cambia por el de esa máquina.
+    /// `--red-local IP` los cambia por los dos de esa máquina (3478 y 3479).
     public static (string Host, int Puerto)[] Servidores =
     {
         // Dos de Google, uno de Cloudflare y uno de Nextcloud, por si alguna red filtra a

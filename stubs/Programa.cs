@@ -1,5 +1,5 @@
 // Starts the three stand-ins for the outside servers on 127.0.0.1: the maker's web server
-// (sala.php, cuentas.php, version.php), a STUN server on 3478 and a UPnP router on 1900, the ports
+// (sala.php, cuentas.php, version.php), STUN servers on 3478 and 3479 and a UPnP router on 1900, the ports
 // the game's --red-local looks for. Until Ctrl+C.
 //
 //   dotnet run --project stubs -- [--web 8080]
@@ -33,9 +33,10 @@ public static class Programa
         using var servidorWeb = new ServidorWeb(web, version, minima, notas, descarga, discord);
         Sembrar(servidorWeb);
         using var servidorStun = new ServidorStun(3478);
+        using var servidorStun2 = new ServidorStun(3479);
         using var enrutador = new ServidorEnrutador(1900);
         Console.WriteLine($"[servidores] web    : {servidorWeb.Iniciar()}  (cuentas.php y version.php al lado)");
-        Console.WriteLine($"[servidores] stun   : {servidorStun.Iniciar()}");
+        Console.WriteLine($"[servidores] stun   : {servidorStun.Iniciar()} y {servidorStun2.Iniciar()}");
         Console.WriteLine($"[servidores] router : {enrutador.Iniciar()}  (descripcion {enrutador.Descripcion})");
         Console.WriteLine($"[servidores] el juego: --libreta {servidorWeb.UrlLibreta} --red-local 127.0.0.1");
 
