@@ -81,12 +81,12 @@ public static class Instalacion
         }
     }
 
-    /// <summary>Arranca la copia instalada, en su carpeta.</summary>
-    public static void AbrirInstalado()
+    /// <summary>Arranca la copia instalada, en su carpeta, con las opciones que se le pasan.</summary>
+    public static void AbrirInstalado(params IEnumerable<string> opciones)
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = Ejecutable, WorkingDirectory = Carpeta, UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(Ejecutable, opciones) { WorkingDirectory = Carpeta, UseShellExecute = false });
         }
         catch (Exception e) { Console.WriteLine("No pude abrir el juego instalado: " + e.Message); }
     }

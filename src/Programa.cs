@@ -38,7 +38,9 @@ public static class Programa
             Console.WriteLine(problema == null
                 ? "STAB instalado en " + Instalacion.Carpeta
                 : "No pude instalar: " + problema);
-            if (problema == null && opciones.InstalarYAbrir) Instalacion.AbrirInstalado();
+            // The installed copy gets this run's other options, without the install ones.
+            if (problema == null && opciones.InstalarYAbrir)
+                Instalacion.AbrirInstalado(argumentos.Where(x => x is not ("--instalar" or "--instalar-y-abrir" or "--desinstalar")));
             // The exit code is nonzero only when installing failed, so scripts can tell the cases
             // apart.
             return problema == null ? 0 : 1;
