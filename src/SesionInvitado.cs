@@ -644,7 +644,8 @@ namespace Stab
                     if (Sim.Props[p].Roto && !f.Rotos[p])
                         _eventos.Add(new Evento(TipoEvento.PropRoto, Sim.Props[p].Pos, (byte)Sim.Props[p].Familia, 0f));
 
-                if (Sim.Goles[0] > f.Goles0 || Sim.Goles[1] > f.Goles1)
+                // Goles cuenta goles solo en el futbol; en el Clasico de a dos y por equipos son rondas ganadas.
+                if (Sim.HayPelota && (Sim.Goles[0] > f.Goles0 || Sim.Goles[1] > f.Goles1))
                     _eventos.Add(new Evento(TipoEvento.Gol, Sim.Pelota.Pos, Sim.Goles[0] > f.Goles0 ? 0 : 1, 0f));
                 if (Sim.Fase != f.Fase)
                 {

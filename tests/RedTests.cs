@@ -18,6 +18,12 @@ public sealed class RedTests(RedLocal red)
         return ((IPEndPoint)s.Client.LocalEndPoint!).Port;
     }
 
+    /// A host of a two-player Classic room with the code TEST2, and a guest that goes straight to it.
+    private static SesionAnfitrion Anfitrion(int puerto) => new(new Aspecto(1, 1, -1), "Hosty", "TEST2",
+        "http://127.0.0.1:1/sala.php", 0, ModoDeJuego.Clasico, null, true, true, 0, false, puerto, "");
+    private static SesionInvitado Invitado(int puerto, string codigo = "TEST2") =>
+        new(codigo, new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
+
     /// Runs every session a step (1/60 s) until the condition holds; false after that many real seconds.
     internal static bool Hasta(Func<bool> listo, float segundos, Action paso)
     {
@@ -35,9 +41,8 @@ public sealed class RedTests(RedLocal red)
     public void UnInvitadoEntraJuegaYLoQueMandaVuelveEnLaFoto()
     {
         int puerto = PuertoLibre();
-        using var host = new SesionAnfitrion(new Aspecto(1, 1, -1), "Hosty", "TEST2", "http://127.0.0.1:1/sala.php",
-            0, ModoDeJuego.Clasico, null, true, true, 0, false, puerto, "");
-        using var inv = new SesionInvitado("TEST2", new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
+        using var host = Anfitrion(puerto);
+        using var inv = Invitado(puerto);
         var entrada = default(EntradaJugador);
         void Paso() { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, entrada, default); }
 
@@ -71,12 +76,28 @@ public sealed class RedTests(RedLocal red)
     }
 
     [Fact]
+    public void UnaRondaGanadaDelClasicoNoLeLlegaAlInvitadoComoGol()
+    {
+        int puerto = PuertoLibre();
+        using var host = Anfitrion(puerto);
+        using var inv = Invitado(puerto);
+        var eventos = new List<TipoEvento>();
+        void Paso() { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); eventos.AddRange(inv.Eventos.Select(e => e.Tipo)); }
+        Assert.True(Hasta(() => inv.AsientoOcupado(1), 5f, Paso));
+        host.Arrancar();
+        Assert.True(Hasta(() => inv.Estado == EstadoSesion.Jugando, 10f, Paso));
+        // in two-player Classic the host's Goles counts the rounds each one won
+        host.Sim.Goles[0]++;
+        Assert.True(Hasta(() => inv.Sim.Goles[0] == 1, 2f, Paso));
+        Assert.DoesNotContain(TipoEvento.Gol, eventos);
+    }
+
+    [Fact]
     public void UnInvitadoConOtroCodigoNoEntraYSeCansaDeEsperar()
     {
         int puerto = PuertoLibre();
-        using var host = new SesionAnfitrion(new Aspecto(1, 1, -1), "Hosty", "TEST2", "http://127.0.0.1:1/sala.php",
-            0, ModoDeJuego.Clasico, null, true, true, 0, false, puerto, "");
-        using var inv = new SesionInvitado("ZZZZZ", new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
+        using var host = Anfitrion(puerto);
+        using var inv = Invitado(puerto, "ZZZZZ");
         Assert.True(Hasta(() => inv.Estado == EstadoSesion.Cortada, 5f, () => { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); }));
         Assert.Equal("No encontre esa sala", inv.Mensaje);
         Assert.Null(inv.Codigo);
