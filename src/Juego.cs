@@ -626,6 +626,7 @@ namespace Stab
         public void IrAPartidaDesdeLobby()
         {
             if (Sesion == null) { VolverAlMenu(); return; }
+            PerfilLocal.AnotarRecientes(Sesion);
             MontarEscenaDePartida();
             Actual = Vista.Partida;
             Aviso = "";

@@ -118,6 +118,20 @@ public static class PerfilLocal
     public static List<Reciente> Recientes => _datos.Recientes;
 
     /// <summary>
+    /// Anota a los otros que se sentaron en la partida en red que empieza, con su cuenta (ni los
+    /// bots ni quien no tiene cuenta): primero los nuevos, sin repetir a nadie.
+    /// </summary>
+    public static void AnotarRecientes(ISesion sesion)
+    {
+        var ids = sesion.IdsCuenta;
+        var nuevos = Enumerable.Range(0, ids.Length).Where(i => i != sesion.Yo && ids[i].Length > 0)
+            .Select(i => new Reciente(ids[i], sesion.Nombres[i])).ToList();
+        if (nuevos.Count == 0) return;
+        _datos.Recientes = nuevos.Concat(_datos.Recientes).DistinctBy(r => r.Id.Length > 0 ? r.Id : r.Nombre).ToList();
+        Guardar();
+    }
+
+    /// <summary>
     /// Pone al dia los nombres de los recientes con los que trae el servidor, por cuenta.
     /// Llega desde otro hilo: la lista se cambia entera, nunca por dentro.
     /// </summary>

@@ -763,8 +763,7 @@ namespace Stab
             var deElla = new Aspecto(r.Byte(), r.Byte(), r.Byte() - 1);
             if (r.Codigo() != Codigo) return; //a message from another room that moved our way
             string nombre = Aspectos.LimpiarNombre(r.Nombre(), "Rival");
-            if (r.HayEspacio(16))
-                r.IdCuenta();
+            string idCuenta = r.HayEspacio(16) ? r.IdCuenta() : "";
 
             //Its own seat if it still has it, otherwise the first that is neither taken nor kept for someone else.
             //A rival that walked out and comes back finds its seat waiting for it (typed name: the join key).
@@ -795,7 +794,7 @@ namespace Stab
                 return;
             }
 
-            var g = new Invitado(remitente, libre) { Aspecto = deElla, Nombre = nombre, Llegada = orden };
+            var g = new Invitado(remitente, libre) { Aspecto = deElla, Nombre = nombre, IdCuenta = idCuenta, Llegada = orden };
             //the first one with the owner's name stands for the room's owner
             if (!_dueñoTomado && _dueño.Length > 0 && nombre.Equals(_dueño, StringComparison.OrdinalIgnoreCase))
             {

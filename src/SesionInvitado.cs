@@ -67,6 +67,7 @@ namespace Stab
 
             Nombres = new string[MaxAsientos];
             for (int i = 0; i < Nombres.Length; i++) Nombres[i] = "";
+            IdsCuenta = Enumerable.Repeat("", MaxAsientos).ToArray();
             _transporte = new TransporteUdp(0);
             if (_directo != null)
             {
@@ -87,6 +88,8 @@ namespace Stab
         public Simulacion Sim { get; } = new Simulacion();
         public int Yo { get; private set; }
         public string[] Nombres { get; }
+        /// <summary>The account id of each seat, as the roster brings it ("" = a bot or no account).</summary>
+        public string[] IdsCuenta { get; }
         public string Codigo { get; private set; }
         public EstadoSesion Estado { get; private set; } = EstadoSesion.Esperando;
         public string Mensaje { get; private set; } = "";
@@ -471,6 +474,7 @@ namespace Stab
             {
                 _tipo[i] = -1;
                 Nombres[i] = "";
+                IdsCuenta[i] = "";
             }
 
             for (int k = 0; k < n; k++)
@@ -480,12 +484,13 @@ namespace Stab
                 var asp = new Aspecto(r.Byte(), r.Byte(), r.Byte() - 1);
                 int extra = r.Byte();
                 string nombre = r.Nombre();
-                r.IdCuenta();
+                string id = r.IdCuenta();
                 if (asiento >= MaxAsientos) continue;
                 _tipo[asiento] = tipo;
                 _aspecto[asiento] = asp;
                 _dificultad[asiento] = Dificultades.DeByte(extra);
                 Nombres[asiento] = nombre;
+                IdsCuenta[asiento] = id;
             }
 
             AsientoMaster = r.Byte() - 1;

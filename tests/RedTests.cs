@@ -93,6 +93,21 @@ public sealed class RedTests(RedLocal red)
     }
 
     [Fact]
+    public async Task AlEmpezarLaPartidaElInvitadoAnotaAlAnfitrionConCuentaEntreLosRecientes()
+    {
+        Assert.Equal("", await CuentaLocal.Crear($"{Guid.NewGuid():N}@prueba.example", "clave1", "ANA", "TESTTEST"));
+        PerfilLocal.Cargar();
+        int puerto = PuertoLibre();
+        using var host = Anfitrion(puerto);
+        using var inv = Invitado(puerto);
+        Assert.True(Hasta(() => inv.AsientoOcupado(1), 5f, () => { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); }));
+        // what the lobby does as the match starts, twice: the host's seat with its account, once
+        PerfilLocal.AnotarRecientes(inv);
+        PerfilLocal.AnotarRecientes(inv);
+        Assert.Equal(new PerfilLocal.Reciente(CuentaLocal.Id, host.Nombres[0]), Assert.Single(PerfilLocal.Recientes));
+    }
+
+    [Fact]
     public void UnInvitadoConOtroCodigoNoEntraYSeCansaDeEsperar()
     {
         int puerto = PuertoLibre();
