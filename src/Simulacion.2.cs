@@ -1492,7 +1492,7 @@ public sealed partial class Simulacion
         if (reaparece) return;
 
         // En equipos, la ronda termina cuando un equipo se queda sin nadie.
-        if (ModosDeJuego.EsEquiposStab(Modo))
+        if (PorEquipos)
         {
             // In team modes the round ends only when the victim's whole team is out. The other
             // team is 1 - Equipo, which assumes team numbers 0 and 1.

@@ -141,6 +141,28 @@ public sealed class PartidaReglasTests
     }
 
     [Fact]
+    public void EnEquiposTrioLaRondaTerminaCuandoUnEquipoQuedaSinNadie()
+    {
+        var sim = EnJuego(ModoDeJuego.EquiposTrio, 6);
+        // Two of team 1 are already out; the last one, on its last life, takes a team 0 knife.
+        sim.Jugadores[1].Fuera = sim.Jugadores[3].Fuera = true;
+        ref var v = ref sim.Jugadores[5];
+        v.Vidas = 1;
+        sim.Jugadores[0].Cuchillo = -1;
+        sim.Cuchillos[0] = sim.Cuchillos[0] with
+        {
+            Estado = EstadoCuchillo.Volando, Pos = v.Pos - new Vector2(40, 0), Vel = new Vector2(1500, 0), Lanzador = 0,
+        };
+
+        var nada = new EntradaJugador[6];
+        for (int t = 0; t < 10 && sim.Fase == FasePartida.Jugando; t++) sim.Avanzar(nada);
+
+        Assert.Equal(FasePartida.EntreRondas, sim.Fase);
+        Assert.Equal(1, sim.Goles[0]);
+        Assert.Contains(sim.Eventos, e => e.Tipo == TipoEvento.FinRonda && e.Quien == 0);
+    }
+
+    [Fact]
     public void ElPoderAlAzarSoloSaleDeLosQueElModoDeja()
     {
         Poderes.Forzado = null;
