@@ -432,7 +432,8 @@ public sealed class PantallaLlave
         if (TecladoModal.Activo) return;           // el teclado grande del mando es el que manda
         // TAB only moves forward and wraps to the first field.
         if (Raylib.IsKeyPressed(KeyboardKey.Tab)) _foco = (_foco + 1) % campos;
-        int delta = _nav.Vertical();
+        // Con una caja escribiendo, W y S son letras: mueven TAB, las flechas y el mando.
+        int delta = Raylib.IsKeyDown(KeyboardKey.W) || Raylib.IsKeyDown(KeyboardKey.S) ? 0 : _nav.Vertical();
         // The same wrap with any number of fields: with 3 fields, moving up from 0 gives ((0 - 1)
         // % 3 + 3) % 3 = 2.
         if (delta != 0) _foco = ((_foco + delta) % campos + campos) % campos;
