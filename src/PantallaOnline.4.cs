@@ -361,7 +361,8 @@ public sealed partial class PantallaOnline
         {
             _editando = false;
             // Leaving the email with anything but Escape goes straight on to editing the password;
-            // Escape just stops editing.
+            // Escape just stops editing. The password takes the keyboard from the next frame, so
+            // the same Enter is not read twice.
             if (!Raylib_cs.Raylib.IsKeyPressed(Raylib_cs.KeyboardKey.Escape))
             {
                 _fila = 1;
@@ -372,7 +373,7 @@ public sealed partial class PantallaOnline
 
         Texto.Dibujar("CONTRASEÑA", (int)caja.X, (int)y, 12, Paleta.TextoTenue);
         _clave = CampoEditable(new Raylib_cs.Rectangle(caja.X, y + 18, 400, 44), _clave,
-            !_enAccion && _fila == 1, !_verClave, "", out var entroK, out var saleK, 40);
+            !_enAccion && _fila == 1 && !saleC, !_verClave, "", out var entroK, out var saleK, 40);
         if (entroK)
         {
             _fila = 1;
@@ -420,7 +421,7 @@ public sealed partial class PantallaOnline
         {
             Texto.Dibujar("CONFIRMA LA CONTRASEÑA", (int)caja.X, (int)y, 12, Paleta.TextoTenue);
             _clave2 = CampoEditable(new Raylib_cs.Rectangle(caja.X, y + 18, 400, 44), _clave2,
-                !_enAccion && _fila == 2, !_verClave, "otra vez", out var entroR, out var saleR, 40);
+                !_enAccion && _fila == 2 && !saleK, !_verClave, "otra vez", out var entroR, out var saleR, 40);
             if (entroR)
             {
                 _fila = 2;
