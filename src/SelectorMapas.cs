@@ -16,6 +16,8 @@ public sealed class SelectorMapas
 
     private string _busqueda = "";
     private bool _escribiendo;
+    /// <summary>Si escribía al empezar el cuadro: la tecla que abre o cierra la caja no es texto ni "volver".</summary>
+    private bool _escribia;
     private bool _soloFavoritos;
     private readonly List<int> _visibles = new();
 
@@ -52,7 +54,7 @@ public sealed class SelectorMapas
     }
 
     /// <summary>Si se está escribiendo la búsqueda, en la caja o en el teclado modal.</summary>
-    public bool Escribiendo => _escribiendo || TecladoModal.EsDe(IdTeclado);
+    public bool Escribiendo => _escribiendo || _escribia || TecladoModal.EsDe(IdTeclado);
 
     /// <summary>Id del teclado modal de esta búsqueda.</summary>
     private static long IdTeclado => Ui.Id("selector-mapas", 0);
@@ -64,6 +66,7 @@ public sealed class SelectorMapas
     public int? Correr(Rectangle zona, Navegador nav, float tiempo)
     {
         ArmarLista();
+        _escribia = _escribiendo;
         // A click only counts from the second frame after Reiniciar, so the press that opened the
         // overlay cannot also choose a map or a button.
         bool clic = Raylib.IsMouseButtonPressed(MouseButton.Left) && !_recienAbierto;
@@ -140,7 +143,7 @@ public sealed class SelectorMapas
             _escribiendo = false;
         }
 
-        if (_escribiendo)
+        if (_escribiendo && _escribia)
         {
             for (int k = Raylib.GetCharPressed(); k > 0; k = Raylib.GetCharPressed())
             {
