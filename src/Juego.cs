@@ -236,7 +236,8 @@ namespace Stab
 
             Musica.Poner(Actual == Vista.Partida ? PistaBatalla : "menu");
 
-            if (Actual == Vista.Menu && Actualizacion.Obligatoria) Actual = Vista.Actualizar;
+            // La obligatoria vuelve siempre; la sugerida se ofrece una sola vez.
+            if (Actual == Vista.Menu && (Actualizacion.Obligatoria || (Actualizacion.Sugerida && !_ofreciActualizar))) { _ofreciActualizar = true; Actual = Vista.Actualizar; }
             else if (Actual == Vista.Menu && !Automatico && !Cerradura.Abierta) PedirLlave();
 
             // The three checks consume LlaveLista in priority order: a remembered Modo first, then
@@ -337,6 +338,7 @@ namespace Stab
         private float _latidoReloj = 14f;      // para mandar el primer latido casi enseguida
         private int _tickPartida;          // el último tick para el que vino a pintar la partida
         private bool _ofreciVolver;         // se ofrece volver a la sala una sola vez
+        private bool _ofreciActualizar;     // la actualización sugerida, también una sola vez
         private void LatirYMostrarInvitacion(float dt)
         {
             _latidoReloj += dt;
