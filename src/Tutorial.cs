@@ -339,7 +339,8 @@ public static class Tutorial
                     case Acto.Congelar: congelado = true; break;
                     case Acto.Soltar: congelado = false; break;
                     case Acto.Hud: Piezas |= p.Piezas; break;
-                    case Acto.Cambiar: ArmarEscenario(s, p.Escena); break;
+                    // A stage starts unfrozen, or a jump there would pause the countdown for good.
+                    case Acto.Cambiar: congelado = false; ArmarEscenario(s, p.Escena); break;
                     case Acto.CaeCuchillo:
                         // El cuchillo ya en el suelo, bajo el centro.
                         sim.SoltarCuchilloEn(0, sim.Mapa.Centro + new Vector2(0, 125));
@@ -362,8 +363,8 @@ public static class Tutorial
                     case Acto.Combate: congelado = false; Pelear(s, sim); Renglon--; break;
                 }
             }
-            // Only the last Congelar or Soltar that was replayed decides whether the session
-            // starts paused.
+            // Only the last Congelar, Soltar or Cambiar that was replayed decides whether the
+            // session starts paused.
             Congelada = congelado;
             s.Pausar(congelado);
         }
