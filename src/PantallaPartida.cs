@@ -586,12 +586,12 @@ public sealed partial class PantallaPartida
                 || Raylib.IsKeyPressed(KeyboardKey.KpEnter) || Raylib.IsKeyPressed(KeyboardKey.R)
                 || BotonRevancha();
 
+            // El tutorial solo ofrece volver al menú: Enter hace lo que dice su botón.
+            if (Tutorial.Corriendo) { if (accion) juego.VolverAlMenu(); return; }
             // Página 1 del final: la acción sólo cambia la página.
             if (FaltaElPerdedor()) { if (accion) Hud.PasarAlPerdedor(); return; }
             // El mismo botón que cambió la página en esta frame no cuenta en la 2.
             if (RecienCambioDePagina) return;
-            // El tutorial solo ofrece volver al menú: Enter hace lo que dice su botón.
-            if (Tutorial.Corriendo) { if (accion) juego.VolverAlMenu(); return; }
 
             // A match from the local room goes back to that room without waiting for the delay.
             if (click == 2 && juego.DeLaSalaLocal) { juego.VolverALaSalaLocal(); return; }
