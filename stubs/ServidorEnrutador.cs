@@ -31,7 +31,7 @@ public sealed class ServidorEnrutador : IDisposable
     private Task? _bucle;
 
     /// <summary>La IP de afuera que dice tener: una de documentacion.</summary>
-    public IPAddress IpExterna { get; } = IPAddress.Parse("203.0.113.1");
+    private IPAddress IpExterna { get; } = IPAddress.Parse("203.0.113.1");
 
     /// <param name="puertoSsdp">Donde escucha las busquedas (0 = uno libre).</param>
     public ServidorEnrutador(int puertoSsdp = 0)

@@ -47,15 +47,6 @@ public sealed partial class ServidorWeb
     private const int VidaInvitacion = 60;
     private const int VidaCodigo = 15 * 60;
 
-    /// <summary>
-    /// El codigo de cambio de contraseña que se le "mando" a ese correo, o null. No hay correo de
-    /// verdad: el servidor lo escribe en la consola y lo guarda en la cuenta.
-    /// </summary>
-    public string? CodigoMandado(string correo)
-    {
-        lock (_candado) return PorCorreo(correo.Trim().ToLowerInvariant())?.Reseteo?.Codigo;
-    }
-
     private object Cuentas(Dictionary<string, string> c)
     {
         string a = Campo(c, "a");

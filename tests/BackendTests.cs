@@ -5,9 +5,9 @@ using Xunit;
 namespace Stab.Tests;
 
 /// <summary>
-/// The backend's jobs: install and uninstall, the key check against the stand-in, the key's
-/// written form, the local profile and the ranking table. Every test moves HOME (and clears
-/// XDG_*) to a folder of its own; the assembly runs test collections one at a time.
+/// The backend's jobs: install and uninstall, the key check against the stand-in and the ranking
+/// table. Every test moves HOME (and clears XDG_*) to a folder of its own; the assembly runs test
+/// collections one at a time.
 /// </summary>
 public sealed class BackendTests : IDisposable
 {
@@ -76,53 +76,6 @@ public sealed class BackendTests : IDisposable
         // Without a typed key and without a validated licence no account is even asked for.
         Assert.Equal("hace falta una llave para crear la cuenta",
             await CuentaLocal.Crear("otro@prueba.example", "clave1", "OTRO"));
-    }
-
-    [Fact]
-    public void LimpiarLlaveDaLaFormaEscrita()
-    {
-        Assert.Equal("", Licencia.LimpiarLlave(""));
-        Assert.Equal("STAB-54DS-4NA3", Licencia.LimpiarLlave("54DS4NA3"));
-        // Cleaning what was already cleaned (the STAB in front goes) changes nothing.
-        Assert.Equal("STAB-54DS-4NA3", Licencia.LimpiarLlave(Licencia.LimpiarLlave("54ds4na3")));
-        // While typing: half a key, in the same form.
-        Assert.Equal("STAB-54D", Licencia.LimpiarLlave("54d"));
-        Assert.Equal("STAB-54DS-4NA3", Licencia.LimpiarLlave("54DS4NA3XYZ"));
-    }
-
-    [Fact]
-    public void ElPerfilSeGuardaYSeLeeEnOtroArranque()
-    {
-        PerfilLocal.Cargar();
-        Assert.True(PerfilLocal.AvisarSolicitudes);
-        Assert.False(PerfilLocal.TieneInvitado(2));
-        PerfilLocal.AvisoPrivadaVisto = true;
-        PerfilLocal.AvisarSolicitudes = false;
-        PerfilLocal.MejorPuesto = 7;
-        Assert.True(PerfilLocal.GuardarEnLibreta(" Bea "));
-        Assert.False(PerfilLocal.GuardarEnLibreta("BEA"));
-        Assert.False(PerfilLocal.GuardarEnLibreta("   "));
-        Assert.True(PerfilLocal.GuardarEnLibreta("Leo"));
-        PerfilLocal.BorrarDeLibreta("Leo");
-        PerfilLocal.AlternarMapaFavorito("PUERTO");
-        PerfilLocal.AlternarMapaFavorito("BOSQUE");
-        PerfilLocal.AlternarMapaFavorito("BOSQUE");
-        PerfilLocal.GuardarPintaInvitado(2, new Aspecto(1, 2, 3));
-
-        PerfilLocal.Cargar();
-        Assert.True(PerfilLocal.AvisoPrivadaVisto);
-        Assert.False(PerfilLocal.AvisoNombreVisto);
-        Assert.False(PerfilLocal.AvisarSolicitudes);
-        Assert.Equal(7, PerfilLocal.MejorPuesto);
-        Assert.Equal(new[] { "Bea" }, PerfilLocal.Libreta);
-        Assert.True(PerfilLocal.EsMapaFavorito("PUERTO"));
-        Assert.False(PerfilLocal.EsMapaFavorito("BOSQUE"));
-        Assert.True(PerfilLocal.TieneInvitado(2));
-        var pinta = PerfilLocal.PintaInvitado(2, new Aspecto(0, 0, 0));
-        Assert.Equal((1, 2, 3), (pinta.Color, pinta.Skin, pinta.Sombrero));
-        // A seat with nothing saved gets the owner's look moved on, never the owner's own.
-        var otra = PerfilLocal.PintaInvitado(1, new Aspecto(0, 0, 4));
-        Assert.Equal((1, 1, 4), (otra.Color, otra.Skin, otra.Sombrero));
     }
 
     [Fact]

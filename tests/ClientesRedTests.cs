@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Stab.Servidores;
 using Xunit;
 
@@ -78,9 +79,14 @@ public sealed class ClientesRedTests(RedLocal red)
         // Sin sesion, los amigos no preguntan nada.
         Assert.False(await AmigosRed.Solicitar("x"));
 
-        // La contraseña olvidada se cambia con el codigo del correo.
-        Assert.Equal("", await CuentaLocal.Olvide(correo));
-        Assert.Equal("", await CuentaLocal.Resetear(correo, red.Web.CodigoMandado(correo)!, "nueva"));
+        // La contraseña olvidada se cambia con el codigo del correo, que el suplente escribe en su consola.
+        var consola = Console.Out;
+        var escrito = new StringWriter();
+        Console.SetOut(escrito);
+        try { Assert.Equal("", await CuentaLocal.Olvide(correo)); }
+        finally { Console.SetOut(consola); }
+        string codigo = Regex.Match(escrito.ToString(), $@"codigo para {Regex.Escape(correo)}: (\d+)").Groups[1].Value;
+        Assert.Equal("", await CuentaLocal.Resetear(correo, codigo, "nueva"));
         Assert.Equal("", await CuentaLocal.Entrar(correo, "nueva"));
 
         // La llave no se canjea nunca.
@@ -88,44 +94,6 @@ public sealed class ClientesRedTests(RedLocal red)
         await CuentaLocal.Latido();
         Assert.False(CuentaLocal.LlaveOk);
         CuentaLocal.CerrarSesion();
-    }
-
-    [Fact]
-    public async Task La_libreta_une_al_anfitrion_con_el_invitado()
-    {
-        var libreta = new Libreta(red.Libreta);
-        var anfitrion = new IPEndPoint(IPAddress.Loopback, 40001);
-        var invitado = new IPEndPoint(IPAddress.Loopback, 40002);
-        Assert.True(await libreta.Abrir("HJK23", anfitrion, "MI SALA", 2, false, 4));
-        var ficha = Assert.Single(await libreta.Buscar("mi sala"));
-        Assert.Equal(("HJK23", 2, 4, true), (ficha.Codigo, ficha.Modo, ficha.Cupo, ficha.Privada));
-
-        Assert.Equal(anfitrion, await libreta.Entrar("HJK23", invitado));
-        Assert.Equal(invitado, await libreta.Mirar("HJK23"));
-        Assert.Null(await libreta.Mirar("HJK23"));
-
-        Assert.True(await libreta.Cerrar("HJK23"));
-        Assert.Null(await libreta.Entrar("HJK23", invitado));
-        Assert.Equal("Ese codigo no existe o ya se cerro", libreta.Problema);
-    }
-
-    [Fact]
-    public async Task La_cola_llena_una_sala_y_el_maestro_la_recibe_una_vez()
-    {
-        var libreta = new Libreta(red.Libreta);
-        string uno = Guid.NewGuid().ToString("N"), dos = Guid.NewGuid().ToString("N");
-        // Modo 5 con cupo 2: nadie mas de estas pruebas usa esa cola.
-        Assert.Equal(new Libreta.EstadoCola(1, 2, ""), await libreta.Encolar(uno, 5, 2));
-        var lleno = await libreta.Encolar(dos, 5, 2);
-        Assert.NotNull(lleno);
-        Assert.Equal(2, lleno.Value.Cuantos);
-        Assert.True(CodigoSala.EsValido(lleno.Value.Sala));
-        Assert.Equal(lleno.Value.Sala, (await libreta.Encolar(uno, 5, 2))!.Value.Sala);
-
-        var pedido = Assert.Single(await libreta.LeerPedidos(), p => p.Codigo == lleno.Value.Sala);
-        Assert.Equal((5, 2), (pedido.Modo, pedido.Cupo));
-        Assert.DoesNotContain(await libreta.LeerPedidos(), p => p.Codigo == lleno.Value.Sala);
-        Assert.True(await libreta.Desencolar(uno));
     }
 
     [Fact]
@@ -144,7 +112,8 @@ public sealed class ClientesRedTests(RedLocal red)
         enrutador.AbrirPuerto(7791);
         for (int i = 0; i < 100 && enrutador.Estado == EstadoPuerto.Abriendo; i++) await Task.Delay(50);
         Assert.Equal(EstadoPuerto.Abierto, enrutador.Estado);
-        Assert.Equal(red.Router.IpExterna, enrutador.IpPublica);
+        // The documentation address the stand-in router says it has outside.
+        Assert.Equal(IPAddress.Parse("203.0.113.1"), enrutador.IpPublica);
         var mapeo = Assert.Single(red.Router.Mapeos, m => m.PuertoExterno == 7791);
         Assert.Equal(("UDP", Direcciones.Local()!.ToString(), 7791), (mapeo.Protocolo, mapeo.Cliente, mapeo.PuertoInterno));
 

@@ -59,7 +59,8 @@ public sealed class PartidaTrabajosTests
         var (codigo, salida) = Correr(() => Prueba.CorrerFutbol(1));
         Assert.Equal(0, codigo);
         Assert.Contains("FUTBOL: 1 partidos de 6 bots (Normal)", salida);
-        Assert.Matches(@"RESUMEN: goles/partido \d+[.,]\d\d", salida);
+        // One match, played to three goals (or the 400 s cap): a whole count of goals, never none.
+        Assert.Matches(@"RESUMEN: goles/partido [1-9]\d*[.,]00 ", salida);
     }
 
     [Fact]
@@ -69,7 +70,9 @@ public sealed class PartidaTrabajosTests
         Assert.Contains("arena: PASILLOS", salida);
         Assert.DoesNotContain("ERROR DE ESTADO", salida);
         // The bots now and then circle each other until the 3-minute cap (a few runs in a
-        // thousand); the exit code says whether every match ended with a winner.
+        // thousand), which may cost one match but not both; the exit code says whether every
+        // match ended with a winner.
+        Assert.Matches(@"\n[12]/2 partidas terminaron con un ganador\.", salida);
         Assert.Equal(salida.Contains("2/2 partidas terminaron con un ganador.") ? 0 : 1, codigo);
         // --detallado prints every event of the match.
         Assert.Contains(" Lanza ", salida);

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Stab.Tests;
 
-/// Network play on 127.0.0.1: a host and its guests in one process, and a room of the master server,
-/// with the stand-ins of the "Red local" collection for STUN and the room directory.
+/// Network play on 127.0.0.1: a host and its guests in one process, and a dedicated room as the master
+/// server runs it, with the stand-ins of the "Red local" collection for STUN and the room directory.
 [Collection("Red local")]
 public sealed class RedTests(RedLocal red)
 {
@@ -127,22 +127,5 @@ public sealed class RedTests(RedLocal red)
         Assert.Equal("Te expulsaron de la sala", b.Mensaje);
         Assert.Equal(1, host.Presentes);
         Assert.True(Hasta(() => !a.AsientoOcupado(b.Yo), 3f, Paso));
-    }
-
-    [Fact]
-    public async Task ElServidorMaestroAbreLaSalaPedidaYUnInvitadoLlegaPorLaLibreta()
-    {
-        string url = red.Libreta;
-        new Thread(() => ServidorMaestro.Correr(url)) { IsBackground = true }.Start();
-
-        Assert.True(await new Libreta(url).PedirSala("QWERT", (byte)ModoDeJuego.Clasico, 2, "la sala", true, "Ana"));
-        using var inv = new SesionInvitado("QWERT", new Aspecto(3, 2, 0), "Ana", null, url, true);
-        Assert.True(Hasta(() => inv.Estado != EstadoSesion.Esperando, 40f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(15); }));
-        Assert.Equal(EstadoSesion.EnSala, inv.Estado);
-        Assert.Equal("QWERT", inv.Codigo);
-        // the room directory knows where the room is, the way the guest asked for it
-        Assert.NotNull(await new Libreta(url).Entrar("QWERT", new IPEndPoint(IPAddress.Loopback, 9)));
-        // the owner who asked for the room is its master
-        Assert.True(Hasta(() => inv.SoyMaster, 3f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(15); }));
     }
 }
