@@ -5,9 +5,9 @@ using Xunit;
 namespace Stab.Tests;
 
 /// <summary>
-/// The backend's jobs: install and uninstall, the key check against the stand-in and the ranking
-/// table. Every test moves HOME (and clears XDG_*) to a folder of its own; the assembly runs test
-/// collections one at a time.
+/// The backend's jobs: install and uninstall, the key check against the stand-in, the update check
+/// and the ranking table. Every test moves HOME (and clears XDG_*) to a folder of its own; the
+/// assembly runs test collections one at a time.
 /// </summary>
 public sealed class BackendTests : IDisposable
 {
@@ -76,6 +76,22 @@ public sealed class BackendTests : IDisposable
         // Without a typed key and without a validated licence no account is even asked for.
         Assert.Equal("hace falta una llave para crear la cuenta",
             await CuentaLocal.Crear("otro@prueba.example", "clave1", "OTRO"));
+    }
+
+    [Fact]
+    public void LaVersionDelServidorPideActualizarSugiereONoDiceNada()
+    {
+        // This build is 1.0.0; each stand-in's version.php gives another version and minimum.
+        foreach (var (version, minima, obligatoria, sugerida) in new[]
+            { ("1.2.0", "1.1.0", true, false), ("1.0.0", "0.0.0", false, false), ("1.1.0", "0.9.0", false, true) })
+        {
+            using var web = new ServidorWeb(version: version, minima: minima);
+            string libreta = web.Iniciar();
+            Licencia.Cargar(libreta);
+            Actualizacion.Consultar(libreta);
+            Assert.True(RedTests.Hasta(() => Actualizacion.Ultima == version && Actualizacion.Obligatoria == obligatoria
+                && Actualizacion.Sugerida == sugerida, 10f, () => Thread.Sleep(20)), version);
+        }
     }
 
     [Fact]

@@ -106,6 +106,24 @@ public sealed class ClientesRedTests(RedLocal red)
     }
 
     [Fact]
+    public void La_revision_de_red_da_la_direccion_publica_y_el_tipo_de_router()
+    {
+        // --red asks two STUN servers, so two stand-ins answer here.
+        using ServidorStun uno = new(), dos = new();
+        var antes = Stun.Servidores;
+        Stun.Servidores = [("127.0.0.1", uno.Iniciar().Port), ("127.0.0.1", dos.Iniciar().Port)];
+        try
+        {
+            var (codigo, salida) = PartidaTrabajosTests.Correr(Prueba.Red);
+            Assert.Equal(0, codigo);
+            Assert.Contains("IP publica         : 127.0.0.1", salida);
+            Assert.Contains("Puerto que ve afuera: 7777", salida);
+            Assert.Contains("Tipo de router     : normal (cone)", salida);
+        }
+        finally { Stun.Servidores = antes; }
+    }
+
+    [Fact]
     public async Task El_enrutador_abre_el_puerto_y_lo_cierra_al_terminar()
     {
         var enrutador = new Enrutador();

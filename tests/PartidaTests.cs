@@ -11,7 +11,7 @@ namespace Stab.Tests;
 [Collection("Consola")]
 public sealed class PartidaTrabajosTests
 {
-    private static (int Codigo, string Salida) Correr(Func<int> trabajo)
+    internal static (int Codigo, string Salida) Correr(Func<int> trabajo)
     {
         var antes = Console.Out;
         var salida = new StringWriter();
@@ -76,6 +76,49 @@ public sealed class PartidaTrabajosTests
         Assert.Equal(salida.Contains("2/2 partidas terminaron con un ganador.") ? 0 : 1, codigo);
         // --detallado prints every event of the match.
         Assert.Contains(" Lanza ", salida);
+    }
+}
+
+/// <summary>
+/// Las partidas de la ventana en esta máquina (Duo, modos locales) por las sesiones que Juego arma
+/// tras la cerradura, a cuadros de 1/60 s; la ronda sigue cuando la pantalla de la partida acaba el
+/// entreacto. La elección de personajes y mandos pide la ventana y un mando, y queda fuera.
+/// </summary>
+public sealed class SesionesLocalesTests
+{
+    private static void HastaElFinal(ISesion sesion, Func<EntradaJugador> uno)
+    {
+        for (int t = 0; t < 60 * 600 && sesion.Sim.Fase != FasePartida.Terminada; t++)
+        {
+            if (sesion.Sim.Fase == FasePartida.EntreRondas) sesion.Sim.SeguirRonda = true;
+            sesion.Avanzar(1f / 60f, uno(), EntradaJugador.Nada);
+        }
+        Assert.Equal(FasePartida.Terminada, sesion.Sim.Fase);
+    }
+
+    [Fact]
+    public void UnaPartidaDuoLaGanaQuienJuegaADosRondas()
+    {
+        using var duo = new SesionDuo(new Aspecto(0, 0, -1), new Aspecto(1, 1, 0), "ANA", "JUGADOR 2", 0);
+        // The first player's hands are a bot's; the second one stands still.
+        var manos = new Bot(0, 1);
+        HastaElFinal(duo, () => manos.Pensar(duo.Sim, 1f / 60f));
+        Assert.Equal((0, 2, 0), (duo.Sim.Ganador, duo.Sim.Goles[0], duo.Sim.Goles[1]));
+    }
+
+    [Fact]
+    public void UnaPartidaDeModoLocalConBotsLlegaASuFinal()
+    {
+        // As the local room hands it to Juego.EmpezarModoLocal: the owner on the keyboard and three
+        // bots of the room's looks and difficulties, survival (no teams) on the first arena.
+        var pintasBots = new[] { new Aspecto(1, 1, 0), new Aspecto(2, 0, 1), new Aspecto(3, 1, -1) };
+        using var sesion = new SesionModoLocal([new Aspecto(0, 0, -1)], ["ANA"], ModoDeJuego.Supervivencia, 0, 3, 0,
+            null, null, pintasBots, [Dificultad.Normal, Dificultad.Dificil, Dificultad.Normal], null, false);
+        Assert.Equal(4, sesion.Sim.Jugadores.Length);
+        // The owner stands still, so a bot is the last one left.
+        HastaElFinal(sesion, () => EntradaJugador.Nada);
+        Assert.InRange(sesion.Sim.Ganador, 1, 3);
+        Assert.Single(sesion.Sim.Jugadores, j => !j.Fuera);
     }
 }
 
