@@ -11,7 +11,7 @@ using Xunit;
 namespace Stab.Tests;
 
 /// <summary>
-/// Los clientes de red del juego (cuentas, amigos, libreta de salas, STUN, router) contra los
+/// Los clientes de red del juego (cuentas, amigos, STUN y la revision de red, router) contra los
 /// suplentes de stubs/, en esta maquina.
 /// </summary>
 [Collection("Red local")]
