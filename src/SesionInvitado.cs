@@ -598,11 +598,16 @@ namespace Stab
         {
             public FasePartida Fase;
             public int Goles0, Goles1;
-            public int[] Vidas;
-            public bool[] Fuera;
-            public float[] Esquive, Bloqueo;
-            public EstadoCuchillo[] Cuchillo;
-            public bool[] Rotos;
+            public DatosJugador[] Jugadores;
+            public DatosCuchillo[] Cuchillos;
+            public DatosProp[] Props;
+        }
+
+        /// <summary>Copia <paramref name="de"/> en <paramref name="a"/>, que se rehace solo si cambia de largo.</summary>
+        private static void Copiar<T>(ref T[] a, T[] de)
+        {
+            if (a == null || a.Length != de.Length) a = new T[de.Length];
+            Array.Copy(de, a, de.Length);
         }
 
         private Foto _previo;
@@ -611,23 +616,24 @@ namespace Stab
         {
             Foto f = _previo ??= new Foto();
             int n = Sim.Jugadores.Length, nc = Sim.Cuchillos.Length, np = Sim.Props.Length;
-            bool comparable = !nueva && f.Vidas != null && f.Vidas.Length == n && f.Cuchillo.Length == nc && f.Rotos.Length == np;
+            bool comparable = !nueva && f.Jugadores != null && f.Jugadores.Length == n && f.Cuchillos.Length == nc && f.Props.Length == np;
             if (comparable)
             {
                 for (int i = 0; i < n; i++)
                 {
                     ref var j = ref Sim.Jugadores[i];
-                    if (j.Vidas < f.Vidas[i]) _eventos.Add(new Evento(TipoEvento.Golpe, j.Pos, i, 0f));
-                    if (j.Fuera && !f.Fuera[i]) _eventos.Add(new Evento(TipoEvento.Eliminado, j.Pos, i, 0f));
-                    if (!j.Fuera && f.Fuera[i]) _eventos.Add(new Evento(TipoEvento.Reaparece, j.Pos, i, 0f));
-                    if (j.EsquiveRestante > f.Esquive[i]) _eventos.Add(new Evento(TipoEvento.Esquiva, j.Pos, i, 0f));
-                    if (j.BloqueoRestante > f.Bloqueo[i]) _eventos.Add(new Evento(TipoEvento.Bloquea, j.Pos, i, 0f));
+                    ref var antes = ref f.Jugadores[i];
+                    if (j.Vidas < antes.Vidas) _eventos.Add(new Evento(TipoEvento.Golpe, j.Pos, i, 0f));
+                    if (j.Fuera && !antes.Fuera) _eventos.Add(new Evento(TipoEvento.Eliminado, j.Pos, i, 0f));
+                    if (!j.Fuera && antes.Fuera) _eventos.Add(new Evento(TipoEvento.Reaparece, j.Pos, i, 0f));
+                    if (j.EsquiveRestante > antes.EsquiveRestante) _eventos.Add(new Evento(TipoEvento.Esquiva, j.Pos, i, 0f));
+                    if (j.BloqueoRestante > antes.BloqueoRestante) _eventos.Add(new Evento(TipoEvento.Bloquea, j.Pos, i, 0f));
                 }
 
                 for (int k = 0; k < nc; k++)
                 {
                     ref var c = ref Sim.Cuchillos[k];
-                    if (c.Estado == f.Cuchillo[k]) continue;
+                    if (c.Estado == f.Cuchillos[k].Estado) continue;
                     switch (c.Estado)
                     {
                         case EstadoCuchillo.Volando:
@@ -646,7 +652,7 @@ namespace Stab
                 }
 
                 for (int p = 0; p < np; p++)
-                    if (Sim.Props[p].Roto && !f.Rotos[p])
+                    if (Sim.Props[p].Roto && !f.Props[p].Roto)
                         _eventos.Add(new Evento(TipoEvento.PropRoto, Sim.Props[p].Pos, (byte)Sim.Props[p].Familia, 0f));
 
                 // Goles cuenta goles solo en el futbol; en el Clasico de a dos y por equipos son rondas ganadas.
@@ -662,26 +668,9 @@ namespace Stab
             f.Fase = Sim.Fase;
             f.Goles0 = Sim.Goles[0];
             f.Goles1 = Sim.Goles[1];
-            if (f.Vidas == null || f.Vidas.Length != n)
-            {
-                f.Vidas = new int[n];
-                f.Fuera = new bool[n];
-                f.Esquive = new float[n];
-                f.Bloqueo = new float[n];
-            }
-
-            for (int i = 0; i < n; i++)
-            {
-                f.Vidas[i] = Sim.Jugadores[i].Vidas;
-                f.Fuera[i] = Sim.Jugadores[i].Fuera;
-                f.Esquive[i] = Sim.Jugadores[i].EsquiveRestante;
-                f.Bloqueo[i] = Sim.Jugadores[i].BloqueoRestante;
-            }
-
-            if (f.Cuchillo == null || f.Cuchillo.Length != nc) f.Cuchillo = new EstadoCuchillo[nc];
-            for (int k = 0; k < nc; k++) f.Cuchillo[k] = Sim.Cuchillos[k].Estado;
-            if (f.Rotos == null || f.Rotos.Length != np) f.Rotos = new bool[np];
-            for (int p = 0; p < np; p++) f.Rotos[p] = Sim.Props[p].Roto;
+            Copiar(ref f.Jugadores, Sim.Jugadores);
+            Copiar(ref f.Cuchillos, Sim.Cuchillos);
+            Copiar(ref f.Props, Sim.Props);
         }
 
         //----- mandar -----
