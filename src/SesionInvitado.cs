@@ -216,7 +216,6 @@ namespace Stab
             _eventos.Clear();
             if (Estado == EstadoSesion.Cortada) return;
 
-            _directorio?.Avanzar(dt);
             //STUN asks on this same socket from its own thread: while it does, the datagrams are its
             if (_encuentro == null || !_encuentro.Ocupado) RecibirTodo();
             if (Estado == EstadoSesion.Cortada) return;
@@ -287,6 +286,8 @@ namespace Stab
 
         private void Buscar(float dt)
         {
+            //the LAN is only asked while searching: once in the room nothing reads what it finds
+            _directorio?.Avanzar(dt);
             _buscando += dt;
             //los caminos a la sala que hay hasta ahora
             IPEndPoint lan = _directorio?.Encontrado;
