@@ -321,15 +321,14 @@ public static class Programa
             Sonidos.Descargar();
             Pinceles.Descargar();
             PincelesHud.Descargar();
-            // Textures go back while the window (and its GL context) still exists.
-            (juego as IDisposable)?.Dispose();
-            Raylib.CloseWindow();
-            return 0;
         }
         finally
         {
+            // Textures go back while the window (and its GL context) still exists.
             (juego as IDisposable)?.Dispose();
         }
+        Raylib.CloseWindow();
+        return 0;
     }
 
     private static void Guardar(Preferencias preferencias, Juego juego, Opciones opciones)
