@@ -37,7 +37,7 @@ public static class CuentaLocal
 
     private static string Carpeta => Instalacion.CarpetaDatos;
     private static string Archivo => Path.Combine(Carpeta, "cuenta.json");
-    private static string Url => Licencia.Raiz("https://juegos.example/stab/sala.php") + "/cuentas.php";
+    private static string Url => Licencia.Raiz(Ajustes.UrlLibreta) + "/cuentas.php";
 
     /// <summary>Lee los datos guardados: correo, id, token y nombre.</summary>
     public static void Cargar()
