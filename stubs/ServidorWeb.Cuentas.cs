@@ -318,11 +318,14 @@ public sealed partial class ServidorWeb
     private static void PonerClave(Cuenta cuenta, string clave)
     {
         cuenta.Sal = RandomNumberGenerator.GetBytes(16);
-        cuenta.Hash = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(clave), cuenta.Sal, 20_000, HashAlgorithmName.SHA256, 32);
+        cuenta.Hash = Derivar(clave, cuenta.Sal);
     }
 
-    private static bool ClaveBuena(Cuenta cuenta, string clave) => CryptographicOperations.FixedTimeEquals(cuenta.Hash,
-        Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(clave), cuenta.Sal, 20_000, HashAlgorithmName.SHA256, 32));
+    private static bool ClaveBuena(Cuenta cuenta, string clave) =>
+        CryptographicOperations.FixedTimeEquals(cuenta.Hash, Derivar(clave, cuenta.Sal));
+
+    private static byte[] Derivar(string clave, byte[] sal) =>
+        Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(clave), sal, 20_000, HashAlgorithmName.SHA256, 32);
 
     private static string Aleatorio(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 }
