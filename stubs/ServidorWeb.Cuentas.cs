@@ -50,6 +50,8 @@ public sealed partial class ServidorWeb
     private object Cuentas(Dictionary<string, string> c)
     {
         string a = Campo(c, "a");
+        // Los pedidos sin sesion vienen por el correo, siempre limpio.
+        string correo = Campo(c, "correo").Trim().ToLowerInvariant();
         switch (a)
         {
             // La llave se mira sin cuenta: nunca sirve.
@@ -58,7 +60,6 @@ public sealed partial class ServidorWeb
 
             case "crear":
             {
-                string correo = Campo(c, "correo").Trim().ToLowerInvariant();
                 string clave = Campo(c, "clave");
                 if (correo.Length < 5 || !correo.Contains('@') || !correo.Contains('.')) return Error("correo");
                 if (clave.Length < 4) return Error("clave");
@@ -74,7 +75,6 @@ public sealed partial class ServidorWeb
 
             case "entrar":
             {
-                string correo = Campo(c, "correo").Trim().ToLowerInvariant();
                 var cuenta = PorCorreo(correo);
                 if (cuenta is null) return Error("desconocida");
                 if (!ClaveBuena(cuenta, Campo(c, "clave"))) return Error("clave");
@@ -83,7 +83,6 @@ public sealed partial class ServidorWeb
 
             case "olvide":
             {
-                string correo = Campo(c, "correo").Trim().ToLowerInvariant();
                 var cuenta = PorCorreo(correo);
                 // Sin decir si el correo existe.
                 if (cuenta is null) return new { ok = 1 };
@@ -95,7 +94,6 @@ public sealed partial class ServidorWeb
 
             case "resetear":
             {
-                string correo = Campo(c, "correo").Trim().ToLowerInvariant();
                 var cuenta = PorCorreo(correo);
                 if (cuenta is null) return Error("desconocida");
                 if (cuenta.Reseteo is not { } r || r.Codigo != Campo(c, "codigo").Trim()) return Error("codigo");
