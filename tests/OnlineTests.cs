@@ -9,15 +9,6 @@ namespace Stab.Tests;
 [Collection("Red local")]
 public sealed class OnlineTests(RedLocal red)
 {
-    private const float Dt = 1f / 60f;
-
-    /// A step (1/60 s) of each session, paced like the master server's own thread.
-    private static Action Pasos(params SesionInvitado[] sesiones) => () =>
-    {
-        foreach (var s in sesiones) s.Avanzar(Dt, default, default);
-        Thread.Sleep(14);
-    };
-
     [Fact]
     public async Task LaColaLlenaDaLaSalaQueAbreElMaestroYLosDeLaColaEntran()
     {
@@ -42,7 +33,7 @@ public sealed class OnlineTests(RedLocal red)
         using var ana = new SesionInvitado(primero.Sala, new Aspecto(1, 0, -1), "Ana", null, url, true);
         using var bob = new SesionInvitado(lleno.Sala, new Aspecto(3, 2, 0), "Bob", null, url, true);
         Assert.True(RedTests.Hasta(() => ana.Estado == EstadoSesion.EnSala && bob.Estado == EstadoSesion.EnSala
-            && ana.AsientoOcupado(bob.Yo) && bob.AsientoOcupado(ana.Yo), 40f, Pasos(ana, bob)));
+            && ana.AsientoOcupado(bob.Yo) && bob.AsientoOcupado(ana.Yo), 40f, RedTests.Pasos(14, ana, bob)));
         Assert.Equal((lleno.Sala, ModoDeJuego.Rondas, cupo), (ana.Codigo, ana.Sim.Modo, ana.Cupo));
     }
 
@@ -52,7 +43,7 @@ public sealed class OnlineTests(RedLocal red)
         // The room code screen and a chat invitation join without waiting for the room to be made.
         using var inv = new SesionInvitado("ZZZZZ", new Aspecto(2, 1, 0), "Ana", null, red.Libreta, false);
         // The waiting room shows the session's message while it has no room.
-        Assert.True(RedTests.Hasta(() => inv.Mensaje == "Ese codigo no existe o ya se cerro", 10f, Pasos(inv)));
+        Assert.True(RedTests.Hasta(() => inv.Mensaje == "Ese codigo no existe o ya se cerro", 10f, RedTests.Pasos(14, inv)));
         Assert.True(string.IsNullOrEmpty(inv.Codigo));
     }
 }

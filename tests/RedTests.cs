@@ -24,6 +24,13 @@ public sealed class RedTests(RedLocal red)
     private static SesionInvitado Invitado(int puerto, string codigo = "TEST2") =>
         new(codigo, new Aspecto(3, 2, 0), "Guesty", new IPEndPoint(IPAddress.Loopback, puerto), null, false);
 
+    /// A step (1/60 s) of each session, then a pause of that many ms (0: none).
+    internal static Action Pasos(int pausa, params ISesion[] sesiones) => () =>
+    {
+        foreach (var s in sesiones) s.Avanzar(Dt, default, default);
+        if (pausa > 0) Thread.Sleep(pausa);
+    };
+
     /// Runs every session a step (1/60 s) until the condition holds; false after that many real seconds.
     internal static bool Hasta(Func<bool> listo, float segundos, Action paso)
     {
@@ -63,7 +70,7 @@ public sealed class RedTests(RedLocal red)
         for (int i = 0; i < 40; i++) Paso();
         entrada = default;
         Assert.True(Hasta(() => MathF.Abs(host.Sim.Jugadores[1].Pos.X - antes) > 20f, 2f, Paso));
-        Assert.True(Hasta(() => inv.Sim.Jugadores[1].Pos == host.Sim.Jugadores[1].Pos, 2f, () => { inv.Avanzar(Dt, default, default); Thread.Sleep(1); }));
+        Assert.True(Hasta(() => inv.Sim.Jugadores[1].Pos == host.Sim.Jugadores[1].Pos, 2f, Pasos(1, inv)));
 
         // the guest's pause stops the whole match, on both ends
         inv.Pausar(true);
@@ -100,7 +107,7 @@ public sealed class RedTests(RedLocal red)
         int puerto = PuertoLibre();
         using var host = Anfitrion(puerto);
         using var inv = Invitado(puerto);
-        Assert.True(Hasta(() => inv.AsientoOcupado(1), 5f, () => { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); }));
+        Assert.True(Hasta(() => inv.AsientoOcupado(1), 5f, Pasos(0, host, inv)));
         // what the lobby does as the match starts, twice: the host's seat with its account, once
         PerfilLocal.AnotarRecientes(inv);
         PerfilLocal.AnotarRecientes(inv);
@@ -113,7 +120,7 @@ public sealed class RedTests(RedLocal red)
         int puerto = PuertoLibre();
         using var host = Anfitrion(puerto);
         using var inv = Invitado(puerto, "ZZZZZ");
-        Assert.True(Hasta(() => inv.Estado == EstadoSesion.Cortada, 5f, () => { host.Avanzar(Dt, default, default); inv.Avanzar(Dt, default, default); }));
+        Assert.True(Hasta(() => inv.Estado == EstadoSesion.Cortada, 5f, Pasos(0, host, inv)));
         Assert.Equal("No encontre esa sala", inv.Mensaje);
         Assert.Null(inv.Codigo);
         Assert.Equal(0, host.Presentes);
@@ -127,11 +134,11 @@ public sealed class RedTests(RedLocal red)
         using var host = new SesionAnfitrion(new Aspecto(2, 0, -1), "SERVIDOR", "ABCDE", url, 0, ModoDeJuego.Supervivencia,
             "sala", false, true, 4, true, puerto, "");
         // the room is published first (STUN and the room directory, in real time)
-        Assert.True(Hasta(() => !host.Preparando, 10f, () => { host.Avanzar(Dt, default, default); Thread.Sleep(15); }));
+        Assert.True(Hasta(() => !host.Preparando, 10f, Pasos(15, host)));
         Assert.Equal(EstadoEncuentro.Listo, host.Internet);
         var sala = new IPEndPoint(IPAddress.Loopback, puerto);
         using var a = new SesionInvitado("ABCDE", new Aspecto(3, 2, 0), "Ana", sala, url, false);
-        Assert.True(Hasta(() => a.Estado == EstadoSesion.EnSala, 5f, () => { host.Avanzar(Dt, default, default); a.Avanzar(Dt, default, default); }));
+        Assert.True(Hasta(() => a.Estado == EstadoSesion.EnSala, 5f, Pasos(0, host, a)));
         using var b = new SesionInvitado("ABCDE", new Aspecto(4, 1, 1), "Bob", sala, url, false);
         void Paso()
         {
