@@ -9,7 +9,7 @@ public sealed partial class Simulacion
     // ---------------------------------------------------------------
 
     /// <summary>La línea de cada arco, y la boca del arco: un tercio del alto de la cancha.</summary>
-    private const float LineaDeGol = 78f, BocaDesde = 900f / 3f, BocaHasta = 900f * 2f / 3f;
+    private const float LineaDeGol = 78f, BocaDesde = Ajustes.AltoArena / 3f, BocaHasta = Ajustes.AltoArena * 2f / 3f;
 
     /// <summary>
     /// La pelota rueda y frena, rebota en las paredes y en los rebotadores, los jugadores la
@@ -121,7 +121,7 @@ public sealed partial class Simulacion
         if (p.Y < BocaDesde || p.Y > BocaHasta) return false;
         int equipo;
         if (p.X <= LineaDeGol) equipo = 1;
-        else if (p.X >= 1600f - LineaDeGol) equipo = 0;
+        else if (p.X >= Ajustes.AnchoArena - LineaDeGol) equipo = 0;
         else return false;
 
         Eventos.Add(new Evento(TipoEvento.Gol, p, equipo, 0f));
