@@ -50,15 +50,8 @@ public sealed partial class PantallaPartida
         var lista = new List<int>(6);
         // A negative winner means the round had none, and the list comes back empty.
         if (ganador < 0) return lista;
-        if (sim.PorEquipos)
-        {
-            for (int i = 0; i < sim.Jugadores.Length; i++)
-                if (sim.Jugadores[i].Equipo == ganador) lista.Add(i);
-        }
-        else if (EsJugador(sim, ganador))
-        {
-            lista.Add(ganador);
-        }
+        if (sim.PorEquipos) return MiembrosDe(sim, ganador);
+        if (EsJugador(sim, ganador)) lista.Add(ganador);
         return lista;
     }
 
