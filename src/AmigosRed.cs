@@ -28,6 +28,10 @@ public static class AmigosRed
     public static Task<List<Jugador>> Buscar(string termino) =>
         PedirLista(new() { ["a"] = "buscar", ["q"] = termino });
 
+    /// El id de quien tiene ese nombre exacto (sin mirar mayúsculas); null si no hay nadie.
+    public static async Task<string?> IdPorNombre(string nombre) =>
+        (await Buscar(nombre)).FirstOrDefault(h => h.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase)).Id;
+
     /// A quiénes te quieren tener de amigo y aún no has contestado.
     public static Task<List<Jugador>> Pendientes() =>
         PedirLista(new() { ["a"] = "pendientes" });

@@ -59,14 +59,10 @@ public sealed partial class PantallaOnline
     {
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
-            List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(busco);
-            // The match is the exact name, ignoring case.
-            AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(busco, StringComparison.OrdinalIgnoreCase));
-            // Reading Id directly relies on FirstOrDefault returning default when nothing
-            // matches. An empty Id then skips the request.
-            string id = jugador.Id;
+            // The match is the exact name, ignoring case; without one no request goes.
+            string? id = await AmigosRed.IdPorNombre(busco);
             if (!string.IsNullOrEmpty(id))
-                await AmigosRed.Solicitar(jugador.Id);
+                await AmigosRed.Solicitar(id);
         });
     }
 

@@ -363,19 +363,17 @@ public sealed partial class PantallaOnline
         {
             try
             {
-                List<AmigosRed.Jugador> encontrados = await AmigosRed.Buscar(nombre);
-                AmigosRed.Jugador jugador = encontrados.FirstOrDefault(h => h.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase));
-                string id = jugador.Id;
+                string? id = await AmigosRed.IdPorNombre(nombre);
                 if (string.IsNullOrEmpty(id))
                     return;
                 // The player's id is passed in and the rows are then searched in tabla.Amigos
                 // for a matching Id. If none matches, _perfilSalaFila is left unchanged.
-                RankingRed.Tabla tabla = await RankingRed.PedirTabla("total", -1, false, jugador.Id, 0, 50);
+                RankingRed.Tabla tabla = await RankingRed.PedirTabla("total", -1, false, id, 0, 50);
                 if (tabla == null)
                     return;
                 foreach (RankingRed.Fila fila in tabla.Amigos)
                 {
-                    if (fila.Id == jugador.Id)
+                    if (fila.Id == id)
                     {
                         _perfilSalaFila = fila;
                         return;
