@@ -1223,19 +1223,7 @@ public sealed partial class PantallaOnline
         // === Funciones de la sala ===========================================
         void ConfirmarSalida()
         {
-            // Every room modal and per-room flag is reset before leaving, so none of them leak
-            // into the next room.
-            _confirmarSalir = false;
-            _confirmarPrivada = false;
-            _avisoPrivadaEnSala = false;
-            _modalMapas = false;
-            _perfilSala = "";
-            _amigoPedidoEnSala.Clear();
-            // A large timer value makes the room list refresh right away on return.
-            _relojSalas = 99f;
-            string cod = sesion.Codigo;
-            if (!string.IsNullOrEmpty(cod))
-                _salasReales.RemoveAll(s => s.Codigo == cod);
+            OlvidarSala(sesion.Codigo);
             // The host returns to the create screen. A guest returns to where they came from,
             // or to the room list when that origin is empty.
             juego.CerrarSalaYVolverA(anfitrion ? "crear" : _origenEspera == "" ? "salas" : _origenEspera);

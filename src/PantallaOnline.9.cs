@@ -451,16 +451,24 @@ public sealed partial class PantallaOnline
             if (i == sesion.Yo) continue;
             asp.Add(sesion.AspectoDeAsiento(i)); dif.Add(DificultadDeBotDeSala(sesion, i));
         }
-        var codSolo = sesion.Codigo;
-        if (!string.IsNullOrEmpty(codSolo)) _salasReales.RemoveAll(s => s.Codigo == codSolo);   //  esa sala se cerró: sale de la lista
-        _relojSalas = 99f;                    //  vuelve a pedir las salas
-        _confirmarSalir = false; _confirmarPrivada = false; _avisoPrivadaEnSala = false; _modalMapas = false; _perfilSala = "";
-        _amigoPedidoEnSala.Clear();
+        OlvidarSala(sesion.Codigo);
         Sonidos.Reproducir("elegir");
         juego.JugarSoloContraBots(sim.Modo, sim.Mapa.Indice, juego.Aspecto1, juego.NombreLimpio,
             cupo - 1, sim.PorEquipos ? eq : null,
             sim.PorEquipos ? new[] { sim.ColoresEquipo[0], sim.ColoresEquipo[1] } : null,
             asp.ToArray(), dif.ToArray());
+    }
+
+    /// <summary>
+    /// Se deja la sala: sale de la lista, las salas se vuelven a pedir enseguida y ningún modal ni
+    /// marca de esta sala pasa a la siguiente.
+    /// </summary>
+    private void OlvidarSala(string codigo)
+    {
+        if (!string.IsNullOrEmpty(codigo)) _salasReales.RemoveAll(s => s.Codigo == codigo);   //  esa sala se cerró: sale de la lista
+        _relojSalas = 99f;                    //  vuelve a pedir las salas
+        _confirmarSalir = false; _confirmarPrivada = false; _avisoPrivadaEnSala = false; _modalMapas = false; _perfilSala = "";
+        _amigoPedidoEnSala.Clear();
     }
 
     /// <summary>La dificultad del bot puesto en el asiento <paramref name="i"/> de la sala; Normal si la sesión no la sabe.</summary>
