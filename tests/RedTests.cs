@@ -100,7 +100,7 @@ public sealed class RedTests(RedLocal red)
     }
 
     [Fact]
-    public async Task AlEmpezarLaPartidaElInvitadoAnotaAlAnfitrionConCuentaEntreLosRecientes()
+    public async Task AlEmpezarLaPartidaCadaLadoAnotaAlOtroConCuentaEntreLosRecientes()
     {
         Assert.Equal("", await CuentaLocal.Crear($"{Guid.NewGuid():N}@prueba.example", "clave1", "ANA", "TESTTEST"));
         PerfilLocal.Cargar();
@@ -108,7 +108,10 @@ public sealed class RedTests(RedLocal red)
         using var host = Anfitrion(puerto);
         using var inv = Invitado(puerto);
         Assert.True(Hasta(() => inv.AsientoOcupado(1), 5f, Pasos(0, host, inv)));
-        // what the lobby does as the match starts, twice: the host's seat with its account, once
+        // what the lobby does as the match starts, on each end: the other seat with its account,
+        // once (both ends sign in with the one account of this process)
+        PerfilLocal.AnotarRecientes(host);
+        Assert.Equal(new PerfilLocal.Reciente(CuentaLocal.Id, host.Nombres[1]), Assert.Single(PerfilLocal.Recientes));
         PerfilLocal.AnotarRecientes(inv);
         PerfilLocal.AnotarRecientes(inv);
         Assert.Equal(new PerfilLocal.Reciente(CuentaLocal.Id, host.Nombres[0]), Assert.Single(PerfilLocal.Recientes));
