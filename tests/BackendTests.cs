@@ -93,9 +93,10 @@ public sealed class BackendTests : IDisposable
     [Fact]
     public void LaVersionDelServidorPideActualizarSugiereONoDiceNada()
     {
-        // This build is 1.0.0; each stand-in's version.php gives another version and minimum.
+        // This build is 1.0.0; each stand-in's version.php gives another version and minimum (the
+        // last one this build's own, which is still enough).
         foreach (var (version, minima, obligatoria, sugerida) in new[]
-            { ("1.2.0", "1.1.0", true, false), ("1.0.0", "0.0.0", false, false), ("1.1.0", "0.9.0", false, true) })
+            { ("1.2.0", "1.1.0", true, false), ("1.0.0", "0.0.0", false, false), ("1.1.0", "1.0.0", false, true) })
         {
             using var web = new ServidorWeb(version: version, minima: minima);
             string libreta = web.Iniciar();

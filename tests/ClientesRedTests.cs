@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Stab.Servidores;
 using Xunit;
@@ -97,30 +96,22 @@ public sealed class ClientesRedTests(RedLocal red)
     }
 
     [Fact]
-    public void Stun_devuelve_la_direccion_desde_la_que_pregunta_el_socket()
-    {
-        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        socket.Blocking = false;
-        Assert.Equal(socket.LocalEndPoint, Stun.Consultar(socket));
-    }
-
-    [Fact]
     public void La_revision_de_red_da_la_direccion_publica_y_el_tipo_de_router()
     {
-        // --red asks two STUN servers, so two stand-ins answer here.
-        using ServidorStun uno = new(), dos = new();
-        var antes = Stun.Servidores;
-        Stun.Servidores = [("127.0.0.1", uno.Iniciar().Port), ("127.0.0.1", dos.Iniciar().Port)];
+        // --red asks two STUN servers, so two stand-ins answer here, on the ports --red-local names.
+        using ServidorStun uno = new(3478), dos = new(3479);
+        uno.Iniciar();
+        dos.Iniciar();
+        var (antes, router) = (Stun.Servidores, Enrutador.Busqueda);
         try
         {
-            var (codigo, salida) = PartidaTrabajosTests.Correr(Prueba.Red);
+            var (codigo, salida) = PartidaTrabajosTests.Correr("--red", "--red-local", "127.0.0.1");
             Assert.Equal(0, codigo);
             Assert.Contains("IP publica         : 127.0.0.1", salida);
             Assert.Contains("Puerto que ve afuera: 7777", salida);
             Assert.Contains("Tipo de router     : normal (cone)", salida);
         }
-        finally { Stun.Servidores = antes; }
+        finally { (Stun.Servidores, Enrutador.Busqueda) = (antes, router); }
     }
 
     [Fact]

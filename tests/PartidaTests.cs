@@ -4,26 +4,26 @@ using Xunit;
 namespace Stab.Tests;
 
 /// <summary>
-/// Los trabajos sin ventana de la partida, por las mismas entradas que usa Programa
-/// (Prueba.*), leyendo su código de salida y lo que escriben. Escriben en la consola, así que
+/// Los trabajos sin ventana de la partida, por el arranque del programa (Programa.Main) con sus
+/// opciones, leyendo su código de salida y lo que escriben. Escriben en la consola, así que
 /// estas pruebas corren solas.
 /// </summary>
 [Collection("Consola")]
 public sealed class PartidaTrabajosTests
 {
-    internal static (int Codigo, string Salida) Correr(Func<int> trabajo)
+    internal static (int Codigo, string Salida) Correr(params string[] opciones)
     {
         var antes = Console.Out;
         var salida = new StringWriter();
         Console.SetOut(salida);
-        try { return (trabajo(), salida.ToString()); }
+        try { return (Programa.Main(opciones), salida.ToString()); }
         finally { Console.SetOut(antes); }
     }
 
     [Fact]
     public void LosModosCorrenYSuCodigoDiceSiFallaronPartidas()
     {
-        var (codigo, salida) = Correr(() => Prueba.CorrerModos(1));
+        var (codigo, salida) = Correr("--modos", "1");
         foreach (var modo in Enum.GetValues<ModoDeJuego>())
             Assert.Contains($"=== {ModosDeJuego.Nombre(modo)} ({ModosDeJuego.Cupo(modo)} bots) ===", salida);
         // Every match line says OK or FALLA, and the exit code follows the closing line.
@@ -42,13 +42,25 @@ public sealed class PartidaTrabajosTests
         string csv = Path.Combine(Path.GetTempPath(), $"stab-estadisticas-{Guid.NewGuid():N}.csv");
         try
         {
-            var (codigo, salida) = Correr(() => Prueba.Estadisticas(1, csv));
+            var (codigo, salida) = Correr("--estadisticas", "1", "--csv", csv);
             Assert.Equal(0, codigo);
             int asientos = Enum.GetValues<ModoDeJuego>().Sum(ModosDeJuego.Cupo);
             var filas = File.ReadAllLines(csv);
-            Assert.StartsWith("modo,partida,arena,asiento,equipo,gano", filas[0]);
+            Assert.StartsWith("modo,partida,arena,asiento,equipo,gano,puesto", filas[0]);
             Assert.Equal(asientos + 1, filas.Length);
             Assert.Contains($"{asientos} filas en {csv}", salida);
+            // Each match's winners: one seat where every man is for himself (in Survival the last
+            // one standing, first place), the whole winning team where there are teams (none after
+            // a draw).
+            foreach (var partida in filas.Skip(1).Select(f => f.Split(',').Take(7).Select(int.Parse).ToArray()).GroupBy(c => (c[0], c[1])))
+            {
+                var modo = (ModoDeJuego)partida.Key.Item1;
+                var ganaron = partida.Where(c => c[5] == 1).ToArray();
+                if (ModosDeJuego.PorEquipos(modo))
+                    Assert.All(partida, c => Assert.Equal(ganaron.Any(g => g[4] == c[4]), c[5] == 1));
+                else if (modo == ModoDeJuego.Supervivencia) Assert.Equal(1, Assert.Single(ganaron)[6]);
+                else Assert.Single(ganaron);
+            }
         }
         finally { File.Delete(csv); }
     }
@@ -56,17 +68,22 @@ public sealed class PartidaTrabajosTests
     [Fact]
     public void ElFutbolDaSuResumenDeGoles()
     {
-        var (codigo, salida) = Correr(() => Prueba.CorrerFutbol(1));
+        var (codigo, salida) = Correr("--futbol", "5");
         Assert.Equal(0, codigo);
-        Assert.Contains("FUTBOL: 1 partidos de 6 bots (Normal)", salida);
-        // One match, played to three goals (or the 400 s cap): a whole count of goals, never none.
-        Assert.Matches(@"RESUMEN: goles/partido [1-9]\d*[.,]00 ", salida);
+        Assert.Contains("FUTBOL: 5 partidos de 6 bots (Normal)", salida);
+        // Each match is played to three goals (or the 400 s cap): the goals per match are both
+        // teams' own, summed, and some are scored.
+        var resumen = System.Text.RegularExpressions.Regex.Match(salida, @"RESUMEN: goles/partido (\d+)[.,](\d\d) \(verde (\d+), rojo (\d+)\)");
+        Assert.True(resumen.Success, salida);
+        int[] cifras = [.. resumen.Groups.Values.Skip(1).Select(g => int.Parse(g.Value))];
+        Assert.Equal((cifras[2] + cifras[3]) * 20, cifras[0] * 100 + cifras[1]);
+        Assert.True(cifras[0] * 100 + cifras[1] > 0);
     }
 
     [Fact]
     public void LasPartidasDeDosTerminanConGanadorYEstadoCoherente()
     {
-        var (codigo, salida) = Correr(() => Prueba.Correr(2, true));
+        var (codigo, salida) = Correr("--partidas", "2", "--detallado");
         Assert.Contains("arena: PASILLOS", salida);
         Assert.DoesNotContain("ERROR DE ESTADO", salida);
         // The bots now and then circle each other until the 3-minute cap (a few runs in a
@@ -86,12 +103,13 @@ public sealed class PartidaTrabajosTests
 /// </summary>
 public sealed class SesionesLocalesTests
 {
-    private static void HastaElFinal(ISesion sesion, Func<EntradaJugador> uno)
+    private static void HastaElFinal(ISesion sesion, Func<(EntradaJugador, EntradaJugador)> manos)
     {
         for (int t = 0; t < 60 * 600 && sesion.Sim.Fase != FasePartida.Terminada; t++)
         {
             if (sesion.Sim.Fase == FasePartida.EntreRondas) sesion.Sim.SeguirRonda = true;
-            sesion.Avanzar(1f / 60f, uno(), EntradaJugador.Nada);
+            var (uno, dos) = manos();
+            sesion.Avanzar(1f / 60f, uno, dos);
         }
         Assert.Equal(FasePartida.Terminada, sesion.Sim.Fase);
     }
@@ -100,10 +118,18 @@ public sealed class SesionesLocalesTests
     public void UnaPartidaDuoLaGanaQuienJuegaADosRondas()
     {
         using var duo = new SesionDuo(new Aspecto(0, 0, -1), new Aspecto(1, 1, 0), "ANA", "JUGADOR 2", 0);
-        // The first player's hands are a bot's; the second one stands still.
-        var manos = new Bot(0, 1);
-        HastaElFinal(duo, () => manos.Pensar(duo.Sim, 1f / 60f));
-        Assert.Equal((0, 2, 0), (duo.Sim.Ganador, duo.Sim.Goles[0], duo.Sim.Goles[1]));
+        // The first player's hands only wander about; the second player's are a bot's that fights.
+        var paseo = new Bot(0, 1) { Dificultad = Dificultad.Practica };
+        var manos = new Bot(1, 0);
+        var antes = duo.Sim.Jugadores[0].Pos;
+        float camino = 0f;
+        HastaElFinal(duo, () =>
+        {
+            camino += Vector2.Distance(antes, antes = duo.Sim.Jugadores[0].Pos);
+            return (paseo.Pensar(duo.Sim, 1f / 60f), manos.Pensar(duo.Sim, 1f / 60f));
+        });
+        Assert.Equal((1, 0, 2), (duo.Sim.Ganador, duo.Sim.Goles[0], duo.Sim.Goles[1]));
+        Assert.True(camino > 1000f, $"{camino}");
     }
 
     [Fact]
@@ -113,11 +139,13 @@ public sealed class SesionesLocalesTests
         // bots of the room's looks and difficulties, survival (no teams) on the first arena.
         var pintasBots = new[] { new Aspecto(1, 1, 0), new Aspecto(2, 0, 1), new Aspecto(3, 1, -1) };
         using var sesion = new SesionModoLocal([new Aspecto(0, 0, -1)], ["ANA"], ModoDeJuego.Supervivencia, 0, 3, 0,
-            null, null, pintasBots, [Dificultad.Normal, Dificultad.Dificil, Dificultad.Normal], null, false);
+            null, null, pintasBots, [Dificultad.Practica, Dificultad.Practica, Dificultad.Practica], null, false);
         Assert.Equal(4, sesion.Sim.Jugadores.Length);
-        // The owner stands still, so a bot is the last one left.
-        HastaElFinal(sesion, () => EntradaJugador.Nada);
-        Assert.InRange(sesion.Sim.Ganador, 1, 3);
+        // The practice bots only wander about; the owner's hands are a bot's that fights, so the
+        // owner is the last one left.
+        var manos = new Bot(0, 1);
+        HastaElFinal(sesion, () => (manos.Pensar(sesion.Sim, 1f / 60f), EntradaJugador.Nada));
+        Assert.Equal(0, sesion.Sim.Ganador);
         Assert.Single(sesion.Sim.Jugadores, j => !j.Fuera);
     }
 }

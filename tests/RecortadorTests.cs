@@ -3,7 +3,7 @@ using Xunit;
 namespace Stab.Tests;
 
 /// <summary>
-/// El recortador y el conversor de audio (--recortar, --convertir) sobre un WAV hecho aquí:
+/// El recortador y el conversor de audio (--recortar, --convertir, por Programa.Main) sobre un WAV hecho aquí:
 /// silencio con tres golpes de distinta fuerza.
 /// </summary>
 public sealed class RecortadorTests : IDisposable
@@ -33,26 +33,38 @@ public sealed class RecortadorTests : IDisposable
         return ruta;
     }
 
+    /// <summary>The loudest 16-bit sample of a WAV's data chunk.</summary>
+    private static int Pico(string ruta)
+    {
+        var wav = File.ReadAllBytes(ruta);
+        int datos = wav.AsSpan().IndexOf("data"u8) + 8;
+        int pico = 0;
+        for (int k = datos; k + 1 < wav.Length; k += 2) pico = Math.Max(pico, Math.Abs((int)BitConverter.ToInt16(wav, k)));
+        return pico;
+    }
+
     [Fact]
     public void RecortaLosGolpesMasFuertesYConvierteAMono22050()
     {
         string largo = Onda(0.3f, 0.9f, 0.6f);
         string salida = Path.Combine(_carpeta, "cortes");
 
-        Assert.Equal(0, Recortador.Correr(largo, salida, "golpe", 2));
+        Assert.Equal(0, Programa.Main(["--recortar", largo, salida, "golpe", "2"]));
         var cortes = Directory.GetFiles(salida).Select(Path.GetFileName).Order().ToArray();
         Assert.Equal(new[] { "golpe0.wav", "golpe1.wav" }, cortes);
         var primero = Raylib_cs.Raylib.LoadWave(Path.Combine(salida, "golpe0.wav"));
         Assert.Equal(22050u, primero.SampleRate);
         Assert.Equal(1u, primero.Channels);
         Raylib_cs.Raylib.UnloadWave(primero);
+        // The strongest hit comes first, then the next one.
+        Assert.True(Pico(Path.Combine(salida, "golpe0.wav")) > Pico(Path.Combine(salida, "golpe1.wav")));
 
         string convertido = Path.Combine(_carpeta, "entero.wav");
-        Assert.Equal(0, Recortador.Convertir(largo, convertido));
+        Assert.Equal(0, Programa.Main(["--convertir", largo, convertido]));
         var entero = Raylib_cs.Raylib.LoadWave(convertido);
         Assert.Equal(22050u * 2 * 3, entero.SampleCount);
         Raylib_cs.Raylib.UnloadWave(entero);
 
-        Assert.Equal(1, Recortador.Convertir(Path.Combine(_carpeta, "no-existe.wav"), convertido));
+        Assert.Equal(1, Programa.Main(["--convertir", Path.Combine(_carpeta, "no-existe.wav"), convertido]));
     }
 }

@@ -68,6 +68,19 @@ public sealed class VentanaTests : IDisposable
         var (ancho, alto) = Medidas("hoja.png");
         Assert.Contains($"hoja de sprites en hoja.png (1600x{alto})", salida);
         Assert.Equal(1600, ancho);
+        // The first section's row of cells (the characters, below the 238 px header and the
+        // section's title) holds drawings, not only the sheet's background.
+        var hoja = Raylib_cs.Raylib.LoadImage(Path.Combine(_carpeta, "hoja.png"));
+        var fondo = Raylib_cs.Raylib.GetImageColor(hoja, 2, 2);
+        int dibujados = 0;
+        for (int x = 0; x < ancho; x++)
+            for (int y = 310; y < 500; y++)
+            {
+                var c = Raylib_cs.Raylib.GetImageColor(hoja, x, y);
+                if (Math.Abs(c.R - fondo.R) + Math.Abs(c.G - fondo.G) + Math.Abs(c.B - fondo.B) > 60) dibujados++;
+            }
+        Raylib_cs.Raylib.UnloadImage(hoja);
+        Assert.True(dibujados > 5000, $"{dibujados}");
 
         (codigo, salida) = Correr("--iconos", "iconos");
         Assert.Equal(0, codigo);
