@@ -167,7 +167,7 @@ namespace Stab
         //Names by seat, taken on arrival.
         public string[] Nombres { get; }
         /// <summary>The account id of each seat: each guest's, as its Hola brought it ("" = the host, a bot or no account).</summary>
-        public string[] IdsCuenta => Nombres.Select((_, i) => _invitados.Find(g => g.Asiento == i)?.IdCuenta ?? "").ToArray();
+        public string[] IdsCuenta => Nombres.Select((_, i) => EnAsiento(i)?.IdCuenta ?? "").ToArray();
         public string Mensaje { get; private set; } = "";
         public IReadOnlyList<Evento> Eventos => _eventos;
         public int Ping => _latencia.Ms;
