@@ -138,8 +138,9 @@ public static class Colisiones
         discriminante = MathF.Sqrt(discriminante);
         float t1 = (-B - discriminante) / (2f * A);
         float t2 = (-B + discriminante) / (2f * A);
-        // t1 is the entry, the smaller root; if it falls before 0 the segment starts inside and t2
-        // is where it leaves.
+        // t1 is the entry, the smaller root; if it falls before 0 while t2 does not, the segment
+        // starts inside and the answer is 0.
+        if (t1 < 0f && t2 >= 0f) return 0f;
         if (t1 >= 0f && t1 <= 1f) return t1;
         if (t2 >= 0f && t2 <= 1f) return t2;
         return -1f;
