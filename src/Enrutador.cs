@@ -121,6 +121,14 @@ public sealed class Enrutador : IDisposable
         // no use to the other player without a public address.
         if (IpPublica is null)
         {
+            // Sin IP publica el mapeo no sirve; se borra para no dejarlo abierto.
+            if (respuesta is not null)
+            {
+                await Soap("DeletePortMapping",
+                    "<NewRemoteHost></NewRemoteHost>\n" +
+                   $"<NewExternalPort>{puerto}</NewExternalPort>\n" +
+                    "<NewProtocol>UDP</NewProtocol>");
+            }
             Estado = EstadoPuerto.Fallo;
             Detalle = "Tu conexion no da IP publica (fibra o datos compartidos)";
             return;
