@@ -485,7 +485,7 @@ namespace Stab
                 case Modo.Crear: ArmarSalaOnlineEnVps(); break;
                 case Modo.Unirse: _sala.Reiniciar(); Actual = Vista.Sala; break;
                 case Modo.Modos:
-                    Empezar(() => new SesionModoLocal(PintasLocales(HumanosLocales), NombresLocales(HumanosLocales), ModoDeJuegoElegido, MapaDeLaPartida, BotsLocal, 0, EquiposLocal, null, PintasBotsLocal, null, null, false));
+                    Empezar(() => new SesionModoLocal(PintasLocales(HumanosLocales), NombresLocales(HumanosLocales), ModoDeJuegoElegido, MapaDeLaPartida, BotsLocal, 0, EquiposLocal, ColoresEquipoLocal, PintasBotsLocal, DificultadesBotsLocal, null, false));
                     break;
             }
         }
