@@ -94,6 +94,7 @@ public sealed class Navegador
     /// <summary>De a una ficha por vez — los dos a la vez se anulan.</summary>
     public int Hombros()
     {
+        if (Silencio) return 0;
         int dir = 0;
         if (UsaTeclado)
         {
