@@ -428,9 +428,10 @@ public sealed class PantallaMenu
         // The centre of the middle column lies between x 248, the right edge of the top panel (36
         // + 212), and the left edge of the character column.
         float centro = (248 + (Ui.Ancho - AnchoPanel - MargenDerecho)) / 2f;
+        bool enTop = _foco == Foco.Top;
         BloqueTop(juego);
 
-        bool activo = _foco == Foco.Modos && !_escribiendoNombre;
+        bool activo = _foco == Foco.Modos && !enTop && !_escribiendoNombre;
         // The edit request flips focus between the modes and the character panel from anywhere,
         // and always starts the panel on the name with the grid closed.
         if (!_escribiendoNombre && Dispositivos.PidenEditar())
@@ -503,7 +504,7 @@ public sealed class PantallaMenu
         {
             if (!_grillaAlEmpezar) { _foco = Foco.Modos; _seccionPanel = 0; _editandoGrilla = false; }
         }
-        else if (_foco == Foco.Top) _foco = Foco.Modos;
+        else if (enTop || _foco == Foco.Top) _foco = Foco.Modos;
         else if (_seccion != Seccion.Principal) Ir(Seccion.Principal);
     }
 
