@@ -495,14 +495,20 @@ public sealed partial class PantallaOnline
 		// sound and no message added.
 		if (texto == "" || texto.Length > 200) return;
 		Sonidos.Reproducir("elegir");
-		_chatMensajes.Add(new AmigosRed.Mensaje(CuentaLocal.Id, texto,
-		   DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+		var enviado = new AmigosRed.Mensaje(CuentaLocal.Id, texto,
+		   DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		_chatMensajes.Add(enviado);
 		var id = _chatAbiertoId;
 		Task.Run(async () =>
 		{
-			await AmigosRed.Mandar(id, texto);
+			if (!await AmigosRed.Mandar(id, texto))
+			{
+				_chatMensajes = _chatMensajes.Where(x => !x.Equals(enviado)).ToList();
+				Avisar("no se pudo mandar el mensaje");
+				return;
+			}
 			// Setting both timers to 99 forces the chat and the chat list to be reread right after
-			// the send. This runs only if Mandar finishes without an exception.
+			// the send. This runs only if Mandar reports the message delivered.
 			_chatReloj = 99f;
 			_charlasReloj = 99f;
 		});
@@ -536,7 +542,7 @@ public sealed partial class PantallaOnline
 					var ch = await AmigosRed.Chat(id);
 					// Solo se cambia la lista si trajo igual o mas, para no
 					// reemplazarla por una respuesta floja.
-					if (ch.Count >= _chatMensajes.Count) _chatMensajes = ch;
+					if (id == _chatAbiertoId && ch.Count >= _chatMensajes.Count) _chatMensajes = ch;
 				}
 				catch { }
 				finally { _chatPidiendo = false; }
