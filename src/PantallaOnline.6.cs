@@ -1093,7 +1093,7 @@ public sealed partial class PantallaOnline
         }
 
         // Sin nada enfocado en la sala, Enter es EMPEZAR para el anfitrion.
-        if (anfitrion && !_enAccion && _focoAsiento < 0 && !_focoListo && !_focoArena && _focoChip < 0 && _menuAsiento < 0 && _nav.Confirmar())
+        if (anfitrion && !_enAccion && !_focoFicha && _focoAsiento < 0 && !_focoListo && !_focoArena && _focoChip < 0 && _menuAsiento < 0 && _nav.Confirmar())
         {
             (string Nombre, Aspecto Asp, int Pj)? miAsiento = sesion is SesionInvitado iw ? iw.OfertaAsiento : null;
             if (!miAsiento.HasValue)
