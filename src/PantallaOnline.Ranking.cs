@@ -149,7 +149,12 @@ public sealed partial class PantallaOnline
         var mostradas = Math.Max(3, (int)((caja.Y + caja.Height - 44 - y - 36) / alto));
 
         // LA RUEDA RECORRE LA TABLA EN LUGAR DE AVANZAR UN RENGLÓN POR CLIC.
-        if (Raylib.CheckCollisionPointRec(Ui.Mouse, new Rectangle(caja.X, y, caja.Width, mostradas * alto))) _scrollRanking -= (int)Raylib.GetMouseWheelMove();
+        var rueda = (int)Raylib.GetMouseWheelMove();
+        if (rueda != 0 && Raylib.CheckCollisionPointRec(Ui.Mouse, new Rectangle(caja.X, y, caja.Width, mostradas * alto)))
+        {
+            _scrollRanking = Math.Clamp(_scrollRanking - rueda, 0, Math.Max(0, filas.Length - mostradas));
+            _filaRanking = Math.Clamp(_filaRanking, _scrollRanking, _scrollRanking + mostradas - 1);
+        }
 
         if (!_editando && _ordenAbierto < 0 && !_focoFicha)
         {
@@ -352,7 +357,7 @@ public sealed partial class PantallaOnline
         Hints("LB/RB: tabla  -  arriba/abajo: recorrer  -  RT: ordenar  -  Y: tu personaje");
         // The side card always shows filas[0], the first row as delivered, not the first row after
         // sorting, so the leader stays put whatever column the list is sorted by.
-        TarjetaPuntero(juego, filas[0]);
+        TarjetaPuntero(juego, filas[0], desde + 1);
     }
 
     /// <summary>
