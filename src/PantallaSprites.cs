@@ -32,6 +32,7 @@ public sealed class PantallaSprites
     {
         Descargar();
         _carpeta = carpeta;
+        _cuadro = 0;
         // Set even when the folder is missing or empty, so Correr does not retry the load on every
         // frame.
         _cargado = true;
@@ -99,8 +100,7 @@ public sealed class PantallaSprites
 
     private void VistaAnimada()
     {
-        // _cuadro is never reset when a folder is loaded. Once it has advanced it is in range only
-        // while the new folder holds more sprites than its value.
+        // _cuadro is reset to zero when a folder is loaded, so it stays in range of the list.
         var (nombre, textura) = _laminas[_cuadro];
         var centro = new Vector2(Ui.Ancho / 2f, 200f);
         var caja = new Rectangle(centro.X - 105f, centro.Y - 105f, 210f, 210f);
