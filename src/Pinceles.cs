@@ -438,6 +438,13 @@ public static class Pinceles
             if (t is not null) Raylib.UnloadTexture((Texture2D)t);
 
         foreach (var t in _pisos) Raylib.UnloadTexture(t);
+        foreach (var t in _sombras.Concat(_cornisaVar).Concat(_escombrosArte).Concat(_poderCupula).Concat(_poderPedestal)
+                     .Concat(_efEscudo).Concat(_efDevolver).Concat(_efLentin).Concat(_efDano)
+                     .Concat(_poderIconos.SelectMany(x => x)).Concat(_props.SelectMany(x => x))
+                     .Concat(_propsRotos.SelectMany(x => x)).Concat(_vfx.SelectMany(x => x)))
+            Raylib.UnloadTexture(t);
+        foreach (var t in _finas.Concat(_cuchillosClavados).Append(_poderBrillo))
+            if (t is not null) Raylib.UnloadTexture((Texture2D)t);
         foreach (var t in _idle.Concat(_caminar).Concat(_idleContorno).Concat(_caminarContorno))
             Raylib.UnloadTexture(t);
         if (_manoContorno is not null) Raylib.UnloadTexture((Texture2D)_manoContorno);
@@ -449,6 +456,14 @@ public static class Pinceles
         _esquinas = new Texture2D?[4];
         _cornisaDer = _cornisaIzq = _cornisa = null;
         _pisos = System.Array.Empty<Texture2D>();
+        _sombras = _cornisaVar = _escombrosArte = _poderCupula = _poderPedestal = System.Array.Empty<Texture2D>();
+        _efEscudo = _efDevolver = _efLentin = _efDano = System.Array.Empty<Texture2D>();
+        _poderIconos = _vfx = System.Array.Empty<Texture2D[]>();
+        _props = new[] { Array.Empty<Texture2D>(), Array.Empty<Texture2D>(), Array.Empty<Texture2D>() };
+        _propsRotos = new[] { Array.Empty<Texture2D>(), Array.Empty<Texture2D>(), Array.Empty<Texture2D>() };
+        _finas = new Texture2D?[4];
+        _cuchillosClavados = System.Array.Empty<Texture2D?>();
+        _poderBrillo = null;
         _marcoCompleto = false;
         _caminarContorno = _idleContorno = _caminar = _idle = System.Array.Empty<Texture2D>();
         _manoContorno = null;
@@ -747,8 +762,8 @@ public static class Pinceles
     {
         for (int fila = 0; fila < 18; fila++)
             for (int col = 0; col < 32; col++)
-                if (!Libre(mapa, col, fila))
-                    Azulejo(TrozoDePared(mapa, col, fila, vuelta).Value, col * 50, fila * 50);
+                if (!Libre(mapa, col, fila) && TrozoDePared(mapa, col, fila, vuelta) is Texture2D trozo)
+                    Azulejo(trozo, col * 50, fila * 50);
     }
 
     /// <summary>
