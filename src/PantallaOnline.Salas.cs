@@ -209,7 +209,12 @@ public sealed partial class PantallaOnline
 
         // Rows are 40 px tall; at least 3 are shown even when the area is too short for them.
         int visibles = Math.Max(3, (int)((a.Y + a.Height - 24 - y) / 40));
-        if (Raylib.CheckCollisionPointRec(Ui.Mouse, a)) _scrollSalas -= (int)Raylib.GetMouseWheelMove();
+        var rueda = (int)Raylib.GetMouseWheelMove();
+        if (rueda != 0 && Raylib.CheckCollisionPointRec(Ui.Mouse, a))
+        {
+            _scrollSalas = Math.Clamp(_scrollSalas - rueda, 0, Math.Max(0, salas.Count - visibles));
+            _fila = Math.Clamp(_fila, _scrollSalas, _scrollSalas + visibles - 1);
+        }
         // Con el foco en la lista, el scroll sigue a la fila elegida.
         if (!_enAccion)
         {
