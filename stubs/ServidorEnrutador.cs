@@ -30,8 +30,8 @@ public sealed class ServidorEnrutador : IDisposable
     private readonly Dictionary<(int, string), Mapeo> _mapeos = new();
     private Task? _bucle;
 
-    /// <summary>La IP de afuera que dice tener: una de documentacion.</summary>
-    private IPAddress IpExterna { get; } = IPAddress.Parse("203.0.113.1");
+    /// <summary>La IP de afuera que dice tener: una de documentacion, o la que ponga una prueba.</summary>
+    public IPAddress IpExterna { get; set; } = IPAddress.Parse("203.0.113.1");
 
     /// <param name="puertoSsdp">Donde escucha las busquedas (0 = uno libre).</param>
     public ServidorEnrutador(int puertoSsdp = 0)

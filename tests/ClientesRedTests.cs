@@ -128,6 +128,19 @@ public sealed class ClientesRedTests(RedLocal red)
 
         enrutador.Dispose();
         Assert.DoesNotContain(red.Router.Mapeos, m => m.PuertoExterno == 7791);
+
+        // A router that is itself behind another one gives a private address: the port is of no
+        // use, and the mapping it took is not left open.
+        red.Router.IpExterna = IPAddress.Parse("192.168.1.1");
+        using var detras = new Enrutador();
+        try
+        {
+            detras.AbrirPuerto(7792);
+            for (int i = 0; i < 100 && detras.Estado == EstadoPuerto.Abriendo; i++) await Task.Delay(50);
+        }
+        finally { red.Router.IpExterna = IPAddress.Parse("203.0.113.1"); }
+        Assert.Equal(EstadoPuerto.Fallo, detras.Estado);
+        Assert.DoesNotContain(red.Router.Mapeos, m => m.PuertoExterno == 7792);
     }
 }
 

@@ -237,6 +237,24 @@ public sealed class PartidaReglasTests
     }
 
     [Fact]
+    public void UnCuchilloQueEmpiezaElPasoDentroDeUnJugadorLoGolpeaEnEsePaso()
+    {
+        var sim = EnJuego(ModoDeJuego.Clasico, 2);
+        ref var v = ref sim.Jugadores[1];
+        int vidas = v.Vidas;
+        sim.Jugadores[0].Cuchillo = -1;
+        // A slow knife whose whole step lies inside the victim's reach.
+        sim.Cuchillos[0] = sim.Cuchillos[0] with
+        {
+            Estado = EstadoCuchillo.Volando, Pos = v.Pos - new Vector2(5, 0), Vel = new Vector2(300, 0), Lanzador = 0,
+        };
+
+        sim.Avanzar(new EntradaJugador[2]);
+
+        Assert.Equal(vidas - 1, sim.Jugadores[1].Vidas);
+    }
+
+    [Fact]
     public void ElPoderAlAzarSoloSaleDeLosQueElModoDeja()
     {
         Poderes.Forzado = null;
