@@ -35,14 +35,14 @@ public sealed partial class PantallaOnline
 
         // This is built from last frame's flags. The click that opens or closes a modal therefore
         // never also reaches the room behind it.
-        bool modalAmigosAnt = _confirmarSalir || _confirmarPrivada || ModalSalaPrivada.Activo || _modalInvitar || _modalMapas;
+        bool modalAnt = _confirmarSalir || _confirmarPrivada || ModalSalaPrivada.Activo || _modalInvitar || _modalMapas;
         bool confirmarPrivAnt = _confirmarPrivada;
         // Mientras hay un modal encima de la sala, sus clics no deben llegarle a
         // las cards chicas de apodo/aspecto del fondo.
-        Navegador.Silencio = modalAmigosAnt;
+        Navegador.Silencio = modalAnt;
         // The room only takes a left click when no modal was open in the previous frame. Every
         // click handler below uses this value instead of reading the mouse again.
-        bool clicSala = !modalAmigosAnt && Raylib.IsMouseButtonPressed(MouseButton.Left);
+        bool clicSala = !modalAnt && Raylib.IsMouseButtonPressed(MouseButton.Left);
 
         RefrescarAmigos();   // los que NO estan en la sala, espejados por la red
 
@@ -121,8 +121,8 @@ public sealed partial class PantallaOnline
         bool soyMaster = anfitrion || (sesion is SesionInvitado iq && iq.SoyMaster);
         // This is the time left on the seat-change cooldown. Example: a change at t=10 s read at
         // t=12 s gives 5 - 2 = 3 s; once it reaches 0 or less, the player may move again.
-        float cooldown = 5f - (juego.Tiempo - _ultimoCambio);
-        bool enfriando = cooldown > 0f;
+        float enfriamiento = 5f - (juego.Tiempo - _ultimoCambio);
+        bool enfriando = enfriamiento > 0f;
 
         // Seats use two columns in team mode or with more than two places. Otherwise they are one
         // full-width list.
@@ -156,9 +156,9 @@ public sealed partial class PantallaOnline
         // El codigo se COPIA (ni el host ni el invitado lo pueden escribir), y al
         // lado quedan INVITAR AMIGOS y la privacidad, a la misma altura.
         Rectangle codigoRec = new(Contenido.X, y, 320f, 44f);
-        bool onCodigo = Raylib.CheckCollisionPointRec(Ui.Mouse, codigoRec);
-        Raylib.DrawRectangleRec(codigoRec, Paleta.ConAlfa(Paleta.Acento, onCodigo ? 0.16f : 0.06f));
-        Raylib.DrawRectangleLinesEx(codigoRec, onCodigo ? 2f : 1f, onCodigo ? Paleta.Acento : Paleta.Pared);
+        bool sobreCodigo = Raylib.CheckCollisionPointRec(Ui.Mouse, codigoRec);
+        Raylib.DrawRectangleRec(codigoRec, Paleta.ConAlfa(Paleta.Acento, sobreCodigo ? 0.16f : 0.06f));
+        Raylib.DrawRectangleLinesEx(codigoRec, sobreCodigo ? 2f : 1f, sobreCodigo ? Paleta.Acento : Paleta.Pared);
         Texto.Dibujar("CODIGO DE SALA", (int)codigoRec.X + 10, (int)codigoRec.Y + 5, 10, Paleta.TextoTenue);
         // The code is drawn with a space between characters; a null code draws as empty text.
         Texto.Dibujar(string.Join(" ", (sesion.Codigo ?? "").ToCharArray()), (int)codigoRec.X + 10, (int)codigoRec.Y + 17, 22, Paleta.Acento);
@@ -167,11 +167,11 @@ public sealed partial class PantallaOnline
             // The COPY label and its icon show only when the mouse is in charge. A controller user
             // has no pointer to aim at the box.
             int copiarAn = Texto.Medir("COPIAR", 12);
-            Texto.Dibujar("COPIAR", (int)(codigoRec.X + codigoRec.Width) - copiarAn - 12, (int)codigoRec.Y + 17, 12, onCodigo ? Paleta.Texto : Paleta.TextoTenue);
-            Raylib.DrawRectangleLines((int)(codigoRec.X + codigoRec.Width) - copiarAn - 32, (int)codigoRec.Y + 16, 10, 12, onCodigo ? Paleta.Texto : Paleta.TextoTenue);
-            Raylib.DrawRectangleLines((int)(codigoRec.X + codigoRec.Width) - copiarAn - 36, (int)codigoRec.Y + 20, 10, 12, onCodigo ? Paleta.Texto : Paleta.TextoTenue);
+            Texto.Dibujar("COPIAR", (int)(codigoRec.X + codigoRec.Width) - copiarAn - 12, (int)codigoRec.Y + 17, 12, sobreCodigo ? Paleta.Texto : Paleta.TextoTenue);
+            Raylib.DrawRectangleLines((int)(codigoRec.X + codigoRec.Width) - copiarAn - 32, (int)codigoRec.Y + 16, 10, 12, sobreCodigo ? Paleta.Texto : Paleta.TextoTenue);
+            Raylib.DrawRectangleLines((int)(codigoRec.X + codigoRec.Width) - copiarAn - 36, (int)codigoRec.Y + 20, 10, 12, sobreCodigo ? Paleta.Texto : Paleta.TextoTenue);
         }
-        if (onCodigo && clicSala)
+        if (sobreCodigo && clicSala)
         {
             // The clipboard gets an empty string if the code is null.
             Raylib.SetClipboardText(sesion.Codigo ?? "");
@@ -181,18 +181,18 @@ public sealed partial class PantallaOnline
 
         // INVITAR AMIGOS, a la misma altura que la cajita del codigo.
         Rectangle amigosRec = new(Contenido.X + 336f, y, 200f, 44f);
-        bool onAmigos = Raylib.CheckCollisionPointRec(Ui.Mouse, amigosRec);
-        Raylib.DrawRectangleRec(amigosRec, Paleta.ConAlfa(Bien, onAmigos ? 0.22f : 0.08f));
-        Raylib.DrawRectangleLinesEx(amigosRec, onAmigos ? 2f : 1f, onAmigos ? Bien : Paleta.Pared);
+        bool sobreAmigos = Raylib.CheckCollisionPointRec(Ui.Mouse, amigosRec);
+        Raylib.DrawRectangleRec(amigosRec, Paleta.ConAlfa(Bien, sobreAmigos ? 0.22f : 0.08f));
+        Raylib.DrawRectangleLinesEx(amigosRec, sobreAmigos ? 2f : 1f, sobreAmigos ? Bien : Paleta.Pared);
         float atajoY = Glifos.AnchoAtajo("Y");
-        Texto.Dibujar("INVITAR AMIGOS", (int)amigosRec.X + 20, (int)amigosRec.Y + 14, 16, onAmigos ? Paleta.Texto : Bien);
+        Texto.Dibujar("INVITAR AMIGOS", (int)amigosRec.X + 20, (int)amigosRec.Y + 14, 16, sobreAmigos ? Paleta.Texto : Bien);
         if (atajoY > 0f)
         {
             Glifos.Atajo(amigosRec.X + amigosRec.Width - atajoY - 10f, amigosRec.Y + 9f, "Y", false);
         }
         // && binds tighter than ||, so the check is: a click on the button, or the Y shortcut when
         // nothing else has focus. Either way it only opens with a signed-in account.
-        if ((onAmigos && clicSala || (!_editando && !_focoFicha && !_modalInvitar && BotonY())) && CuentaLocal.SesionAbierta)
+        if ((sobreAmigos && clicSala || (!_editando && !_focoFicha && !_modalInvitar && BotonY())) && CuentaLocal.SesionAbierta)
         {
             _modalInvitar = true;   // con el token al fondo, el modal muestra los amigos al toque
             _amigosReloj = 99f;
@@ -233,17 +233,17 @@ public sealed partial class PantallaOnline
 
         float cartaAncho = dosColumnas ? (Contenido.Width / 2f) - 8f : Contenido.Width;
         float cartaAlto = 54f;
-        float gapAsientos = 10f;
+        float huecoAsientos = 10f;
         // In two columns, seats pair up per row: 5 seats give ceil(5/2) = 3 rows.
         float bloques = dosColumnas ? MathF.Ceiling((float)cupo / 2f) : cupo;
         // This estimates the block's total height: team chips, seat rows, base margin, the guest's
         // LISTO button and the host's goal selector. Example: a guest in team mode with 4 seats
         // gets 30 + 2·64 + 68 + 70 = 296.
-        float heightViejo = (porEquipos ? 30f : 0f) + (bloques * (cartaAlto + gapAsientos)) + 68f + (sesion is SesionInvitado ? 70f : 0f) + (anfitrion && ModosDeJuego.EsEquiposStab(sim.Modo) ? 64f : 0f);
+        float altoBloque = (porEquipos ? 30f : 0f) + (bloques * (cartaAlto + huecoAsientos)) + 68f + (sesion is SesionInvitado ? 70f : 0f) + (anfitrion && ModosDeJuego.EsEquiposStab(sim.Modo) ? 64f : 0f);
         float arriba = y + 62f, abajo = AccionY - 24f;   // AccionY = el borde de arriba de la barra de botones
         // The block is centred between the code row and the action bar. Max(0, …) keeps it from
         // rising above the code row when space runs out.
-        y = arriba + MathF.Max(0f, ((abajo - arriba) - heightViejo) / 2f);
+        y = arriba + MathF.Max(0f, ((abajo - arriba) - altoBloque) / 2f);
 
         // === CHIPS de color por equipo (nadie puede repetir color con el rival) ============
         Rectangle[] chips = new Rectangle[2];
@@ -285,14 +285,14 @@ public sealed partial class PantallaOnline
         bool puedeCambiarPuesto = porEquipos && conectado && !enfriando;
         // The cursor only moves the room when nothing else holds input: no editing, profile card,
         // invite modal, seat menu, colour palette or pending seat offer.
-        bool focoArmarDatos = !_editando && !_focoFicha && !_modalInvitar && _menuAsiento < 0 && _paletaEsp.Abierta < 0 && !((sesion as SesionInvitado)?.OfertaAsiento).HasValue;
+        bool cursorLibre = !_editando && !_focoFicha && !_modalInvitar && _menuAsiento < 0 && _paletaEsp.Abierta < 0 && !((sesion as SesionInvitado)?.OfertaAsiento).HasValue;
 
         bool focoPuedeChip = porEquipos && (chipLibre[0] || chipLibre[1]);
         // This is set when the cursor pushes past the room's right edge, and is handled after the
         // buttons.
         bool llegue = false;   // el cursor quiso ir mas alla del ultimo foco util
 
-        if (focoArmarDatos)
+        if (cursorLibre)
         {
             int dx = _nav.Horizontal();
             int dy = _nav.Vertical();
@@ -363,13 +363,13 @@ public sealed partial class PantallaOnline
                     // Al primer asiento de la columna del chip en el que pueda actuar;
                     // si no hay, al primer asiento mio.
                     int baja = -1;
-                    // This walks down the chip's column row by row. The row*2 < cupo+2 bound
+                    // This walks down the chip's column row by row. The fila*2 < cupo+2 bound
                     // covers every row that can hold a seat, even when the seat count is odd.
-                    for (int row = 0; baja < 0 && row * 2 < cupo + 2; row++)
+                    for (int fila = 0; baja < 0 && fila * 2 < cupo + 2; fila++)
                     {
-                        if (PuedoActuar(AsientosDeChip(_focoChip, row)))
+                        if (PuedoActuar(AsientosDeChip(_focoChip, fila)))
                         {
-                            baja = AsientosDeChip(_focoChip, row);
+                            baja = AsientosDeChip(_focoChip, fila);
                         }
                     }
                     // No seat in that column can be acted on, so it falls back to the player's own
@@ -397,14 +397,14 @@ public sealed partial class PantallaOnline
             {
                 // Con dos columnas, izquierda/derecha salta a la otra columna en
                 // la misma altura; arriba/abajo recorre la propia.
-                int fila = NumeroFilaPublico(_focoAsiento);
-                int col = ColumnaPublica(_focoAsiento);
+                int columna = NumeroFilaPublico(_focoAsiento);
+                int fila = ColumnaPublica(_focoAsiento);
 
                 if (dx > 0)
                 {
                     // Moving right is only possible from the left column, into the same row of the
                     // right column.
-                    int derecha = dosColumnas && fila == 0 ? AsientosDeChip(1, col) : -1;
+                    int derecha = dosColumnas && columna == 0 ? AsientosDeChip(1, fila) : -1;
                     if (PuedoActuar(derecha))
                     {
                         _focoAsiento = derecha;
@@ -417,9 +417,9 @@ public sealed partial class PantallaOnline
                         llegue = true;   // ultima columna: ya no hay a donde ir
                     }
                 }
-                else if (dx < 0 && dosColumnas && fila == 1)
+                else if (dx < 0 && dosColumnas && columna == 1)
                 {
-                    int izq = AsientosDeChip(0, col);
+                    int izq = AsientosDeChip(0, fila);
                     if (PuedoActuar(izq))
                     {
                         _focoAsiento = izq;
@@ -429,15 +429,15 @@ public sealed partial class PantallaOnline
 
                 if (dy != 0)
                 {
-                    int nuevaFila = col + dy;
+                    int nuevaFila = fila + dy;
                     int encontrado = -1;
                     // This walks rows in the direction pressed and skips seats that cannot be
                     // acted on. It stops past the seat count or below row 0.
-                    while (nuevaFila >= 0 && AsientosDeChip(fila, nuevaFila) < cupo + 1 && nuevaFila < cupo)
+                    while (nuevaFila >= 0 && AsientosDeChip(columna, nuevaFila) < cupo + 1 && nuevaFila < cupo)
                     {
-                        if (PuedoActuar(AsientosDeChip(fila, nuevaFila)))
+                        if (PuedoActuar(AsientosDeChip(columna, nuevaFila)))
                         {
-                            encontrado = AsientosDeChip(fila, nuevaFila);
+                            encontrado = AsientosDeChip(columna, nuevaFila);
                             break;
                         }
                         nuevaFila += dy;
@@ -463,7 +463,7 @@ public sealed partial class PantallaOnline
                     else if (dy < 0 && focoPuedeChip)
                     {
                         // It prefers the chip above its own column, then whichever chip is usable.
-                        _focoChip = chipLibre[fila] ? fila : (chipLibre[0] ? 0 : 1);
+                        _focoChip = chipLibre[columna] ? columna : (chipLibre[0] ? 0 : 1);
                         _focoAsiento = -1;
                         Sonidos.Reproducir("mover");
                     }
@@ -526,15 +526,15 @@ public sealed partial class PantallaOnline
             {
                 // Even seats go left (team 0) and odd seats go right (team 1). Example: seat 5 is
                 // row 2, right column.
-                bool columna = i % 2 == 0;
+                bool izquierda = i % 2 == 0;
                 int fila = i / 2;
-                asientoX = columna ? Contenido.X : Contenido.X + (Contenido.Width / 2f) + 8f;
-                asientoY = y + (fila * (cartaAlto + gapAsientos));
+                asientoX = izquierda ? Contenido.X : Contenido.X + (Contenido.Width / 2f) + 8f;
+                asientoY = y + (fila * (cartaAlto + huecoAsientos));
             }
             else
             {
                 asientoX = Contenido.X;
-                asientoY = y + (i * (cartaAlto + gapAsientos));
+                asientoY = y + (i * (cartaAlto + huecoAsientos));
             }
 
             Rectangle carta = new(asientoX, asientoY, cartaAncho, cartaAlto);
@@ -542,7 +542,7 @@ public sealed partial class PantallaOnline
             bool ocupada = sesion.AsientoOcupado(i);
             // The team stripe uses the same even/odd split as the chips.
             Color equipo = porEquipos ? (i % 2 == 0 ? t0 : t1) : Paleta.Pared;
-            bool onCarta = Raylib.CheckCollisionPointRec(Ui.Mouse, carta);
+            bool sobreCarta = Raylib.CheckCollisionPointRec(Ui.Mouse, carta);
 
             string nombre;
             string estado;
@@ -587,10 +587,10 @@ public sealed partial class PantallaOnline
 
             // El borde de mi carta va con el tono de mi personaje.
             ColorPersonaje tono = Paleta.Personaje(juego.Color);
-            Color sombra = tono.Tono;
+            Color borde = tono.Tono;
 
             Raylib.DrawRectangleRec(carta, Paleta.ConAlfa(Color.White, yoSoy ? 0.06f : 0.03f));
-            Raylib.DrawRectangleLinesEx(carta, yoSoy ? 2f : 1f, yoSoy ? sombra : Paleta.Pared);
+            Raylib.DrawRectangleLinesEx(carta, yoSoy ? 2f : 1f, yoSoy ? borde : Paleta.Pared);
             if (porEquipos)
             {
                 Raylib.DrawRectangle((int)carta.X, (int)carta.Y, 4, (int)carta.Height, Paleta.ConAlfa(equipo, atenuar));
@@ -618,21 +618,21 @@ public sealed partial class PantallaOnline
                 Texto.Dibujar(estado, (int)(carta.X + carta.Width - estadoAn - 12), (int)(carta.Y + 33), 12, estadoColor);
 
                 // Un punto: ocupado o libre.
-                int beamspotX = (int)(carta.X + carta.Width - 26f);
-                int beamspotY = (int)(carta.Y + 15f);
+                int puntoX = (int)(carta.X + carta.Width - 26f);
+                int puntoY = (int)(carta.Y + 15f);
                 if (ocupada || yoSoy)
                 {
-                    Raylib.DrawCircle(beamspotX, beamspotY, 7f, Paleta.ConAlfa(estadoColor, 0.9f));
+                    Raylib.DrawCircle(puntoX, puntoY, 7f, Paleta.ConAlfa(estadoColor, 0.9f));
                 }
                 else
                 {
-                    Raylib.DrawCircleLines(beamspotX, beamspotY, 7f, Paleta.ConAlfa(Paleta.TextoTenue, 0.8f));
+                    Raylib.DrawCircleLines(puntoX, puntoY, 7f, Paleta.ConAlfa(Paleta.TextoTenue, 0.8f));
                 }
 
                 // The crown only shows when the master seat is actually taken.
                 if (i == master && (ocupada || yoSoy))
                 {
-                    IconoCorona(beamspotX - 27, carta.Y + 10f);   // la estrella pintada, no la letra M
+                    IconoCorona(puntoX - 27, carta.Y + 10f);   // la estrella pintada, no la letra M
                 }
             }
 
@@ -641,17 +641,17 @@ public sealed partial class PantallaOnline
             List<string> acciones = AccionesDeAsiento(i, ocupada, yoSoy, i == master, puedeCambiarPuesto, soyDuenia, PuedoAgregarAmigo(nombre), EsBotDeSala(sesion, i), !salaPublica);
 
             // El foco del cursor, la misma cajita naranja que en el menu y que el listo.
-            bool focoAcaAqui = _focoAsiento == i && !Ui.MandaElMouse && _menuAsiento < 0;
+            bool focoAqui = _focoAsiento == i && !Ui.MandaElMouse && _menuAsiento < 0;
 
             if (miraBotonera)
             {
                 Raylib.DrawRectangleLinesEx(new Rectangle(carta.X - 2f, carta.Y - 2f, carta.Width + 4f, carta.Height + 4f), 2f, Paleta.Acento);
             }
-            else if (focoAcaAqui || (onCarta && acciones.Count > 0))
+            else if (focoAqui || (sobreCarta && acciones.Count > 0))
             {
                 // A focused seat with actions gets full alpha, a focused seat with none 0.3, and a
                 // hover 0.55.
-                Raylib.DrawRectangleLinesEx(new Rectangle(carta.X - 2f, carta.Y - 2f, carta.Width + 4f, carta.Height + 4f), 2f, Paleta.ConAlfa(Paleta.Acento, focoAcaAqui ? acciones.Count > 0 ? 1f : 0.3f : 0.55f));
+                Raylib.DrawRectangleLinesEx(new Rectangle(carta.X - 2f, carta.Y - 2f, carta.Width + 4f, carta.Height + 4f), 2f, Paleta.ConAlfa(Paleta.Acento, focoAqui ? acciones.Count > 0 ? 1f : 0.3f : 0.55f));
             }
 
             if (miraBotonera)
@@ -663,9 +663,9 @@ public sealed partial class PantallaOnline
                 // The frame that opens the menu ignores navigation and confirm. The same press
                 // that opened it must not also fire the first action.
                 _menuSalto = false;
-                // `usaMouse` is true when the mouse is NOT in charge, so keyboard or controller
+                // `sinMouse` is true when the mouse is NOT in charge, so keyboard or controller
                 // selection applies.
-                bool usaMouse = !Ui.MandaElMouse;
+                bool sinMouse = !Ui.MandaElMouse;
                 float filaY = carta.Y + 16f;
 
                 // If the seat has lost all its actions, its open menu closes.
@@ -680,14 +680,14 @@ public sealed partial class PantallaOnline
                     // The selection is clamped again because the list can shrink between frames.
                     _menuSel = Math.Clamp(_menuSel, 0, acciones.Count - 1);
 
-                    int moverAcc = saltoMenu || !usaMouse ? 0 : _nav.Horizontal();
+                    int moverAcc = saltoMenu || !sinMouse ? 0 : _nav.Horizontal();
 
                     if (moverAcc != 0)
                     {
                         _menuSel = Math.Clamp(_menuSel + moverAcc, 0, acciones.Count - 1);
                     }
 
-                    bool OkMenu = !saltoMenu && _nav.Confirmar();
+                    bool confirmaMenu = !saltoMenu && _nav.Confirmar();
 
                     string accionIr = "";
 
@@ -695,14 +695,14 @@ public sealed partial class PantallaOnline
                     {
                         // Buttons are 34 px wide on a 40 px step: action a sits at x + 10 + 40·a.
                         Rectangle accion = new(carta.X + 10f + a * 40f, filaY, 34f, 34f);
-                        bool afinaOn = Raylib.CheckCollisionPointRec(Ui.Mouse, accion);
+                        bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, accion);
 
-                        if (afinaOn)
+                        if (encima)
                         {
                             _menuSel = a;
                         }
 
-                        bool afinaSel = afinaOn || (usaMouse && _menuSel == a);
+                        bool resaltada = encima || (sinMouse && _menuSel == a);
                         Color accionTono = acciones[a] == "expulsar" ? Paleta.Peligro : Paleta.Acento;
 
                         if (acciones[a] == "dificultad")
@@ -710,14 +710,14 @@ public sealed partial class PantallaOnline
                             // La miniatura muestra la dificultad actual con su color.
                             Dificultad dif = DificultadDeBotDeSala(sesion, i);
                             accionTono = IconosDificultad.Tono(dif);
-                            Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(accionTono, afinaSel ? 0.26f : 0.07f));
-                            Raylib.DrawRectangleLinesEx(accion, afinaSel ? 2f : 1f, afinaSel ? accionTono : Paleta.ConAlfa(accionTono, 0.45f));
+                            Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(accionTono, resaltada ? 0.26f : 0.07f));
+                            Raylib.DrawRectangleLinesEx(accion, resaltada ? 2f : 1f, resaltada ? accionTono : Paleta.ConAlfa(accionTono, 0.45f));
                             IconosDificultad.Dibujar(dif, new Vector2(accion.X + 17f, accion.Y + 17f), 18f, accionTono);
                         }
                         else
                         {
-                            Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(accionTono, afinaSel ? 0.22f : 0.06f));
-                            Raylib.DrawRectangleLinesEx(accion, afinaSel ? 2f : 1f, afinaSel ? accionTono : Paleta.ConAlfa(accionTono, 0.45f));
+                            Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(accionTono, resaltada ? 0.22f : 0.06f));
+                            Raylib.DrawRectangleLinesEx(accion, resaltada ? 2f : 1f, resaltada ? accionTono : Paleta.ConAlfa(accionTono, 0.45f));
                             IconoAccion(accion, acciones[a], accionTono);
                         }
 
@@ -726,7 +726,7 @@ public sealed partial class PantallaOnline
                             continue;
                         }
 
-                        if (afinaOn && clicSala || (usaMouse && _menuSel == a && OkMenu))
+                        if (encima && clicSala || (sinMouse && _menuSel == a && confirmaMenu))
                         {
                             accionIr = acciones[a];
                         }
@@ -750,7 +750,7 @@ public sealed partial class PantallaOnline
                     {
                         Hacer(accionIr, i, ocupada, nombre);
                     }
-                    else if (!saltoMenu && (_nav.Volver() || (clicSala && !onCarta)))
+                    else if (!saltoMenu && (_nav.Volver() || (clicSala && !sobreCarta)))
                     {
                         _menuAsiento = -1;
                     }
@@ -769,33 +769,33 @@ public sealed partial class PantallaOnline
                     // Focus runs over the five difficulties plus the extras. Example: 2 extras
                     // give 7 slots, 0..6.
                     int difN = 5 + extras.Count;
-                    int moverDif = saltoDif || !usaMouse ? 0 : _nav.Horizontal();
+                    int moverDif = saltoDif || !sinMouse ? 0 : _nav.Horizontal();
 
                     if (moverDif != 0)
                     {
                         _difSel = Math.Clamp(_difSel + moverDif, 0, difN - 1);
                     }
 
-                    bool OkDif = !saltoDif && _nav.Confirmar();
-                    int elegidaSala = -1;
+                    bool confirmaDif = !saltoDif && _nav.Confirmar();
+                    int dificultadElegida = -1;
                     string ir = "";
 
                     for (int a = 0; a < extras.Count; a++)
                     {
-                        int slice = 5 + a;
+                        int casilla = 5 + a;
                         // The extras leave a 10 px gap after the difficulties: slot 5 starts at x
                         // + 10 + 200 + 10.
-                        Rectangle accion = new(carta.X + 10f + slice * 40f + 10f, filaY, 34f, 34f);
-                        bool afinaOn = Raylib.CheckCollisionPointRec(Ui.Mouse, accion);
+                        Rectangle accion = new(carta.X + 10f + casilla * 40f + 10f, filaY, 34f, 34f);
+                        bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, accion);
 
-                        if (afinaOn)
+                        if (encima)
                         {
-                            _difSel = slice;
+                            _difSel = casilla;
                         }
 
-                        bool afinaSel = afinaOn || (usaMouse && _difSel == slice);
-                        Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(Paleta.Acento, afinaSel ? 0.22f : 0.06f));
-                        Raylib.DrawRectangleLinesEx(accion, afinaSel ? 2f : 1f, afinaSel ? Paleta.Acento : Paleta.ConAlfa(Paleta.Acento, 0.45f));
+                        bool resaltada = encima || (sinMouse && _difSel == casilla);
+                        Raylib.DrawRectangleRec(accion, Paleta.ConAlfa(Paleta.Acento, resaltada ? 0.22f : 0.06f));
+                        Raylib.DrawRectangleLinesEx(accion, resaltada ? 2f : 1f, resaltada ? Paleta.Acento : Paleta.ConAlfa(Paleta.Acento, 0.45f));
                         IconoAccion(accion, extras[a], Paleta.Acento);
 
                         if (saltoDif)
@@ -803,7 +803,7 @@ public sealed partial class PantallaOnline
                             continue;
                         }
 
-                        if (afinaOn && clicSala || (usaMouse && _difSel == slice && OkDif))
+                        if (encima && clicSala || (sinMouse && _difSel == casilla && confirmaDif))
                         {
                             ir = extras[a];
                         }
@@ -812,28 +812,28 @@ public sealed partial class PantallaOnline
                     for (int d = 0; d < 5; d++)
                     {
                         Rectangle bot = new(carta.X + 10f + d * 40f, filaY, 34f, 34f);
-                        bool dOn = Raylib.CheckCollisionPointRec(Ui.Mouse, bot);
+                        bool encimaDif = Raylib.CheckCollisionPointRec(Ui.Mouse, bot);
 
-                        if (dOn)
+                        if (encimaDif)
                         {
                             _difSel = d;
                         }
 
-                        bool dSel = dOn || (usaMouse && _difSel == d);
-                        Color dTono = IconosDificultad.Tono((Dificultad)(byte)d);
+                        bool resaltadaDif = encimaDif || (sinMouse && _difSel == d);
+                        Color tonoDif = IconosDificultad.Tono((Dificultad)(byte)d);
 
-                        Raylib.DrawRectangleRec(bot, Paleta.ConAlfa(dTono, dSel ? 0.28f : 0.07f));
-                        Raylib.DrawRectangleLinesEx(bot, dSel ? 2f : 1f, dSel ? dTono : Paleta.ConAlfa(dTono, 0.45f));
-                        IconosDificultad.Dibujar((Dificultad)(byte)d, new Vector2(bot.X + 17f, bot.Y + 17f), 18f, dSel ? dTono : Paleta.ConAlfa(dTono, 0.65f));
+                        Raylib.DrawRectangleRec(bot, Paleta.ConAlfa(tonoDif, resaltadaDif ? 0.28f : 0.07f));
+                        Raylib.DrawRectangleLinesEx(bot, resaltadaDif ? 2f : 1f, resaltadaDif ? tonoDif : Paleta.ConAlfa(tonoDif, 0.45f));
+                        IconosDificultad.Dibujar((Dificultad)(byte)d, new Vector2(bot.X + 17f, bot.Y + 17f), 18f, resaltadaDif ? tonoDif : Paleta.ConAlfa(tonoDif, 0.65f));
 
                         if (saltoDif)
                         {
                             continue;
                         }
 
-                        if (dOn && clicSala || (usaMouse && _difSel == d && OkDif))
+                        if (encimaDif && clicSala || (sinMouse && _difSel == d && confirmaDif))
                         {
-                            elegidaSala = d;
+                            dificultadElegida = d;
                         }
                     }
 
@@ -842,14 +842,14 @@ public sealed partial class PantallaOnline
                     // The difficulty is clamped to 0..4, so it stays valid while focus is on an
                     // extra.
                     Dificultad difEnFoco = (Dificultad)(byte)Math.Clamp(_difSel, 0, 4);
-                    string labelFoco = focoAccion ? TextoAccion(extras[Math.Min(_difSel - 5, extras.Count - 1)]) : Dificultades.Nombre(difEnFoco);
-                    Texto.Dibujar(labelFoco, (int)(carta.X + carta.Width - 10f - Texto.Medir(labelFoco, 11)), (int)carta.Y + 4, 11, focoAccion ? Paleta.Texto : IconosDificultad.Tono(difEnFoco));
+                    string rotuloFoco = focoAccion ? TextoAccion(extras[Math.Min(_difSel - 5, extras.Count - 1)]) : Dificultades.Nombre(difEnFoco);
+                    Texto.Dibujar(rotuloFoco, (int)(carta.X + carta.Width - 10f - Texto.Medir(rotuloFoco, 11)), (int)carta.Y + 4, 11, focoAccion ? Paleta.Texto : IconosDificultad.Tono(difEnFoco));
 
-                    if (elegidaSala >= 0)
+                    if (dificultadElegida >= 0)
                     {
                         // The chosen difficulty is stored before Hacer runs, because Hacer reads
                         // it for the bot action.
-                        _difElegida = (Dificultad)(byte)elegidaSala;
+                        _difElegida = (Dificultad)(byte)dificultadElegida;
                         _menuDif = false;
                         Hacer(_menuDifPara, i, ocupada, nombre);
                     }
@@ -868,7 +868,7 @@ public sealed partial class PantallaOnline
                             _menuAsiento = -1;
                         }
                     }
-                    else if (!saltoDif && clicSala && !onCarta)
+                    else if (!saltoDif && clicSala && !sobreCarta)
                     {
                         _menuDif = false;
                         _menuAsiento = -1;
@@ -878,7 +878,7 @@ public sealed partial class PantallaOnline
             else if (acciones.Count > 0)
             {
                 // Un clic o el foco en el puesto abre su barra de acciones.
-                if (onCarta && clicSala || (focoAcaAqui && _nav.Confirmar()))
+                if (sobreCarta && clicSala || (focoAqui && _nav.Confirmar()))
                 {
                     // A lone action runs straight away, except "bot", which still needs a
                     // difficulty.
@@ -910,7 +910,7 @@ public sealed partial class PantallaOnline
         // === META DE RONDAS (solo el anfitrion, solo en equipos) ===============
         if (anfitrion && ModosDeJuego.EsEquiposStab(sim.Modo))
         {
-            float metaY = y + MathF.Ceiling((float)cupo / 2f) * (cartaAlto + gapAsientos) + 8f;
+            float metaY = y + MathF.Ceiling((float)cupo / 2f) * (cartaAlto + huecoAsientos) + 8f;
             // A goal that is not in the list shows and cycles from the first entry.
             int metaI = Array.IndexOf(MetasEspera, sim.MetaToques);
 
@@ -920,19 +920,19 @@ public sealed partial class PantallaOnline
             }
 
             Texto.Dibujar("1 MINUTO, POR RONDAS (fijo)", (int)Contenido.X, (int)metaY + 18, 14, Paleta.TextoTenue);
-            int cmpM = Ui.Selector(new Rectangle(Contenido.X + (Contenido.Width / 2f) + 8f, metaY, (Contenido.Width / 2f) - 8f, 56f), "META", MetasEspera[metaI] == 0 ? "SIN META" : (Idioma.Actual == Idioma.Cual.Ingles ? "TO" : "A") + " " + MetasEspera[metaI] + " " + Idioma.T("RONDAS"));
+            int cambioMeta = Ui.Selector(new Rectangle(Contenido.X + (Contenido.Width / 2f) + 8f, metaY, (Contenido.Width / 2f) - 8f, 56f), "META", MetasEspera[metaI] == 0 ? "SIN META" : (Idioma.Actual == Idioma.Cual.Ingles ? "TO" : "A") + " " + MetasEspera[metaI] + " " + Idioma.T("RONDAS"));
 
-            if (cmpM != 0)
+            if (cambioMeta != 0)
             {
                 // Adding the array length keeps the index from going negative. Example: index 0
                 // moved left goes to the last goal.
-                sim.MetaToques = MetasEspera[(metaI + cmpM + MetasEspera.Length) % MetasEspera.Length];
+                sim.MetaToques = MetasEspera[(metaI + cambioMeta + MetasEspera.Length) % MetasEspera.Length];
             }
         }
 
         // === CASILLA DE LA ARENA (modo y mapa de la partida) ===================
         // El host la cambia y toda la sala lo ve antes de empezar.
-        float arenaY = y + (dosColumnas ? MathF.Ceiling((float)cupo / 2f) : cupo) * (cartaAlto + gapAsientos);
+        float arenaY = y + (dosColumnas ? MathF.Ceiling((float)cupo / 2f) : cupo) * (cartaAlto + huecoAsientos);
 
         if (anfitrion && ModosDeJuego.EsEquiposStab(sim.Modo))
         {
@@ -942,10 +942,10 @@ public sealed partial class PantallaOnline
         }
 
         Rectangle arenaRec = new(Contenido.X + ((Contenido.Width - 260f) / 2f), arenaY + 6f, 260f, 62f);
-        bool arenaOn = soyDuenia && Raylib.CheckCollisionPointRec(Ui.Mouse, arenaRec);
+        bool sobreArena = soyDuenia && Raylib.CheckCollisionPointRec(Ui.Mouse, arenaRec);
         bool arenaFoco = soyDuenia && _focoArena && !Ui.MandaElMouse && _menuAsiento < 0;
-        Raylib.DrawRectangleRec(arenaRec, Paleta.ConAlfa(Color.White, arenaOn || arenaFoco ? 0.06f : 0.03f));
-        Raylib.DrawRectangleLinesEx(arenaRec, arenaFoco ? 2f : arenaOn ? 2f : 1f, arenaOn || arenaFoco ? Paleta.Acento : Paleta.Pared);
+        Raylib.DrawRectangleRec(arenaRec, Paleta.ConAlfa(Color.White, sobreArena || arenaFoco ? 0.06f : 0.03f));
+        Raylib.DrawRectangleLinesEx(arenaRec, arenaFoco ? 2f : sobreArena ? 2f : 1f, sobreArena || arenaFoco ? Paleta.Acento : Paleta.Pared);
 
         Rectangle mapaMini = new(arenaRec.X + 8f, arenaRec.Y + 8f, 78f, 46f);
         PantallaMapa.Miniatura(mapaMini, PantallaMapa.Armada(sim.Mapa.Indice));
@@ -955,9 +955,9 @@ public sealed partial class PantallaOnline
         Texto.Dibujar(sim.Mapa.Nombre, (int)arenaRec.X + 96, (int)arenaRec.Y + 22, 18, Paleta.Texto);
         if (soyDuenia)
         {
-            Texto.Dibujar("CAMBIAR", (int)arenaRec.X + 96, (int)arenaRec.Y + 45, 10, arenaOn || arenaFoco ? Paleta.Texto : Paleta.TextoTenue);
+            Texto.Dibujar("CAMBIAR", (int)arenaRec.X + 96, (int)arenaRec.Y + 45, 10, sobreArena || arenaFoco ? Paleta.Texto : Paleta.TextoTenue);
 
-            if ((arenaOn && clicSala) || (arenaFoco && _nav.Confirmar()))
+            if ((sobreArena && clicSala) || (arenaFoco && _nav.Confirmar()))
             {
                 _selectorCrear.Reiniciar();
                 // In football mode the map picker only offers pitches.
@@ -974,20 +974,20 @@ public sealed partial class PantallaOnline
         if (sesion is SesionInvitado)
         {
             Rectangle listoRec = new(Contenido.X + ((Contenido.Width - 220f) / 2f), arenaY + 20f, 220f, 42f);
-            bool onListo = Raylib.CheckCollisionPointRec(Ui.Mouse, listoRec);
+            bool sobreListo = Raylib.CheckCollisionPointRec(Ui.Mouse, listoRec);
             bool focoListo = _focoListo && !Ui.MandaElMouse && _menuAsiento < 0;
             bool yoListo = sesion.EstoyListo;
 
-            Raylib.DrawRectangleRec(listoRec, Paleta.ConAlfa(Bien, yoListo ? 0.3f : (onListo || focoListo ? 0.16f : 0.06f)));
-            Raylib.DrawRectangleLinesEx(listoRec, focoListo || onListo || yoListo ? 2f : 1f, yoListo ? Bien : (focoListo || onListo ? Paleta.Acento : Paleta.ConAlfa(Bien, 0.5f)));
+            Raylib.DrawRectangleRec(listoRec, Paleta.ConAlfa(Bien, yoListo ? 0.3f : (sobreListo || focoListo ? 0.16f : 0.06f)));
+            Raylib.DrawRectangleLinesEx(listoRec, focoListo || sobreListo || yoListo ? 2f : 1f, yoListo ? Bien : (focoListo || sobreListo ? Paleta.Acento : Paleta.ConAlfa(Bien, 0.5f)));
 
             // With only bots against the player, the button reads JUGAR and starts the match
             // instead of waiting.
-            string labelListo = !yoListo && SoloContraBots(sesion, salaPublica, cupo) ? "JUGAR" : "LISTO";   // contra bots no hay a quien esperar: arma y arranca
-            int listoAn = Texto.Medir(labelListo, 18);
+            string rotuloListo = !yoListo && SoloContraBots(sesion, salaPublica, cupo) ? "JUGAR" : "LISTO";   // contra bots no hay a quien esperar: arma y arranca
+            int listoAn = Texto.Medir(rotuloListo, 18);
             // When ready, the label moves 10 px right to make room for the tick drawn on its left.
             float listoX = (listoRec.X + (listoRec.Width / 2f)) - (listoAn / 2f) + (yoListo ? 10f : 0f);
-            Texto.Dibujar(labelListo, (int)listoX, (int)listoRec.Y + 12, 18, yoListo ? Bien : Paleta.Texto);
+            Texto.Dibujar(rotuloListo, (int)listoX, (int)listoRec.Y + 12, 18, yoListo ? Bien : Paleta.Texto);
             if (yoListo)
             {
                 IconoListo(listoX - 22f, listoRec.Y + 14f);   // el tilde pintado, no un "√"
@@ -1000,18 +1000,18 @@ public sealed partial class PantallaOnline
                 string aviso = Idioma.T("PUEDES CAMBIAR DE PUESTO EN") + " ";
                 // Seconds are rounded up, so 2.1 s left shows as 3s and never 0s while still
                 // cooling.
-                float segundos = MathF.Ceiling(cooldown);
+                float segundos = MathF.Ceiling(enfriamiento);
                 Ui.TextoEn(aviso + segundos.ToString("0") + "s", listoRec.X + (listoRec.Width / 2f), (int)pistaY, 12, Paleta.Acento);
                 pistaY += 16f;
             }
 
-            if (yoListo && (!Ui.MandaElMouse || onListo))
+            if (yoListo && (!Ui.MandaElMouse || sobreListo))
             {
                 // Con el listo puesto, se avisa como quitarlo.
                 Ui.TextoEn(Ui.MandaElMouse ? "clic otra vez para QUITARTE el listo" : "B para QUITARTE el listo", listoRec.X + (listoRec.Width / 2f), (int)pistaY, 11, Paleta.ConAlfa(Paleta.TextoTenue, 0.9f));
             }
 
-            if ((onListo && clicSala) || (focoListo && _menuAsiento < 0 && _nav.Confirmar()))
+            if ((sobreListo && clicSala) || (focoListo && _menuAsiento < 0 && _nav.Confirmar()))
             {
                 // Solo contra bots, LISTO arma la partida y arranca directo:
                 // no hay nadie a quien esperar.
@@ -1065,9 +1065,9 @@ public sealed partial class PantallaOnline
             botones.Add(new BotonAccion(salaPublica ? "HACER PRIVADA" : "HACER PUBLICA", "X", false, false, false, "", false));
         }
 
-        bool h2Volver = !Ui.MandaElMouse;   // no hay otro camino en el cel: B/Esc
+        bool conBotonSalir = !Ui.MandaElMouse;   // no hay otro camino en el cel: B/Esc
 
-        if (h2Volver)
+        if (conBotonSalir)
         {
             botones.Add(new BotonAccion(Idioma.Salir, "B", false, true, false, "", false));
         }
@@ -1076,7 +1076,7 @@ public sealed partial class PantallaOnline
         int accionI = BarraAccion(botonesAcc);
         // The exit button's index depends on whether the privacy button is there. int.MinValue
         // matches no index when there is no exit button.
-        int esperaSalirI = h2Volver ? (soyDuenia ? 2 : 1) : int.MinValue;
+        int esperaSalirI = conBotonSalir ? (soyDuenia ? 2 : 1) : int.MinValue;
         // Index 1 is the privacy button only for an owner.
         if (soyDuenia && accionI == 1)
         {
@@ -1095,8 +1095,8 @@ public sealed partial class PantallaOnline
         // Sin nada enfocado en la sala, Enter es EMPEZAR para el anfitrion.
         if (anfitrion && !_enAccion && !_focoFicha && _focoAsiento < 0 && !_focoListo && !_focoArena && _focoChip < 0 && _menuAsiento < 0 && _nav.Confirmar())
         {
-            (string Nombre, Aspecto Asp, int Pj)? miAsiento = sesion is SesionInvitado iw ? iw.OfertaAsiento : null;
-            if (!miAsiento.HasValue)
+            (string Nombre, Aspecto Asp, int Pj)? ofertaPendiente = sesion is SesionInvitado iw ? iw.OfertaAsiento : null;
+            if (!ofertaPendiente.HasValue)
             {   // con una oferta de asiento pendiente, Enter no arranca nada
                 // Enter with nothing focused works as EMPEZAR, unless a seat offer is pending.
                 accionI = 0;
