@@ -558,21 +558,21 @@ public sealed partial class PantallaOnline
                     _fichaSeccion = System.Math.Clamp(_fichaSeccion + vertical, 0, 2);
                     Sonidos.Reproducir("mover");
                 }
-                int izquierda = _nav.Horizontal();
+                int horizontal = _nav.Horizontal();
                 if (_fichaSeccion == 2)
                 {
                     // At least one button is assumed so the upper bound is never negative when the
                     // footer list is empty.
-                    int modos = System.Math.Max(1, BotonesDeFicha().Count);
-                    if (izquierda > 0) _fichaBoton = System.Math.Min(_fichaBoton + 1, modos - 1);
-                    else if (izquierda < 0)
+                    int cuantos = System.Math.Max(1, BotonesDeFicha().Count);
+                    if (horizontal > 0) _fichaBoton = System.Math.Min(_fichaBoton + 1, cuantos - 1);
+                    else if (horizontal < 0)
                     {
                         // Left on the first footer button, or left in any other section, closes
                         // the card.
                         if (_fichaBoton > 0) _fichaBoton--; else lateral = true;
                     }
                 }
-                else if (izquierda < 0) lateral = true;
+                else if (horizontal < 0) lateral = true;
                 if (_fichaSeccion == 0 && _nav.Confirmar() && ModalNombre.Pedir())
                     TecladoModal.Abrir(IdFichaNombre, juego.Nombre, 10, "TU NOMBRE", false);
                 else if (_fichaSeccion == 1 && _nav.Confirmar())
@@ -584,14 +584,14 @@ public sealed partial class PantallaOnline
                 // El pie de la tarjeta lleva a otro módulo y lo apila.
                 else if (_fichaSeccion == 2 && _nav.Confirmar())
                 {
-                    List<Zona> modos = BotonesDeFicha();
-                    if (modos.Count > 0)
+                    List<Zona> modulos = BotonesDeFicha();
+                    if (modulos.Count > 0)
                     {
                         _focoFicha = false;
                         MandarPintaAlServidor(juego);
                         // The button index is clamped because the footer list shrinks by one
                         // depending on the current zone.
-                        IrAModulo(modos[System.Math.Clamp(_fichaBoton, 0, modos.Count - 1)]);
+                        IrAModulo(modulos[System.Math.Clamp(_fichaBoton, 0, modulos.Count - 1)]);
                         return;
                     }
                 }
@@ -735,12 +735,12 @@ public sealed partial class PantallaOnline
             derechaX -= (int)anchoLogo + 16;
         }
 
-        var gear = new Rectangle(derechaX - 34, barra.Y + (barra.Height - 34f) / 2f, 34, 34);
-        bool gearEncima = Raylib.CheckCollisionPointRec(Ui.Mouse, gear);
-        Raylib.DrawRectangleRec(gear, Paleta.ConAlfa(Paleta.Acento, gearEncima ? 0.16f : 0f));
-        Raylib.DrawRectangleLinesEx(gear, gearEncima ? 2f : 1f, gearEncima ? Paleta.Acento : Paleta.ConAlfa(Paleta.Pared, 0.9f));
-        IconoTuerca(gear, gearEncima ? Paleta.Acento : Paleta.TextoTenue, (float)Raylib.GetTime() * (gearEncima ? 55f : 9f));
-        if (gearEncima && Raylib.IsMouseButtonPressed(MouseButton.Left)) _pedirAjustes = true;
+        var tuerca = new Rectangle(derechaX - 34, barra.Y + (barra.Height - 34f) / 2f, 34, 34);
+        bool tuercaEncima = Raylib.CheckCollisionPointRec(Ui.Mouse, tuerca);
+        Raylib.DrawRectangleRec(tuerca, Paleta.ConAlfa(Paleta.Acento, tuercaEncima ? 0.16f : 0f));
+        Raylib.DrawRectangleLinesEx(tuerca, tuercaEncima ? 2f : 1f, tuercaEncima ? Paleta.Acento : Paleta.ConAlfa(Paleta.Pared, 0.9f));
+        IconoTuerca(tuerca, tuercaEncima ? Paleta.Acento : Paleta.TextoTenue, (float)Raylib.GetTime() * (tuercaEncima ? 55f : 9f));
+        if (tuercaEncima && Raylib.IsMouseButtonPressed(MouseButton.Left)) _pedirAjustes = true;
         derechaX -= 42;
 
         float atajo = Glifos.AnchoAtajo("START");
@@ -762,9 +762,9 @@ public sealed partial class PantallaOnline
         if (Maqueta.Demo)
         {
             string etiqueta = "32 " + Idioma.T("MS");
-            int ma = Texto.Medir(etiqueta, 16);
+            int anchoEtiqueta = Texto.Medir(etiqueta, 16);
             // The latency label is drawn only if it would not run into the title.
-            derechaX -= ma; if (derechaX > tituloFin) Texto.Dibujar(etiqueta, derechaX, (int)barra.Y + 22, 16, Bien);
+            derechaX -= anchoEtiqueta; if (derechaX > tituloFin) Texto.Dibujar(etiqueta, derechaX, (int)barra.Y + 22, 16, Bien);
         }
     }
 
