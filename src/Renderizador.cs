@@ -92,9 +92,9 @@ public sealed class Renderizador
                 if (_relojFantasmas >= _proxFantasma[i])
                 {
                     _proxFantasma[i] = _relojFantasmas + PasoFantasma;
-                    bool lanzando = false;
-                    float girando = 0f;
-                    int skinLanzando = 0;
+                    bool conCuchillo = false;
+                    float giroCuchillo = 0f;
+                    int skinCuchillo = 0;
                     // The ghost copies the knife held by this player, if any, so the afterimage
                     // shows it in hand. Only the first such knife is used.
                     for (int k = 0; k < sim.Cuchillos.Length; k++)
@@ -102,9 +102,9 @@ public sealed class Renderizador
                         if (sim.Cuchillos[k].Estado == EstadoCuchillo.EnMano
                             && sim.Cuchillos[k].Lanzador == i)
                         {
-                            lanzando = true;
-                            girando = sim.Cuchillos[k].Angulo;
-                            skinLanzando = sim.Cuchillos[k].Skin;
+                            conCuchillo = true;
+                            giroCuchillo = sim.Cuchillos[k].Angulo;
+                            skinCuchillo = sim.Cuchillos[k].Skin;
                             break;
                         }
                     }
@@ -114,7 +114,7 @@ public sealed class Renderizador
                         Paleta.Personaje(sim.Jugadores[i].Color).Tono,
                         sim.Jugadores[i].Sombrero, _relojAnim[i], _caminando[i],
                         _relojFantasmas,
-                        lanzando, girando, skinLanzando));
+                        conCuchillo, giroCuchillo, skinCuchillo));
                 }
             }
             else
@@ -855,14 +855,14 @@ public sealed class Renderizador
             : 0f;
         var arma = Paleta.Cuchillo(skin);
         var tono = arma.Hoja;
-        var mano = Angulos.ADireccion(j.Mira);
-        bool ancho = j.Tiene(Poder.Espadon);
+        var direccionMira = Angulos.ADireccion(j.Mira);
+        bool conEspadon = j.Tiene(Poder.Espadon);
         // Strength peaks as the strike lands, then fades to 25% by t = 1.
         float fuerza = subida * (1f - t * t * 0.75f);
-        float grande = ancho ? 1.8f : 1f;
+        float grande = conEspadon ? 1.8f : 1f;
         // With Espadon, the arc covers the full circle and the blade spins. Otherwise the arc
         // covers ±90° around the aim.
-        float mitad = ancho ? MathF.PI : MathF.PI / 2f;
+        float mitad = conEspadon ? MathF.PI : MathF.PI / 2f;
         float inicio = (j.Mira - mitad) * Raylib.RAD2DEG, fin = (j.Mira + mitad) * Raylib.RAD2DEG;
         float adentro = 24f * grande + 4f;
         float afuera = adentro + 16f + 5f * subida;
@@ -870,7 +870,7 @@ public sealed class Renderizador
         Raylib.DrawRing(j.Pos, afuera - 6f, afuera, inicio, fin, 64, Paleta.ConAlfa(Color.White, 0.75f * fuerza));
         Raylib.DrawRing(j.Pos, adentro, adentro + 3f, inicio, fin, 64,
             Paleta.ConAlfa(Color.White, 0.3f * fuerza));
-        if (!ancho)
+        if (!conEspadon)
         {
             foreach (float lado in new[] { -1f, 1f })
             {
@@ -879,11 +879,11 @@ public sealed class Renderizador
                     2.5f, Paleta.ConAlfa(Color.White, 0.55f * fuerza));
             }
         }
-        float remolino = ancho ? ahora * 5.5f : 0f;
-        var arma2 = ancho ? Angulos.ADireccion(j.Mira + remolino) : mano;
+        float remolino = conEspadon ? ahora * 5.5f : 0f;
+        var direccionArma = conEspadon ? Angulos.ADireccion(j.Mira + remolino) : direccionMira;
         float giro = j.Mira + remolino + MathF.PI / 2f + (1f - subida) * 1.6f + temblor;
         float largo = (16.6f + 11f * subida) * grande;
-        var centro = j.Pos + arma2 * largo;
+        var centro = j.Pos + direccionArma * largo;
         // Three faint trailing copies lag the swing by 0.13 steps each and stop once the rise is
         // almost complete.
         if (subida < 0.98f)
@@ -891,7 +891,7 @@ public sealed class Renderizador
             for (int cola = 3; cola >= 1; cola--)
             {
                 float eco = MathF.Max(0f, subida - cola * 0.13f);
-                Pinceles.Cuchillo(j.Pos + arma2 * ((16.6f + 11f * eco) * grande),
+                Pinceles.Cuchillo(j.Pos + direccionArma * ((16.6f + 11f * eco) * grande),
                     j.Mira + remolino + MathF.PI / 2f + (1f - eco) * 1.6f, arma,
                     false, grande, 0.2f * (4 - cola) / 3f, true, false, false, false);
             }
@@ -918,7 +918,7 @@ public sealed class Renderizador
         float pulso = 0.6f + 0.4f * MathF.Sin(tiempo * 5f);
         var tono = c.Lanzador >= 0 && c.Lanzador < sim.Jugadores.Length
             ? Paleta.Personaje(sim.Jugadores[c.Lanzador].Color).Tono : Color.White;
-        float alto = 0.34f + 0.30f * pulso;
+        float alfaBorde = 0.34f + 0.30f * pulso;
         Raylib.DrawCircleV(c.Pos, 52f, Paleta.ConAlfa(tono, 0.13f + 0.10f * pulso));
         Raylib.DrawCircleV(c.Pos, 38f, Paleta.ConAlfa(tono, 0.20f + 0.13f * pulso));
         Raylib.DrawCircleV(c.Pos, 26f, Paleta.ConAlfa(tono, 0.30f + 0.18f * pulso));
@@ -928,7 +928,7 @@ public sealed class Renderizador
             Raylib.DrawCircleLines((int)c.Pos.X, (int)c.Pos.Y,
                 33.6f + r * 0.8f + 5f * pulso, Paleta.ConAlfa(tono, 0.8f + 0.2f * pulso));
         Raylib.DrawCircleLines((int)c.Pos.X, (int)c.Pos.Y, 32.6f + 5f * pulso,
-            Paleta.ConAlfa(Paleta.Mezclar(tono, Color.White, 0.5f), alto));
+            Paleta.ConAlfa(Paleta.Mezclar(tono, Color.White, 0.5f), alfaBorde));
     }
 
     private static void DibujarMira(Simulacion sim, int quien)
@@ -941,13 +941,13 @@ public sealed class Renderizador
         var hasta = desde + dir * 700f;
         // The aim ray is 700 units from 26 units ahead of the player and is cut at the nearest
         // wall hit. Only hit fractions in [0, 1) shorten it.
-        float closest = 1f;
+        float masCerca = 1f;
         foreach (var pared in sim.Mapa.Paredes)
         {
             float t = Colisiones.SegmentoContraRect(desde, hasta, pared, out _);
-            if (t >= 0f && t < closest) closest = t;
+            if (t >= 0f && t < masCerca) masCerca = t;
         }
-        hasta = desde + (hasta - desde) * closest;
+        hasta = desde + (hasta - desde) * masCerca;
         // In team games the line uses the team colour, indexed by j.Equipo into ColoresEquipo.
         var tono = sim.PorEquipos
             ? Paleta.Personaje(sim.ColoresEquipo[j.Equipo]).Tono
