@@ -261,9 +261,9 @@ public static class ModalTeclas
             var r = new Raylib_cs.Rectangle(c.X + (bx - bw / 2) * s, c.Y + (by - 6) * s, bw * s, 12 * s);
             Raylib_cs.Raylib.DrawRectangleRounded(r, 0.7f, 8, ColorDe(boton, chapa));
             Raylib_cs.Raylib.DrawRectangleRoundedLinesEx(r, 0.7f, 8, 1.5f, BordeDe(boton, linea));
-            string lbl = Atajos.NombrePad(boton, tipo);
-            int lblAncho = Texto.Medir(lbl, 11);
-            Texto.Dibujar(lbl, (int)(r.X + r.Width / 2 - lblAncho / 2f), (int)(r.Y + r.Height / 2) - 5, 11,
+            string etiqueta = Atajos.NombrePad(boton, tipo);
+            int anchoEtiqueta = Texto.Medir(etiqueta, 11);
+            Texto.Dibujar(etiqueta, (int)(r.X + r.Width / 2 - anchoEtiqueta / 2f), (int)(r.Y + r.Height / 2) - 5, 11,
                     Que(boton) is null ? Paleta.TextoTenue : Color.Black);
         }
 
@@ -295,9 +295,9 @@ public static class ModalTeclas
             Vector2 p = PuntoDe(boton, c, s);
             Raylib_cs.Raylib.DrawCircleV(p, 9 * s, ColorDe(boton, chapa));
             Raylib_cs.Raylib.DrawCircleLinesV(p, 9 * s, BordeDe(boton, linea));
-            string lbl = Atajos.NombrePad(boton, tipo);
-            int ancho = Texto.Medir(lbl, 12);
-            Texto.Dibujar(lbl, (int)(p.X - ancho / 2f), (int)p.Y - 6, 12,
+            string etiqueta = Atajos.NombrePad(boton, tipo);
+            int ancho = Texto.Medir(etiqueta, 12);
+            Texto.Dibujar(etiqueta, (int)(p.X - ancho / 2f), (int)p.Y - 6, 12,
                     Que(boton) is null ? Paleta.TextoTenue : Color.Black);
         }
 
@@ -327,9 +327,9 @@ public static class ModalTeclas
         // Unused sticks get no label, only the drawn circles.
         if (Que(boton) is null)
             return;
-        string lbl = Atajos.NombrePad(boton, tipo);
-        int ancho = Texto.Medir(lbl, 12);
-        Texto.Dibujar(lbl, (int)(p.X - ancho / 2f), (int)p.Y - 6, 12, Color.Black);
+        string etiqueta = Atajos.NombrePad(boton, tipo);
+        int ancho = Texto.Medir(etiqueta, 12);
+        Texto.Dibujar(etiqueta, (int)(p.X - ancho / 2f), (int)p.Y - 6, 12, Color.Black);
     }
 
     /// <summary>Donde cae cada boton sobre este mando. Lo usa el dibujo del mando y
@@ -390,10 +390,10 @@ public static class ModalTeclas
                 Accion.Esquivar => "DASH",
                 _ => "PARRY"
             };
-            int el = Texto.Medir(que, 13);
-            float xYa = c.X + (derecha ? 132f : -132f) * s;
-            float xTxt = derecha ? xYa + 10 : xYa - 10 - el;
-            Raylib_cs.Raylib.DrawLineEx(p, new Vector2(xYa, p.Y), 1.5f, Paleta.ConAlfa(Paleta.Acento, 0.45f));
+            int anchoQue = Texto.Medir(que, 13);
+            float xFinLinea = c.X + (derecha ? 132f : -132f) * s;
+            float xTxt = derecha ? xFinLinea + 10 : xFinLinea - 10 - anchoQue;
+            Raylib_cs.Raylib.DrawLineEx(p, new Vector2(xFinLinea, p.Y), 1.5f, Paleta.ConAlfa(Paleta.Acento, 0.45f));
             Texto.Dibujar(que, (int)xTxt, (int)p.Y - 6, 13, Paleta.Acento);
         }
     }

@@ -48,12 +48,12 @@ public sealed class PantallaMapa
         if (!_selector.Escribiendo && _nav.Volver()) { juego.VolverAlMenu(); return; }
 
         // BOTONES ABAJO: jugar y regresar.
-        int pick = _barra.Correr(new Rectangle(90, Ui.Alto - 78, 0, 0), foco: -1, confirmar: false,
+        int pulsado = _barra.Correr(new Rectangle(90, Ui.Alto - 78, 0, 0), foco: -1, confirmar: false,
             new AccionBarra("JUGAR", "A", Principal: true), new AccionBarra("VOLVER", "B", false));
         // JUGAR takes whatever cell has focus; Elegir turns any out-of-range focus into a random
         // arena.
-        if (pick == 0) { Elegir(juego, _selector.Enfocado); return; }
-        if (pick == 1) { juego.VolverAlMenu(); return; }
+        if (pulsado == 0) { Elegir(juego, _selector.Enfocado); return; }
+        if (pulsado == 1) { juego.VolverAlMenu(); return; }
         // MODAL DE TECLADO sobre la pantalla (solo aparece mientras se escribe).
         TecladoModal.Dibujar(_nav, juego.Tiempo);
     }
@@ -119,12 +119,12 @@ public sealed class PantallaMapa
             DrawRectangleLinesEx(new(MX(Mapa.Ancho - MargenPorteria - ZonaAncho), MY(MedioAlto - ZonaAlto / 2), ZonaAncho * escala, ZonaAlto * escala), gruesa, marca);
             // LOS ARCOS, uno a cada lado con el color de su equipo.
             const float PosteX = 78, ArcoAlto = Mapa.Alto / 3f, ArcoY = Mapa.Alto / 3f;
-            Color postePlomo = Paleta.Personaje(4).Tono;
-            Color poste50 = Paleta.Personaje(0).Tono;
+            Color posteIzquierdo = Paleta.Personaje(4).Tono;
+            Color posteDerecho = Paleta.Personaje(0).Tono;
             // The left goal uses character 4's colour and the right uses character 0's; spawn
             // points below follow the same sides.
-            DrawLineEx(new(MX(PosteX), MY(ArcoY)), new(MX(PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), postePlomo);
-            DrawLineEx(new(MX(Mapa.Ancho - PosteX), MY(ArcoY)), new(MX(Mapa.Ancho - PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), poste50);
+            DrawLineEx(new(MX(PosteX), MY(ArcoY)), new(MX(PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), posteIzquierdo);
+            DrawLineEx(new(MX(Mapa.Ancho - PosteX), MY(ArcoY)), new(MX(Mapa.Ancho - PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), posteDerecho);
             // EL BALÓN DE LA CANCHA, en el centro.
             DrawCircleV(new(MX(MedioCampo), MY(MedioAlto)), MathF.Max(2, 22 * escala), Color.White);
         }

@@ -219,8 +219,8 @@ public sealed class PantallaSala
         {
             // Apagado pero visible: el jugador tiene que ver QUÉ falta, no encontrarse con un botón muerto.
             Raylib.DrawRectangleLinesEx(entrar, 2f, Paleta.ConAlfa(Paleta.TextoTenue, 0.25f));
-            int ancho2 = Texto.Medir(Idioma.Entrar, 20);
-            Texto.Dibujar(Idioma.Entrar, (int)(entrar.X + entrar.Width / 2f - ancho2 / 2f), (int)entrar.Y + 16,
+            int anchoEntrar = Texto.Medir(Idioma.Entrar, 20);
+            Texto.Dibujar(Idioma.Entrar, (int)(entrar.X + entrar.Width / 2f - anchoEntrar / 2f), (int)entrar.Y + 16,
                 20, Paleta.ConAlfa(Paleta.TextoTenue, 0.35f));
         }
     }
