@@ -56,10 +56,10 @@ public sealed class Renderizador
                 // so the walk animation does not flicker. A still player starts walking above 45
                 // units/s, and a walking one stops only below 15. Example: 4 units in 0.08 s gives
                 // 50/s, which starts a walk.
-                if (_desdeLaMedida[i] >= 0.08f)
+                if (_desdeLaMedida[i] >= Ajustes.VentanaAnimacion)
                 {
                     float ritmo = _recorrido[i] / _desdeLaMedida[i];
-                    float umbral = _caminando[i] ? 15f : 45f;
+                    float umbral = _caminando[i] ? Ajustes.VelocidadQuieto : Ajustes.VelocidadCaminando;
                     _caminando[i] = ritmo > umbral;
                     _recorrido[i] = 0f;
                     _desdeLaMedida[i] = 0f;
@@ -75,7 +75,7 @@ public sealed class Renderizador
                     var hacia = -Vector2.Normalize(movimiento);
                     bool tieneTurbos = sim.Jugadores[i].Tiene(Poder.Agilidad);
                     float intensidad = tieneTurbos
-                        ? Ajustes.SeVa(sim.Jugadores[i].PoderRestante, 0.8f)
+                        ? Ajustes.SeVa(sim.Jugadores[i].PoderRestante, Ajustes.AgilidadApaga)
                         : 0f;
                     Efectos.Polvo(i, sim.Jugadores[i].Pos + new Vector2(0, 8f), hacia, tieneTurbos, intensidad);
                     if (tieneTurbos)
@@ -136,8 +136,8 @@ public sealed class Renderizador
                 {
                     // Burning flying knives leave an echo every 0.022 s, and each fades over 0.17
                     // s.
-                    _proxEco[i] = _relojFantasmas + 0.022f;
-                    _ecos.Add(new EcoDeArma(c.Pos, c.Giro, c.Skin, c.Grande ? 1.8f : 1f,
+                    _proxEco[i] = _relojFantasmas + Ajustes.DanoExtraRastro;
+                    _ecos.Add(new EcoDeArma(c.Pos, c.Giro, c.Skin, c.Grande ? Ajustes.EspadonTamano : 1f,
                         _relojFantasmas));
                 }
             }
@@ -164,7 +164,7 @@ public sealed class Renderizador
         }
         for (int i = _ecos.Count - 1; i >= 0; i--)
         {
-            if (_relojFantasmas - _ecos[i].Nace >= 0.17f) _ecos.RemoveAt(i);
+            if (_relojFantasmas - _ecos[i].Nace >= Ajustes.DanoExtraRastroDura) _ecos.RemoveAt(i);
         }
         Estelas(sim);
         // From here on, _posAnterior is valid for the distance measure.
@@ -209,7 +209,7 @@ public sealed class Renderizador
             // While warning, descent is 1 - reloj/3. Reloj 3 gives 0 and reloj 0 gives 1. The Max
             // guard on the constant never changes the 3.
             float descenso = sim.Escudos[i] == EstadoEscudo.Avisando
-                ? 1f - sim.EscudosReloj[i] / MathF.Max(0.01f, 3f)
+                ? 1f - sim.EscudosReloj[i] / MathF.Max(0.01f, Ajustes.AvisoEscudo)
                 : 0f;
             Pinceles.CompuertaEscudo(sim.Cristales[i], tiempo, descenso);
         }
@@ -226,7 +226,7 @@ public sealed class Renderizador
             var donde = sim.Cristales[i];
             // While rising, growth is 1 - reloj/0.55. Example: reloj 0.275 gives 0.5.
             float creciendo = estado == EstadoEscudo.Subiendo
-                ? 1f - sim.EscudosReloj[i] / MathF.Max(0.01f, 0.55f)
+                ? 1f - sim.EscudosReloj[i] / MathF.Max(0.01f, Ajustes.SubidaEscudo)
                 : 1f;
             Poder pieza = i < sim.PoderCristal.Length ? sim.PoderCristal[i] : Poder.Escudo;
             Pinceles.PoderSuelto(donde, tiempo, creciendo, pieza);
@@ -271,7 +271,7 @@ public sealed class Renderizador
             return;
         }
         var mano = Pinceles.PuntoDeAgarre(j.Pos, j.Mira, escala);
-        float a = (j.Tiene(Poder.Espadon) ? 1.8f : 1f) * escala;
+        float a = (j.Tiene(Poder.Espadon) ? Ajustes.EspadonTamano : 1f) * escala;
         Pinceles.Cuchillo(mano, c.Angulo, Paleta.Cuchillo(c.Skin), false, a, niebla, true, false, false, false,
             AuraDevolver(sim, c));
         if (j.Tiene(Poder.DanoExtra))
@@ -292,7 +292,7 @@ public sealed class Renderizador
     /// A growing player blinks between alpha 0.55 and 1, switching every 0.11 s.
     /// </summary>
     private static float TitileoChiquitin(DatosJugador j, float tiempo)
-        => j.Creciendo && (int)(tiempo / 0.11f) % 2 == 0 ? AlfaFantasma : 1f;
+        => j.Creciendo && (int)(tiempo / Ajustes.PequeninParpadeo) % 2 == 0 ? AlfaFantasma : 1f;
 
     private static void FuegoEnElArma(Vector2 mano, DatosCuchillo c, float mira, float grande, float tiempo)
     {
@@ -421,10 +421,10 @@ public sealed class Renderizador
             foreach (var rastro in _ecos)
             {
                 // Echo alpha falls linearly from 1 to 0 over 0.17 s, then is halved when drawn.
-                float alfa = 1f - (_relojFantasmas - rastro.Nace) / 0.17f;
+                float alfa = 1f - (_relojFantasmas - rastro.Nace) / Ajustes.DanoExtraRastroDura;
                 if (alfa <= 0f) continue;
                 Pinceles.Cuchillo(rastro.Pos, rastro.Giro, Paleta.Cuchillo(rastro.Skin), false,
-                    rastro.Escala, 0.5f * alfa, true, true, false, false, null,
+                    rastro.Escala, Ajustes.DanoExtraRastroAlfa * alfa, true, true, false, false, null,
                     Pinceles.ColorPoder(Poder.DanoExtra));
             }
             // The knife pinned on top of a player is skipped here and drawn later, above bodies
@@ -529,7 +529,7 @@ public sealed class Renderizador
                 }
                 var escala = j.Porte;
                 var mano = Pinceles.PuntoDeAgarre(j.Pos, j.Mira, escala);
-                float a = (j.Tiene(Poder.Espadon) ? 1.8f : 1f) * escala;
+                float a = (j.Tiene(Poder.Espadon) ? Ajustes.EspadonTamano : 1f) * escala;
                 Pinceles.Cuchillo(mano, c.Angulo, Paleta.Cuchillo(c.Skin), false, a,
                     TitileoChiquitin(j, v.Tiempo), true, false, false, false,
                     AuraDevolver(sim, c));
@@ -622,7 +622,7 @@ public sealed class Renderizador
         var a = Raylib.GetWorldToScreen2D(Vector2.Zero, Camara);
         // The far corner is floored and the near one ceiled, so partial pixels at the world edge
         // are masked.
-        var b = Raylib.GetWorldToScreen2D(new Vector2(1600f, Stab.Camara.AltoVisible), Camara);
+        var b = Raylib.GetWorldToScreen2D(new Vector2(Ajustes.AnchoArena, Stab.Camara.AltoVisible), Camara);
         int x1 = (int)MathF.Ceiling(a.X) + 2, y1 = (int)MathF.Ceiling(a.Y) + 2;
         int x2 = (int)MathF.Floor(b.X) - 2, y2 = (int)MathF.Floor(b.Y) - 2;
         y1 = Math.Clamp(y1, 0, h); y2 = Math.Clamp(y2, 0, h);
@@ -680,7 +680,7 @@ public sealed class Renderizador
     {
         // The goal mouths span y 300 to 600 on a 900 high field. The posts are at x 50 and 1540,
         // and the glowing lines are at 78 and 1522.
-        float alto = 900f;
+        float alto = Ajustes.AltoArena;
         float desde = alto / 3f;
         float largo = alto / 3f;
         float latido = 0.5f + 0.5f * MathF.Sin(tiempo * 2.4f);
@@ -688,7 +688,7 @@ public sealed class Renderizador
         Color tonoB = Paleta.Personaje(sim.ColoresEquipo[1]).Tono;
         Raylib.DrawRectangle(50, (int)desde, 10, (int)largo, Paleta.ConAlfa(tonoA, 0.4f + latido * 0.5f));
         Raylib.DrawRectangle(1540, (int)desde, 10, (int)largo, Paleta.ConAlfa(tonoB, 0.4f + latido * 0.5f));
-        float x1 = 78f, x2 = 1600f - x1;
+        float x1 = 78f, x2 = Ajustes.AnchoArena - x1;
         LineaDeGol(x1, desde, largo, tonoA, latido);
         LineaDeGol(x2, desde, largo, tonoB, latido);
     }
@@ -709,20 +709,20 @@ public sealed class Renderizador
 
     private static void DibujarPasto()
     {
-        float w = 1600f, h = 900f;
+        float w = Ajustes.AnchoArena, h = Ajustes.AltoArena;
         Raylib.DrawRectangle(0, 0, (int)w, (int)h, Paleta.ConAlfa(new Color(58, 138, 58, 255), 0.45f));
         // Stripes start at x 0, 200, ..., 1400, each 100 wide, so light and dark bands alternate
         // across 1600.
-        for (int franja = 0; franja < 32; franja += 4)
+        for (int franja = 0; franja < Mapa.Columnas; franja += 4)
         {
-            Raylib.DrawRectangle(franja * 50, 0, 100, (int)h,
+            Raylib.DrawRectangle(franja * Ajustes.Azulejo, 0, 100, (int)h,
                 Paleta.ConAlfa(new Color(96, 196, 96, 255), 0.10f));
         }
         var lineas = Paleta.ConAlfa(Color.White, 0.40f);
         float cx = w / 2f, cy = h / 2f;
         Raylib.DrawLineEx(new Vector2(cx, 50), new Vector2(cx, h - 50), 3f, lineas);
         // Two circles 1 px apart thicken the centre circle outline.
-        Raylib.DrawCircleLines((int)cx, (int)cy, 105f, lineas);
+        Raylib.DrawCircleLines((int)cx, (int)cy, Ajustes.RadioCirculoCentral, lineas);
         Raylib.DrawCircleLines((int)cx, (int)cy, 106f, lineas);
         Raylib.DrawCircleV(new Vector2(cx, cy), 5f, lineas);
         Raylib.DrawRectangleLinesEx(new Rectangle(50, cy - 170, 190, 340), 3f, lineas);
@@ -736,11 +736,11 @@ public sealed class Renderizador
         // 34.1 (times brightness), each at alpha 0.09.
         for (int c = 4; c >= 1; c--)
         {
-            float radio = 22f * (1f + c * 0.55f) * brillo;
+            float radio = Ajustes.RadioPelota * (1f + c * 0.55f) * brillo;
             Raylib.DrawCircleV(p.Pos, radio, Paleta.ConAlfa(tono, 0.09f));
         }
         Raylib.DrawCircleV(p.Pos, 27.5f, Paleta.ConAlfa(tono, 0.22f));
-        float r = 22f;
+        float r = Ajustes.RadioPelota;
         // Panel angle is derived from position in degrees, so the ball appears to roll as it moves
         // and stays still when it stops.
         float giro = p.Pos.X * 2.2f + p.Pos.Y * 1.3f;
@@ -815,13 +815,13 @@ public sealed class Renderizador
             {
                 case EstadoCuchillo.Volando:
                     Pinceles.Cuchillo(c.Pos, c.Giro, skin, true,
-                        c.Grande ? 1.8f : 1f, 1f,
+                        c.Grande ? Ajustes.EspadonTamano : 1f, 1f,
                         true, true, false, false, AuraDevolver(sim, c));
                     if (c.Ardiendo && !Pinceles.EfectoDano(c.Pos, c.Giro, tiempo,
-                            c.Grande ? 1.8f : 1f))
+                            c.Grande ? Ajustes.EspadonTamano : 1f))
                     {
                         float a = 17f
-                            * (c.Grande ? 1.8f : 1f);
+                            * (c.Grande ? Ajustes.EspadonTamano : 1f);
                         Pinceles.HojaCaliente(c.Pos, c.Giro, tiempo, -a, a, 1f);
                     }
                     break;
@@ -846,7 +846,7 @@ public sealed class Renderizador
     /// </summary>
     private static void Guardia(DatosJugador j, int skin)
     {
-        float t = Math.Clamp(1f - j.BloqueoRestante / 0.16f, 0f, 1f);
+        float t = Math.Clamp(1f - j.BloqueoRestante / Ajustes.DuracionBloqueo, 0f, 1f);
         float ahora = (float)Raylib.GetTime();
         float golpe = Math.Clamp(t / 0.28f, 0f, 1f);
         float subida = 1f - MathF.Pow(1f - golpe, 3f);
@@ -859,7 +859,7 @@ public sealed class Renderizador
         bool conEspadon = j.Tiene(Poder.Espadon);
         // Strength peaks as the strike lands, then fades to 25% by t = 1.
         float fuerza = subida * (1f - t * t * 0.75f);
-        float grande = conEspadon ? 1.8f : 1f;
+        float grande = conEspadon ? Ajustes.EspadonTamano : 1f;
         // With Espadon, the arc covers the full circle and the blade spins. Otherwise the arc
         // covers ±90° around the aim.
         float mitad = conEspadon ? MathF.PI : MathF.PI / 2f;
