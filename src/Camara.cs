@@ -24,8 +24,8 @@ public static class Camara
         float altoUtil = MathF.Max(1f, alto - MargenSuperior - MargenInferior);
         // The smaller ratio fits the whole 1600 x 850 world. For example, in a 1920 x 1080 window:
         // min(1900/1600, 1002/850) = 1.1788, giving 1886 x 1002.
-        float escala = MathF.Min(anchoUtil / 1600f, altoUtil / AltoVisible);
-        float w = 1600f * escala;
+        float escala = MathF.Min(anchoUtil / Ajustes.AnchoArena, altoUtil / AltoVisible);
+        float w = Ajustes.AnchoArena * escala;
         float h = AltoVisible * escala;
         return new Raylib_cs.Rectangle(
             MargenLateral + (anchoUtil - w) * 0.5f,
@@ -49,19 +49,19 @@ public static class Camara
         var enc = Encuadre(ancho, alto);
         // Zoom multiplies the fitted scale, so a ZoomCine of 2 shows half the world in each
         // direction.
-        float escala = enc.Width / 1600f * ZoomCine;
+        float escala = enc.Width / Ajustes.AnchoArena * ZoomCine;
         // Sin zoom se mira el centro del mundo.
-        var mira = new Vector2(1600f * 0.5f, AltoVisible * 0.5f);
+        var mira = new Vector2(Ajustes.AnchoArena * 0.5f, AltoVisible * 0.5f);
         // The small tolerance treats values very close to 1 as no zoom, so the view stays centred.
         if (ZoomCine > 1.001f)
         {
             // Con zoom, la mira se acota para que el borde de la vista no pase del mundo.
-            float mitadW = 1600f / ZoomCine * 0.5f;
+            float mitadW = Ajustes.AnchoArena / ZoomCine * 0.5f;
             // Clamping the target to a half-view away from each edge keeps the zoomed view inside
             // the world.
             float mitadH = AltoVisible / ZoomCine * 0.5f;
             mira = new Vector2(
-                Math.Clamp(CentroCine.X, mitadW, 1600f - mitadW),
+                Math.Clamp(CentroCine.X, mitadW, Ajustes.AnchoArena - mitadW),
                 Math.Clamp(CentroCine.Y, mitadH, AltoVisible - mitadH));
         }
         // This is stored before the camera is returned, so other code can read where the camera is

@@ -152,7 +152,7 @@ public static class Colisiones
         // Without bouncers the wall pass is skipped too, so the position comes back unchanged.
         if (mapa.Rebotes.Length == 0) return pos;
         // Fixed 25 clearance plus the circle's radius around each bouncer centre.
-        float libre = 25f + radio;
+        float libre = Ajustes.RadioRebotador + radio;
 
         for (int vuelta = 0; vuelta < 2; vuelta++)
         {

@@ -56,7 +56,7 @@ public struct DatosJugador
     /// <summary>
     /// 0 means never set, so the default struct gives three lives.
     /// </summary>
-    public readonly int VidasTope => VidasMax <= 0 ? 3 : VidasMax;
+    public readonly int VidasTope => VidasMax <= 0 ? Ajustes.VidasIniciales : VidasMax;
     /// <summary>
     /// Timed powers count while time remains and charge-based ones while charges remain; either
     /// keeps the power active.
@@ -69,13 +69,13 @@ public struct DatosJugador
         {
             if (!Tiene(Poder.Pequenin)) return 1f;
             // Fades over the last 0.45 s of the power, going from 0.6 scale back up to 1.
-            float queda = Ajustes.SeVa(PoderRestante, 0.45f);
-            return 0.6f + (1f - 0.6f) * (1f - queda);
+            float queda = Ajustes.SeVa(PoderRestante, Ajustes.PequeninCrece);
+            return Ajustes.PequeninEscala + (1f - Ajustes.PequeninEscala) * (1f - queda);
         }
     }
 
     /// <summary>Pequenin a punto de acabarse: vuelve a crecer.</summary>
-    public readonly bool Creciendo => Tiene(Poder.Pequenin) && PoderRestante <= 0.9f;
+    public readonly bool Creciendo => Tiene(Poder.Pequenin) && PoderRestante <= Ajustes.PequeninAvisa;
     public readonly bool Armado => Cuchillo >= 0;
     /// <summary>
     /// Blocking also needs a knife in hand and the player to be in play; time alone is not enough.

@@ -96,12 +96,12 @@ public sealed class PantallaMapa
         {
             // One extra pixel past the rounded-up tile size closes the seams left by truncating
             // positions to int.
-            int baldosa = (int)MathF.Ceiling(50 * escala) + 1;
+            int baldosa = (int)MathF.Ceiling(Ajustes.Azulejo * escala) + 1;
             // Only whole 50-unit tiles are drawn; a remainder strip keeps the base floor colour.
-            for (int fila = 0; fila < Mapa.Alto / 50; fila++)
-                for (int columna = 0; columna < Mapa.Ancho / 50; columna++)
+            for (int fila = 0; fila < Mapa.Filas; fila++)
+                for (int columna = 0; columna < Mapa.Columnas; columna++)
                     if ((fila + columna) % 2 == 0)
-                        DrawRectangle((int)MX(columna * 50), (int)MY(fila * 50), baldosa, baldosa, Paleta.PisoAlterno);
+                        DrawRectangle((int)MX(columna * Ajustes.Azulejo), (int)MY(fila * Ajustes.Azulejo), baldosa, baldosa, Paleta.PisoAlterno);
         }
         if (cancha)
         {
@@ -113,7 +113,7 @@ public sealed class PantallaMapa
             // visible in small previews.
             float gruesa = MathF.Max(1, 2 * escala);
             DrawLineEx(new(MX(MedioCampo), MY(50)), new(MX(MedioCampo), MY(Mapa.Alto - 50)), gruesa, marca);
-            DrawCircleLines((int)MX(MedioCampo), (int)MY(MedioAlto), 105 * escala, marca);
+            DrawCircleLines((int)MX(MedioCampo), (int)MY(MedioAlto), Ajustes.RadioCirculoCentral * escala, marca);
             DrawCircleV(new(MX(MedioCampo), MY(MedioAlto)), MathF.Max(1, 4 * escala), marca);
             DrawRectangleLinesEx(new(MX(MargenPorteria), MY(MedioAlto - ZonaAlto / 2), ZonaAncho * escala, ZonaAlto * escala), gruesa, marca);
             DrawRectangleLinesEx(new(MX(Mapa.Ancho - MargenPorteria - ZonaAncho), MY(MedioAlto - ZonaAlto / 2), ZonaAncho * escala, ZonaAlto * escala), gruesa, marca);
@@ -126,7 +126,7 @@ public sealed class PantallaMapa
             DrawLineEx(new(MX(PosteX), MY(ArcoY)), new(MX(PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), posteIzquierdo);
             DrawLineEx(new(MX(Mapa.Ancho - PosteX), MY(ArcoY)), new(MX(Mapa.Ancho - PosteX), MY(ArcoY + ArcoAlto)), MathF.Max(2, 5 * escala), posteDerecho);
             // EL BALÓN DE LA CANCHA, en el centro.
-            DrawCircleV(new(MX(MedioCampo), MY(MedioAlto)), MathF.Max(2, 22 * escala), Color.White);
+            DrawCircleV(new(MX(MedioCampo), MY(MedioAlto)), MathF.Max(2, Ajustes.RadioPelota * escala), Color.White);
         }
         // Walls are drawn after the floor and markings so they cover them.
         foreach (Rectangle pared in mapa.Paredes)

@@ -121,7 +121,7 @@ public sealed partial class PantallaOnline
         bool soyMaster = anfitrion || (sesion is SesionInvitado iq && iq.SoyMaster);
         // This is the time left on the seat-change cooldown. Example: a change at t=10 s read at
         // t=12 s gives 5 - 2 = 3 s; once it reaches 0 or less, the player may move again.
-        float enfriamiento = 5f - (juego.Tiempo - _ultimoCambio);
+        float enfriamiento = SesionAnfitrion.EnfriamientoCambio - (juego.Tiempo - _ultimoCambio);
         bool enfriando = enfriamiento > 0f;
 
         // Seats use two columns in team mode or with more than two places. Otherwise they are one

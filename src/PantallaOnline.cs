@@ -574,7 +574,7 @@ public sealed partial class PantallaOnline
                 }
                 else if (horizontal < 0) lateral = true;
                 if (_fichaSeccion == 0 && _nav.Confirmar() && ModalNombre.Pedir())
-                    TecladoModal.Abrir(IdFichaNombre, juego.Nombre, 10, "TU NOMBRE", false);
+                    TecladoModal.Abrir(IdFichaNombre, juego.Nombre, Ajustes.LargoNombre, "TU NOMBRE", false);
                 else if (_fichaSeccion == 1 && _nav.Confirmar())
                 {
                     _fichaGrilla = true;

@@ -46,7 +46,7 @@ public sealed class PantallaSala
 
         // This is taken before Navegar runs, so a code completed this frame only enables ENTRAR
         // from the next frame on.
-        bool completo = _codigo.Length == 5;
+        bool completo = _codigo.Length == CodigoSala.Largo;
 
         Navegar(juego, completo);
 
