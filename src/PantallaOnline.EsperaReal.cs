@@ -361,7 +361,7 @@ public sealed partial class PantallaOnline
                 if (dy > 0 && (conectado || soyMaster))
                 {
                     // Al primer asiento de la columna del chip en el que pueda actuar;
-                    // si no hay, al primer asiento mio.
+                    // si no hay, al primer asiento ajeno.
                     int baja = -1;
                     // This walks down the chip's column row by row. The fila*2 < cupo+2 bound
                     // covers every row that can hold a seat, even when the seat count is odd.
@@ -372,11 +372,11 @@ public sealed partial class PantallaOnline
                             baja = AsientosDeChip(_focoChip, fila);
                         }
                     }
-                    // No seat in that column can be acted on, so it falls back to the player's own
-                    // seat. If there is none, focus stays on the chip.
+                    // No seat in that column can be acted on, so it falls back to the first seat
+                    // that is not the player's. If there is none, focus stays on the chip.
                     if (baja < 0)
                     {
-                        baja = PrimerAsientoMio();
+                        baja = PrimerAsientoAjeno();
                     }
 
                     if (baja >= 0)
@@ -397,8 +397,8 @@ public sealed partial class PantallaOnline
             {
                 // Con dos columnas, izquierda/derecha salta a la otra columna en
                 // la misma altura; arriba/abajo recorre la propia.
-                int columna = NumeroFilaPublico(_focoAsiento);
-                int fila = ColumnaPublica(_focoAsiento);
+                int columna = ColumnaDe(_focoAsiento);
+                int fila = FilaDe(_focoAsiento);
 
                 if (dx > 0)
                 {
@@ -471,11 +471,11 @@ public sealed partial class PantallaOnline
             }
             else if (dx != 0 || dy != 0)
             {
-                // With nothing focused, the first press lands on the player's own seat when there
-                // is one.
-                if ((conectado || soyMaster) && PrimerAsientoMio() >= 0)
+                // With nothing focused, the first press lands on the first seat that is not the
+                // player's, when there is one.
+                if ((conectado || soyMaster) && PrimerAsientoAjeno() >= 0)
                 {
-                    _focoAsiento = PrimerAsientoMio();
+                    _focoAsiento = PrimerAsientoAjeno();
                     Sonidos.Reproducir("mover");
                 }
                 else if (focoPuedeChip && dy < 0)
@@ -1313,16 +1313,16 @@ public sealed partial class PantallaOnline
 
         // In two-column layout seats fill row by row: seat 5 is column 1, row 2, and AsientosDeChip(1,
         // 2) gives 5 back. In one column the seat number is the row.
-        int NumeroFilaPublico(int s) => dosColumnas ? s % 2 : 0;
+        int ColumnaDe(int s) => dosColumnas ? s % 2 : 0;
 
-        int ColumnaPublica(int s) => dosColumnas ? s / 2 : s;
+        int FilaDe(int s) => dosColumnas ? s / 2 : s;
 
         int AsientosDeChip(int col, int f) => dosColumnas ? f * 2 + col : f;
 
         // Eligible seats are those within capacity other than the local player's own seat.
         bool PuedoActuar(int s) => s >= 0 && s < cupo && s != sesion.Yo;
 
-        int PrimerAsientoMio()
+        int PrimerAsientoAjeno()
         {
             for (int s = 0; s < cupo; s++)
             {
