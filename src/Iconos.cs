@@ -27,8 +27,7 @@ public static class Iconos
             // El buffer se escribió en coordenadas de pantalla, con el eje Y al revés del PNG.
             var imagen = LoadImageFromTexture(buffer.Texture);
             ImageFlipVertical(ref imagen);
-            var ruta = Path.Combine(carpeta, $"icono-{tamano}.png");
-            ExportImage(imagen, ruta);
+            ExportImage(imagen, Path.Combine(carpeta, $"icono-{tamano}.png"));
             UnloadImage(imagen);
             UnloadRenderTexture(buffer);
         }

@@ -112,8 +112,7 @@ public static class ModalTeclas
         // ESC O VOLVER CIERRAN el cuadro, salvo en el cuadro en que acaba una escucha.
         if (_escucha < 0 && !escuchaba)
         {
-            bool volver = Raylib.IsKeyPressed(KeyboardKey.Escape) || Dispositivos.PidenVolver();
-            if (volver)
+            if (Raylib.IsKeyPressed(KeyboardKey.Escape) || Dispositivos.PidenVolver())
                 Cerrar();
         }
     }

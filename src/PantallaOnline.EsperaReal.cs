@@ -585,12 +585,9 @@ public sealed partial class PantallaOnline
                 estadoColor = Paleta.ConAlfa(Paleta.TextoTenue, 0.7f);
             }
 
-            // El borde de mi carta va con el tono de mi personaje.
-            ColorPersonaje tono = Paleta.Personaje(juego.Color);
-            Color borde = tono.Tono;
-
             Raylib.DrawRectangleRec(carta, Paleta.ConAlfa(Color.White, yoSoy ? 0.06f : 0.03f));
-            Raylib.DrawRectangleLinesEx(carta, yoSoy ? 2f : 1f, yoSoy ? borde : Paleta.Pared);
+            // El borde de mi carta va con el tono de mi personaje.
+            Raylib.DrawRectangleLinesEx(carta, yoSoy ? 2f : 1f, yoSoy ? Paleta.Personaje(juego.Color).Tono : Paleta.Pared);
             if (porEquipos)
             {
                 Raylib.DrawRectangle((int)carta.X, (int)carta.Y, 4, (int)carta.Height, Paleta.ConAlfa(equipo, atenuar));
@@ -1047,8 +1044,7 @@ public sealed partial class PantallaOnline
 
         if (ofertaTomada.HasValue)
         {
-            bool okTomada = ofertaTomada.GetValueOrDefault();
-            Avisar(okTomada ? "asiento cambiado" : "no acepto el cambio");
+            Avisar(ofertaTomada.GetValueOrDefault() ? "asiento cambiado" : "no acepto el cambio");
         }
 
         // === Botones: empezar (host) y salir ===================================
@@ -1072,8 +1068,7 @@ public sealed partial class PantallaOnline
             botones.Add(new BotonAccion(Idioma.Salir, "B", false, true, false, "", false));
         }
 
-        BotonAccion[] botonesAcc = botones.ToArray();
-        int accionI = BarraAccion(botonesAcc);
+        int accionI = BarraAccion(botones.ToArray());
         // The exit button's index depends on whether the privacy button is there. int.MinValue
         // matches no index when there is no exit button.
         int esperaSalirI = conBotonSalir ? (soyDuenia ? 2 : 1) : int.MinValue;
