@@ -97,9 +97,9 @@ namespace Stab
             if (pie.Length > 0)
             {
                 // Latido en reposo: parece un botón que espera.
-                var gra = 0.55f + 0.45f * System.MathF.Sin((float)rl.GetTime() * 4f);
+                var latido = 0.55f + 0.45f * System.MathF.Sin((float)rl.GetTime() * 4f);
                 Ui.TextoEn(pie, cx, (int)caja.Y + 37 + renglones.Count * AltoRenglon,
-                    12, Paleta.ConAlfa(tono, gra));
+                    12, Paleta.ConAlfa(tono, latido));
             }
         }
 
@@ -178,14 +178,14 @@ namespace Stab
                 MarcadorEquipos(sim, ancho, true);
             else if (sim.Jugadores.Length == 2 && sim.Modo != ModoDeJuego.Rondas)
             {
-                int izquierdo = 1 - v.Yo, derecho = v.Duo ? 0 : v.Yo;
-                int abajoIzq = v.Duo ? 1 : izquierdo;
+                int rival = 1 - v.Yo, primero = v.Duo ? 0 : v.Yo;
+                int segundo = v.Duo ? 1 : rival;
                 if (sim.Modo == ModoDeJuego.Clasico)
                     PipsMejorDe3(sim, ancho, alto, v.Tiempo);
                 else
                 {
-                    BarraVidas(new Vector2(28, 8), sim.Jugadores[derecho], v.Duo ? "JUGADOR 1" : "TU", false);
-                    BarraVidas(new Vector2(ancho - 28, 8), sim.Jugadores[abajoIzq], v.Duo ? "JUGADOR 2" : "RIVAL", true);
+                    BarraVidas(new Vector2(28, 8), sim.Jugadores[primero], v.Duo ? "JUGADOR 1" : "TU", false);
+                    BarraVidas(new Vector2(ancho - 28, 8), sim.Jugadores[segundo], v.Duo ? "JUGADOR 2" : "RIVAL", true);
                 }
             }
             else FranjaJugadores(sim, v, ancho);
@@ -391,14 +391,14 @@ namespace Stab
         static void FranjaJugadores(Simulacion sim, Vistazo v, int ancho)
         {
             int n = sim.Jugadores.Length;
-            bool rondasDuo = sim.Modo == ModoDeJuego.Rondas;
+            bool esRondas = sim.Modo == ModoDeJuego.Rondas;
             // The rounds mode always lays out at least four slots, with empty placeholders. Its
             // scoreboard, 380 px wide, sits between the left and right halves.
-            int franjas = rondasDuo ? System.Math.Max(4, n) : n;
-            float anchoDelMarcador = rondasDuo ? 380f : 0f;
+            int franjas = esRondas ? System.Math.Max(4, n) : n;
+            float anchoDelMarcador = esRondas ? 380f : 0f;
             // The card width is capped at 170 or 200 px and otherwise shares the screen width
             // minus the 28 px side margins and the 10 px gaps.
-            float wCaja = System.MathF.Min(rondasDuo ? 170f : 200f, (ancho - 56f - (franjas - 1) * 10f - anchoDelMarcador) / franjas);
+            float wCaja = System.MathF.Min(esRondas ? 170f : 200f, (ancho - 56f - (franjas - 1) * 10f - anchoDelMarcador) / franjas);
             float x0 = (ancho - (franjas * wCaja + (franjas - 1) * 10f + anchoDelMarcador)) / 2f;
             for (int i = 0; i < franjas; i++)
             {
@@ -411,8 +411,8 @@ namespace Stab
                     continue;
                 }
                 ref var j = ref sim.Jugadores[i];
-                float cx = x0 + i * (wCaja + 10f) + (rondasDuo && i >= franjas / 2 ? anchoDelMarcador : 0f);
-                var caja = new Rectangle(cx, 4, wCaja, 38);
+                float xCaja = x0 + i * (wCaja + 10f) + (esRondas && i >= franjas / 2 ? anchoDelMarcador : 0f);
+                var caja = new Rectangle(xCaja, 4, wCaja, 38);
                 var tono = Paleta.Personaje(j.Color).Tono;
                 var apagado = Paleta.ConAlfa(Paleta.Eliminado, 0.72f);
                 var marco = j.Fuera ? apagado : Paleta.ConAlfa(tono, i == v.Yo && !v.Espectador ? 1f : .6f);
@@ -420,7 +420,7 @@ namespace Stab
                 rl.DrawRectangleLinesEx(caja, i == v.Yo && !v.Duo && !v.Espectador ? 2 : 1, marco);
                 rl.DrawRectangle((int)caja.X, (int)caja.Y, 4, (int)caja.Height, j.Fuera ? apagado : tono);
                 var nombre = v.Nombres != null && i < v.Nombres.Length ? v.Nombres[i] : $"J{i + 1}";
-                if (rondasDuo)
+                if (esRondas)
                     Texto.Dibujar(nombre, (int)caja.X + 10, (int)caja.Y + (j.Fuera ? 3 : 9), 20, j.Fuera ? apagado : Paleta.Texto);
                 else
                     Texto.Dibujar(nombre, (int)caja.X + 10, (int)caja.Y + 4, 14, j.Fuera ? apagado : Paleta.Texto);
@@ -429,8 +429,8 @@ namespace Stab
                 PuntosEnLaFicha(i, caja, ranking, j.Fuera ? apagado : tono,
                     (float)rl.GetTime(), j.VidasTope);
                 if (j.Fuera)
-                    Texto.Dibujar("ELIMINADO", (int)caja.X + 10, (int)caja.Y + (rondasDuo ? 26 : 22),
-                        rondasDuo ? 9 : 11, apagado);
+                    Texto.Dibujar("ELIMINADO", (int)caja.X + 10, (int)caja.Y + (esRondas ? 26 : 22),
+                        esRondas ? 9 : 11, apagado);
                 else if (sim.Modo != ModoDeJuego.Rondas)
                     for (int k = 0; k < j.VidasTope; k++)
                     {
@@ -439,7 +439,7 @@ namespace Stab
                         else rl.DrawRectangleLinesEx(r, 1, Paleta.ConAlfa(Paleta.TextoTenue, 0.4f));
                     }
             }
-            if (rondasDuo) MarcadorEquipos(sim, ancho, false);
+            if (esRondas) MarcadorEquipos(sim, ancho, false);
         }
 
         static void ComboPropio(Simulacion sim, Vistazo v, int ancho)
@@ -530,7 +530,7 @@ namespace Stab
         {
             const float EntradaDura = 0.42f;
             int tam = System.Math.Min(combo, 12);
-            float ya = System.Math.Clamp((combo - 2) / 8f, 0f, 1f);
+            float fuerza = System.Math.Clamp((combo - 2) / 8f, 0f, 1f);
             float t = System.Math.Clamp(
                 (i >= 0 && i < _comboDesde.Length ? tiempo - _comboDesde[i] : 99f) / EntradaDura,
                 0f, 1f);
@@ -542,23 +542,23 @@ namespace Stab
             Color color;
             if (combo >= 8)
             {
-                float edad = 0.5f + 0.5f * System.MathF.Sin(tiempo * 9f);
-                color = Paleta.Mezclar(Paleta.Oro, Color.White, edad * 0.55f);
+                float destello = 0.5f + 0.5f * System.MathF.Sin(tiempo * 9f);
+                color = Paleta.Mezclar(Paleta.Oro, Color.White, destello * 0.55f);
             }
             else if (combo >= 5) color = Paleta.Mezclar(Paleta.Acento, new Color(255, 70, 40, 255), (combo - 5) / 3f);
             else if (combo >= 3) color = Paleta.Mezclar(Color.White, Paleta.Acento, (combo - 2) / 2f);
             else color = Color.White;
 
             // El combo vibra más y bambolea más cuanto más grande.
-            var temblor = Carteles.Temblor(tiempo, .6f + ya * 3.2f, i * 0.37f);
-            float ladeo = System.MathF.Sin(tiempo * (4f + ya * 5f) + i) * (2f + ya * 9f);
+            var temblor = Carteles.Temblor(tiempo, .6f + fuerza * 3.2f, i * 0.37f);
+            float ladeo = System.MathF.Sin(tiempo * (4f + fuerza * 5f) + i) * (2f + fuerza * 9f);
             float y0 = conFlecha ? 24 : 5;
             var centro = new Vector2(p.X, p.Y - 26f - y0 - grande * 0.5f) + temblor;
 
             // Halo tenue en los combos largos.
             if (combo >= 5)
             {
-                float r = grande * (.9f + ya * .5f);
+                float r = grande * (.9f + fuerza * .5f);
                 float pulso = 0.75f + 0.25f * System.MathF.Sin(tiempo * 7f);
                 rl.DrawCircleV(centro, r * 1.25f, Paleta.ConAlfa(color, .1f * pulso));
                 rl.DrawCircleV(centro, r * .8f, Paleta.ConAlfa(color, .16f * pulso));
@@ -623,11 +623,11 @@ namespace Stab
             float H = 5f * s, W = 4f * s;
             float Grueso = 2.6f * s;
             var tinta0 = alfa < 1f ? Paleta.ConAlfa(tono, alfa) : tono;
-            var c2 = Paleta.ConAlfa(Color.Black, 0.9f * alfa);
+            var contorno = Paleta.ConAlfa(Color.Black, 0.9f * alfa);
             // Primero el marco negro y el color encima.
             for (int pasada = 0; pasada < 2; pasada++)
             {
-                var tinta = pasada == 0 ? c2 : tinta0;
+                var tinta = pasada == 0 ? contorno : tinta0;
                 float g = pasada == 0 ? Grueso + 3 : Grueso;
                 for (int rayo = 0; rayo < 2; rayo++)
                 {
@@ -650,7 +650,7 @@ namespace Stab
             float k = bloqueando ? j.BloqueoRestante / 0.16f : 0f;
             float s = esc * (1f + .55f * k);
             var tinta = bloqueando ? Color.White : tono;
-            var c2 = Paleta.ConAlfa(Color.Black, 0.9f);
+            var contorno = Paleta.ConAlfa(Color.Black, 0.9f);
             if (bloqueando) rl.DrawCircleV(c, 13f * s * k, Paleta.ConAlfa(Color.White, 0.22f * k));
             // Primero el marco negro y los trazos encima.
             var arriba = c + new Vector2(-4.8f, -5.2f) * s;
@@ -661,7 +661,7 @@ namespace Stab
             float G = 2.6f * s;
             for (int pasada = 0; pasada < 2; pasada++)
             {
-                var trazo = pasada == 0 ? c2 : tinta;
+                var trazo = pasada == 0 ? contorno : tinta;
                 float g = pasada == 0 ? G + 3 : G;
                 rl.DrawLineEx(arriba, arribaDer, g, trazo);
                 rl.DrawLineEx(arriba, abajoIzq, g, trazo);
@@ -1369,10 +1369,10 @@ namespace Stab
 
         static void SeguirRondas(Simulacion sim)
         {
-            int yo = sim.Goles[0], el = sim.Goles[1];
+            int goles0 = sim.Goles[0], goles1 = sim.Goles[1];
             // If there are no goals yet, or either score went down, a new match is assumed and the
             // round history is wiped.
-            if (yo + el == 0 || yo < _golesAntes[0] || el < _golesAntes[1]) System.Array.Fill(_ganadorDeRonda, -1);
+            if (goles0 + goles1 == 0 || goles0 < _golesAntes[0] || goles1 < _golesAntes[1]) System.Array.Fill(_ganadorDeRonda, -1);
             else
             {
                 // The round number is the total of the previous goals. Only the first three rounds
@@ -1381,11 +1381,11 @@ namespace Stab
                 int ronda = _golesAntes[0] + _golesAntes[1];
                 if (ronda < _ganadorDeRonda.Length)
                 {
-                    if (yo > _golesAntes[0]) _ganadorDeRonda[ronda] = 0;
-                    else if (el > _golesAntes[1]) _ganadorDeRonda[ronda] = 1;
+                    if (goles0 > _golesAntes[0]) _ganadorDeRonda[ronda] = 0;
+                    else if (goles1 > _golesAntes[1]) _ganadorDeRonda[ronda] = 1;
                 }
             }
-            _golesAntes[0] = yo; _golesAntes[1] = el;
+            _golesAntes[0] = goles0; _golesAntes[1] = goles1;
         }
 
         static void PipsMejorDe3(Simulacion sim, int ancho, int alto, float tiempo)
