@@ -71,18 +71,18 @@ public sealed class PantallaControles
         // Nueve botones, en dos filas de cinco.
         for (int i = 0; i < Botones.Length; i++)
         {
-            bool arriba = IsGamepadButtonDown(pad, Botones[i].Boton);
+            bool apretado = IsGamepadButtonDown(pad, Botones[i].Boton);
             // i % 5 picks the column and i / 5 the row, so the nine buttons fill five then four
             // slots, 62 px apart horizontally and 42 px apart vertically.
             float x = centroX - 150 + (i % 5) * 62;
             float y = 406 + (i / 5) * 42;
             var caja = new Rectangle(x, y, 54, 32);
-            DrawRectangleRec(caja, arriba ? Paleta.Acento : Paleta.ConAlfa(Color.White, 0.05f));
-            DrawRectangleLinesEx(caja, 2, arriba ? Color.White : Paleta.ConAlfa(Paleta.TextoTenue, 0.4f));
+            DrawRectangleRec(caja, apretado ? Paleta.Acento : Paleta.ConAlfa(Color.White, 0.05f));
+            DrawRectangleLinesEx(caja, 2, apretado ? Color.White : Paleta.ConAlfa(Paleta.TextoTenue, 0.4f));
             int ancho = Texto.Medir(Botones[i].Nombre, 16);
             // Text is centred on the 54 px box by subtracting half its measured width from x + 27.
             Texto.Dibujar(Botones[i].Nombre, (int)(x + 27 - ancho / 2f), (int)y + 8, 16,
-                          arriba ? Color.Black : Paleta.TextoTenue);
+                          apretado ? Color.Black : Paleta.TextoTenue);
         }
 
         // Only the left stick is judged here, with the same 0.26 threshold the circles draw.
