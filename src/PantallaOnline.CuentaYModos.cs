@@ -202,10 +202,10 @@ public sealed partial class PantallaOnline
         var escribiendo = foco && _editando;
         var encima = Raylib_cs.Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
 
-        var color2 = escribiendo ? Paleta.Acento : foco ? Raylib_cs.Color.White : Paleta.Pared;
+        var colorBorde = escribiendo ? Paleta.Acento : foco ? Raylib_cs.Color.White : Paleta.Pared;
         Raylib_cs.Raylib.DrawRectangleRec(caja, Paleta.ConAlfa(Raylib_cs.Color.White,
             escribiendo ? 0.07f : foco ? 0.04f : 0.02f));
-        Raylib_cs.Raylib.DrawRectangleLinesEx(caja, foco || escribiendo ? 2 : 1, color2);
+        Raylib_cs.Raylib.DrawRectangleLinesEx(caja, foco || escribiendo ? 2 : 1, colorBorde);
 
         // con control el teclado sale de STAB (diseño 79): ya no se
         // escribe con el teclado ajeno.
@@ -314,20 +314,20 @@ public sealed partial class PantallaOnline
         for (var i = 0; i < 2; i++)
         {
             var ancho = Texto.Medir(solapas[i], 20) + 36;
-            var caja1 = new Raylib_cs.Rectangle(sx, caja.Y, ancho, 40);
+            var solapa = new Raylib_cs.Rectangle(sx, caja.Y, ancho, 40);
             var sel = _solapaCuenta == i;
-            var encima = Raylib_cs.Raylib.CheckCollisionPointRec(Ui.Mouse, caja1);
+            var encima = Raylib_cs.Raylib.CheckCollisionPointRec(Ui.Mouse, solapa);
             if (sel)
             {
-                Raylib_cs.Raylib.DrawRectangleRec(caja1, Paleta.ConAlfa(Paleta.Acento, 0.16f));
-                Raylib_cs.Raylib.DrawRectangleLinesEx(caja1, 2, Paleta.Acento);
-                Raylib_cs.Raylib.DrawRectangle((int)caja1.X, (int)(caja1.Y + caja1.Height - 3), ancho, 3, Paleta.Acento);
+                Raylib_cs.Raylib.DrawRectangleRec(solapa, Paleta.ConAlfa(Paleta.Acento, 0.16f));
+                Raylib_cs.Raylib.DrawRectangleLinesEx(solapa, 2, Paleta.Acento);
+                Raylib_cs.Raylib.DrawRectangle((int)solapa.X, (int)(solapa.Y + solapa.Height - 3), ancho, 3, Paleta.Acento);
             }
             else
             {
-                Raylib_cs.Raylib.DrawRectangleLinesEx(caja1, 1, encima ? Paleta.Texto : Paleta.Pared);
+                Raylib_cs.Raylib.DrawRectangleLinesEx(solapa, 1, encima ? Paleta.Texto : Paleta.Pared);
             }
-            Texto.Dibujar(solapas[i], (int)caja1.X + 18, (int)caja1.Y + 10, 20,
+            Texto.Dibujar(solapas[i], (int)solapa.X + 18, (int)solapa.Y + 10, 20,
                 sel ? Paleta.Texto : encima ? Paleta.Texto : Paleta.TextoTenue);
             if (encima && Raylib_cs.Raylib.IsMouseButtonPressed(Raylib_cs.MouseButton.Left))
             {
@@ -736,7 +736,7 @@ public sealed partial class PantallaOnline
         var alto = 56f;
         var pasoFila = alto + 8;
         var resaltado = -1;
-        var dt140 = Raylib_cs.Raylib.GetFrameTime();
+        var dt = Raylib_cs.Raylib.GetFrameTime();
         for (var i = 0; i < Maqueta.Modos.Length; i++)
         {
             var modo = Maqueta.Modos[i];
@@ -759,11 +759,11 @@ public sealed partial class PantallaOnline
             }
             // animación por modo: el prendido crece y el gris se apaga
             // con suavidad, en vez de saltar de color.
-            var meta140 = (sobre || resalta) && !modo.Bloqueado ? 1f : 0f;
+            var meta = (sobre || resalta) && !modo.Bloqueado ? 1f : 0f;
             // Exponential approach toward the target scaled by frame time; at 60 fps (dt about
             // 0.0167) each frame closes about 23% of the gap. The Min keeps the factor at 1 on a
             // long frame so the value never overshoots the target.
-            _animModo[i] += (meta140 - _animModo[i]) * MathF.Min(1f, dt140 * 14f);
+            _animModo[i] += (meta - _animModo[i]) * MathF.Min(1f, dt * 14f);
             var empuje = _animModo[i] * 4f;
             rect = new Raylib_cs.Rectangle(rect.X - empuje, rect.Y - empuje * 0.5f,
                 rect.Width + empuje * 2, rect.Height + empuje);
@@ -883,7 +883,7 @@ public sealed partial class PantallaOnline
             _animDetalle = 0f;
             _detalleUltimo = mostrado;
         }
-        _animDetalle = MathF.Min(1f, _animDetalle + dt140 * 5f);
+        _animDetalle = MathF.Min(1f, _animDetalle + dt * 5f);
         // Cubic ease-out on the 0..1 progress: at 0.5 it is already 1 - 0.5^3 = 0.875, so the
         // panel covers most of its path early and slows as it settles.
         var e = 1f - MathF.Pow(1f - _animDetalle, 3f); // desacelera al asentarse

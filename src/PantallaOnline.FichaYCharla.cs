@@ -45,7 +45,7 @@ public sealed partial class PantallaOnline
 		float x = r.X;
 		_cajasAccion.Clear();
 		int toco = -1, hover = -1;
-		int ancho0 = 0;
+		int anchoPrincipal = 0;
 		var tipoCtl = Dispositivos.Tipo();
 		for (int i = 0; i < botones.Length; i++)
 		{
@@ -57,7 +57,7 @@ public sealed partial class PantallaOnline
 			int w = Texto.Medir(b.Texto, 18) + 24 + (conAtajo ? (int)anchoLetra + 10 : 0);
 			if (b.Deshabilitado && b.Motivo != "") w += Texto.Medir(b.Motivo, 12) + 18;
 			// El ancho del principal (o del primero) da el del boton de Discord.
-			if (b.Principal || ancho0 == 0) ancho0 = w;
+			if (b.Principal || anchoPrincipal == 0) anchoPrincipal = w;
 			// When a button no longer fits, it and all the ones after it are left out, with no
 			// box. Their keyboard shortcut still fires in the loop below.
 			if (x + w > r.X + r.Width) break;
@@ -67,41 +67,41 @@ public sealed partial class PantallaOnline
 			bool foco = _enAccion && _boton == i && !b.Info;
 			bool osea = !b.Info && Rl.CheckCollisionPointRec(Ui.Mouse, caja);
 			bool apretado = foco && !Ui.MandaElMouse;
-			var caja2 = Ui.Crecer(Ui.Id("accion", i), caja, (apretado || osea) && !b.Deshabilitado, 1.06f);
+			var cajaCrecida = Ui.Crecer(Ui.Id("accion", i), caja, (apretado || osea) && !b.Deshabilitado, 1.06f);
 			if (b.Info)
 			{
-				Rl.DrawRectangleLinesEx(caja2, 1, Paleta.ConAlfa(Paleta.Pared, 0.8f));
-				Texto.Dibujar(b.Texto, (int)caja2.X + 16, (int)caja2.Y + 13, 18,
+				Rl.DrawRectangleLinesEx(cajaCrecida, 1, Paleta.ConAlfa(Paleta.Pared, 0.8f));
+				Texto.Dibujar(b.Texto, (int)cajaCrecida.X + 16, (int)cajaCrecida.Y + 13, 18,
 					Paleta.ConAlfa(Paleta.TextoTenue, 0.8f));
 			}
 			else if (b.Deshabilitado)
 			{
-				Rl.DrawRectangleLinesEx(caja2, 1, Paleta.ConAlfa(Paleta.TextoTenue, 0.35f));
+				Rl.DrawRectangleLinesEx(cajaCrecida, 1, Paleta.ConAlfa(Paleta.TextoTenue, 0.35f));
 				// Con el motivo al lado: por que no se puede.
-				Texto.Dibujar(b.Texto, (int)caja2.X + 16, (int)caja2.Y + 13, 18,
+				Texto.Dibujar(b.Texto, (int)cajaCrecida.X + 16, (int)cajaCrecida.Y + 13, 18,
 					Paleta.ConAlfa(Paleta.TextoTenue, 0.5f));
 				if (b.Motivo != "")
 				{
 					int mw = Texto.Medir(b.Motivo, 12);
-					Texto.Dibujar(b.Motivo, (int)(caja2.X + caja2.Width) - mw - 12,
-						(int)caja2.Y + 16, 12, Paleta.Peligro);
+					Texto.Dibujar(b.Motivo, (int)(cajaCrecida.X + cajaCrecida.Width) - mw - 12,
+						(int)cajaCrecida.Y + 16, 12, Paleta.Peligro);
 				}
 			}
 			else if (b.Principal)
 			{
 				var fondo = apretado || osea ? Paleta.Acento : Paleta.ConAlfa(Paleta.Acento, 0.88f);
-				Rl.DrawRectangleRec(caja2, fondo);
-				Texto.Dibujar(b.Texto, (int)caja2.X + 16, (int)caja2.Y + 13, 18, Paleta.Fondo);
+				Rl.DrawRectangleRec(cajaCrecida, fondo);
+				Texto.Dibujar(b.Texto, (int)cajaCrecida.X + 16, (int)cajaCrecida.Y + 13, 18, Paleta.Fondo);
 			}
 			else
 			{
 				var color = b.Peligro ? Paleta.Peligro : apretado || osea ? Paleta.Texto : Paleta.TextoTenue;
-				Rl.DrawRectangleLinesEx(caja2, apretado ? 2 : 1,
+				Rl.DrawRectangleLinesEx(cajaCrecida, apretado ? 2 : 1,
 					b.Peligro ? Paleta.Peligro : apretado ? Color.White : Paleta.Pared);
-				Texto.Dibujar(b.Texto, (int)caja2.X + 16, (int)caja2.Y + 13, 18, color);
+				Texto.Dibujar(b.Texto, (int)cajaCrecida.X + 16, (int)cajaCrecida.Y + 13, 18, color);
 			}
 			if (conAtajo && !b.Deshabilitado)
-				Glifos.Dibujar(caja2.X + caja2.Width - anchoLetra - 12, caja2.Y + 9, b.Letra,
+				Glifos.Dibujar(cajaCrecida.X + cajaCrecida.Width - anchoLetra - 12, cajaCrecida.Y + 9, b.Letra,
 					tipoCtl, b.Principal && !b.Info);
 			if (osea && !b.Deshabilitado) hover = i;
 			if (osea && Rl.IsMouseButtonPressed(MouseButton.Left) && !b.Deshabilitado) toco = i;
@@ -122,7 +122,7 @@ public sealed partial class PantallaOnline
 			if (botones[i].Letra == "X" && BotonX()) toco = i;
 			if (botones[i].Letra == "Y" && BotonY()) toco = i;
 		}
-		DiscordAccion(r.X, r.Y + 52, ancho0 * 0.75f);
+		DiscordAccion(r.X, r.Y + 52, anchoPrincipal * 0.75f);
 		return toco;
 	}
 
@@ -211,8 +211,8 @@ public sealed partial class PantallaOnline
 		if (_editandoNombre)
 		{
 			juego.Nombre = CampoEditable(nombreMarco, juego.Nombre, true, false,
-				"TU NOMBRE", out _, out bool enter, 10);
-			if (enter)
+				"TU NOMBRE", out _, out bool salio, 10);
+			if (salio)
 			{
 				_editandoNombre = false;
 				_editando = false;
@@ -382,21 +382,21 @@ public sealed partial class PantallaOnline
 		float arriba = campo.Y - 16;
 		for (int i = _mensajes.Count - 1; i >= 0 && arriba > r.Y + 16; i--)
 		{
-			var (de, texto) = _mensajes[i];
+			var (mio, texto) = _mensajes[i];
 			int w = Texto.Medir(texto, 16);
-			var burbuja = new Rectangle(de ? r.X + r.Width - w - 52 : r.X + 16,
+			var burbuja = new Rectangle(mio ? r.X + r.Width - w - 52 : r.X + 16,
 				arriba - 34, w + 28, 32);
-			Rl.DrawRectangleRec(burbuja, de ? Paleta.ConAlfa(Paleta.Acento, 0.12f)
+			Rl.DrawRectangleRec(burbuja, mio ? Paleta.ConAlfa(Paleta.Acento, 0.12f)
 				: Paleta.ConAlfa(Color.White, 0.03f));
-			Rl.DrawRectangleLinesEx(burbuja, 1, de ? Paleta.ConAlfa(Paleta.Acento, 0.6f) : Paleta.Pared);
+			Rl.DrawRectangleLinesEx(burbuja, 1, mio ? Paleta.ConAlfa(Paleta.Acento, 0.6f) : Paleta.Pared);
 			Texto.Dibujar(texto, (int)burbuja.X + 14, (int)burbuja.Y + 8, 16, Paleta.Texto);
 			arriba -= 42;
 		}
 
 		_mensajeNuevo = CampoEditable(campo, _mensajeNuevo, true, false, "escribe un mensaje...",
-			out bool piden, out bool enter);
+			out bool piden, out bool salio);
 		if (piden) { _editando = true; _editandoNombre = false; }
-		if (enter)
+		if (salio)
 		{
 			// Only a real Enter sends. An enter from the field for another reason just stops the
 			// typing.
@@ -632,9 +632,9 @@ public sealed partial class PantallaOnline
 		}
 
 		_mensajeNuevo = CampoEditable(campo, _mensajeNuevo, true, false, "escribe un mensaje...",
-			out bool piden, out bool enter);
+			out bool piden, out bool salio);
 		if (piden) { _editando = true; _editandoNombre = false; }
-		if (enter)
+		if (salio)
 		{
 			bool mandar = Rl.IsKeyPressed(KeyboardKey.Enter)
 				|| Rl.IsKeyPressed(KeyboardKey.KpEnter)

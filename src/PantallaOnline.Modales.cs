@@ -229,14 +229,14 @@ namespace Stab
                     var anch = Texto.Medir(a.Nombre, 16);
                     Texto.Dibujar("EN LINEA", (int)r.X + 40 + anch, (int)r.Y + 14, 11, Paleta.ConAlfa(Bien, 0.8f));
                 }
-                var mando = _invitadosASala.Contains(a.Id);
-                var est = mando ? "INVITADO" : "INVITAR";
+                var yaInvitado = _invitadosASala.Contains(a.Id);
+                var est = yaInvitado ? "INVITADO" : "INVITAR";
                 var anc = Texto.Medir(est, 14);
-                Texto.Dibujar(est, (int)(r.X + r.Width) - anc - 12, (int)r.Y + 12, 14, mando ? Bien : encima ? Paleta.Acento : Paleta.TextoTenue);
+                Texto.Dibujar(est, (int)(r.X + r.Width) - anc - 12, (int)r.Y + 12, 14, yaInvitado ? Bien : encima ? Paleta.Acento : Paleta.TextoTenue);
                 // An invite goes out only once per friend while the modal stays open, because of
-                // the !mando check. It also needs a non-empty room code, and without one the click
+                // the !yaInvitado check. It also needs a non-empty room code, and without one the click
                 // does nothing.
-                if (((Raylib.CheckCollisionPointRec(Ui.Mouse, r) && Raylib.IsMouseButtonPressed(MouseButton.Left)) || (foco && _nav.Confirmar())) && !mando)
+                if (((Raylib.CheckCollisionPointRec(Ui.Mouse, r) && Raylib.IsMouseButtonPressed(MouseButton.Left)) || (foco && _nav.Confirmar())) && !yaInvitado)
                 {
                     var miCodigo = sesion.Codigo;
                     if (miCodigo != null && miCodigo.Length > 0)

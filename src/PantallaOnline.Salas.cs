@@ -243,9 +243,9 @@ public sealed partial class PantallaOnline
             Texto.Dibujar($"{s.Adentro} / {s.Cupo}", (int)a.X + 452, (int)y + 10, 16, tono);
             Texto.Dibujar(s.Privada ? "PRIVADA" : "PUBLICA", (int)a.X + 560, (int)y + 12, 12, s.Privada ? Paleta.Peligro : Paleta.TextoTenue);
             IconoPing(a.X + a.Width - 34, y + 26, s.Ping);
-            Color deudaPing = s.Ping > 150 ? Paleta.Peligro : s.Ping > 80 ? Paleta.TextoTenue : Bien;
-            int pingAlto = Texto.Medir($"{s.Ping}", 16);
-            Texto.Dibujar($"{s.Ping}", (int)(a.X + a.Width) - pingAlto - 42, (int)y + 10, 16, deudaPing);
+            Color tonoPing = s.Ping > 150 ? Paleta.Peligro : s.Ping > 80 ? Paleta.TextoTenue : Bien;
+            int anchoPing = Texto.Medir($"{s.Ping}", 16);
+            Texto.Dibujar($"{s.Ping}", (int)(a.X + a.Width) - anchoPing - 42, (int)y + 10, 16, tonoPing);
 
             // A full room ignores clicks; returns right away because Entrar may change screen.
             if (sobre && Raylib.IsMouseButtonPressed(MouseButton.Left) && !llena) { Entrar(juego, s); return; }
@@ -336,7 +336,7 @@ public sealed partial class PantallaOnline
 
         // El modo se elige con una pastilla en carrusel (izquierda/derecha), no como lista: son seis y se ven enteros de un golpe, con el
         // nombre grande del modo elegido y su descripcion al lado.
-        string[] miDescripcion = ["1v1 a 3 vidas, el duelo de siempre", "4 jugadores, 3 vidas, gana el ultimo vivo", "4 jugadores, 2 minutos, el equipo que mas apuñala gana",
+        string[] descripciones = ["1v1 a 3 vidas, el duelo de siempre", "4 jugadores, 3 vidas, gana el ultimo vivo", "4 jugadores, 2 minutos, el equipo que mas apuñala gana",
                                  "6 jugadores, 2 minutos, el equipo que mas apuñala gana", "3 contra 3, a 3 goles o el que gana a los 5 minutos", "4 jugadores, mueres de un toque, rondas contra reloj, gana el de mas puntos"];
         string[] carrusel = ["CLASICO", "SUPERV.", "2V2", "3V3", "FUTBOL", "RONDAS"];
         float y0 = a.Y + 4;
@@ -351,7 +351,7 @@ public sealed partial class PantallaOnline
         IconoModo(new(selloModo.X + 14, selloModo.Y + 7, 20, 20), _crearModo, tonoModo);
         Texto.Dibujar(NombresModo[_crearModo], (int)selloModo.X + 44, (int)selloModo.Y + 9, 16, Paleta.Texto);
         int ancho = Texto.Medir(NombresModo[_crearModo], 16);
-        Texto.Dibujar(miDescripcion[_crearModo], (int)selloModo.X + 44 + ancho + 16, (int)selloModo.Y + 12, 13, Paleta.TextoTenue);
+        Texto.Dibujar(descripciones[_crearModo], (int)selloModo.X + 44 + ancho + 16, (int)selloModo.Y + 12, 13, Paleta.TextoTenue);
         y0 += 44;
 
         Texto.Dibujar("NOMBRE DE LA SALA", (int)a.X, (int)y0, 12, Paleta.TextoTenue);
@@ -363,7 +363,7 @@ public sealed partial class PantallaOnline
         y0 += 14;
 
         y0 += 48;
-        bool arenaUp = !_enAccion && _fila == 2;
+        bool filaArena = !_enAccion && _fila == 2;
         Texto.Dibujar("ARENA", (int)a.X, (int)y0, 12, Paleta.TextoTenue);
         // FUTBOL se juega solo en canchas y el resto en los mapas comunes: si la arena elegida no es del tipo, vuelve a ALEATORIO.
         bool futbol = (ModoDeJuego)(byte)_crearModo == ModoDeJuego.Futbol;
@@ -374,17 +374,17 @@ public sealed partial class PantallaOnline
         // -1 means ALEATORIO; a leftover arena of the wrong kind after switching modes is reset to
         // it.
         if (_crearArena >= 0 && Mapa.EsCancha(_crearArena) != futbol) _crearArena = -1;
-        Texto.Dibujar(_crearArena < 0 ? "ALEATORIO" : Mapa.Disenos[_crearArena].Nombre, (int)a.X + 60, (int)y0, 12, arenaUp ? Paleta.Acento : Paleta.Texto);
+        Texto.Dibujar(_crearArena < 0 ? "ALEATORIO" : Mapa.Disenos[_crearArena].Nombre, (int)a.X + 60, (int)y0, 12, filaArena ? Paleta.Acento : Paleta.Texto);
         // Hasta siete pastillas: ALEATORIO, despues los mapas favoritos y luego el resto; al final va VER TODAS.
-        List<int> miPrimeras = [-1];
-        for (int i = desdeUsual; i < hastaUsual; i++) if (PerfilLocal.EsMapaFavorito(Mapa.Disenos[i].Nombre)) miPrimeras.Add(i);
-        for (int i = desdeUsual; i < hastaUsual; i++) if (!miPrimeras.Contains(i)) miPrimeras.Add(i);
+        List<int> pastillasArena = [-1];
+        for (int i = desdeUsual; i < hastaUsual; i++) if (PerfilLocal.EsMapaFavorito(Mapa.Disenos[i].Nombre)) pastillasArena.Add(i);
+        for (int i = desdeUsual; i < hastaUsual; i++) if (!pastillasArena.Contains(i)) pastillasArena.Add(i);
         // At most 7 map pills, so with VER TODAS the row holds up to 8.
-        if (miPrimeras.Count > 7) miPrimeras.RemoveRange(7, miPrimeras.Count - 7);
+        if (pastillasArena.Count > 7) pastillasArena.RemoveRange(7, pastillasArena.Count - 7);
         // If the chosen arena was cut off, it takes the last pill so the selection always stays
         // visible.
-        if (!miPrimeras.Contains(_crearArena)) miPrimeras[^1] = _crearArena;
-        int total = miPrimeras.Count + 1;
+        if (!pastillasArena.Contains(_crearArena)) pastillasArena[^1] = _crearArena;
+        int total = pastillasArena.Count + 1;
         // Width is shared after gaps of 8 px; e.g. 8 pills over 800 px gives (800 - 56) / 8 = 93
         // px each.
         float ancho2 = (a.Width - (total - 1) * 8) / total;
@@ -402,35 +402,35 @@ public sealed partial class PantallaOnline
                 if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left)) { _selectorCrear.Reiniciar(); _selectorCrear.SoloCanchas = futbol; _modalMapas = true; Sonidos.Reproducir("elegir"); return; }
                 continue;
             }
-            int m = miPrimeras[i];
+            int m = pastillasArena[i];
             bool elegida = m == _crearArena;
             Raylib.DrawRectangleRec(pastilla, Paleta.ConAlfa(Paleta.Fondo, 0.9f));
             if (m < 0) { Rayada(pastilla, Paleta.TextoTenue); int at = Texto.Medir("?", 24); Texto.Dibujar("?", (int)(pastilla.X + pastilla.Width / 2 - at / 2f), (int)(pastilla.Y + pastilla.Height / 2 - 12), 24, elegida ? Paleta.Acento : Paleta.TextoTenue); }
             else { PantallaMapa.Miniatura(new(pastilla.X + 4, pastilla.Y + 3, pastilla.Width - 8, pastilla.Height - 6), PantallaMapa.Armada(m)); if (PerfilLocal.EsMapaFavorito(Mapa.Disenos[m].Nombre)) SelectorMapas.Estrella(pastilla.X + pastilla.Width - 11, pastilla.Y + 11, 6, Paleta.Acento, true); }
             if (!elegida && !encima) Raylib.DrawRectangleRec(pastilla, Paleta.ConAlfa(Raylib_cs.Color.Black, 0.35f));
-            Raylib.DrawRectangleLinesEx(pastilla, elegida ? 2 : 1, elegida ? (arenaUp ? Paleta.Acento : Raylib_cs.Color.White) : Paleta.ConAlfa(Paleta.Pared, encima ? 1 : 0.6f));
+            Raylib.DrawRectangleLinesEx(pastilla, elegida ? 2 : 1, elegida ? (filaArena ? Paleta.Acento : Raylib_cs.Color.White) : Paleta.ConAlfa(Paleta.Pared, encima ? 1 : 0.6f));
             if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && !elegida) { _crearArena = m; Sonidos.Reproducir("mover"); }
         }
-        if (arenaUp && !_editando)
+        if (filaArena && !_editando)
         {
             int ladoMapa = _nav.Horizontal();
             if (ladoMapa != 0)
             {
                 // An arena not found gives IndexOf -1, taken as 0; moving past the last pill opens
                 // the full map picker.
-                int destino = Math.Max(0, miPrimeras.IndexOf(_crearArena)) + ladoMapa;
-                if (destino >= miPrimeras.Count) { _selectorCrear.Reiniciar(); _selectorCrear.SoloCanchas = futbol; _modalMapas = true; Sonidos.Reproducir("elegir"); return; }
-                _crearArena = miPrimeras[Math.Clamp(destino, 0, miPrimeras.Count - 1)];
+                int destino = Math.Max(0, pastillasArena.IndexOf(_crearArena)) + ladoMapa;
+                if (destino >= pastillasArena.Count) { _selectorCrear.Reiniciar(); _selectorCrear.SoloCanchas = futbol; _modalMapas = true; Sonidos.Reproducir("elegir"); return; }
+                _crearArena = pastillasArena[Math.Clamp(destino, 0, pastillasArena.Count - 1)];
             }
         }
         y0 += 96;
 
-        bool tipoUp = !_enAccion && _fila == 3;
+        bool filaTipo = !_enAccion && _fila == 3;
         float anchoB = (a.Width - 12) / 2;
         Rectangle pub = new(a.X, y0, anchoB, 58), prv = new(a.X + anchoB + 12, y0, anchoB, 58);
-        DibujarTipo(pub, "PUBLICA", "abierta a todos, suma ranking", !_crearPrivada, tipoUp, Bien);
-        DibujarTipo(prv, "PRIVADA", "sin ranking", _crearPrivada, tipoUp, Paleta.Peligro);
-        if (tipoUp && !_editando && _nav.Horizontal() != 0) CambiarTipo();
+        DibujarTipo(pub, "PUBLICA", "abierta a todos, suma ranking", !_crearPrivada, filaTipo, Bien);
+        DibujarTipo(prv, "PRIVADA", "sin ranking", _crearPrivada, filaTipo, Paleta.Peligro);
+        if (filaTipo && !_editando && _nav.Horizontal() != 0) CambiarTipo();
         if (Raylib.CheckCollisionPointRec(Ui.Mouse, pub) && Raylib.IsMouseButtonPressed(MouseButton.Left) && _crearPrivada) CambiarTipo();
         if (Raylib.CheckCollisionPointRec(Ui.Mouse, prv) && Raylib.IsMouseButtonPressed(MouseButton.Left) && !_crearPrivada) CambiarTipo();
 
