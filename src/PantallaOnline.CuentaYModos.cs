@@ -6,7 +6,7 @@ namespace Stab
 {
 public sealed partial class PantallaOnline
 {
-    // ====================== lo del servidor 8.0 ======================
+    // =========== recientes, solicitudes y piezas comunes ===========
     void RefrescarRecientes()
     {
         // The request goes out at most once per screen because the flag is set before the list
@@ -67,7 +67,7 @@ public sealed partial class PantallaOnline
     }
 
     // Abre la solicitud contra el ID que ya viene en la fila
-    // (salas, que sí sostienen claimId).
+    // (el Id de la cuenta del jugador).
     void MandarSolicitudAId(string id, string nombre)
     {
         if (!CuentaLocal.SesionAbierta)
@@ -127,7 +127,7 @@ public sealed partial class PantallaOnline
         {
             var fila = new Raylib_cs.Rectangle(caja.X + 5, caja.Y + 5 + i * 30f, 180f, 30f);
             var bajo = Raylib_cs.Raylib.CheckCollisionPointRec(Ui.Mouse, fila);
-            // Las dos vías se pisan (pedido 86): el mouse no gana foco
+            // Las dos vías se pisan: el mouse no gana foco
             // ajeno aunque su celda esté bajo el cursor.
             var marcas = _ordenAbierto == i && !Ui.MandaElMouse;
             var actual = _ordenRanking == i;
@@ -207,7 +207,7 @@ public sealed partial class PantallaOnline
             escribiendo ? 0.07f : foco ? 0.04f : 0.02f));
         Raylib_cs.Raylib.DrawRectangleLinesEx(caja, foco || escribiendo ? 2 : 1, colorBorde);
 
-        // con control el teclado sale de STAB (diseño 79): ya no se
+        // con control el teclado sale de STAB: ya no se
         // escribe con el teclado ajeno.
         var id = Ui.Id("campo", vacio.GetHashCode());
         // A finished modal keyboard always releases the field. Its text is only taken when the
@@ -398,7 +398,7 @@ public sealed partial class PantallaOnline
                 }
             }
         }
-        // el ojo ahí mismo, a la derecha del campo (diseño 78): sin buscarlo
+        // el ojo ahí mismo, a la derecha del campo: sin buscarlo
         // en otro lado ni entrar a editar para verlo
         var ojo = new Raylib_cs.Rectangle(caja.X + 410, y + 18, 52, 44);
         var ojoEnc = Raylib_cs.Raylib.CheckCollisionPointRec(Ui.Mouse, ojo);
@@ -446,7 +446,7 @@ public sealed partial class PantallaOnline
         }
         else
         {
-            // el olvide desde la solapa de entrar (pedido 85)
+            // el olvide desde la solapa de entrar
             var donde = new Raylib_cs.Rectangle(caja.X, y - 4,
                 Texto.Medir("OLVIDE MI CONTRASEÑA", 16) + 8, 26);
             var foco = !_enAccion && _fila == 2;
@@ -532,7 +532,7 @@ public sealed partial class PantallaOnline
         }
     }
 
-    // El aspecto de la corrida registrada (pedido 64).
+    // El aspecto de la corrida registrada.
     static void MandarPintaAlServidor(Juego juego)
     {
         CuentaLocal.MandarAspecto(juego.Color, juego.Skin, juego.Sombrero);
@@ -769,7 +769,7 @@ public sealed partial class PantallaOnline
                 rect.Width + empuje * 2, rect.Height + empuje);
             if (modo.Bloqueado)
             {
-                // PROXIMO (diseño 114, sin los renglones vivos): los modos
+                // PROXIMO (sin los renglones vivos): los modos
                 // de turno se ven pero no se eligen, hasta que el juego
                 // los tenga hechos.
                 var gris = Paleta.TextoTenue;
@@ -790,7 +790,7 @@ public sealed partial class PantallaOnline
 
                 var cy = rect.Y + rect.Height / 2;
 
-                // el glifo grande del modo (pedido 67)
+                // el glifo grande del modo
                 IconoModo(new Raylib_cs.Rectangle(rect.X + 12, cy - 20, 40, 40), i, tono);
 
                 Texto.Dibujar(modo.Nombre, (int)rect.X + 70, (int)cy - 10, 20, resalta ? Paleta.Acento : Paleta.Texto);
@@ -844,7 +844,7 @@ public sealed partial class PantallaOnline
             Ir(Zona.Salas);
             return;
         }
-        if (op == 2 + baseOp) // 83 bis
+        if (op == 2 + baseOp) // ranking
         {
             Ir(Zona.Ranking);
             return;
@@ -856,7 +856,7 @@ public sealed partial class PantallaOnline
             if (_detallePorTeclas)
             {
                 // B cierra el detalle y se queda en la lista; el segundo
-                // B ya sale de los modos (102)
+                // B ya sale de los modos
                 _detallePorTeclas = false;
             }
             else

@@ -6,7 +6,7 @@ using static Stab.Maqueta;
 namespace Stab;
 
 /// <summary>
-/// Pantalla ONLINE con interfaz RETAIL (decisión #12): jugar contra rivales conectados. Dos vistas
+/// Pantalla ONLINE con interfaz RETAIL: jugar contra rivales conectados. Dos vistas
 /// que ya son el juego, no un menú: las SALAS (partidas abiertas, reservar lugar) y la SALA DE
 /// ESPERA (la mesa de un modo, con el código de invitación grande). Maqueta de interfaz sobre datos
 /// falsos hasta que haya host.

@@ -157,7 +157,7 @@ namespace Stab
             Raylib.DrawRectangleRec(r, Paleta.ConAlfa(color, encima ? 0.20f : 0.06f));
             Raylib.DrawRectangleLinesEx(r, encima ? 2f : 1f, color);
             Texto.Dibujar(texto, (int)x, (int)r.Y + 14, 18, color);
-            // Unlike the accept button in the seat offer, this always passes enteroSur false.
+            // Unlike the accept button in the seat offer, this always passes sobreClaro false.
             Glifos.Atajo(x + w + 8, r.Y + 10, boton, sobreClaro: false);
         }
 
