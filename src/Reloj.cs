@@ -7,7 +7,7 @@ namespace Stab;
 /// </summary>
 public sealed class Reloj
 {
-    private const float Paso = 1f / 60f;
+    private const float Paso = Ajustes.PasoFijo;
 
     private float _acumulado;
 
@@ -29,14 +29,14 @@ public sealed class Reloj
         int contador = 0;
         // At most 5 steps per frame; anything still owed is discarded below rather than carried
         // over.
-        while (_acumulado >= Paso && contador < 5)
+        while (_acumulado >= Paso && contador < Ajustes.MaxTicksPorCuadro)
         {
             _acumulado -= Paso;
             contador++;
         }
         // Hitting the cap drops the leftover, so Sobrante reads 0 and the simulation runs behind
         // real time instead of catching up.
-        if (contador >= 5) _acumulado = 0f;
+        if (contador >= Ajustes.MaxTicksPorCuadro) _acumulado = 0f;
         return contador;
     }
 }

@@ -40,7 +40,7 @@ public sealed class SesionLocal : ISesion
         for (int i = 0; i < pasos; i++)
         {
             _botones.Aplicar(ref local0);
-            _sim.Avanzar(local0, _bot.Pensar(_sim, 1f / 60f));
+            _sim.Avanzar(local0, _bot.Pensar(_sim, Ajustes.PasoFijo));
             _eventos.AddRange(_sim.Eventos);
         }
     }
