@@ -116,7 +116,7 @@ public sealed class BarraAcciones
     private static bool ApretaronMando(Raylib_cs.GamepadButton boton)
     {
         // Se miran los cuatro mandos.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (Rl.IsGamepadAvailable(i) && Rl.IsGamepadButtonPressed(i, boton)) return true;
         }

@@ -18,7 +18,7 @@ public static class Dispositivos
     public static List<int> Controles()
     {
         var lista = new List<int>();
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < MaximoControles; i++)
         {
             if (Raylib.IsGamepadAvailable(i)) lista.Add(i);
         }
@@ -37,7 +37,7 @@ public static class Dispositivos
     /// </summary>
     public static bool Vigilar()
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < MaximoControles; i++)
         {
             if (Raylib.IsGamepadAvailable(i) && Hablo(i)) return true;
         }
@@ -134,7 +134,7 @@ public static class Dispositivos
     public static bool PidenEditar()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.P)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < MaximoControles; i++)
         {
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightThumb)) return true;
         }
@@ -145,7 +145,7 @@ public static class Dispositivos
     public static bool PidenVolver()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.Escape)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < MaximoControles; i++)
         {
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceRight)) return true;
         }

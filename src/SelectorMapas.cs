@@ -476,7 +476,7 @@ public sealed class SelectorMapas
     private static bool BotonY()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.Y)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceUp)) return true;
         return false;
     }
@@ -484,7 +484,7 @@ public sealed class SelectorMapas
     private static bool BotonX()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.X)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceLeft)) return true;
         return false;
     }
@@ -492,7 +492,7 @@ public sealed class SelectorMapas
     private static bool BotonLB()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.F)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.LeftTrigger1)) return true;
         return false;
     }
@@ -500,7 +500,7 @@ public sealed class SelectorMapas
     private static bool BotonRB()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.R)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightTrigger1)) return true;
         return false;
     }
