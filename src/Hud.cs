@@ -647,7 +647,7 @@ namespace Stab
             if (esc < 0.65f) esc = 0.65f;
             // The block time is divided by 0.16, so k is 1 at the start of a block. The V and its
             // glow grow by up to 55% and then shrink as the block runs out.
-            float k = bloqueando ? j.BloqueoRestante / 0.16f : 0f;
+            float k = bloqueando ? j.BloqueoRestante / Ajustes.DuracionBloqueo : 0f;
             float s = esc * (1f + .55f * k);
             var tinta = bloqueando ? Color.White : tono;
             var contorno = Paleta.ConAlfa(Color.Black, 0.9f);
@@ -685,7 +685,7 @@ namespace Stab
             {
                 // The immunity bar is full at 2 seconds of immunity, and longer immunity makes it
                 // wider than the life bar.
-                float e = j.Inmunidad / 2f;
+                float e = j.Inmunidad / Ajustes.InmunidadTrasGolpe;
                 rl.DrawRectangleRec(new Rectangle(x, y + 7 + 1, 56 * e, 2), Paleta.ConAlfa(Color.White, 0.8f));
             }
         }
@@ -708,7 +708,7 @@ namespace Stab
             }
             if (j.Inmunidad > 0)
             {
-                float f = j.Inmunidad / 2f;
+                float f = j.Inmunidad / Ajustes.InmunidadTrasGolpe;
                 float ancho = j.VidasTope * 28f - 6;
                 rl.DrawRectangleRec(new Rectangle(derecha ? cx - ancho : cx, origen.Y + cuadro + 4, ancho * f, 4),
                     Paleta.ConAlfa(Color.White, 0.7f));
@@ -720,7 +720,7 @@ namespace Stab
         {
             // Ready fraction, assuming a full cooldown of 1.2 s.
             float listo = j.EsquiveEnfriamiento <= 0 ? 1f
-                : 1f - j.EsquiveEnfriamiento / 1.2f;
+                : 1f - j.EsquiveEnfriamiento / Ajustes.EnfriamientoEsquive;
             var tono = Paleta.Personaje(j.Color).Tono;
             rl.DrawRectangleRec(caja, Paleta.ConAlfa(Color.White, 0.10f));
             float w = caja.Width * listo;
@@ -1396,7 +1396,7 @@ namespace Stab
             var encuadre = Camara.Encuadre(ancho, alto);
             // The top edge of the arena comes from the camera framing. The box is centred
             // vertically in the band above it and kept at least 2 px from the top of the screen.
-            float borde = encuadre.Y + encuadre.Width / 32f * 0.77f;
+            float borde = encuadre.Y + encuadre.Width / Mapa.Columnas * 0.77f;
             int wRotulo = Texto.Medir("RONDAS", 13);
             float anchoCaja = System.MathF.Max(anchoCasillas, wRotulo) + 18f;
             float altoCaja = 19f + lado + 18f;
@@ -1469,7 +1469,7 @@ namespace Stab
                         int w = Texto.Medir(s, 14);
                         Texto.Dibujar(s, (int)(p.X - w / 2f) + 1, (int)p.Y - 45, 14, Paleta.ConAlfa(Color.Black, 0.8f));
                         Texto.Dibujar(s, (int)(p.X - w / 2f), (int)p.Y - 46, 14, Paleta.Peligro);
-                        float resto = j.Paralisis / 1.6f;
+                        float resto = j.Paralisis / Ajustes.ParalisisFutbol;
                         rl.DrawRectangle((int)(p.X - 28f), (int)p.Y - 30, (int)(56f * System.MathF.Min(1f, resto)), 4, Paleta.Peligro);
                     }
                     if (sim.Modo != ModoDeJuego.Rondas && Tutorial.Muestra(Tutorial.PiezaHud.Vida))

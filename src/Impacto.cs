@@ -287,7 +287,7 @@ public static class Impacto
     /// <summary>La estrella, ampliada 3,125 veces, girada y reflejada según el golpe.</summary>
     static void DibujarEstrella(Estrella e)
     {
-        float escala = 3.125f;
+        float escala = Ajustes.PixelArte;
         var img = e.Textura;
 
         // A negative source width mirrors the texture horizontally.
