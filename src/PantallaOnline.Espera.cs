@@ -47,7 +47,7 @@ public sealed partial class PantallaOnline
     void ArmarMesa(int modo, bool privada, bool conAmigos, int adentro = 2, string arena = "")
     {
         // Si vienes de una sala que ya eligió cancha y equipo, la mesa LA RESPETA.
-        _arenaDeLaMesa = arena != "" ? arena : Mapa.Disenos[modo == 4 ? Mapa.CanchaAlAzar() : Random.Shared.Next(Mapa.Cuantos)].Nombre;
+        _arenaDeLaMesa = arena != "" ? arena : Mapa.Disenos[modo == (int)ModoDeJuego.Futbol ? Mapa.CanchaAlAzar() : Random.Shared.Next(Mapa.Cuantos)].Nombre;
         _modoDeLaMesa = modo;
         _mesaPrivada = privada;
         _mesaConAmigos = conAmigos;
@@ -56,7 +56,7 @@ public sealed partial class PantallaOnline
         // the one made when the room was switched to private.
         if (_codigoSala == "") _codigoSala = CodigoDePrueba();
         _mesa.Clear();
-        _mesa.Add(new Puesto { Nombre = "TU", Puntos = Demo ? 4200 : Historial.PuntosDeEstaSemana(), EsVos = true });
+        _mesa.Add(new Puesto { Nombre = "TU", Puntos = Demo ? PuntosSemana : Historial.PuntosDeEstaSemana(), EsVos = true });
         if (Demo) foreach (var a in Amigos)
         {
             // Seat 0 is always the local player, so Count - 1 is how many demo friends are seated;

@@ -276,7 +276,7 @@ public sealed partial class PantallaOnline
         else
         {
             int hasta = Math.Min(salas.Count, _scrollSalas + visibles);
-            string rango = (_scrollSalas + 1).ToString("00") + "-" + hasta.ToString("00") + " " + Idioma.T("DE") + " " + salas.Count + " " + Idioma.T("SALAS") + (Maqueta.Demo ? "   -   " + Maqueta.Miles(2140) + " " + Idioma.T("EN LINEA") : "");
+            string rango = (_scrollSalas + 1).ToString("00") + "-" + hasta.ToString("00") + " " + Idioma.T("DE") + " " + salas.Count + " " + Idioma.T("SALAS") + (Maqueta.Demo ? "   -   " + Maqueta.Miles(Maqueta.EnLinea) + " " + Idioma.T("EN LINEA") : "");
             Texto.Dibujar(rango, (int)a.X, (int)(a.Y + a.Height) - 16, 12, Paleta.ConAlfa(Paleta.TextoTenue, 0.7f));
         }
 
