@@ -1392,14 +1392,13 @@ namespace Stab
         {
             SeguirRondas(sim);
             float anchoCasillas = 3 * LadoCasilla + 2 * HuecoCasilla;
-            float lado = LadoCasilla;
             var encuadre = Camara.Encuadre(ancho, alto);
             // The top edge of the arena comes from the camera framing. The box is centred
             // vertically in the band above it and kept at least 2 px from the top of the screen.
             float borde = encuadre.Y + encuadre.Width / Mapa.Columnas * 0.77f;
             int wRotulo = Texto.Medir("RONDAS", 13);
             float anchoCaja = System.MathF.Max(anchoCasillas, wRotulo) + 18f;
-            float altoCaja = 19f + lado + 18f;
+            float altoCaja = 19f + LadoCasilla + 18f;
             float y = System.MathF.Round(System.MathF.Max(2f, (borde - altoCaja) / 2f));
             float x = System.MathF.Round(ancho / 2f - anchoCaja / 2f);
             float brillo = 0.55f + 0.45f * (0.5f + 0.5f * System.MathF.Sin(tiempo * 2.6f));
