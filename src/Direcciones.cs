@@ -18,7 +18,7 @@ public static class Direcciones
     {
         // Holds the first usable IPv4 address seen, so a PC with no gateway on any interface still
         // gets an address back.
-        IPAddress? prueba = null;
+        IPAddress? primera = null;
         foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             if (nic.OperationalStatus != OperationalStatus.Up ||
@@ -40,10 +40,10 @@ public static class Direcciones
                 {
                     return en.Address;
                 }
-                prueba ??= en.Address;
+                primera ??= en.Address;
             }
         }
-        return prueba;
+        return primera;
     }
 
     /// <summary>

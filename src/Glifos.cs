@@ -269,10 +269,10 @@ public static class Glifos
     // for the arc.
     float w = lado * 0.62f, fh = lado * 0.46f;
     var cuerpo = new Rectangle(cx - w/2, cy - fh/2 + lado*0.10f, w, fh);
-    float grArco = w * 0.34f;
+    float radioArco = w * 0.34f;
     // A half ring from 180 to 360 degrees, centred on the top edge of the body, forms the shackle
     // above it. It is 2.2 px thick.
-    DrawRing(new Vector2(cx, cuerpo.Y), grArco - 2.2f, grArco, 180, 360, 24, color); // arco
+    DrawRing(new Vector2(cx, cuerpo.Y), radioArco - 2.2f, radioArco, 180, 360, 24, color); // arco
     DrawRectangleRec(cuerpo, Paleta.ConAlfa(color, 0.90f));
     DrawRectangleLinesEx(cuerpo, 1.5f, color);
     // cerradura dentro del cuerpo

@@ -84,20 +84,20 @@ public static class Paleta
         // With fewer than two templates, two distinct indices cannot be drawn, so fixed values are
         // returned.
         if (n < 2) return new[] { 4, 0 };
-        int cielo = 0, suelo = 1;
+        int equipoA = 0, equipoB = 1;
         for (int intento = 0; intento < 24; intento++)
         {
-            cielo = Random.Shared.Next(n);
+            equipoA = Random.Shared.Next(n);
             // The second index is drawn from n-1 values and shifted past the first one, so the two
-            // are always different without retrying. For example, with n=4 and cielo=2, a draw of
+            // are always different without retrying. For example, with n=4 and equipoA=2, a draw of
             // 2 becomes 3.
-            suelo = Random.Shared.Next(n - 1);
-            if (suelo >= cielo) suelo++;
+            equipoB = Random.Shared.Next(n - 1);
+            if (equipoB >= equipoA) equipoB++;
             // If none of the 24 tries is far enough apart, the last pair is kept, which is
             // distinct but may look alike.
-            if (Lejos(Personajes[cielo].Tono, Personajes[suelo].Tono)) break;
+            if (Lejos(Personajes[equipoA].Tono, Personajes[equipoB].Tono)) break;
         }
-        return new[] { cielo, suelo };
+        return new[] { equipoA, equipoB };
     }
 
     /// <summary>¿Dos tonos se distinguen a la vista? ... distancia RGB cuadrada, y 130 de tolerancia.</summary>

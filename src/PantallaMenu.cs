@@ -80,14 +80,14 @@ public sealed class PantallaMenu
         for (int i = 0; i < 2; i++)
         {
             var b = new Rectangle(panel.X + i * 66, 104, 62, 22);
-            bool eligido = _topVista == i, encima = Raylib.CheckCollisionPointRec(Ui.Mouse, b);
+            bool elegida = _topVista == i, encima = Raylib.CheckCollisionPointRec(Ui.Mouse, b);
             Ui.SonarHover(Ui.Id("menu-top-pestana", i), encima);
-            if (eligido) Raylib.DrawRectangleRec(b, Paleta.ConAlfa(Paleta.Acento, 0.16f));
-            Raylib.DrawRectangleLinesEx(b, eligido ? 2 : 1, eligido ? Paleta.Acento : encima ? Paleta.ConAlfa(Paleta.Acento, 0.7f) : Paleta.Pared);
+            if (elegida) Raylib.DrawRectangleRec(b, Paleta.ConAlfa(Paleta.Acento, 0.16f));
+            Raylib.DrawRectangleLinesEx(b, elegida ? 2 : 1, elegida ? Paleta.Acento : encima ? Paleta.ConAlfa(Paleta.Acento, 0.7f) : Paleta.Pared);
             int wt = Texto.Medir(nombres[i], 10);
-            Texto.Dibujar(nombres[i], (int)(b.X + b.Width / 2 - wt / 2), (int)b.Y + 6, 10, eligido ? Paleta.Acento : Paleta.TextoTenue);
+            Texto.Dibujar(nombres[i], (int)(b.X + b.Width / 2 - wt / 2), (int)b.Y + 6, 10, elegida ? Paleta.Acento : Paleta.TextoTenue);
             // Clicking the tab already chosen does nothing, so no sound plays twice.
-            if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && !eligido)
+            if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left) && !elegida)
             {
                 _topVista = i;
                 Sonidos.Reproducir("elegir");
@@ -275,9 +275,9 @@ public sealed class PantallaMenu
                     TecladoModal.Abrir(IdTecladoNombre, juego.Nombre, 10, "TU NOMBRE", false);
             }
         }
-        if (TecladoModal.Termino(IdTecladoNombre, out bool escriboNombre))
+        if (TecladoModal.Termino(IdTecladoNombre, out bool acepto))
         {
-            if (escriboNombre) { juego.Nombre = TecladoModal.Texto; juego.ConfirmarNombre(); }
+            if (acepto) { juego.Nombre = TecladoModal.Texto; juego.ConfirmarNombre(); }
         }
 
         // Fuera del panel, Q/E cambian el apartado de la pintura.
@@ -317,16 +317,16 @@ public sealed class PantallaMenu
         float piso = Ui.Alto - 92, techo = 116 + _pinta.Alto(panelPintura) + 24;
         // Free height between the paint panel and the buttons, minus 16 pixels of air; the zoom is
         // chosen so the preview fits in it, capped at ZoomVitrina.
-        float margen = piso - 16 - techo;
-        float esc = Ui.ZoomQueEntra(margen, ZoomVitrina);
-        float abajoLibre = techo + margen * 0.5f;
-        Ui.Vitrina(new Vector2(centro, abajoLibre), juego.Color, juego.Skin, juego.Sombrero, juego.Tiempo, esc,
+        float altoLibre = piso - 16 - techo;
+        float esc = Ui.ZoomQueEntra(altoLibre, ZoomVitrina);
+        float centroLibre = techo + altoLibre * 0.5f;
+        Ui.Vitrina(new Vector2(centro, centroLibre), juego.Color, juego.Skin, juego.Sombrero, juego.Tiempo, esc,
             0.35f, piso - 6);
         BotonesPerfil(juego, x, piso);
 
         if (_foco != Foco.Personaje) return;
         // Marco de todo el panel derecho cuando tiene el foco, dibujado al final para quedar por delante.
-        float bajo = MathF.Max(abajoLibre + Ui.AlcanceVitrina * esc + 12, piso + 46);
+        float bajo = MathF.Max(centroLibre + Ui.AlcanceVitrina * esc + 12, piso + 46);
         var g = new Rectangle(x - 16, 12, ancho + 32, bajo - 12);
         Ui.BordeNeon(g, Paleta.Acento, juego.Tiempo);
     }
@@ -396,17 +396,17 @@ public sealed class PantallaMenu
         // Without a link loaded the button and its caption are not drawn and take no clicks.
         if (url.Length == 0 || string.IsNullOrWhiteSpace(url)) return;
         var caja = new Rectangle(centro - 190, y, 380, 42);
-        bool bandera = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
+        bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
         var azul = new Raylib_cs.Color(88, 101, 242, 255);
         var claro = new Raylib_cs.Color(140, 150, 250, 255);
-        Raylib.DrawRectangleRec(caja, Paleta.ConAlfa(azul, bandera ? 0.42f : 0.22f));
-        Raylib.DrawRectangleLinesEx(caja, 2, bandera ? claro : Paleta.ConAlfa(claro, 0.75f));
+        Raylib.DrawRectangleRec(caja, Paleta.ConAlfa(azul, encima ? 0.42f : 0.22f));
+        Raylib.DrawRectangleLinesEx(caja, 2, encima ? claro : Paleta.ConAlfa(claro, 0.75f));
         int ancho = Texto.Medir("COMUNIDAD EN DISCORD", 19);
         Texto.Dibujar("COMUNIDAD EN DISCORD", (int)(caja.X + caja.Width / 2f - ancho / 2f), (int)(caja.Y + 12),
-            19, bandera ? Raylib_cs.Color.White : Paleta.Texto);
+            19, encima ? Raylib_cs.Color.White : Paleta.Texto);
         Ui.TextoEn("reportar errores, proponer ideas y armar partidas", centro, (int)(y + 46), 13,
-            Paleta.ConAlfa(Paleta.TextoTenue, bandera ? 0.95f : 0.55f));
-        if (bandera && Raylib.IsMouseButtonPressed(MouseButton.Left))
+            Paleta.ConAlfa(Paleta.TextoTenue, encima ? 0.95f : 0.55f));
+        if (encima && Raylib.IsMouseButtonPressed(MouseButton.Left))
         {
             Sonidos.Reproducir("elegir");
             Instalacion.AbrirEnlace(url);

@@ -23,7 +23,7 @@ public sealed partial class PantallaOnline
 
         // quitando, iconosOn and foco are read before anything in this frame changes them, so the
         // Back handling and the removal modal below act on the state the frame started with.
-        var mundo = Contenido; bool quitando = _quitarAmigoId.Length > 0, iconosOn = _iconosAmigo,
+        var contenido = Contenido; bool quitando = _quitarAmigoId.Length > 0, iconosOn = _iconosAmigo,
                                     foco  = _focoLimpiar;
         RefrescarAmigos(); RefrescarRecientes();
         // The open profile is drawn on its own and the frame ends here, so no list input is
@@ -35,7 +35,7 @@ public sealed partial class PantallaOnline
         var pend = _pendientesReal;   // las solicitudes no se tocan con el buscador: son lo más nuevo
         var amigosIds = _amigosReal.Select(a => a.Id).ToHashSet();
         var filas = new List<(char t, string id, string nom, int p, bool b, int pos)>();
-        int mios = 0;
+        int seleccionables = 0;
 
         if (_busquedaAmigos != null)
         {
@@ -68,10 +68,10 @@ public sealed partial class PantallaOnline
 
             // The world ranking drops the local account and current friends; pos is 1-based within
             // this filtered list, not the server's global rank.
-            var mundo2 = _mundoReal.Where(f => f.Id != CuentaLocal.Id && !amigosIds.Contains(f.Id)).ToList();
-            filas.Add((t: 't', id: "", nom: Idioma.T("JUGADORES DEL MUNDO") + " - " + mundo2.Count, p: 0, false, 0));
-            for (int i = 0; i < mundo2.Count; i++)
-                filas.Add((t: 'm', id: mundo2[i].Id, nom: mundo2[i].Nombre, p: mundo2[i].Puntos, false, i + 1));
+            var delMundo = _mundoReal.Where(f => f.Id != CuentaLocal.Id && !amigosIds.Contains(f.Id)).ToList();
+            filas.Add((t: 't', id: "", nom: Idioma.T("JUGADORES DEL MUNDO") + " - " + delMundo.Count, p: 0, false, 0));
+            for (int i = 0; i < delMundo.Count; i++)
+                filas.Add((t: 'm', id: delMundo[i].Id, nom: delMundo[i].Nombre, p: delMundo[i].Puntos, false, i + 1));
         }
         //  Dónde queda cada título de grupo entre las filas que SÍ se eligen (el cursor no cae en un título)
         var aFila = new int[filas.Count];
@@ -79,9 +79,9 @@ public sealed partial class PantallaOnline
         for (int i = 0; i < filas.Count; i++) aFila[i] = filas[i].t == 't' ? -1 : nf++;
 
         // The cursor range is the search field plus every pending request plus every non-title
-        // row, which is why Navegar gets 1 + mios.
-        mios = pend.Count + nf;
-        Navegar(1 + mios, false);
+        // row, which is why Navegar gets 1 + seleccionables.
+        seleccionables = pend.Count + nf;
+        Navegar(1 + seleccionables, false);
 
         // Left and right only move between the search field, the Clear button and the side card
         // while no text is being edited, no card has focus and no row icons are open.
@@ -99,12 +99,12 @@ public sealed partial class PantallaOnline
         // field row, so a hidden button can never keep focus.
         if (_fila != 0 || _busquedaAmigos == null || _focoFicha) _focoLimpiar = false;
 
-        float y = mundo.Y + 44;
-        Texto.Dibujar("BUSCAR", (int)mundo.X, (int)y + 2, 12, Paleta.TextoTenue);
-        _buscarAmigo = CampoEditable(new Rectangle(mundo.X + 76, y - 8, 320, 36), _buscarAmigo,
-            !_enAccion && _fila == 0 && !_focoLimpiar, false, "nombre del jugador", out bool tocaBus, out bool bASoltar);
+        float y = contenido.Y + 44;
+        Texto.Dibujar("BUSCAR", (int)contenido.X, (int)y + 2, 12, Paleta.TextoTenue);
+        _buscarAmigo = CampoEditable(new Rectangle(contenido.X + 76, y - 8, 320, 36), _buscarAmigo,
+            !_enAccion && _fila == 0 && !_focoLimpiar, false, "nombre del jugador", out bool tocaBus, out bool soltoBus);
         if (tocaBus) { _fila = 0; _enAccion = false; _editando = true; _editandoNombre = false; }
-        if (bASoltar)
+        if (soltoBus)
         {
             bool enter = IsKeyPressed(KeyboardKey.Enter) || IsKeyPressed(KeyboardKey.KpEnter)
                          || (Dispositivos.HayControl && TecladoModal.UltimoAcepto);
@@ -115,7 +115,7 @@ public sealed partial class PantallaOnline
         }
         if (_busquedaAmigos != null)
         {
-            var lim = new Rectangle(mundo.X + 408, y - 8, 110, 36);
+            var lim = new Rectangle(contenido.X + 408, y - 8, 110, 36);
             bool manoL = CheckCollisionPointRec(Ui.Mouse, lim);
             bool focoL = _focoLimpiar && !Ui.MandaElMouse;
             bool enL   = manoL || focoL;
@@ -132,14 +132,14 @@ public sealed partial class PantallaOnline
         const int rowH = 42, headerH = 26;
         if (pend.Count > 0)
         {
-            Texto.Dibujar(Idioma.T("TE QUIEREN AGREGAR") + " - " + pend.Count, (int)mundo.X, (int)y, 12, Paleta.Acento);
+            Texto.Dibujar(Idioma.T("TE QUIEREN AGREGAR") + " - " + pend.Count, (int)contenido.X, (int)y, 12, Paleta.Acento);
             y += 20;
             for (int i = 0; i < pend.Count; i++)
             {
                 int idf = 1 + i;
-                var ra = new Rectangle(mundo.X, y, mundo.Width, rowH);
-                bool sel = !_enAccion && _fila == idf, mano2 = CheckCollisionPointRec(Ui.Mouse, ra);
-                DrawRectangleRec(ra, Paleta.ConAlfa(Paleta.Acento, sel || mano2 ? 0.08f : 0.04f));
+                var ra = new Rectangle(contenido.X, y, contenido.Width, rowH);
+                bool sel = !_enAccion && _fila == idf, mano = CheckCollisionPointRec(Ui.Mouse, ra);
+                DrawRectangleRec(ra, Paleta.ConAlfa(Paleta.Acento, sel || mano ? 0.08f : 0.04f));
                 if (sel && _iconosAmigo)       //  con los iconos marcados la fila se pinta con el acento
                 {
                     DrawRectangleRec(ra, Paleta.ConAlfa(Paleta.Acento, 0.10f));
@@ -147,7 +147,7 @@ public sealed partial class PantallaOnline
                     DrawRectangle((int)ra.X, (int)ra.Y, 4, (int)ra.Height, Paleta.Acento);   //  la barra roja a la izquierda de toda la fila
                 }
                 else if (sel) DrawRectangleLinesEx(ra, 2, Paleta.ConAlfa(Paleta.Acento, 0.55f));
-                Texto.Dibujar(pend[i].Nombre, (int)mundo.X + 12, (int)y + 12, 16, Paleta.Texto);
+                Texto.Dibujar(pend[i].Nombre, (int)contenido.X + 12, (int)y + 12, 16, Paleta.Texto);
 
                 string[] accionesSol = { "aceptar", "rechazar" };
                 bool iconosP = sel && _iconosAmigo;
@@ -157,13 +157,13 @@ public sealed partial class PantallaOnline
                     // a direction never steps past the ends.
                     int hp = _nav.Horizontal(); if (hp != 0) { _iconoAmigo = Math.Clamp(_iconoAmigo + hp, 0, accionesSol.Length - 1); Sonidos.Reproducir("mover"); }
                 }
-                string solPend = ""; float xiniSol = mundo.X + mundo.Width - 14 - accionesSol.Length * 36;
+                string solPend = ""; float xiniSol = contenido.X + contenido.Width - 14 - accionesSol.Length * 36;
                 for (int j3 = 0; j3 < accionesSol.Length; j3++)
                 {
                     var ria = new Rectangle(xiniSol + j3 * 36, y + 6, 30, 30);
                     bool manoA = CheckCollisionPointRec(Ui.Mouse, ria), focoA = iconosP && _iconoAmigo == j3 && !Ui.MandaElMouse;
                     Color col = j3 == 0 ? Bien : Paleta.Peligro;
-                    if (sel || mano2 || focoA)
+                    if (sel || mano || focoA)
                     {
                         // The animation id packs the row into the high bits and the icon into the
                         // low four bits; row 3, icon 1 gives 49. This stays unique while a row has
@@ -205,7 +205,7 @@ public sealed partial class PantallaOnline
         if (nf == 0)
         {
             //  Ninguna fila que seguir: un aviso nada más.
-            var ad = new Rectangle(mundo.X, y + 6, mundo.Width, Math.Max(70, mundo.Height - (y - mundo.Y) - 14));
+            var ad = new Rectangle(contenido.X, y + 6, contenido.Width, Math.Max(70, contenido.Height - (y - contenido.Y) - 14));
             Rayada(ad, Paleta.TextoTenue);
             Ui.TextoEn(_busquedaAmigos != null ? "NADIE CON ESE NOMBRE" : "TODAVIA NO HAY JUGADORES ANOTADOS",
                 ad.X + ad.Width / 2, (int)(ad.Y + ad.Height / 2) - 24, 20, Paleta.Texto);
@@ -215,11 +215,11 @@ public sealed partial class PantallaOnline
         else
         {
         //    Scroll en fila: la fila seleccionada siempre entra y arriba de ella se ve el título de su grupo.
-        float fin = mundo.Y + mundo.Height - 8;
+        float fin = contenido.Y + contenido.Height - 8;
         // At least three rows are always counted as visible, even when little height remains, so
         // the scroll math never works with zero.
         int visibles = Math.Max(3, (int)((fin - y) / (rowH + 3)));
-        if (CheckCollisionPointRec(Ui.Mouse, new Rectangle(mundo.X, y, mundo.Width, fin - y)))   //  la rueda en la lista la mueve
+        if (CheckCollisionPointRec(Ui.Mouse, new Rectangle(contenido.X, y, contenido.Width, fin - y)))   //  la rueda en la lista la mueve
             _scrollAmigos -= (int)GetMouseWheelMove();
         // _fila 0 is the search field and rows 1..pend.Count are the pending requests, so this
         // maps the cursor into the selectable rows of filas; it is negative while the cursor is on
@@ -248,13 +248,13 @@ public sealed partial class PantallaOnline
             var fila = filas[i];
             if (fila.t == 't')
             {
-                Texto.Dibujar(fila.nom, (int)mundo.X, (int)y + 6, 12, fila.b ? Bien : Paleta.TextoTenue);
+                Texto.Dibujar(fila.nom, (int)contenido.X, (int)y + 6, 12, fila.b ? Bien : Paleta.TextoTenue);
                 y += headerH;
                 continue;
             }
             if (y + rowH > fin) break;
             int idf = 1 + pend.Count + aFila[i];
-            var ra = new Rectangle(mundo.X, y, mundo.Width, rowH);
+            var ra = new Rectangle(contenido.X, y, contenido.Width, rowH);
             bool sel = !_enAccion && _fila == idf, mano = CheckCollisionPointRec(Ui.Mouse, ra);
             DrawRectangleRec(ra, Paleta.ConAlfa(Color.White, sel || mano ? 0.05f : (i % 2 == 0 ? 0.02f : 0f)));
             if (sel && _iconosAmigo)       //  con los iconos marcados la fila se pinta con el acento
@@ -269,11 +269,11 @@ public sealed partial class PantallaOnline
             // among the friends, which covers search results that are friends.
             bool yaEs = fila.t == 'a' || amigosIds.Contains(fila.id);
             if (fila.t == 'a' || (fila.t == 'b' && yaEs))
-                DrawCircle((int)mundo.X + 18, (int)y + rowH / 2, 4, fila.b ? Bien : Paleta.ConAlfa(Paleta.TextoTenue, 0.45f));
-            if (fila.t == 'm') Texto.Dibujar($"{fila.pos}", (int)mundo.X + 10, (int)y + 12, 16, Paleta.TextoTenue);
-            float x = mundo.X + (fila.t == 'm' ? 56 : 34);
+                DrawCircle((int)contenido.X + 18, (int)y + rowH / 2, 4, fila.b ? Bien : Paleta.ConAlfa(Paleta.TextoTenue, 0.45f));
+            if (fila.t == 'm') Texto.Dibujar($"{fila.pos}", (int)contenido.X + 10, (int)y + 12, 16, Paleta.TextoTenue);
+            float x = contenido.X + (fila.t == 'm' ? 56 : 34);
             Texto.Dibujar(fila.nom, (int)x, (int)y + 12, 16, Paleta.Texto);
-            if (fila.p >= 0) Texto.Dibujar(Maqueta.Miles(fila.p) + " " + Idioma.Pts, (int)mundo.X + 380, (int)y + 14, 12, Paleta.TextoTenue);
+            if (fila.p >= 0) Texto.Dibujar(Maqueta.Miles(fila.p) + " " + Idioma.Pts, (int)contenido.X + 380, (int)y + 14, 12, Paleta.TextoTenue);
 
             bool ya = _solicitadosPorMi.Contains(fila.id);
             //  Los RECIENTES pueden llegar sin id: se busca por nombre en el ranking del mundo.
@@ -292,7 +292,7 @@ public sealed partial class PantallaOnline
             }
             bool ic = sel && _iconosAmigo;
             if (ic) { int hx = _nav.Horizontal(); if (hx != 0) { _iconoAmigo = Math.Clamp(_iconoAmigo + hx, 0, acc.Count - 1); Sonidos.Reproducir("mover"); } }
-            string accSel = ""; float xini = mundo.X + mundo.Width - 14 - acc.Count * 36;
+            string accSel = ""; float xini = contenido.X + contenido.Width - 14 - acc.Count * 36;
             for (int j = 0; j < acc.Count; j++)
             {
                 var ri = new Rectangle(xini + j * 36, y + 6, 30, 30);
@@ -407,14 +407,14 @@ public sealed partial class PantallaOnline
             Ui.TextoEn(_perfilSalaCargando ? "BUSCANDO SUS NUMEROS..." : "TODAVIA NO JUGO ONLINE",
                 Tarjeta.X + Tarjeta.Width / 2, (int)(Tarjeta.Y + Tarjeta.Height / 2), 16, Paleta.TextoTenue);
         }
-        var fin = Tarjeta;
+        var tarjeta = Tarjeta;
         float wv = Glifos.AnchoAtajo("B");
         int tv = Texto.Medir("VOLVER A TU PERSONAJE", 12);
         // The label and the B glyph are centred as one unit; with no glyph width the eight-pixel
         // gap is left out as well.
-        float xv = fin.X + fin.Width / 2 - (tv + (wv > 0 ? wv + 8 : 0)) / 2;
-        Texto.Dibujar("VOLVER A TU PERSONAJE", (int)xv, (int)(fin.Y + fin.Height) - 22, 12, Paleta.TextoTenue);
-        Glifos.Atajo(xv + tv + 8, fin.Y + fin.Height - 26, "B", false);
+        float xv = tarjeta.X + tarjeta.Width / 2 - (tv + (wv > 0 ? wv + 8 : 0)) / 2;
+        Texto.Dibujar("VOLVER A TU PERSONAJE", (int)xv, (int)(tarjeta.Y + tarjeta.Height) - 22, 12, Paleta.TextoTenue);
+        Glifos.Atajo(xv + tv + 8, tarjeta.Y + tarjeta.Height - 26, "B", false);
     }
 
     /// <summary>Una sala privada llena donde el único humano sos vos y el resto son bots de la sala:

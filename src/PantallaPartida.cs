@@ -326,10 +326,10 @@ public sealed partial class PantallaPartida
         if (sesion.Sim.Fase != FasePartida.CuentaRegresiva) { _cantado = -1; return; }
         // Ceiling turns the clock into whole seconds left, so each second sounds once. For
         // example, 2.3 becomes 3 and 0.4 becomes 1; at 0 or below it plays "ya".
-        int sigue = (int)MathF.Ceiling(sesion.Sim.Reloj);
-        if (sigue == _cantado) return;
-        _cantado = sigue;
-        Sonidos.Reproducir(sigue > 0 ? "cuenta" : "ya");
+        int falta = (int)MathF.Ceiling(sesion.Sim.Reloj);
+        if (falta == _cantado) return;
+        _cantado = falta;
+        Sonidos.Reproducir(falta > 0 ? "cuenta" : "ya");
     }
 
     /// <summary>Lo mismo para las ráfagas: suena mientras sigue el aviso.</summary>
@@ -537,7 +537,7 @@ public sealed partial class PantallaPartida
             bool ready = _desdeElFinal > 0.45f;
             // Local and duo sessions restart on this machine; the others ask the session for a
             // rematch.
-            bool remoto = sesion is SesionLocal or SesionDuo;
+            bool local = sesion is SesionLocal or SesionDuo;
             bool pedido = _pediRevancha;
 
             // Cayeron todos los contrarios: no hay revancha posible, se busca partida.
@@ -546,7 +546,7 @@ public sealed partial class PantallaPartida
             // as long as two humans are present.
             if (_pilotos != null && _desdeElFinal > 6f && !pedido && sesion.Sim.HumanosPresentes >= 2)
             {
-                if (remoto) juego.RevanchaLocal();
+                if (local) juego.RevanchaLocal();
                 else { _pediRevancha = true; sesion.Revancha(); }
                 return;
             }
@@ -599,7 +599,7 @@ public sealed partial class PantallaPartida
             if (ready && click == 3) { juego.BuscarPartida((byte)sesion.Sim.Modo); return; }
             if (ready && !pedido && (click > 0 || accion))
             {
-                if (remoto) juego.RevanchaLocal();
+                if (local) juego.RevanchaLocal();
                 else
                 {
                     Diario($"REVANCHA la pedi yo (llevaba {_desdeElFinal:0.00}s de menu)");

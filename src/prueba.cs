@@ -35,7 +35,7 @@ public static class Prueba
                 // 4 seats they pair as 0→1, 1→2, 2→3, 3→0.
                 for (int i = 0; i < cupo; i++) bots[i] = new(i, (i + 1) % cupo);
                 var ents = new EntradaJugador[cupo];
-                var maxCombo = new int[cupo]; var cerradas = new int[cupo]; var lanzas = new int[cupo];
+                var maxCombo = new int[cupo]; var goles = new int[cupo]; var lanzas = new int[cupo];
                 var clavadas = new int[cupo]; var recibidos = new int[cupo];
                 var puntosVist = new int[cupo];
                 // 30 min × 60 s × 30 gives 54000 ticks, which is 15 minutes at 60 ticks per
@@ -55,14 +55,14 @@ public static class Prueba
                     {
                         // Events whose Quien is outside the seats are not credited to anyone. This
                         // covers negative values that mean no player.
-                        bool uno = e.Quien >= 0 && e.Quien < cupo;
-                        if (e.Tipo == TipoEvento.Lanza && uno) lanzas[e.Quien]++;
-                        else if (e.Tipo == TipoEvento.Clava && uno) clavadas[e.Quien]++;
-                        else if (e.Tipo == TipoEvento.Golpe && uno) recibidos[e.Quien]++;
+                        bool esAsiento = e.Quien >= 0 && e.Quien < cupo;
+                        if (e.Tipo == TipoEvento.Lanza && esAsiento) lanzas[e.Quien]++;
+                        else if (e.Tipo == TipoEvento.Clava && esAsiento) clavadas[e.Quien]++;
+                        else if (e.Tipo == TipoEvento.Golpe && esAsiento) recibidos[e.Quien]++;
                         else if (e.Tipo == TipoEvento.Gol)
                             // Un gol solo cuenta para quien sumo de verdad con el
                             for (int i = 0; i < cupo; i++)
-                                if (sim.Jugadores[i].Puntos - puntosVist[i] >= 600) cerradas[i]++;
+                                if (sim.Jugadores[i].Puntos - puntosVist[i] >= 600) goles[i]++;
                     }
                     // This runs after the events have been handled, so the goal check above
                     // compares this tick's points against the previous tick's.
@@ -80,13 +80,13 @@ public static class Prueba
                     bool gano = ModosDeJuego.PorEquipos(modo) ? sim.Ganador == d.Equipo : sim.Ganador == i;
                     // El premio por partida, con su tope
                     int premio = Math.Min(250, Math.Min(60, d.Toques) * 10
-                                             + Math.Min(10, cerradas[i]) * 50
+                                             + Math.Min(10, goles[i]) * 50
                                              + Math.Min(30, maxCombo[i]) * 15);
                     // Every player gets 50 as a base, 200 more for a win, plus the premio. The
                     // premio is at most 250, so the total runs from 50 to 500. The raw parts could
                     // reach 600 (touches), 500 (goals) and 450 (combo) before the 250 cap.
                     int puntosPlata = 50 + (gano ? 200 : 0) + premio;
-                    filas.Add($"{(byte)modo},{partida},{arena},{i},{d.Equipo},{(gano ? 1 : 0)},{d.Puesto},{d.Puntos},{d.Toques},{maxCombo[i]},{cerradas[i]},{lanzas[i]},{clavadas[i]},{recibidos[i]},{segs:F1},{puntosPlata}");
+                    filas.Add($"{(byte)modo},{partida},{arena},{i},{d.Equipo},{(gano ? 1 : 0)},{d.Puesto},{d.Puntos},{d.Toques},{maxCombo[i]},{goles[i]},{lanzas[i]},{clavadas[i]},{recibidos[i]},{segs:F1},{puntosPlata}");
                 }
             }
             Console.WriteLine($"{ModosDeJuego.Nombre(modo)}: {porModo} partidas de {cupo} en {cron.Elapsed.TotalSeconds:F0}s");
@@ -257,7 +257,7 @@ public static class Prueba
 
     public static int Correr(int partidas, bool detallado, int mapa = 0)
     {
-        int sinResolver = 0;
+        int resueltas = 0;
         Console.WriteLine("arena: " + new Mapa(mapa).Nombre);
 
         for (int partida = 0; partida < partidas; partida++)
@@ -292,7 +292,7 @@ public static class Prueba
             }
 
             bool acabo = sim.Fase == FasePartida.Terminada;
-            if (acabo) sinResolver++;
+            if (acabo) resueltas++;
 
             float seg = tick / 60f;
             var resumen = string.Join("  ", cuentaEventos.OrderBy(x => x.Key).Select(x => $"{x.Key}={x.Value}"));
@@ -307,8 +307,8 @@ public static class Prueba
             }
         }
 
-        Console.WriteLine($"\n{sinResolver}/{partidas} partidas terminaron con un ganador.");
-        return sinResolver == partidas ? 0 : 1;
+        Console.WriteLine($"\n{resueltas}/{partidas} partidas terminaron con un ganador.");
+        return resueltas == partidas ? 0 : 1;
     }
 
     /// <summary>Para que el que reporta un problema no tenga que decirme su IP: me la dice su maquina.</summary>
