@@ -386,14 +386,14 @@ public sealed partial class PantallaOnline
     }
 
     // cifra con rotulo: con caja lleva marco y el valor va en acento
-    static void Cifra(Rectangle caja, string clave, string valor, bool conCaja)
+    static void Cifra(Rectangle caja, string rotulo, string valor, bool conCaja)
     {
         if (conCaja)
         {
             DrawRectangleRec(caja, Paleta.ConAlfa(Paleta.Acento, 0.07f));
             DrawRectangleLinesEx(caja, 1f, Paleta.ConAlfa(Paleta.Acento, 0.6f));
         }
-        Texto.Dibujar(clave, (int)caja.X + 12, (int)caja.Y + 10, 12, Paleta.TextoTenue);
+        Texto.Dibujar(rotulo, (int)caja.X + 12, (int)caja.Y + 10, 12, Paleta.TextoTenue);
         Texto.Dibujar(valor, (int)caja.X + 12, (int)caja.Y + 30, 34, conCaja ? Paleta.Acento : Paleta.Texto);
     }
 
