@@ -83,7 +83,7 @@ public static class Paleta
         int n = Math.Min(Personajes.Length, 14);
         // With fewer than two templates, two distinct indices cannot be drawn, so fixed values are
         // returned.
-        if (n < 2) return new[] { 4, 0 };
+        if (n < 2) return new[] { Ajustes.ColorEquipoVerde, Ajustes.ColorEquipoRojo };
         int equipoA = 0, equipoB = 1;
         for (int intento = 0; intento < 24; intento++)
         {

@@ -214,7 +214,7 @@ public sealed class PantallaMenu
                 // With a controller and the name field selected, the name is typed on the
                 // on-screen keyboard; otherwise the physical keyboard writes into the field.
                 if (_foco == Foco.Personaje && _seccionPanel == 0 && Dispositivos.HayControl)
-                    TecladoModal.Abrir(IdTecladoNombre, juego.Nombre, 10, "TU NOMBRE", false);
+                    TecladoModal.Abrir(IdTecladoNombre, juego.Nombre, Ajustes.LargoNombre, "TU NOMBRE", false);
                 else _escribiendoNombre = true;
             }
             // While the name request is open, the rest of the menu is neither drawn nor updated,
@@ -239,12 +239,10 @@ public sealed class PantallaMenu
     /// </summary>
     private void ColumnaPersonaje(Juego juego)
     {
-        const float ancho = 440;
-        const float margenDerecho = 55;
-        float x = Ui.Ancho - margenDerecho - ancho;
-        float centro = x + ancho / 2f;
+        float x = Ui.Ancho - MargenDerecho - AnchoPanel;
+        float centro = x + AnchoPanel / 2f;
 
-        var caja = new Rectangle(x, 46, ancho, 54);
+        var caja = new Rectangle(x, 46, AnchoPanel, 54);
         if (Raylib.IsMouseButtonPressed(MouseButton.Left) && !ModalNombre.Activo)
         {
             bool encima = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
@@ -272,7 +270,7 @@ public sealed class PantallaMenu
             {
                 Raylib.DrawRectangleLinesEx(new Rectangle(caja.X - 4, caja.Y - 4, caja.Width + 8, caja.Height + 8), 2, Paleta.Acento);
                 if (_nav.Confirmar() && ModalNombre.Pedir())
-                    TecladoModal.Abrir(IdTecladoNombre, juego.Nombre, 10, "TU NOMBRE", false);
+                    TecladoModal.Abrir(IdTecladoNombre, juego.Nombre, Ajustes.LargoNombre, "TU NOMBRE", false);
             }
         }
         if (TecladoModal.Termino(IdTecladoNombre, out bool acepto))
@@ -282,7 +280,7 @@ public sealed class PantallaMenu
 
         // Fuera del panel, Q/E cambian el apartado de la pintura.
         int color = juego.Color, skin = juego.Skin, sombrero = juego.Sombrero;
-        var panelPintura = new Rectangle(x, 116, ancho, 0);
+        var panelPintura = new Rectangle(x, 116, AnchoPanel, 0);
         // Q and E change the paint tab only while the panel does not have the focus and no name is
         // being typed, so they do not fight with editing or typing.
         if (_foco != Foco.Personaje && !_escribiendoNombre)
@@ -327,7 +325,7 @@ public sealed class PantallaMenu
         if (_foco != Foco.Personaje) return;
         // Marco de todo el panel derecho cuando tiene el foco, dibujado al final para quedar por delante.
         float bajo = MathF.Max(centroLibre + Ui.AlcanceVitrina * esc + 12, piso + 46);
-        var g = new Rectangle(x - 16, 12, ancho + 32, bajo - 12);
+        var g = new Rectangle(x - 16, 12, AnchoPanel + 32, bajo - 12);
         Ui.BordeNeon(g, Paleta.Acento, juego.Tiempo);
     }
 

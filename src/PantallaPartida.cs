@@ -378,7 +378,7 @@ public sealed partial class PantallaPartida
                 return true;
         }
         // Any connected gamepad counts for any local player, so one press can confirm for all.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (!Raylib.IsGamepadAvailable(i)) continue;
             if (Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceDown) ||
@@ -617,7 +617,7 @@ public sealed partial class PantallaPartida
     private static bool PidenMenu()
     {
         if (Raylib.IsKeyPressed(KeyboardKey.Escape)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (!Raylib.IsGamepadAvailable(i)) continue;
             if (Raylib.IsGamepadButtonPressed(i, GamepadButton.MiddleRight)) return true;
@@ -788,7 +788,7 @@ public sealed partial class PantallaPartida
 
     private static bool BotonRevancha()
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (!Raylib.IsGamepadAvailable(i)) continue;
             if (Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceDown)) return true;
@@ -803,7 +803,7 @@ public sealed partial class PantallaPartida
     {
         if (Navegador.Silencio) return false;
         if (Raylib.IsKeyPressed(KeyboardKey.X)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (!Raylib.IsGamepadAvailable(i)) continue;
             if (Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceLeft)) return true;
@@ -815,7 +815,7 @@ public sealed partial class PantallaPartida
     {
         if (Navegador.Silencio) return false;
         if (Raylib.IsKeyPressed(KeyboardKey.Y)) return true;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
         {
             if (!Raylib.IsGamepadAvailable(i)) continue;
             if (Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceUp)) return true;

@@ -32,7 +32,7 @@ public static class PincelesProps
         }
         // Every sprite is drawn at a fixed 3.125 times its texture size, centred on Pos through
         // the half-size pivot.
-        float w = t.Width * 3.125f, h = t.Height * 3.125f;
+        float w = t.Width * Ajustes.PixelArte, h = t.Height * Ajustes.PixelArte;
         Raylib.DrawTexturePro(t, new Rectangle(0, 0, t.Width, t.Height),
             new Rectangle(p.Pos.X, p.Pos.Y, w, h), new Vector2(w / 2f, h / 2f), 0f, Color.White);
     }

@@ -79,7 +79,7 @@ public sealed class Preferencias
         || Resolucion != AjustesVivos.Resolucion || Idioma != (byte)Stab.Idioma.Actual
         || CrtActivo != FiltroCrt.Activo || CrtScan != FiltroCrt.Scan || CrtCurva != FiltroCrt.Curva
         || CrtVineta != FiltroCrt.Vineta || CrtDesfase != FiltroCrt.Desfase || CrtRayita != FiltroCrt.Rayita
-        || Teclas == null || TeclasVersion != 2 || !Teclas.AsSpan().SequenceEqual(Atajos.AGuardar());
+        || Teclas == null || TeclasVersion != Atajos.Version || !Teclas.AsSpan().SequenceEqual(Atajos.AGuardar());
 
     /// <summary>
     /// Copies the live session values into this object; it writes nothing to disk until Guardar is
@@ -95,7 +95,7 @@ public sealed class Preferencias
         CrtActivo = FiltroCrt.Activo; CrtScan = FiltroCrt.Scan; CrtCurva = FiltroCrt.Curva;
         CrtVineta = FiltroCrt.Vineta; CrtDesfase = FiltroCrt.Desfase; CrtRayita = FiltroCrt.Rayita;
         Teclas = Atajos.AGuardar();
-        TeclasVersion = 2;
+        TeclasVersion = Atajos.Version;
     }
 }
 
