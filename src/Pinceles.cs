@@ -26,7 +26,7 @@ public static class Pinceles
     private const int Opaco = 64;
     private const int Claro = 170;
     private const float HundidoEnLaCabeza = 9.375f;
-    private const float PixelPoder = 3.125f;
+    private const float PixelPoder = Ajustes.PixelArte;
 
     // La animación del cuerpo: los cuadros cuerpo_idle_N.png en loop, con el color
     // del jugador. Cada cuadro trae aparte su contorno negro, que se pinta encima.
@@ -302,7 +302,7 @@ public static class Pinceles
         {
             int ancho = 0;
             for (int x = 0; x < img.Width; x++)
-                if (Raylib.GetImageColor(img, x, y).A >= 64) ancho++;
+                if (Raylib.GetImageColor(img, x, y).A >= Opaco) ancho++;
             if (ancho >= mejor && ancho > 0) { mejor = ancho; filaFinal = y; }
         }
         Raylib.UnloadImage(img);
@@ -560,7 +560,7 @@ public static class Pinceles
 
             for (int y = 0; y < img.Height; y++)
                 for (int x = 0; x < img.Width; x++)
-                    if (Raylib.GetImageColor(img, x, y).A >= 64)
+                    if (Raylib.GetImageColor(img, x, y).A >= Opaco)
                     {
                         if (x < x0) x0 = x;
                         if (y < y0) y0 = y;
@@ -635,7 +635,7 @@ public static class Pinceles
         {
             float izq = float.MaxValue, der = float.MinValue;
             for (int x = 0; x < img.Width; x++)
-                if (Raylib.GetImageColor(img, x, y).A >= 64)
+                if (Raylib.GetImageColor(img, x, y).A >= Opaco)
                 {
                     if (x < izq) izq = x;
                     if (x > der) der = x;
@@ -653,8 +653,8 @@ public static class Pinceles
 
         // The grid is fixed at 32x18 cells of 50 px, 1600x900 in all, and it matches the limits in
         // Libre.
-        for (int fila = 0; fila < 18; fila++)
-            for (int col = 0; col < 32; col++)
+        for (int fila = 0; fila < Mapa.Filas; fila++)
+            for (int col = 0; col < Mapa.Columnas; col++)
             {
                 // Bajo una pared, la pieza con sombra.
                 bool enSombra = !Libre(mapa, col, fila - 1) && _sombras.Length != 0;
@@ -673,17 +673,17 @@ public static class Pinceles
                 }
                 // The clamp also covers a weight table that returns 0 with an empty set. The set
                 // used here always has pieces, because both branches check it.
-                Azulejo(tira[Math.Clamp(cual, 0, tira.Length - 1)], col * 50, fila * 50);
+                Azulejo(tira[Math.Clamp(cual, 0, tira.Length - 1)], col * Ajustes.Azulejo, fila * Ajustes.Azulejo);
             }
     }
 
     private static void PisoDeRelleno()
     {
-        Raylib.DrawRectangle(0, 0, 1600, 900, Paleta.Piso);
-        for (int fila = 0; fila < 18; fila++)
-            for (int col = 0; col < 32; col++)
+        Raylib.DrawRectangle(0, 0, Mapa.Ancho, Mapa.Alto, Paleta.Piso);
+        for (int fila = 0; fila < Mapa.Filas; fila++)
+            for (int col = 0; col < Mapa.Columnas; col++)
                 if ((fila + col) % 2 == 0)
-                    Raylib.DrawRectangle(col * 50, fila * 50, 50, 50, Paleta.PisoAlterno);
+                    Raylib.DrawRectangle(col * Ajustes.Azulejo, fila * Ajustes.Azulejo, Ajustes.Azulejo, Ajustes.Azulejo, Paleta.PisoAlterno);
     }
 
     // Un hincha de la grada: un cuadro de la animación en reposo, de pie sobre sus pies.
@@ -755,15 +755,15 @@ public static class Pinceles
     private static void Azulejo(Texture2D tex, float x, float y)
     {
         Raylib.DrawTexturePro(tex, new Rectangle(0, 0, tex.Width, tex.Height),
-                              new Rectangle(x, y, 50f, 50f), Vector2.Zero, 0f, Color.White);
+                              new Rectangle(x, y, Ajustes.Azulejo, Ajustes.Azulejo), Vector2.Zero, 0f, Color.White);
     }
 
     public static void Paredes(Mapa mapa, int vuelta = 0)
     {
-        for (int fila = 0; fila < 18; fila++)
-            for (int col = 0; col < 32; col++)
+        for (int fila = 0; fila < Mapa.Filas; fila++)
+            for (int col = 0; col < Mapa.Columnas; col++)
                 if (!Libre(mapa, col, fila) && TrozoDePared(mapa, col, fila, vuelta) is Texture2D trozo)
-                    Azulejo(trozo, col * 50, fila * 50);
+                    Azulejo(trozo, col * Ajustes.Azulejo, fila * Ajustes.Azulejo);
     }
 
     /// <summary>
@@ -891,7 +891,7 @@ public static class Pinceles
     /// Anything outside the 32x18 grid counts as wall.
     /// </summary>
     private static bool Libre(Mapa mapa, int col, int fila) =>
-        col >= 0 && fila >= 0 && col < 32 && fila < 18 && !mapa.EsPared(col, fila);
+        col >= 0 && fila >= 0 && col < Mapa.Columnas && fila < Mapa.Filas && !mapa.EsPared(col, fila);
 
     public static float AltoSombreroMaximo
     {
@@ -930,7 +930,7 @@ public static class Pinceles
                                bool esquivando, float tiempo, float relojAnim = 0f, bool caminando = false,
                                bool conSombra = true, float escala = 1f, float alfa = 1f)
     {
-        float radio = 16f * escala;
+        float radio = Ajustes.RadioJugador * escala;
         if (conSombra)
             Raylib.DrawEllipse((int)pos.X, (int)(pos.Y + radio * 0.62f), radio * 1.05f, radio * 0.45f, Paleta.Sombra);
 
@@ -964,7 +964,7 @@ public static class Pinceles
 
         if (cuadros.Length != 0 && recorte.Height > 0f)
         {
-            float ritmo = caminando ? 14f : 10f;
+            float ritmo = caminando ? Ajustes.RitmoCaminar : Ajustes.RitmoIdle;
             // 14 fps while walking and 10 standing. A negative clock is wrapped back into the
             // frame range.
             int cuadro = (int)(relojAnim * ritmo) % cuadros.Length;
@@ -1092,7 +1092,7 @@ public static class Pinceles
     }
 
     public static Vector2 PuntoDeAgarre(Vector2 centro, float mira, float escala = 1f) =>
-        centro + Angulos.ADireccion(mira) * (13.6f * escala);
+        centro + Angulos.ADireccion(mira) * (Ajustes.RadioMano * escala);
 
     public static void Mano(Vector2 centro, float mira, Color color, float escala = 1f)
     {
@@ -1138,7 +1138,7 @@ public static class Pinceles
         Cuchillo(pos, angulo, skin, false, escala, 1f, true, false, true, false, aura);
     }
 
-    public static float LargoDe(SkinCuchillo skin) => 46f;
+    public static float LargoDe(SkinCuchillo skin) => Ajustes.LargoArma;
 
     public static void Cuchillo(Vector2 pos, float angulo, SkinCuchillo skin, bool sombra, float escala = 1f,
                                 float alfa = 1f, bool enLaArena = false, bool porElCentro = false,
@@ -1159,7 +1159,7 @@ public static class Pinceles
         {
             // In the arena the art keeps its pixel size; elsewhere it is stretched to 46 px,
             // keeping its proportions.
-            float largo = enLaArena ? tex.Width * PixelPoder * escala : 46f * escala;
+            float largo = enLaArena ? tex.Width * PixelPoder * escala : Ajustes.LargoArma * escala;
             float grueso = enLaArena ? tex.Height * PixelPoder * escala : largo * tex.Height / MathF.Max(1f, tex.Width);
             // The skin's own art is drawn untinted; the generic knife takes the blade colour of
             // the skin.
@@ -1209,7 +1209,7 @@ public static class Pinceles
     // El pedestal de donde sale un poder; con aviso, late y lanza anillos.
     public static void CompuertaEscudo(Vector2 centro, float tiempo, float aviso)
     {
-        float radio = 59.375f;
+        float radio = Ajustes.RadioCupula;
         if (_poderPedestal.Length != 0)
         {
             // The pedestal is drawn moved down 62% of the radius, so its base sits below the
@@ -1272,7 +1272,7 @@ public static class Pinceles
         _ => new Color(255, 0, 0, 255)
     };
 
-    private static int CuadroPoder(float tiempo, int cuantos, float ritmo = 12f)
+    private static int CuadroPoder(float tiempo, int cuantos, float ritmo = Ajustes.RitmoPoder)
     {
         if (cuantos <= 1) return 0;
         // 12 fps by default; a negative time is moved back into range.
@@ -1437,7 +1437,7 @@ public static class Pinceles
     /// </summary>
     private static void EfectoEnLoop(Texture2D[] tira, System.Numerics.Vector2 pos,
                                      float tiempo, float giro = 0f, float alfa = 1f,
-                                     float escala = 1f, float ritmo = 12f)
+                                     float escala = 1f, float ritmo = Ajustes.RitmoPoder)
     {
         if (tira.Length == 0) return;
         SpritePoder(tira[CuadroPoder(tiempo, tira.Length, ritmo)], pos, escala,
@@ -1451,24 +1451,24 @@ public static class Pinceles
         if (_efEscudo.Length == 0) return false;
 
         tiempo += desfase;
-        float pulso = 0.62f + 0.38f * (0.5f + 0.5f * MathF.Sin(tiempo * 2.4f));
-        float giro = tiempo * 26f;
+        float pulso = Ajustes.EscudoMinimo + 0.38f * (0.5f + 0.5f * MathF.Sin(tiempo * Ajustes.EscudoPalpita));
+        float giro = tiempo * Ajustes.EscudoGira;
         // A full extra turn every 3.15 s, with easing in and out over the first 0.55 s of the
         // cycle.
         float fase = tiempo % 3.15f;
-        if (fase < 0.55f)
+        if (fase < Ajustes.EscudoPiruetaDura)
         {
-            float avance = fase / 0.55f;
+            float avance = fase / Ajustes.EscudoPiruetaDura;
             giro += 360f * (0.5f - 0.5f * MathF.Cos(avance * MathF.PI));
         }
 
         float alfa = pulso;
         // In the last 2.2 s, the blinking speeds up from 5 to 15 Hz as the remaining time drops,
         // and the brightness falls.
-        if (restante > 0f && restante < 2.2f)
+        if (restante > 0f && restante < Ajustes.EscudoApagon)
         {
-            float queda = Ajustes.SeVa(restante, 2.2f);
-            float parpadeo = 15f - 10f * queda;
+            float queda = Ajustes.SeVa(restante, Ajustes.EscudoApagon);
+            float parpadeo = Ajustes.EscudoTitileoFinal - 10f * queda;
             float luz = 0.25f + 0.75f * (0.5f + 0.5f * MathF.Sin(tiempo * parpadeo * MathF.Tau));
             alfa = pulso * luz * (0.35f + 0.65f * queda);
         }
@@ -1478,10 +1478,10 @@ public static class Pinceles
     }
 
     public static void EfectoDevolver(Vector2 pos, float tiempo) =>
-        EfectoEnLoop(_efDevolver, pos, tiempo, 0f, 1f, 1f, 20.400002f);
+        EfectoEnLoop(_efDevolver, pos, tiempo, 0f, 1f, 1f, Ajustes.RitmoDevolver);
 
     public static void EfectoLentin(Vector2 pos, float tiempo, float restante) =>
-        EfectoEnLoop(_efLentin, pos, tiempo, 0f, Ajustes.SeVa(restante, 0.35f));
+        EfectoEnLoop(_efLentin, pos, tiempo, 0f, Ajustes.SeVa(restante, Ajustes.LentinSeVa));
 
     public static bool EfectoDano(Vector2 pos, float angulo, float tiempo, float escala = 1f)
     {
@@ -1498,9 +1498,9 @@ public static class Pinceles
         Vector2 alzado = centro + new Vector2(0f, (1f - salida) * 14f);
         Raylib.DrawEllipse((int)centro.X, (int)(centro.Y + 12f), 10f, 4f, Paleta.Sombra);
 
-        float pulso = 0.55f + 0.45f * (0.5f + 0.5f * MathF.Sin(tiempo * 2.6f));
+        float pulso = Ajustes.BrilloMinimo + 0.45f * (0.5f + 0.5f * MathF.Sin(tiempo * Ajustes.BrilloPalpita));
         if (_poderBrillo is Texture2D brillo)
-            SpritePoder(brillo, alzado, salida, Paleta.ConAlfa(color, 0.9f * salida * pulso), tiempo * 22f);
+            SpritePoder(brillo, alzado, salida, Paleta.ConAlfa(color, 0.9f * salida * pulso), tiempo * Ajustes.BrilloGira);
         else
             Raylib.DrawCircleV(alzado, 20f * salida, Paleta.ConAlfa(color, 0.18f * salida * pulso));
 
@@ -1538,12 +1538,12 @@ public static class Pinceles
 
     public static void Cupula(Vector2 centro, float tiempo, float crecida)
     {
-        float radio = 59.375f * crecida;
+        float radio = Ajustes.RadioCupula * crecida;
         if (radio < 1f) return;
 
         if (_poderCupula.Length != 0)
         {
-            SpritePoder(_poderCupula[CuadroPoder(tiempo, _poderCupula.Length, 14.400001f)], centro, crecida, Color.White);
+            SpritePoder(_poderCupula[CuadroPoder(tiempo, _poderCupula.Length, Ajustes.RitmoCupula)], centro, crecida, Color.White);
             return;
         }
 
@@ -1663,17 +1663,17 @@ public static class Pinceles
         if (queda <= 0f) return 1f;
         // Over 0.8 s the step shrinks to a third: it switches between 1 and 1.8 more and more
         // often. At 0 or below it stays at normal size.
-        float avance = 1f - queda / 0.8f;
-        float paso = 0.13f * (1f - avance * 0.66f);
+        float avance = 1f - queda / Ajustes.EspadonEncoge;
+        float paso = Ajustes.EspadonParpadeo * (1f - avance * 0.66f);
         // The minimum step of 0.01 avoids dividing by zero if queda goes past 0.8.
-        return (int)(queda / MathF.Max(0.01f, paso)) % 2 != 0 ? 1f : 1.8f;
+        return (int)(queda / MathF.Max(0.01f, paso)) % 2 != 0 ? 1f : Ajustes.EspadonTamano;
     }
 
     public static float LargoDelArma(SkinCuchillo skin, float escala = 1f)
     {
         int indice = Array.IndexOf(Paleta.Cuchillos, skin);
         Texture2D? propio = indice >= 0 && indice < _cuchillos.Length ? _cuchillos[indice] : null;
-        if ((propio ?? _cuchillo) is not Texture2D tex) return 46f * escala;
+        if ((propio ?? _cuchillo) is not Texture2D tex) return Ajustes.LargoArma * escala;
         return tex.Width * PixelPoder * escala;
     }
 
