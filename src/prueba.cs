@@ -45,7 +45,7 @@ public static class Prueba
                 int tick = 0;
                 while (sim.Fase != FasePartida.Terminada && tick < tope)
                 {
-                    for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, 1f / 60f);
+                    for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, Ajustes.PasoFijo);
                     // Without this, the simulation would wait between rounds for a viewer to
                     // confirm, and a bot-only match would never move on.
                     sim.SeguirRonda = true;
@@ -62,7 +62,7 @@ public static class Prueba
                         else if (e.Tipo == TipoEvento.Gol)
                             // Un gol solo cuenta para quien sumo de verdad con el
                             for (int i = 0; i < cupo; i++)
-                                if (sim.Jugadores[i].Puntos - puntosVist[i] >= 600) goles[i]++;
+                                if (sim.Jugadores[i].Puntos - puntosVist[i] >= Ajustes.PuntosPorGol) goles[i]++;
                     }
                     // This runs after the events have been handled, so the goal check above
                     // compares this tick's points against the previous tick's.
@@ -72,20 +72,20 @@ public static class Prueba
                         puntosVist[i] = sim.Jugadores[i].Puntos;
                     }
                 }
-                float segs = tick / 60f;
+                float segs = tick / (float)Ajustes.TicksPorSegundo;
                 for (int i = 0; i < cupo; i++)
                 {
                     ref var d = ref sim.Jugadores[i];
                     // In team modes Ganador holds a team number. Otherwise it holds a seat index.
                     bool gano = ModosDeJuego.PorEquipos(modo) ? sim.Ganador == d.Equipo : sim.Ganador == i;
                     // El premio por partida, con su tope
-                    int premio = Math.Min(250, Math.Min(60, d.Toques) * 10
-                                             + Math.Min(10, goles[i]) * 50
-                                             + Math.Min(30, maxCombo[i]) * 15);
+                    int premio = Math.Min(Ajustes.PtsTopeExtra, Math.Min(Ajustes.TopeToques, d.Toques) * 10
+                                             + Math.Min(Ajustes.TopeGoles, goles[i]) * 50
+                                             + Math.Min(Ajustes.TopeCombo, maxCombo[i]) * 15);
                     // Every player gets 50 as a base, 200 more for a win, plus the premio. The
                     // premio is at most 250, so the total runs from 50 to 500. The raw parts could
                     // reach 600 (touches), 500 (goals) and 450 (combo) before the 250 cap.
-                    int puntosPlata = 50 + (gano ? 200 : 0) + premio;
+                    int puntosPlata = Ajustes.PtsPorJugar + (gano ? Ajustes.PtsPorGanar : 0) + premio;
                     filas.Add($"{(byte)modo},{partida},{arena},{i},{d.Equipo},{(gano ? 1 : 0)},{d.Puesto},{d.Puntos},{d.Toques},{maxCombo[i]},{goles[i]},{lanzas[i]},{clavadas[i]},{recibidos[i]},{segs:F1},{puntosPlata}");
                 }
             }
@@ -119,12 +119,12 @@ public static class Prueba
                 var cuentas = new Dictionary<TipoEvento, int>();
                 // Nine slots, one per power index from 0 to 8. The Angulo of a shield event is
                 // clamped into that range below.
-                var poderes = new int[9];
+                var poderes = new int[Poderes.Cuantos];
                 var ents = new EntradaJugador[cupo];
                 int maxFoto = 0;
 
                 // La foto de red tiene que caber en el buffer fijo de 1024 bytes
-                var foto = new byte[1024];
+                var foto = new byte[Protocolo.TamanoBuffer];
                 // This second simulation plays the online client. It only ever receives snapshots
                 // and never advances.
                 var receptor = new Simulacion();
@@ -138,12 +138,12 @@ public static class Prueba
                 int rondaMax = 1;
                 while (sim.Fase != FasePartida.Terminada && tick < tope)
                 {
-                    for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, 1f / 60f);
+                    for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, Ajustes.PasoFijo);
                     sim.SeguirRonda = true;       // el que mira confirma la siguiente ronda
                     sim.Avanzar(ents);
                     tick++;
                     // Una foto por segundo
-                    if (tick % 60 == 0)
+                    if (tick % Ajustes.TicksPorSegundo == 0)
                     {
                         int tam = Protocolo.EscribirEstado(foto, sim);
                         maxFoto = Math.Max(maxFoto, tam);
@@ -157,14 +157,14 @@ public static class Prueba
                     foreach (var e in sim.Eventos)
                     {
                         cuentas[e.Tipo] = cuentas.GetValueOrDefault(e.Tipo) + 1;
-                        if (e.Tipo == TipoEvento.Escudo) poderes[Math.Clamp((int)e.Angulo, 0, 8)]++;
+                        if (e.Tipo == TipoEvento.Escudo) poderes[Math.Clamp((int)e.Angulo, 0, Poderes.Cuantos - 1)]++;
                     }
                 }
                 // The failure checks run in order and only the first one that matches is reported.
                 bool acabo = sim.Fase == FasePartida.Terminada;
                 string falla = "";
                 if (!acabo) falla = "no termino";
-                else if (maxFoto > 1024)
+                else if (maxFoto > Protocolo.TamanoBuffer)
                     falla = $"la foto de red no entra ({maxFoto}/1024 bytes)";
                 else if (fotoDescartada) falla = "el que recibe DESCARTA la foto (en linea este modo se cuelga)";
                 else if (modo == ModoDeJuego.Supervivencia && sim.Vivos() != 1) falla = $"terminaron {sim.Vivos()} vivos";
@@ -185,8 +185,8 @@ public static class Prueba
                 // Only the first seven event types are shown, in enum order, to keep the line
                 // short.
                 var eventos = string.Join("  ", cuentas.OrderBy(x => x.Key).Take(7).Select(x => $"{x.Key}={x.Value}"));
-                var poderesTexto = string.Join(" ", Enumerable.Range(0, 9).Where(k => poderes[k] > 0).Select(k => $"{Poderes.Nombre((Poder)k)}x{poderes[k]}"));
-                Console.WriteLine($"  {partida + 1}: {(falla == "" ? "OK" : "FALLA: " + falla)} | ganador {sim.Ganador} | {tick / 60f:F0}s | foto {maxFoto}b | {resumen} | {eventos}"
+                var poderesTexto = string.Join(" ", Enumerable.Range(0, Poderes.Cuantos).Where(k => poderes[k] > 0).Select(k => $"{Poderes.Nombre((Poder)k)}x{poderes[k]}"));
+                Console.WriteLine($"  {partida + 1}: {(falla == "" ? "OK" : "FALLA: " + falla)} | ganador {sim.Ganador} | {tick / (float)Ajustes.TicksPorSegundo:F0}s | foto {maxFoto}b | {resumen} | {eventos}"
                     + (poderesTexto == "" ? "" : Environment.NewLine + "       poderes: " + poderesTexto));
                 if (falla != "") fallos++;
             }
@@ -222,7 +222,7 @@ public static class Prueba
             int tick = 0, alGol = -1, pz = 0, gp = 0;
             while (sim.Fase != FasePartida.Terminada && tick < tope)
             {
-                for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, 1f / 60f);
+                for (int i = 0; i < cupo; i++) ents[i] = bots[i].Pensar(sim, Ajustes.PasoFijo);
                 sim.SeguirRonda = true;       // el que mira confirma la siguiente ronda
                 sim.Avanzar(ents);
                 tick++;
@@ -241,8 +241,8 @@ public static class Prueba
             if (total == 0) empatados++;
             if (sim.Ganador >= 0) conGanador++;
             // A match counts as closed early when either side reaches 3 goals.
-            if (sim.Goles[0] >= 3 || sim.Goles[1] >= 3) apretados++;
-            if (alGol >= 0) { segsAlGol += alGol / 60.0; primeros++; }
+            if (sim.Goles[0] >= Ajustes.GolesParaGanar || sim.Goles[1] >= Ajustes.GolesParaGanar) apretados++;
+            if (alGol >= 0) { segsAlGol += alGol / (double)Ajustes.TicksPorSegundo; primeros++; }
             pelotazos += pz; golpes += gp;
             ticksTotales += tick;
             if ((m + 1) % 100 == 0 || m + 1 == partidas)
@@ -251,7 +251,7 @@ public static class Prueba
         Console.WriteLine();
         Console.WriteLine($"RESUMEN: goles/partido {goles / (double)partidas:F2} (verde {porCancha[0]}, rojo {porCancha[1]})"
             + $" | 0-0: {empatados} | con ganador: {conGanador} | cerrados por 3 goles: {apretados} | primer gol a los {(primeros > 0 ? segsAlGol / primeros : 0):F0}s ({primeros} partidos)"
-            + $" | pelotazos/partido {pelotazos / (double)partidas:F1} | apuñaladas/partido {golpes / (double)partidas:F1} | duracion media {ticksTotales / (double)partidas / 60:F0}s");
+            + $" | pelotazos/partido {pelotazos / (double)partidas:F1} | apuñaladas/partido {golpes / (double)partidas:F1} | duracion media {ticksTotales / (double)partidas / Ajustes.TicksPorSegundo:F0}s");
         return 0;
     }
 
@@ -280,7 +280,7 @@ public static class Prueba
                 sim.SeguirRonda = true;       // el que mira confirma la siguiente ronda
                 // Both bots think against the same state before it advances, so neither one sees
                 // the other's move from this tick.
-                sim.Avanzar(uno.Pensar(sim, 1f / 60f), dos.Pensar(sim, 1f / 60f));
+                sim.Avanzar(uno.Pensar(sim, Ajustes.PasoFijo), dos.Pensar(sim, Ajustes.PasoFijo));
                 tick++;
 
                 foreach (var e in sim.Eventos)
@@ -294,7 +294,7 @@ public static class Prueba
             bool acabo = sim.Fase == FasePartida.Terminada;
             if (acabo) resueltas++;
 
-            float seg = tick / 60f;
+            float seg = tick / (float)Ajustes.TicksPorSegundo;
             var resumen = string.Join("  ", cuentaEventos.OrderBy(x => x.Key).Select(x => $"{x.Key}={x.Value}"));
             Console.WriteLine($"partida {partida + 1}: {(acabo ? $"gano el jugador {sim.Ganador}" : "SIN RESOLVER (se acabo el tiempo)")}  "
                             + $"| {seg:F1}s | vidas {sim.Jugadores[0].Vidas}-{sim.Jugadores[1].Vidas} | {resumen}");
@@ -324,7 +324,7 @@ public static class Prueba
         TransporteUdp.SilenciarResetDeWindows(sock);
         // The port is fixed, so the mapping STUN reports is the one the game's own port would get.
         // Binding fails if the port is already in use.
-        sock.Bind(new IPEndPoint(IPAddress.Any, 7777));
+        sock.Bind(new IPEndPoint(IPAddress.Any, Ajustes.PuertoJuego));
 
         // Symmetric means the router gives a different public port for each destination. Shared
         // means the public address is carrier-grade NAT.
