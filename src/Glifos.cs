@@ -201,7 +201,7 @@ public static class Glifos
   private static void TeclaLiteral(float x, float y, string t, bool sobreClaro)
   {
     float w = Math.Max(Lado, Texto.Medir(t, 12) + 14);                 // el letrerito manda el ancho
-    var rec = new Rectangle(x, y, w, 26);
+    var rec = new Rectangle(x, y, w, Lado);
     Color tinta = sobreClaro ? Paleta.Fondo : Paleta.Texto;
     // Look de TECLA: caja con borde marcado y un "bajo" de sombra para dar la sensacion de tecla que se aprieta
     DrawRectangleRec(rec, Paleta.ConAlfa(sobreClaro ? Paleta.Fondo : Raylib_cs.Color.White, sobreClaro ? 0.16f : 0.08f));
