@@ -111,17 +111,17 @@ public static class Glifos
   public static float AnchoDeAccion(Accion a, Dispositivos.TipoControl tipo)
   {
     if (tipo == Dispositivos.TipoControl.Teclado)
-      return Math.Max(Lado, Texto.Medir(Atajos.NombreTecla(Atajos.Tecla[(int)(byte)a]), 12) + 14);
-    return Ancho(ClavePad(Atajos.Pad[(int)(byte)a]), tipo);
+      return Math.Max(Lado, Texto.Medir(Atajos.NombreTecla(Atajos.Tecla[(int)a]), 12) + 14);
+    return Ancho(ClavePad(Atajos.Pad[(int)a]), tipo);
   }
 
   /// El pictograma de una acción — la TECLA en su caja o el botón del mando.
   public static void DeAccion(float x, float y, Accion a, Dispositivos.TipoControl tipo, bool sobreClaro = false)
   {
     if (tipo == Dispositivos.TipoControl.Teclado)
-      TeclaLiteral(x, y, Atajos.NombreTecla(Atajos.Tecla[(int)(byte)a]), sobreClaro);
+      TeclaLiteral(x, y, Atajos.NombreTecla(Atajos.Tecla[(int)a]), sobreClaro);
     else
-      Dibujar(x, y, ClavePad(Atajos.Pad[(int)(byte)a]), tipo, sobreClaro);
+      Dibujar(x, y, ClavePad(Atajos.Pad[(int)a]), tipo, sobreClaro);
   }
 
   /// Las cuatro acciones de caminar, en el orden en que se dibujan lado a lado en el teclado.
