@@ -325,8 +325,7 @@ public sealed class PantallaMenu
         if (_foco != Foco.Personaje) return;
         // Marco de todo el panel derecho cuando tiene el foco, dibujado al final para quedar por delante.
         float bajo = MathF.Max(centroLibre + Ui.AlcanceVitrina * esc + 12, piso + 46);
-        var g = new Rectangle(x - 16, 12, AnchoPanel + 32, bajo - 12);
-        Ui.BordeNeon(g, Paleta.Acento, juego.Tiempo);
+        Ui.BordeNeon(new Rectangle(x - 16, 12, AnchoPanel + 32, bajo - 12), Paleta.Acento, juego.Tiempo);
     }
 
     /// <summary>

@@ -82,8 +82,7 @@ public sealed partial class PantallaPartida
     {
         try
         {
-            string dir = AppContext.BaseDirectory;
-            string ruta = Path.Combine(dir, "diario-entreacto.txt");
+            string ruta = Path.Combine(AppContext.BaseDirectory, "diario-entreacto.txt");
             // Each line carries a millisecond timestamp; write failures are ignored so logging
             // never interrupts a frame.
             File.AppendAllText(ruta, $"{DateTime.Now:HH:mm:ss.fff}  {linea}{Environment.NewLine}");
