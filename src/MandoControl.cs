@@ -133,8 +133,8 @@ public sealed class MandoControl : IMando
     /// </summary>
     private float Enganchada(float cruda, float delStick, Vector2 yo, Blanco[] rivales)
     {
-        const float entrarBruta = ConoEnganche * MathF.PI / 180f;
-        const float soltarBruta = ConoSoltar * MathF.PI / 180f;
+        const float conoEngancheRad = ConoEnganche * MathF.PI / 180f;
+        const float conoSoltarRad = ConoSoltar * MathF.PI / 180f;
         int k;
         float ang;
 
@@ -149,7 +149,7 @@ public sealed class MandoControl : IMando
                 // Rivals closer than one unit are skipped, since the angle toward them has no
                 // stable direction.
                 libre = d >= 1f && d <= AlcanceAyuda
-                        && Aparte(Angulos.DeVector(aRival), delStick) <= soltarBruta;
+                        && Aparte(Angulos.DeVector(aRival), delStick) <= conoSoltarRad;
             }
             // On losing a target the aim eases back over the next 8 samples instead of jumping
             // straight to the stick.
@@ -157,7 +157,7 @@ public sealed class MandoControl : IMando
         }
         if (_blanco < 0)
         {
-            float mejor = entrarBruta;
+            float mejor = conoEngancheRad;
             foreach (var rival in rivales)
             {
                 Vector2 aRival = rival.Pos - yo;

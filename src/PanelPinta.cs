@@ -356,9 +356,9 @@ public sealed class PanelPinta
             }
             // The id shifts the hash by 8 and adds 0 or 2, so the left and right arrows each keep
             // their own animation.
-            Rectangle flecho = Ui.Crecer(unchecked((long)GetHashCode() << 8 | (uint)(d + 1)),
+            Rectangle flechaCrec = Ui.Crecer(unchecked((long)GetHashCode() << 8 | (uint)(d + 1)),
                 new Rectangle(cx - 10, cy - 14, 20, 28), encima, 1.06f);
-            float k = flecho.Width / 20;
+            float k = flechaCrec.Width / 20;
             float anchoF = 10 * k, altoF = 14 * k;
             if (d < 0)
                 DrawTriangle(new Vector2(cx - anchoF, cy), new Vector2(cx + anchoF, cy + altoF),

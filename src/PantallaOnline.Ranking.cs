@@ -372,18 +372,18 @@ public sealed partial class PantallaOnline
 
         // EN EL PODIO SE PINTA DEL COLOR DE SU PUESTO.
         var podio = puesto is >= 1 and <= 3;
-        var colorPUesto = ColorDePodio(puesto);
-        if (podio) Ui.BordeNeon(torre, colorPUesto, t, 1.8f);
+        var colorPuesto = ColorDePodio(puesto);
+        if (podio) Ui.BordeNeon(torre, colorPuesto, t, 1.8f);
         else Raylib.DrawRectangleLinesEx(torre, 1f, Paleta.Pared);
 
-        var largoPuesto = puesto > 0 ? $"#{puesto}" : "SIN PUESTO";
+        var textoPuesto = puesto > 0 ? $"#{puesto}" : "SIN PUESTO";
         // Without a place, the label is smaller and set lower to line up with the logo.
         var tPuesto = puesto > 0 ? 52 : 20;
-        var anchoPuesto = Texto.Medir(largoPuesto, tPuesto);
+        var anchoPuesto = Texto.Medir(textoPuesto, tPuesto);
         if (podio)
-            Ui.TextoNeon(largoPuesto, torre.X + torre.Width - anchoPuesto - 26, (int)torre.Y + 20, tPuesto, t, false, 1.6f, colorPUesto);
+            Ui.TextoNeon(textoPuesto, torre.X + torre.Width - anchoPuesto - 26, (int)torre.Y + 20, tPuesto, t, false, 1.6f, colorPuesto);
         else
-            Texto.Dibujar(largoPuesto, (int)(torre.X + torre.Width - anchoPuesto - 26), (int)torre.Y + (puesto > 0 ? 20 : 38), tPuesto, Paleta.TextoTenue);
+            Texto.Dibujar(textoPuesto, (int)(torre.X + torre.Width - anchoPuesto - 26), (int)torre.Y + (puesto > 0 ? 20 : 38), tPuesto, Paleta.TextoTenue);
         Logo.Dibujar(torre.X + 26 + Logo.Ancho(56) / 2, torre.Y + 20, 56, true, false);
 
         // MUÑECO, NOMBRE, PTS GRANDE, PTS SEMANA.
@@ -392,23 +392,23 @@ public sealed partial class PantallaOnline
 
         void CifraCentrada(float cx, float ancho, string clave, string valor)
         {
-            var az1 = Texto.Medir(clave, 12);
-            Texto.Dibujar(clave, (int)(cx + ancho / 2 - az1 / 2f), (int)y + 10, 12, Paleta.TextoTenue);
-            var az = Texto.Medir(valor, 34);
-            Texto.Dibujar(valor, (int)(cx + ancho / 2 - az / 2f), (int)y + 30, 34, Paleta.Texto);
+            var anchoClave = Texto.Medir(clave, 12);
+            Texto.Dibujar(clave, (int)(cx + ancho / 2 - anchoClave / 2f), (int)y + 10, 12, Paleta.TextoTenue);
+            var anchoValor = Texto.Medir(valor, 34);
+            Texto.Dibujar(valor, (int)(cx + ancho / 2 - anchoValor / 2f), (int)y + 30, 34, Paleta.Texto);
         }
-        var azNom = Texto.Medir(top.Nombre, 28);
-        Texto.Dibujar(top.Nombre, (int)(torre.X + torre.Width / 2 - azNom / 2f), (int)y, 28, Paleta.Texto);
+        var anchoNombre = Texto.Medir(top.Nombre, 28);
+        Texto.Dibujar(top.Nombre, (int)(torre.X + torre.Width / 2 - anchoNombre / 2f), (int)y, 28, Paleta.Texto);
 
         y = y + 44;
         var grande = new Rectangle(torre.X + 26, y, torre.Width - 52, 74);
         Raylib.DrawRectangleRec(grande, Paleta.ConAlfa(Color.White, 0.03f));
         Raylib.DrawRectangleLinesEx(grande, 1, Paleta.ConAlfa(Paleta.Pared, 0.9f));
-        if (podio) Ui.TextoNeon(etiquetaPts, grande.X + 14, (int)grande.Y + 9, 12, t, false, 1f, colorPUesto);
+        if (podio) Ui.TextoNeon(etiquetaPts, grande.X + 14, (int)grande.Y + 9, 12, t, false, 1f, colorPuesto);
         else Texto.Dibujar(etiquetaPts, (int)grande.X + 14, (int)grande.Y + 9, 12, Paleta.TextoTenue);
         var puntosGrandes = Maqueta.Miles(top.Pts);
-        var azPuntos = Texto.Medir(puntosGrandes, 40);
-        Texto.Dibujar(puntosGrandes, (int)(grande.X + grande.Width / 2 - azPuntos / 2f), (int)grande.Y + 26, 40, Paleta.Texto);
+        var anchoPuntos = Texto.Medir(puntosGrandes, 40);
+        Texto.Dibujar(puntosGrandes, (int)(grande.X + grande.Width / 2 - anchoPuntos / 2f), (int)grande.Y + 26, 40, Paleta.Texto);
 
         y = y + 112;
         _ = int.TryParse(top.Ganadas, out var gan);
@@ -418,21 +418,21 @@ public sealed partial class PantallaOnline
         var porc = par > 0 ? $"{gan * 100 / par}%" : "-";
         // Four equal slots with three 10 px gaps inside 26 px margins. A 400 px card gives (400 -
         // 52 - 30) / 4 = 79.5 px each.
-        var sloti = (torre.Width - 52 - 30) / 4f;
-        CifraCentrada(torre.X + 26, sloti, "GANADAS", top.Ganadas);
-        CifraCentrada(torre.X + 26 + (sloti + 10) * 1, sloti, "PARTIDAS", top.Partidas);
-        CifraCentrada(torre.X + 26 + (sloti + 10) * 2, sloti, "% VICT", porc);
+        var anchoCifra = (torre.Width - 52 - 30) / 4f;
+        CifraCentrada(torre.X + 26, anchoCifra, "GANADAS", top.Ganadas);
+        CifraCentrada(torre.X + 26 + (anchoCifra + 10) * 1, anchoCifra, "PARTIDAS", top.Partidas);
+        CifraCentrada(torre.X + 26 + (anchoCifra + 10) * 2, anchoCifra, "% VICT", porc);
 
-        var x4 = torre.X + 26 + (sloti + 10) * 3;
-        var az2 = Texto.Medir("COMBO MAX", 12);
-        Texto.Dibujar("COMBO MAX", (int)(x4 + sloti / 2 - az2 / 2f), (int)y + 10, 12, Paleta.TextoTenue);
-        var az3 = Texto.Medir(top.Combo, 34);
-        var marco = new Rectangle(x4 + sloti / 2 - ((float)(az3 + 22) / 2), y + 26, az3 + 22, 44);
+        var x4 = torre.X + 26 + (anchoCifra + 10) * 3;
+        var anchoComboMax = Texto.Medir("COMBO MAX", 12);
+        Texto.Dibujar("COMBO MAX", (int)(x4 + anchoCifra / 2 - anchoComboMax / 2f), (int)y + 10, 12, Paleta.TextoTenue);
+        var anchoCombo = Texto.Medir(top.Combo, 34);
+        var marco = new Rectangle(x4 + anchoCifra / 2 - ((float)(anchoCombo + 22) / 2), y + 26, anchoCombo + 22, 44);
         if (podio)
         {
-            Raylib.DrawRectangleRec(marco, Paleta.ConAlfa(colorPUesto, 0.1f));
-            Ui.BordeNeon(marco, colorPUesto, t, 0.9f);
-            Ui.TextoNeon(top.Combo, marco.X + marco.Width / 2, (int)marco.Y + 6, 34, t, true, 1f, colorPUesto);
+            Raylib.DrawRectangleRec(marco, Paleta.ConAlfa(colorPuesto, 0.1f));
+            Ui.BordeNeon(marco, colorPuesto, t, 0.9f);
+            Ui.TextoNeon(top.Combo, marco.X + marco.Width / 2, (int)marco.Y + 6, 34, t, true, 1f, colorPuesto);
         }
         else
         {
@@ -449,7 +449,7 @@ public sealed partial class PantallaOnline
             _ => "",
         };
         if (titulo.Length > 0)
-            Ui.TextoNeon(titulo, torre.X + torre.Width / 2, (int)(torre.Y + torre.Height) - 58, 22, t, true, 1.6f, colorPUesto);
+            Ui.TextoNeon(titulo, torre.X + torre.Width / 2, (int)(torre.Y + torre.Height) - 58, 22, t, true, 1.6f, colorPuesto);
     }
 
     /// <summary>

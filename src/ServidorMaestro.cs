@@ -105,13 +105,13 @@ public static class ServidorMaestro
 
                 // A room that emptied after having people is not republished, so it drops out
                 // before it closes.
-                bool solo = s.Presentes == 0 && sala.TuvoGente;
+                bool abandonada = s.Presentes == 0 && sala.TuvoGente;
 
                 // El vistazo se republica al cambiar la gente o cada 8 s, salvo en una sala abandonada
                 sala.DesdeRepublicar += dt;
                 // UltimoPresentes starts at -1, so the first pass always publishes, even with zero
                 // people.
-                if (!solo && (s.Presentes != sala.UltimoPresentes || sala.DesdeRepublicar >= 8f))
+                if (!abandonada && (s.Presentes != sala.UltimoPresentes || sala.DesdeRepublicar >= 8f))
                 {
                     sala.UltimoPresentes = s.Presentes;
                     sala.DesdeRepublicar = 0f;
@@ -179,12 +179,12 @@ public static class ServidorMaestro
         // mode instead of an undefined enum.
         ModoDeJuego modo = (ModoDeJuego)(byte)Math.Clamp(p.Modo, 0, (int)ModoDeJuego.Rondas);
         // Cada sala nace en un escenario al azar: cancha si es fútbol, arena si no.
-        int igual = modo == ModoDeJuego.Futbol ? Mapa.CanchaAlAzar() : Mapa.ArenaAlAzar();
+        int mapa = modo == ModoDeJuego.Futbol ? Mapa.CanchaAlAzar() : Mapa.ArenaAlAzar();
         // Blank or whitespace-only names fall back to "SALA".
         string nombre = string.IsNullOrWhiteSpace(p.Nombre) ? "SALA" : p.Nombre;
         // Aspecto neutro: el servidor maestro sólo orquesta.
         // Sala pública o privada y su cupo los manda el pedido; el dueño va con su perfil.
-        var s = new SesionAnfitrion(new Aspecto(2, 0, -1), "SERVIDOR", p.Codigo, url, igual, modo, nombre, p.Publica, true, p.Cupo,
+        var s = new SesionAnfitrion(new Aspecto(2, 0, -1), "SERVIDOR", p.Codigo, url, mapa, modo, nombre, p.Publica, true, p.Cupo,
             true, 0, p.Dueño);
         salas[p.Codigo] = new(s, p.Codigo);
         Console.WriteLine($"[maestro] NUEVA sala {p.Codigo} | {ModosDeJuego.Nombre(modo)} | cupo {p.Cupo} | {(p.Publica ? "publica" : "privada")}");

@@ -661,10 +661,10 @@ namespace Stab
                             Invitado asp = DesdeRemitente(remitente);
                             if (asp == null) break;
                             asp.SinNoticias = 0;
-                            int color = _buffer[1], skin = _buffer[2], hat = _buffer[3] - 1;
-                            if (color < Paleta.Personajes.Length && skin < Paleta.Cuchillos.Length && hat >= -1)
+                            int color = _buffer[1], skin = _buffer[2], sombrero = _buffer[3] - 1;
+                            if (color < Paleta.Personajes.Length && skin < Paleta.Cuchillos.Length && sombrero >= -1)
                             {
-                                asp.Aspecto = new Aspecto(color, skin, hat);
+                                asp.Aspecto = new Aspecto(color, skin, sombrero);
                                 RearmarPartida();
                                 MandarLobby();
                             }
@@ -717,10 +717,10 @@ namespace Stab
                         case Paquete.Bot:
                             //toggle or repaint (old 2 bytes), or difficulty (byte 3 = dificultad).
                             if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 3) break;
-                            Invitado bot = DesdeRemitente(remitente);
-                            if (bot == null || bot != MasterDedicado)
+                            Invitado pideBot = DesdeRemitente(remitente);
+                            if (pideBot == null || pideBot != MasterDedicado)
                                 break;
-                            bot.SinNoticias = 0;
+                            pideBot.SinNoticias = 0;
                             Dificultad dif = bytes >= 4 ? Dificultades.DeByte(_buffer[3]) : Dificultad.Normal;
                             if (_buffer[2] == 2) CambiarDificultadBot(_buffer[1], dif);
                             else AlternarBot(_buffer[1], _buffer[2] == 1, dif);
@@ -738,13 +738,13 @@ namespace Stab
                         case Paquete.ColorEquipo:
                             //El master pinta los dos bandos; el capitán de cada bando, el suyo.
                             if (Estado is not (EstadoSesion.EnSala or EstadoSesion.Esperando) || bytes < 3) break;
-                            Invitado paint = DesdeRemitente(remitente);
-                            if (paint == null) break;
-                            paint.SinNoticias = 0;
+                            Invitado pideColor = DesdeRemitente(remitente);
+                            if (pideColor == null) break;
+                            pideColor.SinNoticias = 0;
                             int eqP = _buffer[1];
                             if (eqP > 1) break;
-                            if (paint == MasterDedicado
-                                || paint == Capitan(eqP))
+                            if (pideColor == MasterDedicado
+                                || pideColor == Capitan(eqP))
                                 PonerColorEquipo(eqP, _buffer[2]);
                             break;
                     }
@@ -837,9 +837,9 @@ namespace Stab
                     ? _cupoLleno
                     : Math.Max(2, _invitados.Count);
                 _cerebroBot.Clear();
-                foreach (int sala in
+                foreach (int asiento in
                          _botsSala.Keys)
-                    _cerebroBot[sala] = new Bot(sala, 0) { Dificultad = DificultadDeBot(sala) };
+                    _cerebroBot[asiento] = new Bot(asiento, 0) { Dificultad = DificultadDeBot(asiento) };
             }
             else
             {
@@ -1403,19 +1403,19 @@ namespace Stab
 
             _esperandoRonda += dt;
 
-            bool alguien = _invitados.Count > 0; //a room with nobody in it does not deal rounds alone
+            bool todosListos = _invitados.Count > 0; //a room with nobody in it does not deal rounds alone
             foreach (Invitado g in _invitados)
                 if (!g.ListoSiguiente)
                 {
-                    alguien = false;
+                    todosListos = false;
                     break;
                 }
 
             //not everyone always presses NEXT: past the limit the round comes along with whoever is there
-            if (!alguien && _esperandoRonda < EsperaMaximaRonda) return;
+            if (!todosListos && _esperandoRonda < EsperaMaximaRonda) return;
 
             Console.WriteLine(
-                $"[srv] ronda {Sim.Ronda} -> siguiente ({(alguien ? "listos los " + _invitados.Count : "por tiempo")})");
+                $"[srv] ronda {Sim.Ronda} -> siguiente ({(todosListos ? "listos los " + _invitados.Count : "por tiempo")})");
             Sim.SeguirRonda = true;
             _esperandoRonda = 0;
             foreach (Invitado g in _invitados) g.ListoSiguiente = false;
