@@ -20,17 +20,17 @@ public ref struct Lector
     public Vector2 Vector() => new(Flotante(), Flotante());
     public string Nombre()
     {
-        var texto = Encoding.ASCII.GetString(_b.Slice(_i, 10)).Trim();
-        _i += 10; return texto;
+        var texto = Encoding.ASCII.GetString(_b.Slice(_i, Ajustes.LargoNombre)).Trim();
+        _i += Ajustes.LargoNombre; return texto;
     }
     public string IdCuenta()
     {
-        var texto = Encoding.ASCII.GetString(_b.Slice(_i, 16)).Trim();
-        _i += 16; return texto;
+        var texto = Encoding.ASCII.GetString(_b.Slice(_i, Ajustes.LargoIdCuenta)).Trim();
+        _i += Ajustes.LargoIdCuenta; return texto;
     }
     public string Codigo()
     {
-        var texto = Encoding.ASCII.GetString(_b.Slice(_i, 5)).Trim().ToUpperInvariant();
-        _i += 5; return texto;
+        var texto = Encoding.ASCII.GetString(_b.Slice(_i, CodigoSala.Largo)).Trim().ToUpperInvariant();
+        _i += CodigoSala.Largo; return texto;
     }
 }

@@ -101,7 +101,7 @@ public sealed class PanelPinta
         int abierta = _pagina;
         float y = caja.Y + AltoPestana + 12;
         float x0 = caja.X + AnchoFlecha + 6;
-        float alto = FilasPorPagina * (lado + 6) - 6;
+        float alto = FilasPorPagina * (lado + Hueco) - Hueco;
         // Los gatillos del mando (LT/RT) pasan de página.
         if (activo && nav != null && paginas > 1)
         {
@@ -119,7 +119,7 @@ public sealed class PanelPinta
         for (int i = 0; i < PorPagina; i++)
         {
             int indice = abierta * PorPagina + i;
-            Rectangle r2 = new(x0 + (i % PorFila) * (lado + 6), y + (i / PorFila) * (lado + 6), lado, lado);
+            Rectangle r2 = new(x0 + (i % PorFila) * (lado + Hueco), y + (i / PorFila) * (lado + Hueco), lado, lado);
             // Slots past the last item, such as on the forced second page, are drawn as empty
             // padlocks.
             if (indice >= grupo.Cantidad) { Candado(r2); continue; }

@@ -107,8 +107,8 @@ namespace Stab
         {
             //only one reservation per seat: a fluctuating connection must not pile up seats
             _reservas.RemoveAll(r => r.Asiento == g.Asiento);
-            _reservas.Add(new Reserva { Asiento = g.Asiento, Nombre = g.Nombre, Llegada = g.Llegada, Queda = 150f });
-            Console.WriteLine($"[srv] ASIENTO {g.Asiento} guardado para '{g.Nombre}' por {150f:0}s");
+            _reservas.Add(new Reserva { Asiento = g.Asiento, Nombre = g.Nombre, Llegada = g.Llegada, Queda = Ajustes.AsientoReservado });
+            Console.WriteLine($"[srv] ASIENTO {g.Asiento} guardado para '{g.Nombre}' por {Ajustes.AsientoReservado:0}s");
         }
 
         private void AvanzarReservas(float dt)
@@ -258,7 +258,7 @@ namespace Stab
             string codigoForzado = null, string urlLibreta = null, int mapa = 0,
             ModoDeJuego modoJuego = ModoDeJuego.Clasico, string nombreSala = null, bool salaPublica = true,
             bool conBots = true,
-            int cupoElegido = 0, bool dedicado = false, int puerto = 7777, string dueño = "")
+            int cupoElegido = 0, bool dedicado = false, int puerto = Ajustes.PuertoJuego, string dueño = "")
         {
             _mio = mio;
             _mapa = mapa;
@@ -407,7 +407,7 @@ namespace Stab
             if (deseado == quien.Asiento) return;
             if (!_dedicado && deseado == 0) return; //0 es del anfitrión
             if (_botsSala.ContainsKey(deseado)) return; //el asiento de un BOT no se pide
-            if (quien.DesdeCambio < 5f) return; //acaba de moverse/intercambiar: que se asiente un rato
+            if (quien.DesdeCambio < EnfriamientoCambio) return; //acaba de moverse/intercambiar: que se asiente un rato
             Invitado otro = EnAsiento(deseado);
 
             //Libre: se mueve derecho.
@@ -765,7 +765,7 @@ namespace Stab
             var deElla = new Aspecto(r.Byte(), r.Byte(), r.Byte() - 1);
             if (r.Codigo() != Codigo) return; //a message from another room that moved our way
             string nombre = Aspectos.LimpiarNombre(r.Nombre(), "Rival");
-            string idCuenta = r.HayEspacio(16) ? r.IdCuenta() : "";
+            string idCuenta = r.HayEspacio(Ajustes.LargoIdCuenta) ? r.IdCuenta() : "";
 
             //Its own seat if it still has it, otherwise the first that is neither taken nor kept for someone else.
             //A rival that walked out and comes back finds its seat waiting for it (typed name: the join key).
@@ -1005,7 +1005,7 @@ namespace Stab
             entrada.Lanzar = entrada.Esquivar =
                 entrada.Bloquear = false; //movement only, buttons in own queues
 
-            if (g.Entradas.Count >= 4) g.Entradas.Dequeue(); //cap to stay current under packet loss
+            if (g.Entradas.Count >= Ajustes.ColaDeEntradas) g.Entradas.Dequeue(); //cap to stay current under packet loss
             g.Entradas.Enqueue(entrada);
         }
 
@@ -1222,7 +1222,7 @@ namespace Stab
                     continue;
                 }
 
-                if (g.SinNoticias < 20f)
+                if (g.SinNoticias < Ajustes.EsperaReconexion)
                 {
                     if (peor == null) peor = g;
                     continue;
@@ -1237,7 +1237,7 @@ namespace Stab
             if (peor != null)
             {
                 AsientoEsperado = peor.Asiento;
-                SegundosParaVolver = (int)MathF.Ceiling((20f - peor.SinNoticias));
+                SegundosParaVolver = (int)MathF.Ceiling((Ajustes.EsperaReconexion - peor.SinNoticias));
                 if (!EnPausa)
                 {
                     _pausaPorCaida = true;
@@ -1319,7 +1319,7 @@ namespace Stab
 
             //Tell the room how many agree to a rematch, whenever it changes and once a second.
             int votos = QuierenRevancha;
-            _relojAvisoRevanchas += 1f / 60f;
+            _relojAvisoRevanchas += Ajustes.PasoFijo;
             if (votos != _avisoVotos || _invitados.Count != _avisoCuantos || _relojAvisoRevanchas >= 1f)
             {
                 _avisoVotos = votos;

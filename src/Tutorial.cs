@@ -107,22 +107,22 @@ public static class Tutorial
     private static Escenario[] Escenarios => new Escenario[]
     {
         // 0: el cuadrado liso.
-        new(-7, Dificultad.Practica),
+        new(Mapa.SalaTutorial, Dificultad.Practica),
 
         // 1: el rival como torreta, para practicar el parry.
-        new(-7, Dificultad.Practica, Torreta: true),
+        new(Mapa.SalaTutorial, Dificultad.Practica, Torreta: true),
 
         // 2: el rival como estatua al centro, para los cuchillos clavados.
-        new(-7, Dificultad.Practica, Estatua: true, RivalAlCentro: true),
+        new(Mapa.SalaTutorial, Dificultad.Practica, Estatua: true, RivalAlCentro: true),
 
         // 3: sin cuchillo en mano, para el robo.
-        new(-7, Dificultad.Practica, SinCuchillo: true),
+        new(Mapa.SalaTutorial, Dificultad.Practica, SinCuchillo: true),
 
         // 4: el cruce con su cristal encendido, para el combate final.
         new(CruceIndice, Dificultad.Facil, CristalComoEsta: true, Pedestal: true),
 
         // 5: el cuadrado con el pedestal, para los power ups.
-        new(-7, Dificultad.Practica, Pedestal: true),
+        new(Mapa.SalaTutorial, Dificultad.Practica, Pedestal: true),
     };
 
     private static int CruceIndice
@@ -758,7 +758,7 @@ public static class Tutorial
             // example, at 1 s it waits 0.11 s, and at 2.5 s it waits 0.185 s.
             _ruletaPaso = 0.06f + _reloj * 0.05f;
             // Cycles through the first nine values of Poder in order.
-            _ruleta = (_ruleta + 1) % 9;
+            _ruleta = (_ruleta + 1) % Poderes.Cuantos;
             sim.PoderCristal[0] = (Poder)_ruleta;
         }
 
