@@ -46,13 +46,13 @@ public ref struct Escritor
     {
         // A name always takes exactly ten bytes. Longer names are cut and shorter ones are padded
         // with spaces, so "Ana" is written as "Ana" plus seven spaces.
-        Span<byte> fijo = stackalloc byte[Largo10];
+        Span<byte> fijo = stackalloc byte[Ajustes.LargoNombre];
         fijo.Fill((byte)' ');
-        string f = s.Length > Largo10 ? s[..Largo10] : s;
+        string f = s.Length > Ajustes.LargoNombre ? s[..Ajustes.LargoNombre] : s;
         // Characters outside ASCII are written as '?', so each one still takes a single byte.
-        System.Text.Encoding.ASCII.GetBytes(f.PadRight(Largo10).AsSpan(0, Largo10), fijo);
+        System.Text.Encoding.ASCII.GetBytes(f.PadRight(Ajustes.LargoNombre).AsSpan(0, Ajustes.LargoNombre), fijo);
         fijo.CopyTo(_b[_i..]);
-        _i += Largo10;
+        _i += Ajustes.LargoNombre;
     }
 
     /// <summary>
@@ -60,26 +60,24 @@ public ref struct Escritor
     /// </summary>
     public void IdCuenta(string? s)
     {
-        Span<byte> fijo = stackalloc byte[CuentaNube16];
+        Span<byte> fijo = stackalloc byte[Ajustes.LargoIdCuenta];
         fijo.Fill((byte)' ');
         // With no account, sixteen spaces are written, so the packet keeps the same layout.
         string f = s ?? "";
-        if (f.Length > CuentaNube16) f = f[..CuentaNube16];
-        System.Text.Encoding.ASCII.GetBytes(f.PadRight(CuentaNube16).AsSpan(0, CuentaNube16), fijo);
+        if (f.Length > Ajustes.LargoIdCuenta) f = f[..Ajustes.LargoIdCuenta];
+        System.Text.Encoding.ASCII.GetBytes(f.PadRight(Ajustes.LargoIdCuenta).AsSpan(0, Ajustes.LargoIdCuenta), fijo);
         fijo.CopyTo(_b[_i..]);
-        _i += CuentaNube16;
+        _i += Ajustes.LargoIdCuenta;
     }
-    private const int CuentaNube16 = 16;
 
     public void Codigo(string s)
     {
-        Span<byte> fijo = stackalloc byte[Largo5];
+        Span<byte> fijo = stackalloc byte[CodigoSala.Largo];
         fijo.Fill((byte)' ');
         // This method does no explicit trimming, but the AsSpan(0, 5) after padding keeps only the
         // first five characters, so "ABCDEFG" is sent as "ABCDE".
-        System.Text.Encoding.ASCII.GetBytes(s.PadRight(Largo5).AsSpan(0, Largo5), fijo);
+        System.Text.Encoding.ASCII.GetBytes(s.PadRight(CodigoSala.Largo).AsSpan(0, CodigoSala.Largo), fijo);
         fijo.CopyTo(_b[_i..]);
-        _i += Largo5;
+        _i += CodigoSala.Largo;
     }
-    private const int Largo10 = 10, Largo5 = 5;
 }
