@@ -9,7 +9,7 @@ namespace Stab;
 /// </summary>
 public sealed class MandoControl : IMando
 {
-    private readonly int jy;
+    private readonly int _indice;
 
     private bool _lanzar, _esquivar, _bloquear;
     private bool _gatilloDerechoAntes, _gatilloIzquierdoAntes;
@@ -26,11 +26,11 @@ public sealed class MandoControl : IMando
     private int _blanco = -1;
     private int _despegue;
 
-    public MandoControl(int indice) { jy = indice; _blanco = -1; }
+    public MandoControl(int indice) { _indice = indice; _blanco = -1; }
 
-    public int Indice => jy;
-    public string Nombre => Idioma.T("Control") + " " + (jy + 1);
-    public bool Conectado => Raylib.IsGamepadAvailable(jy);
+    public int Indice => _indice;
+    public string Nombre => Idioma.T("Control") + " " + (_indice + 1);
+    public bool Conectado => Raylib.IsGamepadAvailable(_indice);
     public bool ConControl => true;
     public float Mira => _mira;
 
@@ -44,8 +44,8 @@ public sealed class MandoControl : IMando
         if (!_miraIniciada) { _mira = 0f; _miraIniciada = true; }
 
         Vector2 r = Sticks.ZonaMuerta(
-            new Vector2(Raylib.GetGamepadAxisMovement(jy, GamepadAxis.RightX),
-                        Raylib.GetGamepadAxisMovement(jy, GamepadAxis.RightY)),
+            new Vector2(Raylib.GetGamepadAxisMovement(_indice, GamepadAxis.RightX),
+                        Raylib.GetGamepadAxisMovement(_indice, GamepadAxis.RightY)),
             0.26f);
 
         if (r != Vector2.Zero)
@@ -73,9 +73,9 @@ public sealed class MandoControl : IMando
         bool derecho = Gatillo(GamepadAxis.RightTrigger, ref _gatilloDerechoAntes);
         // Both trigger edges are passed in so any action can be bound to a trigger as well as a
         // button.
-        if (Atajos.FlancoPad(jy, Accion.Lanzar, izquierdo, derecho)) _lanzar = true;
-        if (Atajos.FlancoPad(jy, Accion.Esquivar, izquierdo, derecho)) _esquivar = true;
-        if (Atajos.FlancoPad(jy, Accion.Bloquear, izquierdo, derecho)) _bloquear = true;
+        if (Atajos.FlancoPad(_indice, Accion.Lanzar, izquierdo, derecho)) _lanzar = true;
+        if (Atajos.FlancoPad(_indice, Accion.Esquivar, izquierdo, derecho)) _esquivar = true;
+        if (Atajos.FlancoPad(_indice, Accion.Bloquear, izquierdo, derecho)) _bloquear = true;
     }
 
     /// <summary>
@@ -98,18 +98,18 @@ public sealed class MandoControl : IMando
     {
         if (!Conectado) return Vector2.Zero;
         Vector2 stick = Sticks.ZonaMuerta(
-            new Vector2(Raylib.GetGamepadAxisMovement(jy, GamepadAxis.LeftX),
-                        Raylib.GetGamepadAxisMovement(jy, GamepadAxis.LeftY)),
+            new Vector2(Raylib.GetGamepadAxisMovement(_indice, GamepadAxis.LeftX),
+                        Raylib.GetGamepadAxisMovement(_indice, GamepadAxis.LeftY)),
             0.26f);
         // The stick wins over the d-pad; the d-pad is read only when the stick sits inside the
         // dead zone.
         if (stick != Vector2.Zero) return stick;
 
         Vector2 d = Vector2.Zero;
-        if (Raylib.IsGamepadButtonDown(jy, GamepadButton.LeftFaceUp))    d.Y -= 1;
-        if (Raylib.IsGamepadButtonDown(jy, GamepadButton.LeftFaceDown))  d.Y += 1;
-        if (Raylib.IsGamepadButtonDown(jy, GamepadButton.LeftFaceLeft))  d.X -= 1;
-        if (Raylib.IsGamepadButtonDown(jy, GamepadButton.LeftFaceRight)) d.X += 1;
+        if (Raylib.IsGamepadButtonDown(_indice, GamepadButton.LeftFaceUp))    d.Y -= 1;
+        if (Raylib.IsGamepadButtonDown(_indice, GamepadButton.LeftFaceDown))  d.Y += 1;
+        if (Raylib.IsGamepadButtonDown(_indice, GamepadButton.LeftFaceLeft))  d.X -= 1;
+        if (Raylib.IsGamepadButtonDown(_indice, GamepadButton.LeftFaceRight)) d.X += 1;
         return d;
     }
 
@@ -131,7 +131,7 @@ public sealed class MandoControl : IMando
     /// Keeps the current target while it is in range and within the release cone of the stick;
     /// otherwise looks for the rival closest to the stick inside the lock cone.
     /// </summary>
-    private float Enganchada(float cruda, float delStick, Vector2 yo, Blanco[] rivales)
+    private float Enganchada(float lograda, float delStick, Vector2 yo, Blanco[] rivales)
     {
         const float conoEngancheRad = ConoEnganche * MathF.PI / 180f;
         const float conoSoltarRad = ConoSoltar * MathF.PI / 180f;
@@ -171,21 +171,21 @@ public sealed class MandoControl : IMando
 
         if (_blanco < 0)
         {
-            if (_despegue <= 0) return cruda;
+            if (_despegue <= 0) return lograda;
             _despegue--;
-            return Angulos.Mezclar(_mira, cruda, 0.35f);
+            return Angulos.Mezclar(_mira, lograda, 0.35f);
         }
 
         k = DondeEsta(rivales, _blanco);
         ang = Angulos.DeVector(rivales[k].Pos - yo);
         // Leans 85 percent toward the rival's direction, leaving a little of the player's own aim.
-        return Angulos.Mezclar(cruda, ang, Pegado);
+        return Angulos.Mezclar(lograda, ang, Pegado);
     }
 
     private bool Gatillo(GamepadAxis eje, ref bool antes)
     {
         // A trigger counts as pressed past 0.35; only the frame it crosses that line returns true.
-        bool ahora = Raylib.GetGamepadAxisMovement(jy, eje) > 0.35f;
+        bool ahora = Raylib.GetGamepadAxisMovement(_indice, eje) > 0.35f;
         bool flanco = ahora && !antes;
         antes = ahora;
         return flanco;

@@ -309,16 +309,16 @@ public static class Tutorial
     }
 
     /// <summary>
-    /// Saltea hasta el renglón <paramref name="acto"/>: deja el escenario y el HUD tal como los
+    /// Saltea hasta el renglón <paramref name="renglon"/>: deja el escenario y el HUD tal como los
     /// habría dejado el guion. Es el atajo para revisar una etapa sin recorrerlo de cero.
     /// </summary>
-    public static void SaltarA(int acto, ISesion? sesion)
+    public static void SaltarA(int renglon, ISesion? sesion)
     {
         Reiniciar();
 
         // Se retrocede hasta justo después de un Soltar, una Mision, un Cambiar o un Combate,
         // para no arrancar en medio de una etapa.
-        int objetivo = System.Math.Clamp(acto, 0, Guion.Length - 1);
+        int objetivo = System.Math.Clamp(renglon, 0, Guion.Length - 1);
         // Walks back until the previous step is one that leaves the scene in a state that
         // replaying can reproduce, so jumping into the middle of a stage lands on its start
         // instead.
