@@ -421,8 +421,7 @@ public sealed class PanelPinta
         {
             case Tipo.Color:
                 Rectangle relleno = new(caja.X + 4, caja.Y + 4, caja.Width - 8, caja.Height - 8);
-                var c = Paleta.Personaje(indice);
-                DrawRectangleRec(relleno, c.Tono);
+                DrawRectangleRec(relleno, Paleta.Personaje(indice).Tono);
                 break;
             case Tipo.Cuchillo:
                 IconoCuchillo(caja, Paleta.Cuchillo(indice));

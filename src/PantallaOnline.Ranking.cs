@@ -317,7 +317,6 @@ public sealed partial class PantallaOnline
             new BotonAccion("PERFIL", "Y", false, false, false, "", false),
             new BotonAccion("ORDENAR POR", "RT", false, false, false, "", false)
         ]);
-        var BotonOrden = BotonDeLaBarra(3);
 
         // Opening the sort menu requires it to be closed. Otherwise the same press that opened it
         // would also be handled by the dropdown.
@@ -327,7 +326,7 @@ public sealed partial class PantallaOnline
             _ordenSalto = true;
             Sonidos.Reproducir("elegir");
         }
-        else if (_ordenAbierto >= 0) DesplegableOrden(BotonOrden);
+        else if (_ordenAbierto >= 0) DesplegableOrden(BotonDeLaBarra(3));
 
         // The other actions are ignored while the dropdown is open, so its inputs do not also
         // trigger chats, profile or back.

@@ -92,8 +92,7 @@ public sealed partial class PantallaSeleccionDuo
             _asignado[1 - quien] = _asignado[quien];
         _asignado[quien] = nuevo;
         _firma = "";                       // fuerza a rearmar
-        string firma = $"{_asignado[0]}|{_asignado[1]}";
-        _firma = firma;
+        _firma = $"{_asignado[0]}|{_asignado[1]}";
         _mandos = new IMando[] { Armar(_asignado[0]), Armar(_asignado[1]) };
         _navegadores = new Navegador[] { Navegador.DeMando(_mandos[0]), Navegador.DeMando(_mandos[1]) };
     }

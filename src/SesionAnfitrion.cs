@@ -135,9 +135,8 @@ namespace Stab
             {
                 if (!_dedicado)
                     return null;
-                Invitado a = _invitados.Where(g => !g.Ausente).OrderBy(g => g.Llegada).FirstOrDefault()
-                             ?? _invitados.OrderBy(g => g.Llegada).FirstOrDefault();
-                return a;
+                return _invitados.Where(g => !g.Ausente).OrderBy(g => g.Llegada).FirstOrDefault()
+                       ?? _invitados.OrderBy(g => g.Llegada).FirstOrDefault();
             }
         }
 
