@@ -6,7 +6,7 @@ namespace Stab;
 
 public sealed partial class Simulacion
 {
-    private const float DT = 1f / 60f;
+    private const float DT = Ajustes.PasoFijo;
 
     public bool HayPelota => Modo == ModoDeJuego.Futbol;
     public bool PorEquipos => ModosDeJuego.PorEquipos(Modo);
@@ -85,10 +85,10 @@ public sealed partial class Simulacion
 
     public Vector2 EscudoFutbolPos(int cual)
     {
-        const float ancho = 1600f, alto = 900f;
+        const float ancho = Ajustes.AnchoArena, alto = Ajustes.AltoArena;
         // Side -1 is the middle, 0 is 28% of the width and 1 is 72%, on a fixed 1600 by 900 pitch.
         float x = EscudoLado < 0 ? ancho / 2 : EscudoLado == 0 ? ancho * 0.28f : ancho * 0.72f;
-        float dy = cual == 0 ? -160f : 160f;
+        float dy = cual == 0 ? -Ajustes.EscudoFutbolOffset : Ajustes.EscudoFutbolOffset;
         return new Vector2(x, alto / 2 + dy);
     }
 
@@ -225,7 +225,7 @@ public sealed partial class Simulacion
             EscudosReloj[c] = 0f;
         }
         Fase = FasePartida.CuentaRegresiva;
-        Reloj = 3f;
+        Reloj = Ajustes.CuentaRegresiva;
     }
 
     /// <summary>Pone un cuchillo en la mano de un jugador, quitándoselo a quien lo tuviera.</summary>
@@ -290,14 +290,14 @@ public sealed partial class Simulacion
     }
 
     /// <summary>Los colores con que se pintaron los dos equipos esta partida.</summary>
-    public int[] ColoresEquipo { get; private set; } = [4, 0];
+    public int[] ColoresEquipo { get; private set; } = [Ajustes.ColorEquipoVerde, Ajustes.ColorEquipoRojo];
     public int RondaDeUltima = -1;
 
     /// <summary>Vidas con que empieza cada uno: las que se pidieron, o las normales del modo.</summary>
     private int VidasDe(int i)
         => _vidasMax != null && i < _vidasMax.Length && _vidasMax[i] > 0 ? _vidasMax[i] : VidasNormales(Modo);
 
-    public static int VidasNormales(ModoDeJuego modo) => ModosDeJuego.EsEquiposStab(modo) ? 2 : 3;
+    public static int VidasNormales(ModoDeJuego modo) => ModosDeJuego.EsEquiposStab(modo) ? Ajustes.VidasEquipos : Ajustes.VidasIniciales;
     public void Reiniciar(Aspecto[] aspectos, int mapa, ModoDeJuego modo, byte[] equipos = null, int[] coloresEquipo = null, int[] vidasMax = null)
     {
         // El fútbol se juega en su cancha y el resto no: si se pide al revés,
@@ -310,7 +310,7 @@ public sealed partial class Simulacion
         _aspectos = aspectos;
         _equipos = equipos;
         _vidasMax = vidasMax;
-        ColoresEquipo = coloresEquipo is { Length: 2 } ? coloresEquipo : new[] { 4, 0 };
+        ColoresEquipo = coloresEquipo is { Length: 2 } ? coloresEquipo : new[] { Ajustes.ColorEquipoVerde, Ajustes.ColorEquipoRojo };
 
         // There are at least two players, and knives match players one to one. Arrays are only
         // rebuilt when the count changes.
@@ -334,7 +334,7 @@ public sealed partial class Simulacion
         }
         // En los modos por rondas con reloj, el reloj manda.
         if (ModosDeJuego.PorRondasConReloj(modo))
-            DuracionElegida = RelojEquiposDePrueba > 0 ? RelojEquiposDePrueba : modo == ModoDeJuego.Rondas ? 120f : 120f;
+            DuracionElegida = RelojEquiposDePrueba > 0 ? RelojEquiposDePrueba : modo == ModoDeJuego.Rondas ? Ajustes.DuracionRondas : Ajustes.DuracionEquipos;
         TiempoRestante = ModosDeJuego.PorTiempo(modo) ? DuracionElegida : 0;
         Tick = 0;
         _ultimaAvisada = false;
@@ -354,7 +354,7 @@ public sealed partial class Simulacion
     {
         Fase = FasePartida.CuentaRegresiva;
         // The first countdown lasts 3 s and later rounds 2.8 s.
-        Reloj = primeraVez ? 3f : 2.8f;
+        Reloj = primeraVez ? Ajustes.CuentaRegresiva : Ajustes.CuentaEntreRondas;
 
         // Los cristales se rearman en cada ronda: en Fútbol quedan esperando,
         // en los demás modos, encerrados.
@@ -545,16 +545,16 @@ public sealed partial class Simulacion
         PoderCristalReloj = new float[Cristales.Length];
         for (int i = 0; i < PoderCristal.Length; i++)
         {
-            EscudosReloj[i] = 15;
+            EscudosReloj[i] = Ajustes.EscudoCada;
             PoderCristal[i] = Poderes.AlAzar(Modo);
-            PoderCristalReloj[i] = 6;
+            PoderCristalReloj[i] = Ajustes.PoderRota;
         }
     }
 
     public void CambiarMapa(int indice)
     {
         // La arena -7 y la cancha conservan su número; las demás dan la vuelta.
-        int final = indice == -7 ? indice : Mapa.EsCancha(indice) ? indice : (indice % Mapa.Cuantos + Mapa.Cuantos) % Mapa.Cuantos;
+        int final = indice == Mapa.SalaTutorial ? indice : Mapa.EsCancha(indice) ? indice : (indice % Mapa.Cuantos + Mapa.Cuantos) % Mapa.Cuantos;
         // Changing to the same map does nothing, so crystals and props are not reset.
         if (Mapa.Indice == final) return;
         Mapa = new Mapa(final);
@@ -680,7 +680,7 @@ public sealed partial class Simulacion
             {
                 PoderCristalReloj[i] -= dt;
                 // The new power is drawn passing the current one.
-                if (PoderCristalReloj[i] <= 0) { PoderCristal[i] = Poderes.AlAzar(Modo, PoderCristal[i]); PoderCristalReloj[i] = 6; }
+                if (PoderCristalReloj[i] <= 0) { PoderCristal[i] = Poderes.AlAzar(Modo, PoderCristal[i]); PoderCristalReloj[i] = Ajustes.PoderRota; }
             }
             else
             {
@@ -690,7 +690,7 @@ public sealed partial class Simulacion
                     case EstadoEscudo.Esperando:
                         // The last 3 seconds of the countdown are shown as a warning before the
                         // crystal rises.
-                        if (EscudosReloj[i] <= 3) Escudos[i] = EstadoEscudo.Avisando;
+                        if (EscudosReloj[i] <= Ajustes.AvisoEscudo) Escudos[i] = EstadoEscudo.Avisando;
                         break;
                     case EstadoEscudo.Avisando:
                         if (EscudosReloj[i] <= 0)
@@ -698,7 +698,7 @@ public sealed partial class Simulacion
                             Escudos[i] = EstadoEscudo.Subiendo;
                             // Rising takes 0.55 s, then the crystal is enclosed again and must be
                             // broken with a knife.
-                            EscudosReloj[i] = 0.55f;
+                            EscudosReloj[i] = Ajustes.SubidaEscudo;
                             Eventos.Add(new Evento(TipoEvento.EscudoSale, Cristales[i], -1, 0f));
                         }
                         break;
@@ -723,7 +723,7 @@ public sealed partial class Simulacion
         d.Estado = EstadoCuchillo.EnSuelo;
         d.Pos = SacarDePared(donde);
         d.Vel = Vector2.Zero;
-        d.DemoraRecoger = 0.3f;
+        d.DemoraRecoger = Ajustes.DemoraRecoger;
     }
 
     private void IntentarEscudo(int i)
@@ -733,16 +733,16 @@ public sealed partial class Simulacion
         for (int c = 0; c < Escudos.Length; c++)
         {
             if (Escudos[c] != EstadoEscudo.Libre) continue;
-            if (Vector2.Distance(j.Pos, Cristales[c]) > 59.375f) continue;
+            if (Vector2.Distance(j.Pos, Cristales[c]) > Ajustes.DistanciaEscudo) continue;
 
             // Se lleva el poder que traía el cristal, y el cristal sortea uno nuevo.
             var p = PoderCristal[c];
             AplicarPoder(i, p);
             // A taken crystal waits 15 s and draws a new power.
             Escudos[c] = EstadoEscudo.Esperando;
-            EscudosReloj[c] = 15;
+            EscudosReloj[c] = Ajustes.EscudoCada;
             PoderCristal[c] = Poderes.AlAzar(Modo);
-            PoderCristalReloj[c] = 6;
+            PoderCristalReloj[c] = Ajustes.PoderRota;
             Eventos.Add(new Evento(TipoEvento.Escudo, Cristales[c], i, (byte)p));
             return;
         }
@@ -756,16 +756,16 @@ public sealed partial class Simulacion
         switch (p)
         {
             // A shield is kept apart from the current power and does not replace it.
-            case Poder.Escudo: j.EscudoRestante = 10; return;
+            case Poder.Escudo: j.EscudoRestante = Ajustes.DuracionEscudo; return;
             // El tiempo extra suma 20 segundos al reloj de la partida, si lo hay.
             case Poder.TiempoExtra:
                 // Extra time adds 20 s only in timed modes. The power is still kept for 2.5 s.
-                if (ModosDeJuego.PorTiempo(Modo)) { TiempoRestante += 20; Eventos.Add(new Evento(TipoEvento.TiempoExtra, j.Pos, i, 20f)); }
+                if (ModosDeJuego.PorTiempo(Modo)) { TiempoRestante += Ajustes.TiempoExtraSegundos; Eventos.Add(new Evento(TipoEvento.TiempoExtra, j.Pos, i, Ajustes.TiempoExtraSegundos)); }
                 j.PoderTipo = p; j.PoderRestante = 2.5f; j.PoderCargas = 0; return;
             // Lentín frena a los rivales.
             case Poder.Lentin:
                 // Slows everyone else still in, except teammates in team modes.
-                for (int o = 0; o < Jugadores.Length; o++) { if (o == i || Jugadores[o].Fuera) continue; if (PorEquipos && Jugadores[o].Equipo == j.Equipo) continue; Jugadores[o].LentoRestante = 5; }
+                for (int o = 0; o < Jugadores.Length; o++) { if (o == i || Jugadores[o].Fuera) continue; if (PorEquipos && Jugadores[o].Equipo == j.Equipo) continue; Jugadores[o].LentoRestante = Ajustes.LentinDura; }
                 j.PoderTipo = p; j.PoderRestante = 2.5f; j.PoderCargas = 0; return;
         }
         j.PoderTipo = p;
@@ -773,23 +773,23 @@ public sealed partial class Simulacion
         j.PoderRestante = 0;
         switch (p)
         {
-            case Poder.Agilidad: j.PoderRestante = 6; break;
-            case Poder.Devolver: j.PoderRestante = 8; break;
-            case Poder.Pequenin: j.PoderRestante = 8; break;
-            case Poder.Espadon: j.PoderRestante = 8; break;
-            case Poder.DashExtra: j.PoderCargas = 2; break;
-            case Poder.DanoExtra: j.PoderCargas = 1; break;
+            case Poder.Agilidad: j.PoderRestante = Ajustes.AgilidadDura; break;
+            case Poder.Devolver: j.PoderRestante = Ajustes.DevolverDura; break;
+            case Poder.Pequenin: j.PoderRestante = Ajustes.PequeninDura; break;
+            case Poder.Espadon: j.PoderRestante = Ajustes.EspadonDura; break;
+            case Poder.DashExtra: j.PoderCargas = Ajustes.DashExtraUsos; break;
+            case Poder.DanoExtra: j.PoderCargas = Ajustes.DanoExtraUsos; break;
         }
     }
 
-    public float RadioDe(int i) => 16f * Jugadores[i].Porte;
+    public float RadioDe(int i) => Ajustes.RadioJugador * Jugadores[i].Porte;
 
     private float FactorVelocidad(int i)
     {
         ref var j = ref Jugadores[i];
         float f = 1f;
-        if (j.Tiene(Poder.Agilidad)) f += 0.45f;
-        if (j.LentoRestante > 0) f -= 0.4f;
+        if (j.Tiene(Poder.Agilidad)) f += Ajustes.AgilidadExtra;
+        if (j.LentoRestante > 0) f -= Ajustes.LentinBaja;
         // Speed never goes below 20%. Agility and slow together give 1.05.
         return MathF.Max(0.2f, f);
     }
@@ -807,7 +807,7 @@ public sealed partial class Simulacion
             c.Volviendo = true;
             c.DemoraRecoger = 0f;   // le pertenecen, se agarra
             c.Recorrido = 0f;
-            c.Vel = Angulos.Normalizar(Jugadores[i].Pos - c.Pos) * 700f;
+            c.Vel = Angulos.Normalizar(Jugadores[i].Pos - c.Pos) * Ajustes.DevolverVelocidad;
             c.Angulo = Angulos.DeVector(c.Vel);
             Eventos.Add(new Evento(TipoEvento.Lanza, c.Pos, i, c.Angulo));
         }
@@ -830,11 +830,11 @@ public sealed partial class Simulacion
         {
             // Only shields whose timer has reached 0 can be taken.
             if (EscudoFutbolReloj[i2] > 0) continue;
-            if (Vector2.Distance(j.Pos, EscudoFutbolPos(i2)) > 59.375f) continue;
+            if (Vector2.Distance(j.Pos, EscudoFutbolPos(i2)) > Ajustes.DistanciaEscudo) continue;
             var p = Poderes.AlAzar(Modo);
             AplicarPoder(i, p);
             // El que se tocó vuelve a salir en 9 segundos.
-            EscudoFutbolReloj[i2] = 9f;
+            EscudoFutbolReloj[i2] = Ajustes.EscudoFutbolReaparece;
             Eventos.Add(new Evento(TipoEvento.Escudo, EscudoFutbolPos(i2), i, (byte)p));
             // Con los dos tapados, vuelven a salir en el medio.
             if (EscudoFutbolReloj[0] > 0 && EscudoFutbolReloj[1] > 0) EscudoLado = -1;
@@ -880,7 +880,7 @@ public sealed partial class Simulacion
         {
             j.Paralisis = MathF.Max(0, j.Paralisis - dt);
             // Un poco arrastrado, como si el golpe lo empujara de más.
-            j.Empuje *= MathF.Max(0, 1 - 8 * dt);
+            j.Empuje *= MathF.Max(0, 1 - Ajustes.RozamientoEmpuje * dt);
             return;
         }
 
@@ -889,8 +889,8 @@ public sealed partial class Simulacion
         if (e.Esquivar && j.EsquiveRestante <= 0 && j.EsquiveEnfriamiento <= 0)
         {
             j.EsquiveDir = mov != Vector2.Zero ? mov : Angulos.ADireccion(j.Mira);
-            j.EsquiveRestante = 0.22f;
-            j.EsquiveEnfriamiento = 1.2f;
+            j.EsquiveRestante = Ajustes.DuracionEsquive;
+            j.EsquiveEnfriamiento = Ajustes.EnfriamientoEsquive;
             if (_esquivoEnEsteDash.Length != Jugadores.Length) _esquivoEnEsteDash = new bool[Jugadores.Length];
             _esquivoEnEsteDash[i] = false;   // un cuchillo esquivado por dash
             // With DashExtra, each dash uses a charge. While charges remain, the cooldown is
@@ -900,8 +900,8 @@ public sealed partial class Simulacion
         }
         if (e.Bloquear && j.Armado && j.BloqueoRestante <= 0 && j.BloqueoEnfriamiento <= 0)
         {
-            j.BloqueoRestante = 0.16f;
-            j.BloqueoEnfriamiento = 2.4f;
+            j.BloqueoRestante = Ajustes.DuracionBloqueo;
+            j.BloqueoEnfriamiento = Ajustes.EnfriamientoBloqueo;
             Eventos.Add(new Evento(TipoEvento.Bloquea, j.Pos, i, 0f));
         }
 
@@ -916,17 +916,17 @@ public sealed partial class Simulacion
         }
         else
         {
-            velocidad = mov * (220f * FactorVelocidad(i));
+            velocidad = mov * (Ajustes.VelocidadJugador * FactorVelocidad(i));
         }
         velocidad += j.Empuje;
-        j.Empuje *= MathF.Max(0, 1 - 8 * dt);
+        j.Empuje *= MathF.Max(0, 1 - Ajustes.RozamientoEmpuje * dt);
         // A push with a squared length under 1 is cleared so it does not keep drifting.
         if (j.Empuje.LengthSquared() < 1) j.Empuje = Vector2.Zero;
 
         var desde = j.Pos;
-        j.Pos = Colisiones.MoverCirculo(Mapa, j.Pos, velocidad * dt, 16f);
+        j.Pos = Colisiones.MoverCirculo(Mapa, j.Pos, velocidad * dt, Ajustes.RadioJugador);
         // Los rebotadores no se cruzan ni se caminan: se pasa alrededor.
-        if (Mapa.Rebotes.Length > 0) j.Pos = Colisiones.RodearRebotadores(Mapa, j.Pos, 16f);
+        if (Mapa.Rebotes.Length > 0) j.Pos = Colisiones.RodearRebotadores(Mapa, j.Pos, Ajustes.RadioJugador);
 
         // Si esquiva desarmado, le roba el cuchillo a quien pase.
         if (movioAlPasar && !j.Armado) RobarAlPasar(i, desde, j.Pos);
@@ -988,7 +988,7 @@ public sealed partial class Simulacion
         var dir = Angulos.ADireccion(j.Mira);
         c.Estado = EstadoCuchillo.Volando;
         c.Pos = j.Pos;
-        c.Vel = dir * 900f;
+        c.Vel = dir * Ajustes.VelocidadCuchillo;
         c.Angulo = j.Mira;
         c.Giro = j.Mira;
         c.Recorrido = 0;
@@ -1003,7 +1003,7 @@ public sealed partial class Simulacion
         // A burning knife uses one DanoExtra charge per throw.
         if (c.Ardiendo) j.PoderCargas--;
         j.Cuchillo = -1;
-        Eventos.Add(new Evento(TipoEvento.Lanza, j.Pos + dir * 22, i, 0f));
+        Eventos.Add(new Evento(TipoEvento.Lanza, j.Pos + dir * Ajustes.OffsetLanzamiento, i, 0f));
     }
 
     // ---------------------------------------------------------------
@@ -1044,7 +1044,7 @@ public sealed partial class Simulacion
             }
             // The return flight is re-aimed each step, and the distance flown is reset so the
             // range limit never drops it halfway.
-            c.Vel = Angulos.Normalizar(al) * 700f;
+            c.Vel = Angulos.Normalizar(al) * Ajustes.DevolverVelocidad;
             c.Recorrido = 0;
         }
 
@@ -1064,7 +1064,7 @@ public sealed partial class Simulacion
             // Bloqueando de frente, el cuchillo se devuelve.
             if (Jugadores[i].Bloqueando && (atraviesa || LlegaDeFrente(i, desde)))
             {
-                float radio = atraviesa ? 43.199997f : 24f;
+                float radio = atraviesa ? 43.199997f : Ajustes.RadioBloqueo;
                 float t = Colisiones.SegmentoContraCirculo(desde, hasta, Jugadores[i].Pos, radio + RadioArmaDe(k));
                 if (t >= 0 && t < tPega) { tPega = t; pega = i; }
                 continue;
@@ -1106,7 +1106,7 @@ public sealed partial class Simulacion
             if (Escudos[ci] != EstadoEscudo.Encerrado) continue;
             // A knife that starts inside an enclosed dome gets fraction 0, so it breaks that dome
             // on this step before any wall it would reach.
-            float t = Vector2.DistanceSquared(desde, Cristales[ci]) <= Cuadrado(59.375f) ? 0f : Colisiones.SegmentoContraCirculo(desde, hasta, Cristales[ci], 59.375f);
+            float t = Vector2.DistanceSquared(desde, Cristales[ci]) <= Cuadrado(Ajustes.RadioCupula) ? 0f : Colisiones.SegmentoContraCirculo(desde, hasta, Cristales[ci], Ajustes.RadioCupula);
             if (t >= 0 && (tDestapado < 0 || t < tDestapado)) { tDestapado = t; destapado = ci; }
         }
 
@@ -1163,16 +1163,16 @@ public sealed partial class Simulacion
             c.Angulo = normal == Vector2.Zero ? Angulos.DeVector(c.Vel) : Angulos.DeVector(-normal);
             c.Giro = c.Angulo;
             c.Vel = Vector2.Zero;
-            c.DemoraRecoger = 0.3f;
+            c.DemoraRecoger = Ajustes.DemoraRecoger;
             // A stuck greatsword shrinks back to a normal knife after 0.8 s.
-            if (c.Grande) c.Encogiendo = 0.8f;
+            if (c.Grande) c.Encogiendo = Ajustes.EspadonEncoge;
             Eventos.Add(new Evento(c.Grande ? TipoEvento.ClavaEspadon : TipoEvento.Clava, c.Pos, c.Lanzador, c.Angulo));
             return;
         }
 
         c.Pos = hasta;
         c.Recorrido += Vector2.Distance(desde, hasta);
-        c.Giro += 28f * (c.Ardiendo ? 2f : 1f) * dt;
+        c.Giro += Ajustes.GiroCuchillo * (c.Ardiendo ? Ajustes.DanoExtraGiro : 1f) * dt;
         c.Angulo = Angulos.DeVector(c.Vel);
         // Landing happens when the knife has flown its full range, 700 for a normal knife and 1610
         // for the greatsword.
@@ -1180,8 +1180,8 @@ public sealed partial class Simulacion
     }
 
     /// <summary>El espadón es más ancho y llega más lejos.</summary>
-    private float RadioArmaDe(int k) => Cuchillos[k].Grande ? 43.399998f : 9f;
-    private float AlcanceDe(int k) => Cuchillos[k].Grande ? 1610f : 700f;
+    private float RadioArmaDe(int k) => Cuchillos[k].Grande ? 43.399998f : Ajustes.RadioArma;
+    private float AlcanceDe(int k) => Cuchillos[k].Grande ? 1610f : Ajustes.AlcanceCuchillo;
 
     /// <summary>
     /// Un cuchillo que vuela y toca uno clavado le pasa el relevo; dos que
@@ -1196,7 +1196,7 @@ public sealed partial class Simulacion
             for (int s = 0; s < Cuchillos.Length; s++)
             {
                 if (s == a || Cuchillos[s].Estado != EstadoCuchillo.Clavado) continue;
-                if (Vector2.Distance(Cuchillos[a].Pos, Cuchillos[s].Pos) > 18.4f) continue;
+                if (Vector2.Distance(Cuchillos[a].Pos, Cuchillos[s].Pos) > Ajustes.RadioChoqueClavado) continue;
                 Relevo(a, s);
                 // Each flying knife relays with at most one stuck knife per step.
                 break;
@@ -1211,7 +1211,7 @@ public sealed partial class Simulacion
             for (int b = a + 1; b < Cuchillos.Length; b++)
             {
                 if (Cuchillos[b].Estado != EstadoCuchillo.Volando) continue;
-                if (Vector2.Distance(Cuchillos[a].Pos, Cuchillos[b].Pos) > 16f) continue;
+                if (Vector2.Distance(Cuchillos[a].Pos, Cuchillos[b].Pos) > Ajustes.RadioChoque) continue;
                 var medio = (Cuchillos[a].Pos + Cuchillos[b].Pos) * .5f;
                 int la = Cuchillos[a].Lanzador, lb = Cuchillos[b].Lanzador;
                 Rebotar(ref Cuchillos[a], medio);
@@ -1244,7 +1244,7 @@ public sealed partial class Simulacion
         voy.Giro = angulo;
         voy.Vel = Vector2.Zero;
         voy.Recorrido = 0;
-        voy.DemoraRecoger = 0.3f;
+        voy.DemoraRecoger = Ajustes.DemoraRecoger;
 
         Eventos.Add(new Evento(TipoEvento.Relevo, donde, del, 0f));
 
@@ -1259,14 +1259,14 @@ public sealed partial class Simulacion
         var dir = Angulos.ADireccion(ang);
         ya.Estado = EstadoCuchillo.Volando;
         ya.Lanzador = del;
-        ya.Vel = dir * 900f;
+        ya.Vel = dir * Ajustes.VelocidadCuchillo;
         ya.Angulo = ang;
         ya.Giro = ang;
         // 466.67 flown out of the 700 range leaves 233.3, one third, for the relayed knife.
         ya.Recorrido = 466.6667f;   // le queda un tercio del alcance
         // The relayed knife starts 22 units out, as in a normal throw, so it does not touch the
         // stuck knife right away.
-        ya.Pos = donde + dir * 22;
+        ya.Pos = donde + dir * Ajustes.OffsetLanzamiento;
 
         Eventos.Add(new Evento(TipoEvento.Lanza, ya.Pos, del, 0f));
     }
@@ -1295,7 +1295,7 @@ public sealed partial class Simulacion
             && Vector2.Dot(haciaPelota, dEsp) >= MathF.Cos(MathF.PI / 2))
             dir = haciaPelota;
         var ang = Angulos.DeVector(dir);
-        c.Vel = dir * 900f;
+        c.Vel = dir * Ajustes.VelocidadCuchillo;
         c.Angulo = ang;
         c.Giro = ang;
         c.Recorrido = 466.6667f;   // le queda un tercio del alcance
@@ -1324,10 +1324,10 @@ public sealed partial class Simulacion
         c.Lanzador = parador;                           // ahora lo lleva él
         // The blocker takes ownership and the knife returns at 1.2 times throw speed: 900 × 1.2 =
         // 1080 units per second.
-        c.Vel = al * 900f * 1.2f;        // y más fuerte
+        c.Vel = al * Ajustes.VelocidadCuchillo * Ajustes.ImpulsoDevuelto;        // y más fuerte
         c.Angulo = ang;
         c.Giro = ang;
-        c.Recorrido = 700f - MathF.Min(recorrido, 700f);
+        c.Recorrido = Ajustes.AlcanceCuchillo - MathF.Min(recorrido, Ajustes.AlcanceCuchillo);
         // Starting 37 units out puts the knife beyond the 24-unit block radius plus the 9-unit
         // knife radius, so it does not hit the blocker again on the next step.
         c.Pos = donde + al * 37;
@@ -1361,7 +1361,7 @@ public sealed partial class Simulacion
         // added, so this is not deterministic.
         float ang = al == Vector2.Zero ? Random.Shared.NextSingle() * MathF.PI * 2 : Angulos.DeVector(al);
         ang += (Random.Shared.NextSingle() * 2 - 1) * 0.9f;
-        c.Vel = Angulos.ADireccion(ang) * 900f;
+        c.Vel = Angulos.ADireccion(ang) * Ajustes.VelocidadCuchillo;
         c.Angulo = ang;
         // 350 of 700 flown leaves half the range. Bounced knives have no owner.
         c.Recorrido = 350f;   // le queda la mitad del alcance
@@ -1384,14 +1384,14 @@ public sealed partial class Simulacion
         if (escudo) v.EscudoRestante = 0;
 
         // Con daño extra el golpe saca 2 vidas.
-        int golpe = c.Ardiendo ? 2 : 1;
-        v.Empuje = Angulos.Normalizar(c.Vel) * 260f;
+        int golpe = c.Ardiendo ? Ajustes.DanoExtraVidas : 1;
+        v.Empuje = Angulos.Normalizar(c.Vel) * Ajustes.EmpujeTrasGolpe;
         v.Combo = 0;
 
         c.Estado = EstadoCuchillo.EnSuelo;
         c.Pos = SacarDePared(donde);
         c.Vel = Vector2.Zero;
-        c.DemoraRecoger = 0.3f;
+        c.DemoraRecoger = Ajustes.DemoraRecoger;
 
         // El que golpea suma el combo, los puntos y el toque.
         if (!escudo && quienGolpeo >= 0)
@@ -1401,7 +1401,7 @@ public sealed partial class Simulacion
             // hit in a row gives 300.
             g.Combo++;
             if (g.Combo > g.ComboMax) g.ComboMax = g.Combo;
-            g.Puntos += 100 * g.Combo;
+            g.Puntos += Ajustes.PuntosPorToque * g.Combo;
             g.Toques++;
         }
 
@@ -1412,12 +1412,12 @@ public sealed partial class Simulacion
         }
 
         // Un rato sin poder ser golpeado.
-        v.Inmunidad = 2f;
+        v.Inmunidad = Ajustes.InmunidadTrasGolpe;
 
         // Pequeñín se termina con el golpe.
         if (v.Tiene(Poder.Pequenin))
         {
-            v.PoderRestante = MathF.Min(v.PoderRestante, 0.45f);
+            v.PoderRestante = MathF.Min(v.PoderRestante, Ajustes.PequeninCrece);
             v.PoderCargas = 0;
         }
         Eventos.Add(new Evento(TipoEvento.Golpe, donde, victima, 0f));
@@ -1437,7 +1437,7 @@ public sealed partial class Simulacion
                 break;
             case ModoDeJuego.Futbol:
                 // En Fútbol el golpe paraliza.
-                v.Paralisis = 1.6f;
+                v.Paralisis = Ajustes.ParalisisFutbol;
                 Eventos.Add(new Evento(TipoEvento.Paraliza, v.Pos, victima, 0f));
                 break;
             // Los demás modos.
@@ -1480,12 +1480,12 @@ public sealed partial class Simulacion
             c.Estado = EstadoCuchillo.EnSuelo;
             c.Pos = SacarDePared(v.Pos);
             c.Vel = Vector2.Zero;
-            c.DemoraRecoger = 0.3f;
+            c.DemoraRecoger = Ajustes.DemoraRecoger;
             v.Cuchillo = -1;
         }
 
         // A kill adds 300 on top of the hit's combo points, even if the victim will respawn.
-        if (atacante >= 0) Jugadores[atacante].Puntos += 300;
+        if (atacante >= 0) Jugadores[atacante].Puntos += Ajustes.PuntosPorKill;
 
         if (!reaparece)
             Eventos.Add(new Evento(TipoEvento.Eliminado, donde, victima, 0f));
@@ -1521,10 +1521,10 @@ public sealed partial class Simulacion
             // In two-player Clasico, Goles counts rounds won per player index. Two wins end
             // the match.
             Goles[quedoVivo]++;
-            if (Goles[quedoVivo] < 2)
+            if (Goles[quedoVivo] < Ajustes.RondasParaGanarClasico)
             {
                 Fase = FasePartida.EntreRondas;
-                Reloj = 3.2f;
+                Reloj = Ajustes.EntreRondasClasico;
                 Eventos.Add(new Evento(TipoEvento.FinRonda, donde, quedoVivo, 0f));
                 return;
             }
@@ -1652,10 +1652,10 @@ public sealed partial class Simulacion
         if (c.Lanzador >= 0) Pelota.Duenio = (sbyte)c.Lanzador;
         // The kick charge grows with distance flown, capped at 1. Example: 350 flown gives 0.5,
         // speed 480 + 810 = 1290.
-        float carga = MathF.Min(1, c.Recorrido / 700f);
-        Pelota.Vel = Angulos.Normalizar(c.Vel) * (480f + 1620f * carga);
+        float carga = MathF.Min(1, c.Recorrido / Ajustes.AlcanceCuchillo);
+        Pelota.Vel = Angulos.Normalizar(c.Vel) * (Ajustes.PateoCerca + 1620f * carga);
         Eventos.Add(new Evento(TipoEvento.PelotaGolpe, donde, c.Lanzador, 0f));
-        Pelota.Pateada = 0.8f;
+        Pelota.Pateada = Ajustes.VentanaEncadenado;
         // The knife goes back to the thrower's hand only if they are still in and unarmed.
         // Otherwise it drops by the ball.
         if (c.Lanzador >= 0 && !Jugadores[c.Lanzador].Fuera && !Jugadores[c.Lanzador].Armado)
@@ -1668,7 +1668,7 @@ public sealed partial class Simulacion
             c.Estado = EstadoCuchillo.EnSuelo;
             c.Pos = SacarDePared(donde);
             c.Vel = Vector2.Zero;
-            c.DemoraRecoger = 0.3f;
+            c.DemoraRecoger = Ajustes.DemoraRecoger;
         }
     }
 
@@ -1679,7 +1679,7 @@ public sealed partial class Simulacion
         c.Estado = EstadoCuchillo.EnSuelo;
         c.Pos = SacarDePared(c.Pos);
         c.Vel = Vector2.Zero;
-        c.DemoraRecoger = 0.3f;
+        c.DemoraRecoger = Ajustes.DemoraRecoger;
         Eventos.Add(new Evento(TipoEvento.Cae, c.Pos, c.Lanzador, 0f));
     }
 
