@@ -1468,7 +1468,7 @@ public sealed partial class Simulacion
     {
         ref var v = ref Jugadores[victima];
         v.Fuera = true;
-        v.Reaparicion = reaparece ? 3 : 0;
+        v.Reaparicion = reaparece ? Ajustes.Reaparicion : 0;
         // Place is the number still alive plus one, so the first one out in a game of 4 gets place
         // 4.
         if (!reaparece) v.Puesto = Vivos() + 1;
