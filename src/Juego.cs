@@ -513,14 +513,14 @@ namespace Stab
             Modo = Modo.Tutorial;
             ModoDeJuegoElegido = ModoDeJuego.Clasico;
             // -7: no es un mapa de la lista.
-            MapaElegido = -7;
+            MapaElegido = Mapa.SalaTutorial;
             HumanosLocales = 1;
             MandosDuo = null;
             BotsLocal = 1;
             EquiposLocal = null; ColoresEquipoLocal = null; PintasBotsLocal = null;
             DificultadesBotsLocal = new Dificultad[1];
             Empezar(() => new SesionModoLocal(new[] { Aspecto1 }, new[] { Nombre }, ModoDeJuego.Clasico,
-                -7, 1, 0, null, null, null, new Dificultad[1], null, true));
+                Mapa.SalaTutorial, 1, 0, null, null, null, new Dificultad[1], null, true));
             Tutorial.Reiniciar();
             // The tutorial hooks are attached after Empezar has set the session. If creating the
             // session failed, Sesion is null and this is skipped.
@@ -560,7 +560,7 @@ namespace Stab
                 case Modo.Crear:
                     // Direct start as host: the code is CodigoForzado as given, with a fixed port
                     // of 7777. The lobby is skipped when Automatico is set.
-                    Empezar(() => new SesionAnfitrion(Aspecto1, Nombre, CodigoForzado, UrlLibreta, MapaDeLaPartida, ModoDeJuegoElegido, null, true, true, 0, false, 7777, ""), lobbyOnline: !Automatico);
+                    Empezar(() => new SesionAnfitrion(Aspecto1, Nombre, CodigoForzado, UrlLibreta, MapaDeLaPartida, ModoDeJuegoElegido, null, true, true, 0, false, Ajustes.PuertoJuego, ""), lobbyOnline: !Automatico);
                     break;
                 case Modo.Unirse: Unirse(codigo ?? "TEST"); break;
             }

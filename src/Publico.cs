@@ -109,7 +109,7 @@ public static class Publico
     private static void Armar(Rectangle vista, int alto)
     {
         var lista = new List<Hincha>();
-        float escala = MathF.Max(0.01f, vista.Width / 1600f);
+        float escala = MathF.Max(0.01f, vista.Width / Ajustes.AnchoArena);
         // The free margins around the arena, converted to world units.
         float arriba = vista.Y / escala;
         float abajo = (alto - vista.Y - vista.Height) / escala;
@@ -134,13 +134,13 @@ public static class Publico
 
         // Two rows in the top stand, the back one a little smaller and higher.
         float altoArriba = MathF.Min(64f, arriba * 0.9f);
-        Fila(-altoArriba * 0.35f, altoArriba * 0.8f, 0f, 1600f, true);
-        Fila(-2f, altoArriba, 0f, 1600f, false);
+        Fila(-altoArriba * 0.35f, altoArriba * 0.8f, 0f, Ajustes.AnchoArena, true);
+        Fila(-2f, altoArriba, 0f, Ajustes.AnchoArena, false);
         float altoAbajo = MathF.Min(64f, abajo * 0.9f);
-        Fila(Camara.AltoVisible + abajo - 2f, altoAbajo, 0f, 1600f, false);
+        Fila(Camara.AltoVisible + abajo - 2f, altoAbajo, 0f, Ajustes.AnchoArena, false);
         float altoLado = MathF.Min(64f, lado * 1.3f);
         Columna(-lado * 0.5f, altoLado);
-        Columna(1600f + lado * 0.5f, altoLado);
+        Columna(Ajustes.AnchoArena + lado * 0.5f, altoLado);
 
         // Back rows are drawn first and lower rows over upper ones.
         lista.Sort((a, b) => a.Atras != b.Atras ? (a.Atras ? -1 : 1) : a.Pies.Y.CompareTo(b.Pies.Y));
@@ -160,7 +160,7 @@ public static class Publico
 
     /// <summary>Dibuja lo que se le pasa con el encuadre de la grada: el mundo entero en la vista, sin zoom ni temblor.</summary>
     public static void ConLaCamara(Rectangle vista, Action dibujar) =>
-        Lienzo.ConLupa(new Vector2(vista.X, vista.Y), vista.Width / 1600f, dibujar);
+        Lienzo.ConLupa(new Vector2(vista.X, vista.Y), vista.Width / Ajustes.AnchoArena, dibujar);
 
     public static void Dibujar(float tiempo)
     {

@@ -414,22 +414,22 @@ public static class Ui
         while (Raylib.GetCharPressed() is int ch && ch > 0)
         {
             char c = char.ToUpperInvariant((char)ch);
-            if ("ABCDEFGHJKLMNPQRSTUVWXYZ23456789".Contains(c) && actual.Length < 5) actual += c;
+            if (CodigoSala.Alfabeto.Contains(c) && actual.Length < CodigoSala.Largo) actual += c;
         }
         // Removes at most one character per press, even if several were typed in the same frame.
         if (Raylib.IsKeyPressed(KeyboardKey.Backspace) && actual.Length > 0)
             actual = actual[..^1];
-        string mostrar = actual.PadRight(5, '_');
+        string mostrar = actual.PadRight(CodigoSala.Largo, '_');
         var letras = string.Join("  ", mostrar.ToCharArray());
         int w = Texto.Medir(letras, 46);
         Texto.Dibujar(letras, (int)(caja.X + caja.Width / 2f - w / 2f), (int)(caja.Y + caja.Height / 2f - 24), 46,
                       Paleta.Texto);
         // El cursor parpadea en la casilla actual
-        if (actual.Length < 5 && MathF.Sin(tiempo * 6f) > 0f)
+        if (actual.Length < CodigoSala.Largo && MathF.Sin(tiempo * 6f) > 0f)
         {
             // Each box is a fifth of the measured width, so the cursor sits under the next empty
             // box.
-            float cw = w / 5f;
+            float cw = w / (float)CodigoSala.Largo;
             float cx = caja.X + caja.Width / 2f - w / 2f + cw * actual.Length;
             Raylib.DrawRectangleRec(new Rectangle(cx, caja.Y + caja.Height - 22, cw * 0.6f, 3), Paleta.Acento);
         }
@@ -463,21 +463,21 @@ public static class Ui
                 actual = TecladoModal.Texto;
                 // The modal was opened with a limit of 10, but the result is trimmed again to
                 // enforce the same cap.
-                if (actual.Length > 10) actual = actual[..10];
+                if (actual.Length > Ajustes.LargoNombre) actual = actual[..Ajustes.LargoNombre];
             }
         }
         else if (enfocado && Dispositivos.HayControl)
         {
             // Opened only if no modal is already active, so it is not reopened every frame while
             // focused.
-            if (!TecladoModal.Activo) TecladoModal.Abrir(idcampo, actual, 10, "TU NOMBRE");
+            if (!TecladoModal.Activo) TecladoModal.Abrir(idcampo, actual, Ajustes.LargoNombre, "TU NOMBRE");
         }
         else if (enfocado)
         {
             while (Raylib.GetCharPressed() is int ch && ch > 0)
             {
                 // Only printable ASCII (32 to 126) is accepted, up to ten characters.
-                if (ch >= 32 && ch < 127 && actual.Length < 10) actual += (char)ch;
+                if (ch >= 32 && ch < 127 && actual.Length < Ajustes.LargoNombre) actual += (char)ch;
             }
             if (Raylib.IsKeyPressed(KeyboardKey.Backspace) && actual.Length > 0)
                 actual = actual[..^1];
