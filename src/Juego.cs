@@ -321,10 +321,10 @@ namespace Stab
             var n = CuentaLocal.MensajesNuevos;
             Texto.Dibujar(n == 1 ? "un amigo te escribio" : Idioma.T("tienes") + " " + n + " " + Idioma.T("mensajes sin leer"), (int)caja.X + 14, (int)caja.Y + 30, 15, Paleta.Texto);
             var boton = new Rectangle(caja.X + caja.Width - 84, caja.Y + 18, 70, 32);
-            bool bien = CheckCollisionPointRec(Ui.Mouse, boton);
-            DrawRectangleRec(boton, Paleta.ConAlfa(Paleta.Acento, bien ? 1f : 0.85f));
+            bool encima = CheckCollisionPointRec(Ui.Mouse, boton);
+            DrawRectangleRec(boton, Paleta.ConAlfa(Paleta.Acento, encima ? 1f : 0.85f));
             Texto.Dibujar("VER", (int)boton.X + 20, (int)boton.Y + 8, 16, Paleta.Fondo);
-            if (bien && IsMouseButtonPressed(MouseButton.Left))
+            if (encima && IsMouseButtonPressed(MouseButton.Left))
             {
                 _avisoChat = 0f;
                 Sonidos.Reproducir("elegir");

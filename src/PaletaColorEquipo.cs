@@ -73,7 +73,7 @@ public sealed class PaletaColorEquipo
         {
             Rectangle c = new(panel.X + 8 + i % 7 * 32, panel.Y + 8 + i / 7 * 32, 26, 26);
             bool yaLoTiene = i == otro;
-            bool over = CheckCollisionPointRec(Ui.Mouse, c);
+            bool encima = CheckCollisionPointRec(Ui.Mouse, c);
             DrawRectangleRec(c, Paleta.Personaje(i).Tono);
             // El color que lleva el otro equipo sale velado y tachado, y no se puede escoger.
             if (yaLoTiene)
@@ -85,13 +85,13 @@ public sealed class PaletaColorEquipo
             if (i == actual)
                 // El color que ya llevas, con un contorno más ancho que el de la celda señalada.
                 DrawRectangleLinesEx(new Rectangle(c.X - 2, c.Y - 2, 30, 30), 2, Color.White);
-            else if (over && !yaLoTiene)
+            else if (encima && !yaLoTiene)
                 DrawRectangleLinesEx(c, 2, Color.White);
             if (_conMando && i == _sel)
                 DrawRectangleLinesEx(new Rectangle(c.X - 4, c.Y - 4, 34, 34), 2, Paleta.Acento);
             // A mouse click and a gamepad confirm both pick through this line, and the other
             // team's colour is refused either way.
-            if ((over && pulsar || cogio && i == _sel) && !yaLoTiene) { elegido = i; Cerrar(); Sonidos.Reproducir("elegir"); }
+            if ((encima && pulsar || cogio && i == _sel) && !yaLoTiene) { elegido = i; Cerrar(); Sonidos.Reproducir("elegir"); }
         }
         // Clic fuera de la paleta (y de su botón) la cierra sin tocar nada.
         if (elegido < 0 && pulsar && !dentro) Cerrar();

@@ -221,8 +221,8 @@ public sealed partial class PantallaOnline
             Texto.Dibujar(Idioma.T("MIS AMIGOS") + " - " + amigos.Length, (int)c.X, (int)y, 12, Paleta.TextoTenue);
             // The online count is a fixed 3 and does not count the friends actually connected.
             string cuantos = 3 + " " + Idioma.T("EN LINEA");
-            int el = Texto.Medir(cuantos, 12);
-            Texto.Dibujar(cuantos, (int)(c.X + c.Width) - el, (int)y, 12, Bien);
+            int anchoCuantos = Texto.Medir(cuantos, 12);
+            Texto.Dibujar(cuantos, (int)(c.X + c.Width) - anchoCuantos, (int)y, 12, Bien);
             y += 20;
             for (int k = 0; k < amigos.Length; k++)
             {
@@ -235,22 +235,22 @@ public sealed partial class PantallaOnline
                 Texto.Dibujar(a.Nombre, (int)c.X + 12, (int)y + 8, 16, a.Conectado ? Paleta.Texto : Paleta.ConAlfa(Paleta.TextoTenue, 0.6f));
                 Texto.Dibujar(a.Estado, (int)c.X + 220, (int)y + 10, 12, a.Conectado ? Bien : Paleta.ConAlfa(Paleta.TextoTenue, 0.55f));
                 Texto.Dibujar(Maqueta.Miles(a.Puntos), (int)c.X + 470, (int)y + 8, 16, Paleta.TextoTenue);
-                int ez = Texto.Medir(a.Accion, 12);
-                Texto.Dibujar(a.Accion, (int)(c.X + c.Width) - ez - 12, (int)y + 10, 12, sel ? Paleta.Acento : Paleta.TextoTenue);
+                int anchoAccion = Texto.Medir(a.Accion, 12);
+                Texto.Dibujar(a.Accion, (int)(c.X + c.Width) - anchoAccion - 12, (int)y + 10, 12, sel ? Paleta.Acento : Paleta.TextoTenue);
                 if (sel && !_editando && _nav.Confirmar())
                     Avisar(a.Accion == "MIRAR" ? "demo: aqui entrarias de espectador" : Idioma.T("invitacion mandada a") + " " + a.Nombre + " (demo)");
                 y += 40;
             }
         }
-        // The order here must match the r1 and r4 indices worked out below.
+        // The order here must match the botonRanking and botonVolver indices worked out below.
         var botones = amigos.Length == 0 ? new[] { new BotonAccion("RANKING DE AMIGOS", "Y", false), new BotonAccion("VOLVER", "B", false) }
             : new[] { new BotonAccion("ACEPTAR / INVITAR", "A", true), new BotonAccion("RANKING DE AMIGOS", "Y", false), new BotonAccion("VOLVER", "B", false) };
-        int ba = BarraAccion(botones);
+        int pulsado = BarraAccion(botones);
         // Button indices shift because "ACEPTAR / INVITAR" only exists when there are friends.
         // With friends, ranking is 1 and back is 2; without, ranking is 0 and back is 1.
-        int r1 = amigos.Length != 0 ? 1 : 0, r4 = amigos.Length == 0 ? 1 : 2;
-        if (ba == r1) { _tablaRanking = 1; Ir(Zona.Ranking); return; }
-        if (ba == r4 || (!_editando && _nav.Volver())) { VolverDeModulo(juego, Zona.Modos); return; }
+        int botonRanking = amigos.Length != 0 ? 1 : 0, botonVolver = amigos.Length == 0 ? 1 : 2;
+        if (pulsado == botonRanking) { _tablaRanking = 1; Ir(Zona.Ranking); return; }
+        if (pulsado == botonVolver || (!_editando && _nav.Volver())) { VolverDeModulo(juego, Zona.Modos); return; }
         Hints(_editando ? "ENTER busca  -  ESC deja de escribir" : "flechas: mover  -  A: aceptar o invitar  -  X: rechazar");
         // Maps the navigation row back to a friend index. Row 0 is the search box, then one row
         // per request, then the friends, so a negative value means the cursor is on the search box

@@ -398,14 +398,14 @@ public sealed partial class Simulacion
             float mitad = 800f;
             var libres = new List<int>(Jugadores.Length);
             for (int i = 0; i < Jugadores.Length; i++) libres.Add(i);
-            // The loop variable walks players, not teams. Each takes the first free spawn on its
-            // team's half (x < 800 for team 0). If none is left, it takes the first free one.
-            for (int equipo = 0; equipo < Jugadores.Length; equipo++)
+            // Each player takes the first free spawn on its team's half (x < 800 for team 0). If
+            // none is left, it takes the first free one.
+            for (int jugador = 0; jugador < Jugadores.Length; jugador++)
             {
-                int eq = _equipos != null ? _equipos[equipo % _equipos.Length] : equipo % 2;
+                int eq = _equipos != null ? _equipos[jugador % _equipos.Length] : jugador % 2;
                 int k = libres.FindIndex(ocupado => lugares[ocupado].X < mitad == (eq == 0));
                 if (k < 0) k = 0;
-                salieron[equipo] = libres[k];
+                salieron[jugador] = libres[k];
                 libres.RemoveAt(k);
             }
         }
@@ -564,7 +564,7 @@ public sealed partial class Simulacion
     }
 
     /// <summary>Avanza un paso con dos jugadores.</summary>
-    public void Avanzar(EntradaJugador entradaA, EntradaJugador entradaB) { Span<EntradaJugador> _tmp = stackalloc EntradaJugador[Jugadores.Length]; _tmp[0] = entradaA; if (_tmp.Length > 1) _tmp[1] = entradaB; Avanzar(_tmp); }
+    public void Avanzar(EntradaJugador entradaA, EntradaJugador entradaB) { Span<EntradaJugador> entradas = stackalloc EntradaJugador[Jugadores.Length]; entradas[0] = entradaA; if (entradas.Length > 1) entradas[1] = entradaB; Avanzar(entradas); }
     public void Avanzar(ReadOnlySpan<EntradaJugador> entradas)
     {
         Eventos.Clear();
@@ -826,16 +826,16 @@ public sealed partial class Simulacion
     {
         ref var j = ref Jugadores[i];
         if (j.Fuera || j.Escudo) return;
-        for (int i2 = 0; i2 < 2; i2++)
+        for (int cual = 0; cual < 2; cual++)
         {
             // Only shields whose timer has reached 0 can be taken.
-            if (EscudoFutbolReloj[i2] > 0) continue;
-            if (Vector2.Distance(j.Pos, EscudoFutbolPos(i2)) > Ajustes.DistanciaEscudo) continue;
+            if (EscudoFutbolReloj[cual] > 0) continue;
+            if (Vector2.Distance(j.Pos, EscudoFutbolPos(cual)) > Ajustes.DistanciaEscudo) continue;
             var p = Poderes.AlAzar(Modo);
             AplicarPoder(i, p);
             // El que se tocó vuelve a salir en 9 segundos.
-            EscudoFutbolReloj[i2] = Ajustes.EscudoFutbolReaparece;
-            Eventos.Add(new Evento(TipoEvento.Escudo, EscudoFutbolPos(i2), i, (byte)p));
+            EscudoFutbolReloj[cual] = Ajustes.EscudoFutbolReaparece;
+            Eventos.Add(new Evento(TipoEvento.Escudo, EscudoFutbolPos(cual), i, (byte)p));
             // Con los dos tapados, vuelven a salir en el medio.
             if (EscudoFutbolReloj[0] > 0 && EscudoFutbolReloj[1] > 0) EscudoLado = -1;
             return;
@@ -1231,20 +1231,20 @@ public sealed partial class Simulacion
     /// </summary>
     private void Relevo(int llega, int estaba)
     {
-        ref var voy = ref Cuchillos[llega];
-        ref var ya = ref Cuchillos[estaba];
-        int del = voy.Lanzador;
+        ref var entrante = ref Cuchillos[llega];
+        ref var clavado = ref Cuchillos[estaba];
+        int del = entrante.Lanzador;
 
-        var donde = ya.Pos;
-        float angulo = ya.Angulo;
+        var donde = clavado.Pos;
+        float angulo = clavado.Angulo;
 
-        voy.Estado = EstadoCuchillo.Clavado;
-        voy.Pos = donde;
-        voy.Angulo = angulo;
-        voy.Giro = angulo;
-        voy.Vel = Vector2.Zero;
-        voy.Recorrido = 0;
-        voy.DemoraRecoger = Ajustes.DemoraRecoger;
+        entrante.Estado = EstadoCuchillo.Clavado;
+        entrante.Pos = donde;
+        entrante.Angulo = angulo;
+        entrante.Giro = angulo;
+        entrante.Vel = Vector2.Zero;
+        entrante.Recorrido = 0;
+        entrante.DemoraRecoger = Ajustes.DemoraRecoger;
 
         Eventos.Add(new Evento(TipoEvento.Relevo, donde, del, 0f));
 
@@ -1257,18 +1257,18 @@ public sealed partial class Simulacion
         var al = Jugadores[rival].Pos - donde;
         float ang = Angulos.DeVector(al);
         var dir = Angulos.ADireccion(ang);
-        ya.Estado = EstadoCuchillo.Volando;
-        ya.Lanzador = del;
-        ya.Vel = dir * Ajustes.VelocidadCuchillo;
-        ya.Angulo = ang;
-        ya.Giro = ang;
+        clavado.Estado = EstadoCuchillo.Volando;
+        clavado.Lanzador = del;
+        clavado.Vel = dir * Ajustes.VelocidadCuchillo;
+        clavado.Angulo = ang;
+        clavado.Giro = ang;
         // 466.67 flown out of the 700 range leaves 233.3, one third, for the relayed knife.
-        ya.Recorrido = 466.6667f;   // le queda un tercio del alcance
+        clavado.Recorrido = 466.6667f;   // le queda un tercio del alcance
         // The relayed knife starts 22 units out, as in a normal throw, so it does not touch the
         // stuck knife right away.
-        ya.Pos = donde + dir * Ajustes.OffsetLanzamiento;
+        clavado.Pos = donde + dir * Ajustes.OffsetLanzamiento;
 
-        Eventos.Add(new Evento(TipoEvento.Lanza, ya.Pos, del, 0f));
+        Eventos.Add(new Evento(TipoEvento.Lanza, clavado.Pos, del, 0f));
     }
 
     /// <summary>
@@ -1308,12 +1308,12 @@ public sealed partial class Simulacion
     private void Devolver(int parador, int k, Vector2 donde)
     {
         ref var c = ref Cuchillos[k];
-        int De = c.Lanzador;
+        int lanzador = c.Lanzador;
 
         // Vuelve hacia el que lo lanzó.
         Vector2 al;
-        if (De >= 0 && De < Jugadores.Length && !Jugadores[De].Fuera)
-            al = Angulos.Normalizar(Jugadores[De].Pos - donde);
+        if (lanzador >= 0 && lanzador < Jugadores.Length && !Jugadores[lanzador].Fuera)
+            al = Angulos.Normalizar(Jugadores[lanzador].Pos - donde);
         else
             al = Angulos.Normalizar(-c.Vel);
         if (al == Vector2.Zero) al = Angulos.ADireccion(Jugadores[parador].Mira);
