@@ -403,7 +403,7 @@ public sealed partial class Simulacion
             for (int jugador = 0; jugador < Jugadores.Length; jugador++)
             {
                 int eq = _equipos != null ? _equipos[jugador % _equipos.Length] : jugador % 2;
-                int k = libres.FindIndex(ocupado => lugares[ocupado].X < mitad == (eq == 0));
+                int k = libres.FindIndex(lugar => lugares[lugar].X < mitad == (eq == 0));
                 if (k < 0) k = 0;
                 salieron[jugador] = libres[k];
                 libres.RemoveAt(k);

@@ -67,16 +67,16 @@ public sealed class TransporteUdp : ITransporte, IDisposable
             EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
             // Datagrams larger than the 1024-byte buffer do not fit, and reading one throws, which
             // is then reported as 0 here.
-            int n = _socket.Client.ReceiveFrom(_cola, ref ep);
+            int n = _socket.Client.ReceiveFrom(_buferRecibo, ref ep);
             if (n <= 0) return 0;
             remitente = (IPEndPoint)ep;
             // destino must hold at least n bytes, otherwise CopyTo throws.
-            _cola.AsSpan(0, n).CopyTo(destino);
+            _buferRecibo.AsSpan(0, n).CopyTo(destino);
             return n;
         }
         catch (SocketException) { return 0; }
     }
 
-    private readonly byte[] _cola = new byte[1024];
+    private readonly byte[] _buferRecibo = new byte[1024];
     public void Dispose() => _socket.Dispose();
 }
