@@ -673,10 +673,9 @@ namespace Stab
             Transicion.Tapar(() =>
             {
                 CerrarSesion();
-                ISesion partida = duo
+                Sesion = duo
                     ? new SesionDuo(Aspecto1, Aspecto2, NombreLimpio, "JUGADOR 2", arena)
                     : new SesionLocal(Aspecto1, NombreLimpio, arena);
-                Sesion = partida;
                 _mapaAnterior = arena;
                 MontarEscenaDePartida();
             });
