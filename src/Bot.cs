@@ -218,9 +218,9 @@ public sealed class Bot
         }
         #endregion
 
-        Vector2 mira = Rumbo(rumbo, yo, dt);
-        entrada.EjeX = mira.X;
-        entrada.EjeY = mira.Y;
+        Vector2 paso = Rumbo(rumbo, yo, dt);
+        entrada.EjeX = paso.X;
+        entrada.EjeY = paso.Y;
 
         // Breaking a dome takes priority over attacking the rival and skips the aim error. The 595
         // matches the range used for normal throws.
@@ -267,27 +267,27 @@ public sealed class Bot
         // At 50 units per cell, the goals sit at x = 1525 and x = 75 on a 1600×900 field, with
         // team 0 attacking toward the right.
         Vector2 arcoEnemigo = new((yo.Equipo == 0 ? 30.5f : 1.5f) * 50f, alto / 2f);
-        Vector2 ownGoal = new((yo.Equipo == 0 ? 1.5f : 30.5f) * 50f, alto / 2f);
+        Vector2 arcoPropio = new((yo.Equipo == 0 ? 1.5f : 30.5f) * 50f, alto / 2f);
 
         Vector2 pelota = sim.Pelota.Pos;
         float dPelota = Vector2.Distance(yo.Pos, pelota);
         float vuelo = dPelota / 900f;
         Vector2 blanco = pelota + sim.Pelota.Vel * vuelo * p.Prediccion;
 
-        Vector2 aliado = Angulos.Normalizar(arcoEnemigo - pelota);
+        Vector2 haciaArco = Angulos.Normalizar(arcoEnemigo - pelota);
         // If the ball sits exactly on the goal point, the direction falls back to straight toward
         // the enemy side, so perp is never zero.
-        if (aliado == Vector2.Zero) aliado = new Vector2(yo.Equipo == 0 ? 1 : -1, 0);
-        Vector2 perp = new(-aliado.Y, aliado.X);
+        if (haciaArco == Vector2.Zero) haciaArco = new Vector2(yo.Equipo == 0 ? 1 : -1, 0);
+        Vector2 perp = new(-haciaArco.Y, haciaArco.X);
         bool pelotaEnMiMitad = (pelota.X < ancho / 2f) == (yo.Equipo == 0);
 
-        int yoEsAtaque = MasCercanoDelEquipo(sim, yo.Equipo, pelota, salvo: -1);
+        int atacante = MasCercanoDelEquipo(sim, yo.Equipo, pelota, salvo: -1);
         // Excluding the attacker stops one player from taking both roles.
-        int yoEsDefensa = MasCercanoDelEquipo(sim, yo.Equipo, ownGoal, salvo: yoEsAtaque);
+        int defensor = MasCercanoDelEquipo(sim, yo.Equipo, arcoPropio, salvo: atacante);
 
-        bool atacoYo = yoEsAtaque == js;
-        bool defiendoYo = !atacoYo && yoEsDefensa == js
-                       && (pelotaEnMiMitad || Vector2.Distance(pelota, ownGoal) < ancho * 0.45f);
+        bool atacoYo = atacante == js;
+        bool defiendoYo = !atacoYo && defensor == js
+                       && (pelotaEnMiMitad || Vector2.Distance(pelota, arcoPropio) < ancho * 0.45f);
 
         Vector2 destino;
         if (atacoYo)
@@ -295,20 +295,20 @@ public sealed class Bot
             // A dot product above 0.55 (within about 57°) means the ball already lies between the
             // bot and the enemy goal, so it chases it directly. Otherwise it circles to 120 units
             // behind the ball.
-            destino = Vector2.Dot(Angulos.Normalizar(blanco - yo.Pos), aliado) > 0.55f
+            destino = Vector2.Dot(Angulos.Normalizar(blanco - yo.Pos), haciaArco) > 0.55f
                 ? blanco
-                : pelota - aliado * 120f;
+                : pelota - haciaArco * 120f;
             if (!yo.Armado)
                 destino = CuchilloMasCercano(sim, yo.Pos) ?? destino;
         }
         else if (defiendoYo)
-            destino = ownGoal + Angulos.Normalizar(pelota - ownGoal) * 150f;
+            destino = arcoPropio + Angulos.Normalizar(pelota - arcoPropio) * 150f;
         else
         {
             // Supporting players alternate flanks by their order among teammates, 190 units to
             // either side.
             float ladoBanda = (OrdenEnMiEquipo(sim, yo.Equipo) & 1) == 0 ? 1f : -1f;
-            destino = pelota - aliado * 160f + perp * ladoBanda * 190f;
+            destino = pelota - haciaArco * 160f + perp * ladoBanda * 190f;
             if (!yo.Armado)
             {
                 var cuchillo = CuchilloMasCercano(sim, yo.Pos);
@@ -321,11 +321,11 @@ public sealed class Bot
         destino.X = Math.Clamp(destino.X, 100f, ancho - 100f);
         destino.Y = Math.Clamp(destino.Y, 150f, alto - 150f);
 
-        Vector2 mira = Rumbo(destino, yo, dt);
+        Vector2 paso = Rumbo(destino, yo, dt);
         var entrada = new EntradaJugador
         {
-            EjeX = mira.X,
-            EjeY = mira.Y,
+            EjeX = paso.X,
+            EjeY = paso.Y,
             Mira = Angulos.DeVector(blanco - yo.Pos)
         };
 
@@ -333,8 +333,8 @@ public sealed class Bot
             && HayLineaLibre(sim, yo.Pos, blanco))
         {
             Vector2 haciaPelota = Angulos.Normalizar(blanco - yo.Pos);
-            bool tapando = Vector2.Dot(haciaPelota, aliado) > 0.55f;
-            bool despejando = defiendoYo && Vector2.Dot(haciaPelota, Angulos.Normalizar(pelota - ownGoal)) > 0.2f;
+            bool tapando = Vector2.Dot(haciaPelota, haciaArco) > 0.55f;
+            bool despejando = defiendoYo && Vector2.Dot(haciaPelota, Angulos.Normalizar(pelota - arcoPropio)) > 0.2f;
 
             if (tapando || despejando)
             {
@@ -347,21 +347,21 @@ public sealed class Bot
             }
         }
 
-        float metido = Vector2.Dot(Angulos.Normalizar(pelota - yo.Pos), aliado);
+        float metido = Vector2.Dot(Angulos.Normalizar(pelota - yo.Pos), haciaArco);
         bool peligro = metido > 0.6f;
         // The dodge points toward the enemy goal, carrying the bot along with the ball it is about
         // to meet.
         if (peligro && dPelota < 150f && yo.Armado && yo.EsquiveEnfriamiento <= 0f && yo.EsquiveRestante <= 0f)
         {
-            entrada.EjeX = aliado.X;
-            entrada.EjeY = aliado.Y;
+            entrada.EjeX = haciaArco.X;
+            entrada.EjeY = haciaArco.Y;
             entrada.Esquivar = true;
             return entrada;
         }
 
         if (peligro && yo.Armado && p.Parry && yo.BloqueoEnfriamiento <= 0f && dPelota < 55f)
         {
-            entrada.Mira = Angulos.DeVector(aliado);
+            entrada.Mira = Angulos.DeVector(haciaArco);
             entrada.Bloquear = true;
             return entrada;
         }
@@ -548,13 +548,13 @@ public sealed class Bot
         }
 
         // Si el jugador está encima, se aparta.
-        Vector2 aRival = yo.Pos - rival.Pos;
-        if (!rival.Fuera && aRival.LengthSquared() < 250f * 250f)
-            return HaciaAlla(yo.Pos + Angulos.Normalizar(aRival) * 200f, ref yo, dt, false);
+        Vector2 desdeRival = yo.Pos - rival.Pos;
+        if (!rival.Fuera && desdeRival.LengthSquared() < 250f * 250f)
+            return HaciaAlla(yo.Pos + Angulos.Normalizar(desdeRival) * 200f, ref yo, dt, false);
 
-        if (MuroATiro(sim, yo.Pos, rival.Pos) is not { } destino)
+        if (MuroATiro(sim, yo.Pos, rival.Pos) is not { } angulo)
             return Vagar(sim, ref yo, dt);
-        return new EntradaJugador { Mira = destino, Lanzar = true };
+        return new EntradaJugador { Mira = angulo, Lanzar = true };
     }
 
     private static Vector2? CuchilloEnElSuelo(Simulacion sim, Vector2 desde)

@@ -197,8 +197,8 @@ public sealed class Efectos
             var alto = AltoCaida * (1 - u) * (1 - u);             // cae acelerado
             // The shadow grows as the body gets closer to the floor: a player's shadow goes from
             // 5.6 at the top to 16 on landing.
-            var achica = (c.EsJugador ? 16f : 9f) * (0.35f + 0.65f * u);
-            Raylib.DrawEllipse((int)c.Donde.X, (int)(c.Donde.Y + 4), achica, achica * 0.45f,
+            var radioSombra = (c.EsJugador ? 16f : 9f) * (0.35f + 0.65f * u);
+            Raylib.DrawEllipse((int)c.Donde.X, (int)(c.Donde.Y + 4), radioSombra, radioSombra * 0.45f,
                 Paleta.ConAlfa(Color.Black, 0.15f + 0.35f * u));
             var donde = c.Donde with { Y = c.Donde.Y - alto };
             if (c.EsJugador)
@@ -536,7 +536,7 @@ public sealed class Efectos
         var repeticion = RelojDeRepeticion >= 0;
         // During a replay the glows are timed by the video's clock. A mancha born after that
         // moment is skipped, so none shows before it was made.
-        var klaxon = repeticion ? RelojDeRepeticion : _reloj;  // en la repetición manda su reloj
+        var ahora = repeticion ? RelojDeRepeticion : _reloj;  // en la repetición manda su reloj
         // Las ya grabadas en el lienzo (un blit; nada se repinta) y las que faltan, encima.
         if (_lienzoListo)
             Raylib.DrawTexturePro(_lienzo.Texture,
@@ -547,22 +547,22 @@ public sealed class Efectos
             Raylib.DrawCircleV(m.Pos, m.Radio, Paleta.ConAlfa(m.Color, AlfaMancha));
         foreach (var m in _manchas)
         {
-            if (repeticion && m.Nace > klaxon) continue;
-            var antes = klaxon - m.Nace;
+            if (repeticion && m.Nace > ahora) continue;
+            var antes = ahora - m.Nace;
             // Se seca exponencialmente y se apaga del todo antes de soltarse.
             var seca = MathF.Exp(-antes / 1.2f);
             // Fully on until 2.5 s; from there it drops straight to zero at SegundosFrescos (4 s),
             // just when SoltarLasApagadas can let it go.
-            var seNace = Math.Clamp((SegundosFrescos - antes) / 1.5f, 0f, 1f);
+            var frescura = Math.Clamp((SegundosFrescos - antes) / 1.5f, 0f, 1f);
             // m.Nace * 17 puts each mancha's pulse out of phase so they do not all beat together.
-            var palpita = 0.5f + 0.5f * MathF.Sin(klaxon * 4.5f + m.Nace * 17f);
-            var amano = seca * seNace * palpita;
+            var palpita = 0.5f + 0.5f * MathF.Sin(ahora * 4.5f + m.Nace * 17f);
+            var intensidad = seca * frescura * palpita;
             // Glows that are almost invisible are skipped to save three circle draws.
-            if (amano <= 0.02f) continue;
-            Raylib.DrawCircleV(m.Pos, m.Radio * 1.9f, Paleta.ConAlfa(m.Color, 0.16f * amano));
-            Raylib.DrawCircleV(m.Pos, m.Radio * 1.3f, Paleta.ConAlfa(m.Color, 0.24f * amano));
-            var brillo = Paleta.Mezclar(m.Color, Color.White, 0.38f * amano);
-            Raylib.DrawCircleV(m.Pos, m.Radio, Paleta.ConAlfa(brillo, 0.55f * amano));
+            if (intensidad <= 0.02f) continue;
+            Raylib.DrawCircleV(m.Pos, m.Radio * 1.9f, Paleta.ConAlfa(m.Color, 0.16f * intensidad));
+            Raylib.DrawCircleV(m.Pos, m.Radio * 1.3f, Paleta.ConAlfa(m.Color, 0.24f * intensidad));
+            var brillo = Paleta.Mezclar(m.Color, Color.White, 0.38f * intensidad);
+            Raylib.DrawCircleV(m.Pos, m.Radio, Paleta.ConAlfa(brillo, 0.55f * intensidad));
         }
         foreach (var pedazo in _escombros)
         {
@@ -577,10 +577,10 @@ public sealed class Efectos
                 donde.Y -= pedazo.Alto;
                 // The shadow shrinks and fades as the piece rises, flattening out at a height of
                 // 46.
-                var cerca = Math.Clamp(pedazo.Alto / 46, 0f, 1f);
+                var subida = Math.Clamp(pedazo.Alto / 46, 0f, 1f);
                 Raylib.DrawEllipse((int)pedazo.Pos.X, (int)pedazo.Pos.Y,
-                    (3.6f - 1.4f * cerca) * pedazo.Escala, (1.8f - 0.7f * cerca) * pedazo.Escala,
-                    Paleta.ConAlfa(Color.Black, e * 0.34f * (1f - 0.55f * cerca)));
+                    (3.6f - 1.4f * subida) * pedazo.Escala, (1.8f - 0.7f * subida) * pedazo.Escala,
+                    Paleta.ConAlfa(Color.Black, e * 0.34f * (1f - 0.55f * subida)));
             }
             if (pedazo.DeTrasto is { } familia)
                 Pinceles.PedazoDeTrasto(familia, donde, pedazo.Cual, pedazo.Giro, pedazo.Espejo, e, pedazo.Escala);
@@ -602,7 +602,7 @@ public sealed class Efectos
         // would be 0.135 s, but the early return stops that from happening.
         _relojViento[cual] = 0.045f * (1f + 2f * (1f - prendido));   // más apagado, más espaciado
         // Perpendicular to atras, for pushing the ribbons out to the two sides.
-        var vuelo = new Vector2(-atras.Y, atras.X);
+        var costado = new Vector2(-atras.Y, atras.X);
         var brillo = Paleta.Mezclar(Pinceles.ColorPoder(Poder.Agilidad), Color.White, 0.45f);
         // Dos cintas de aire que corren pegadas a los costados: ancho chico y recorridas rápidas.
         for (var lado = 0; lado < 2; lado++)
@@ -611,9 +611,9 @@ public sealed class Efectos
             var vida = Aleatorio(0.22f, 0.4f);
             Meter(new Particula
             {
-                Pos = centro + vuelo * (lateral * Aleatorio(6, 15))
+                Pos = centro + costado * (lateral * Aleatorio(6, 15))
                       + atras * Aleatorio(2, 14),
-                Vel = atras * Aleatorio(230, 340) + vuelo * (lateral * Aleatorio(10, 45)),
+                Vel = atras * Aleatorio(230, 340) + costado * (lateral * Aleatorio(10, 45)),
                 Vida = vida,
                 VidaTotal = vida,
                 Radio = Aleatorio(1.6f, 2.6f),

@@ -77,12 +77,12 @@ public static class IconosDificultad
                     new Vector2(centro.X - 5.1f * kx, centro.Y + 2.0f * kx),
                     new Vector2(centro.X + 5.1f * kx, centro.Y + 2.0f * kx), tono);
                 // El interior, del mismo color mezclado con blanco.
-                var gatillo = Paleta.Mezclar(tono, Color.White, 0.55f);
+                var interior = Paleta.Mezclar(tono, Color.White, 0.55f);
                 // The inner shape is drawn after the outer one so it paints over it.
-                DrawCircleV(new Vector2(centro.X, centro.Y + 3.5f * kx), 2.6f * kx, gatillo);
+                DrawCircleV(new Vector2(centro.X, centro.Y + 3.5f * kx), 2.6f * kx, interior);
                 DrawTriangle(new Vector2(centro.X, centro.Y - 2.5f * kx),
                     new Vector2(centro.X - 2.5f * kx, centro.Y + 3.0f * kx),
-                    new Vector2(centro.X + 2.5f * kx, centro.Y + 3.0f * kx), gatillo);
+                    new Vector2(centro.X + 2.5f * kx, centro.Y + 3.0f * kx), interior);
                 break;
             // Every difficulty not handled above, including the "Rojo" tier, is drawn as this
             // figure with dark squares cut out.

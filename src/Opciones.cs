@@ -474,8 +474,8 @@ public sealed record Opciones
     {
         // Splits at the first hyphen only. For example, "stabonline-crear" gives the zone "crear",
         // and "stabonline-a-b" gives "a-b". With no hyphen at all, the zone is the empty string.
-        int cut = texto.IndexOf('-');
-        PantallaOnline.ZonaDeArranque = cut < 0 ? "" : texto[(cut + 1)..];
+        int guion = texto.IndexOf('-');
+        PantallaOnline.ZonaDeArranque = guion < 0 ? "" : texto[(guion + 1)..];
         return Vista.Online;
     }
 

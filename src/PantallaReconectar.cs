@@ -43,14 +43,14 @@ public sealed class PantallaReconectar
         Ui.TextoCentrado($"{quedan}s", Ui.Alto / 2 + 4, 30, Paleta.ConAlfa(Paleta.Oro, 0.9f));
 
         float ancho = Ui.AnchoDeBotonConGlifo("VOLVER A LA SALA", "A");
-        float ancho2 = Ui.AnchoDeBotonConGlifo("AL MENU", "B");
+        float anchoMenu = Ui.AnchoDeBotonConGlifo("AL MENU", "B");
         // Both buttons plus the 16 px gap between them are centred as one group, e.g. widths 200
         // and 120 at 1280 wide start at 640 - 168 = 472.
-        float x = Ui.Ancho / 2f - (ancho + 16f + ancho2) / 2f;
+        float x = Ui.Ancho / 2f - (ancho + 16f + anchoMenu) / 2f;
         float y = Ui.Alto / 2f + 60f;
 
         bool reintentar = Ui.BotonConGlifo(new Rectangle(x, y, ancho, 46), "VOLVER A LA SALA", "A", true);
-        bool menu = Ui.BotonConGlifo(new Rectangle(x + ancho + 16, y, ancho2, 46), "AL MENU", "B", false);
+        bool menu = Ui.BotonConGlifo(new Rectangle(x + ancho + 16, y, anchoMenu, 46), "AL MENU", "B", false);
 
         reintentar |= Raylib.IsKeyPressed(KeyboardKey.Enter) || Raylib.IsKeyPressed(KeyboardKey.KpEnter) || BotonA();
         menu |= Dispositivos.PidenVolver();

@@ -56,14 +56,14 @@ public sealed class PantallaSeleccion
         // Un clic sobre la caja pide el nombre; un clic afuera mientras se escribe lo confirma.
         if (Raylib.IsMouseButtonPressed(MouseButton.Left))
         {
-            bool addentro = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
-            if (addentro && !_escribiendoNombre)
+            bool adentro = Raylib.CheckCollisionPointRec(Ui.Mouse, caja);
+            if (adentro && !_escribiendoNombre)
             {
                 // The panel only switches to typing when the modal accepts the request. A click
                 // inside the box while already typing does nothing here.
                 if (ModalNombre.Pedir()) _escribiendoNombre = true;
             }
-            else if (!addentro && _escribiendoNombre)
+            else if (!adentro && _escribiendoNombre)
             {
                 _escribiendoNombre = false;
                 juego.ConfirmarNombre();

@@ -106,34 +106,34 @@ public static class Recortador
         int maximo = (int)(MaximoLargo * hz / paso);
 
         var trozos = new List<Trozo>();
-        int v2 = 0;
-        while (v2 < ventanas)
+        int inicio = 0;
+        while (inicio < ventanas)
         {
-            if (volumen[v2] < fuerte) { v2++; continue; }
+            if (volumen[inicio] < fuerte) { inicio++; continue; }
 
             int quieto = 0;
-            int fin = v2;
-            for (; fin < ventanas && fin - v2 < maximo; fin++)
+            int fin = inicio;
+            for (; fin < ventanas && fin - inicio < maximo; fin++)
             {
                 quieto = volumen[fin] < suelo ? quieto + 1 : 0;
                 if (quieto >= cola) break;
             }
 
             // A burst that dies out quickly is still stretched to the minimum length.
-            int largo = Math.Max(fin - v2, minimo);
+            int largo = Math.Max(fin - inicio, minimo);
             float pico = 0;
-            for (int i = v2; i < Math.Min(ventanas, v2 + largo); i++) pico = Math.Max(pico, volumen[i]);
+            for (int i = inicio; i < Math.Min(ventanas, inicio + largo); i++) pico = Math.Max(pico, volumen[i]);
 
             // The start is pulled back by Antes seconds, 1323 samples at 22050 Hz, so the attack
             // is not clipped. It is clamped at zero.
-            int desde = Math.Max(0, (int)(v2 * paso - Antes * hz));
-            int hasta = Math.Min(m.Length, (v2 + largo) * paso);
+            int desde = Math.Max(0, (int)(inicio * paso - Antes * hz));
+            int hasta = Math.Min(m.Length, (inicio + largo) * paso);
             // Cuts of a quarter second or less (5512 samples at 22050 Hz) are dropped.
             if (hasta - desde > hz / 4) trozos.Add(new Trozo(desde, hasta, pico));
 
             // The search jumps past the cut and its quiet tail, so the fading end of one burst
             // cannot start another.
-            v2 = v2 + largo + cola;
+            inicio = inicio + largo + cola;
         }
         return trozos;
     }

@@ -400,7 +400,7 @@ public sealed class Repeticion
         }
         float lineaDelArco = pos.X < 800f ? 0f : 1600f;
 
-        float laDelArco = 1f;
+        float distanciaInicial = 1f;
         for (int k = 0; k < n; k++)
         {
             int l = (primero + _desde + k) % Largo;
@@ -423,14 +423,14 @@ public sealed class Repeticion
             }
             _cerca[k] = MathF.Abs(p.X - lineaDelArco);
             if (k == 0)
-                laDelArco = MathF.Max(1f, _cerca[k]);
+                distanciaInicial = MathF.Max(1f, _cerca[k]);
         }
 
         // El acercamiento crece a medida que la pelota se acerca a la línea
         // del arco.
         for (int k = 0; k < n; k++)
         {
-            float t = Math.Clamp(1f - _cerca[k] / laDelArco, 0f, 1f);
+            float t = Math.Clamp(1f - _cerca[k] / distanciaInicial, 0f, 1f);
             // Smootherstep 6t⁵ − 15t⁴ + 10t³: runs from 0 to 1 with zero slope at both ends, so
             // the zoom starts and ends gently.
             _acerque[k] = t * t * t * (t * (t * 6f - 15f) + 10f);
@@ -545,14 +545,14 @@ public sealed class Repeticion
         if (desdeElLento < 0)
             desdeElLento = 0;
         int paso = Math.Max(1, ultimaVolando - desdeElLento);
-        float laCerca = 0;
+        float distanciaInicial = 0;
         // The first distance of the last flight run is the reference for zoom 0; the zoom grows as
         // the knife closes in.
         for (int k = volarDesde; k >= 0 && k <= ultimaVolando; k++)
         {
             if (_cerca[k] < float.MaxValue)
             {
-                laCerca = _cerca[k];
+                distanciaInicial = _cerca[k];
                 break;
             }
         }
@@ -567,7 +567,7 @@ public sealed class Repeticion
             else if (_cerca[k] >= float.MaxValue)
                 dd = 0f;
             else
-                dd = laCerca <= 1f ? 1f : Math.Clamp(1 - _cerca[k] / laCerca, 0f, 1f);
+                dd = distanciaInicial <= 1f ? 1f : Math.Clamp(1 - _cerca[k] / distanciaInicial, 0f, 1f);
             _acerque[k] = dd * dd * dd * (dd * (dd * 6f - 15f) + 10f);
         }
 
@@ -696,7 +696,7 @@ public sealed class Repeticion
     {
         _cuchilloDelGolpe = -1;
         int k0 = (primero + _desde + ultimaVolando) % Largo;
-        Vector2 mira = _jugadores[k0, victim].Pos;
+        Vector2 posVictima = _jugadores[k0, victim].Pos;
         // First pass: nearest flying knife. Second pass, only if there was none: nearest knife in
         // any state within 48 px.
         for (int r = 0; r < 2 && _cuchilloDelGolpe < 0; r++)
@@ -705,28 +705,28 @@ public sealed class Repeticion
             for (int i = 0; i < _cuchillos.GetLength(1); i++)
             {
                 if (r == 0 && _cuchillos[k0, i].Estado != EstadoCuchillo.Volando) continue;
-                float dd = Vector2.Distance(_cuchillos[k0, i].Pos, mira);
+                float dd = Vector2.Distance(_cuchillos[k0, i].Pos, posVictima);
                 if (r == 1 && dd > 48f) continue;
                 if (dd < d) { d = dd; _cuchilloDelGolpe = i; }
             }
         }
         if (_cuchilloDelGolpe < 0) return;
 
-        Vector2 toVictim = _cuchillos[k0, _cuchilloDelGolpe].Pos - mira;
+        Vector2 desdeVictima = _cuchillos[k0, _cuchilloDelGolpe].Pos - posVictima;
         // If the knife sits on the victim's centre there is no direction; the knife's own angle is
         // used instead, pointing back the way it was facing.
-        if (toVictim.LengthSquared() < 0.01f)
+        if (desdeVictima.LengthSquared() < 0.01f)
         {
             float a = _cuchillos[k0, _cuchilloDelGolpe].Angulo;
-            toVictim = -new Vector2(MathF.Cos(a), MathF.Sin(a)) * 16f;
+            desdeVictima = -new Vector2(MathF.Cos(a), MathF.Sin(a)) * 16f;
         }
-        _victimaFinal = mira;
-        _dirEntrada = Vector2.Normalize(toVictim);
-        _distUltima = toVictim.Length();
+        _victimaFinal = posVictima;
+        _dirEntrada = Vector2.Normalize(desdeVictima);
+        _distUltima = desdeVictima.Length();
         // The embedded knife points into the victim, opposite the entry direction.
         _anguloClavado = MathF.Atan2(-_dirEntrada.Y, -_dirEntrada.X);
         for (int k = ultimaVolando; k < n; k++)
-            _foco[k] = mira + _dirEntrada * 16f;
+            _foco[k] = posVictima + _dirEntrada * 16f;
     }
 
     /// <summary>
