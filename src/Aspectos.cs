@@ -8,5 +8,5 @@ public static class Aspectos
 
     /// El nombre que elige cada cual, recortado a diez caracteres y sin espacios al principio ni al final.
     public static string LimpiarNombre(string? texto, string porDefecto)
-        => string.IsNullOrWhiteSpace(texto) ? porDefecto : (texto.Trim().Length > 10 ? texto.Trim()[..10] : texto.Trim());
+        => string.IsNullOrWhiteSpace(texto) ? porDefecto : (texto.Trim().Length > Ajustes.LargoNombre ? texto.Trim()[..Ajustes.LargoNombre] : texto.Trim());
 }

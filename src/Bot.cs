@@ -154,7 +154,7 @@ public sealed class Bot
         float separacion = Vector2.Distance(yo.Pos, rival.Pos);
         // This treats 900 units per second as the knife's travel time to the target. At 450 units
         // apart the aim leads by 0.5 s of observed motion, scaled by Prediccion (0.35 on Facil).
-        float vuelo = separacion / 900f;
+        float vuelo = separacion / Ajustes.VelocidadCuchillo;
         Vector2 blanco = rival.Pos + _rivalVelocidad * vuelo * p.Prediccion;
 
         var entrada = new EntradaJugador { Mira = Angulos.DeVector(blanco - yo.Pos) };
@@ -263,15 +263,15 @@ public sealed class Bot
     {
         _demoraTiro = MathF.Max(0f, _demoraTiro - dt);
 
-        const float ancho = 1600f, alto = 900f;
+        const float ancho = Ajustes.AnchoArena, alto = Ajustes.AltoArena;
         // At 50 units per cell, the goals sit at x = 1525 and x = 75 on a 1600×900 field, with
         // team 0 attacking toward the right.
-        Vector2 arcoEnemigo = new((yo.Equipo == 0 ? 30.5f : 1.5f) * 50f, alto / 2f);
-        Vector2 arcoPropio = new((yo.Equipo == 0 ? 1.5f : 30.5f) * 50f, alto / 2f);
+        Vector2 arcoEnemigo = new((yo.Equipo == 0 ? 30.5f : 1.5f) * Ajustes.Azulejo, alto / 2f);
+        Vector2 arcoPropio = new((yo.Equipo == 0 ? 1.5f : 30.5f) * Ajustes.Azulejo, alto / 2f);
 
         Vector2 pelota = sim.Pelota.Pos;
         float dPelota = Vector2.Distance(yo.Pos, pelota);
-        float vuelo = dPelota / 900f;
+        float vuelo = dPelota / Ajustes.VelocidadCuchillo;
         Vector2 blanco = pelota + sim.Pelota.Vel * vuelo * p.Prediccion;
 
         Vector2 haciaArco = Angulos.Normalizar(arcoEnemigo - pelota);
@@ -448,7 +448,7 @@ public sealed class Bot
         _paseoHasta -= dt;
         if (_paseoHasta <= 0f || Vector2.Distance(yo.Pos, _paseo) < 40f)
         {
-            float ancho = 1600f, alto = 900f;
+            float ancho = Ajustes.AnchoArena, alto = Ajustes.AltoArena;
             // Wander points stay within the central 70% of a 1600×900 area.
             _paseo = new Vector2(Sortear(ancho * 0.15f, ancho * 0.85f), Sortear(alto * 0.15f, alto * 0.85f));
             _paseoHasta = Sortear(1.5f, 3.5f);

@@ -600,7 +600,7 @@ public sealed class Efectos
         if (_relojViento[cual] > 0) return;
         // At full power it fires every 0.045 s. At half power it is 0.09 s, and at zero power it
         // would be 0.135 s, but the early return stops that from happening.
-        _relojViento[cual] = 0.045f * (1f + 2f * (1f - prendido));   // más apagado, más espaciado
+        _relojViento[cual] = Ajustes.VientoCada * (1f + 2f * (1f - prendido));   // más apagado, más espaciado
         // Perpendicular to atras, for pushing the ribbons out to the two sides.
         var costado = new Vector2(-atras.Y, atras.X);
         var brillo = Paleta.Mezclar(Pinceles.ColorPoder(Poder.Agilidad), Color.White, 0.45f);
@@ -748,7 +748,7 @@ public sealed class Efectos
                 centro + d * Aleatorio(0, 7),
                 (int)Aleatorio(0, 100), 90 * (int)Aleatorio(0, 3.99f),
                 Aleatorio(0, 1) < 0.5f,
-                Aleatorio(0.8f, 1f), 1f, 26f * Aleatorio(0.8f, 1.2f), familia,
+                Aleatorio(0.8f, 1f), 1f, Ajustes.VidaEscombro * Aleatorio(0.8f, 1.2f), familia,
                 Vel: vel,
                 Alto: Aleatorio(1f, 11f),
                 VelAlto: brotando ? Aleatorio(95f, 215f) : Aleatorio(75f, 170f),
@@ -1044,8 +1044,8 @@ public sealed class Efectos
         if (_relojEstela[cual] > 0) return;
         _relojEstela[cual] = sabor switch
         {
-            SaborDeCola.Fuego => 0.0075f,
-            SaborDeCola.Devolver => 0.024f,
+            SaborDeCola.Fuego => Ajustes.DanoExtraCola,
+            SaborDeCola.Devolver => Ajustes.DevolverCola,
             _ => 0.009f
         };
         // The small X nudge keeps Normalize from getting zero when the player is standing still;

@@ -118,7 +118,7 @@ public static class HojaSprites
         new Seccion(
             "PODERES DEL CRISTAL",
             "los nueve que suelta. CLA clasico, SUP supervivencia, 2V2 y 3V3 equipos, FUT futbol, RON rondas",
-            9,
+            Poderes.Cuantos,
             (c, i) => Pinceles.IconoPoder(c, (Poder)(byte)i, 2.2f, 1f, t),
             i => Poderes.Nombre((Poder)(byte)i),
             i => DondeSale((Poder)(byte)i)),

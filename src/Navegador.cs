@@ -125,7 +125,7 @@ public sealed class Navegador
         // instead of failing.
         if (_pad >= 0) { if (Raylib.IsGamepadAvailable(_pad)) yield return _pad; yield break; }
         if (_pad != TodoJunto) yield break;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i)) yield return i;
     }
 

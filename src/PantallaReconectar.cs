@@ -65,7 +65,7 @@ public sealed class PantallaReconectar
     {
         // Only gamepad indices 0 to 3 are polled; the first connected pad that pressed the bottom
         // face button counts.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Dispositivos.MaximoControles; i++)
             if (Raylib.IsGamepadAvailable(i) && Raylib.IsGamepadButtonPressed(i, GamepadButton.RightFaceDown))
                 return true;
         return false;

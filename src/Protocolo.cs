@@ -200,7 +200,7 @@ public static class Protocolo
             j.BloqueoEnfriamiento = DeFraccion(lector.Byte(), 2.4f);
             byte juntos = lector.Byte();
             byte crudo = (byte)(juntos & 0x0F);
-            j.PoderTipo = crudo < 9 ? (Poder)crudo : Poder.Ninguno;
+            j.PoderTipo = crudo < Poderes.Cuantos ? (Poder)crudo : Poder.Ninguno;
             j.PoderCargas = (byte)(juntos >> 4);
             j.PoderRestante = DeFraccion(lector.Byte(), 12f);
             j.LentoRestante = DeFraccion(lector.Byte(), 5f);
@@ -253,7 +253,7 @@ public static class Protocolo
             {
                 sim.Escudos[i] = estado;
                 sim.EscudosReloj[i] = tiempo;
-                if (i < sim.PoderCristal.Length && poderCristal < 9) sim.PoderCristal[i] = (Poder)poderCristal;
+                if (i < sim.PoderCristal.Length && poderCristal < Poderes.Cuantos) sim.PoderCristal[i] = (Poder)poderCristal;
             }
         }
     }

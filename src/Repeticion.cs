@@ -188,7 +188,7 @@ public sealed class Repeticion
     /// <summary>
     /// With no cut, the camera looks at the middle of a 1600-wide field.
     /// </summary>
-    public Vector2 Foco => Entre(_foco, new Vector2(1600f / 2f, Camara.AltoVisible / 2f));
+    public Vector2 Foco => Entre(_foco, new Vector2(Ajustes.AnchoArena / 2f, Camara.AltoVisible / 2f));
 
     /// <summary>
     /// Cuánto se acerca la cámara: de 1 al tope del cuadro, según `_acerque`.
@@ -393,12 +393,12 @@ public sealed class Repeticion
         const float radioDelArco = 150f;
         // The ball must end within 150 px of either side edge (x of 0 or 1600); otherwise the cut
         // is dropped.
-        if (pos.X > radioDelArco && pos.X < 1600f - radioDelArco)
+        if (pos.X > radioDelArco && pos.X < Ajustes.AnchoArena - radioDelArco)
         {
             Olvidar();
             return;
         }
-        float lineaDelArco = pos.X < 800f ? 0f : 1600f;
+        float lineaDelArco = pos.X < Ajustes.AnchoArena / 2f ? 0f : Ajustes.AnchoArena;
 
         float distanciaInicial = 1f;
         for (int k = 0; k < n; k++)
@@ -419,7 +419,7 @@ public sealed class Repeticion
                 // 2.6.
                 float ancho = MathF.Abs(p.X - j.X) + 116f;
                 float alto = MathF.Abs(p.Y - j.Y) + 116f;
-                _tope[k] = Math.Clamp(MathF.Min(1600f / ancho, Camara.AltoVisible / alto), 1f, ZoomGol);
+                _tope[k] = Math.Clamp(MathF.Min(Ajustes.AnchoArena / ancho, Camara.AltoVisible / alto), 1f, ZoomGol);
             }
             _cerca[k] = MathF.Abs(p.X - lineaDelArco);
             if (k == 0)
@@ -507,7 +507,7 @@ public sealed class Repeticion
                 // Hasta qué punto se puede acercar sin cortar a ninguno.
                 float ancho = MathF.Abs(_cuchillos[l, i].Pos.X - m.X) + 116f;
                 float alto = MathF.Abs(_cuchillos[l, i].Pos.Y - m.Y) + 116f;
-                _tope[k] = Math.Clamp(MathF.Min(1600f / ancho, Camara.AltoVisible / alto), 1f, ZoomMaximo);
+                _tope[k] = Math.Clamp(MathF.Min(Ajustes.AnchoArena / ancho, Camara.AltoVisible / alto), 1f, ZoomMaximo);
             }
             _cerca[k] = d;
             if (d < float.MaxValue)
@@ -525,7 +525,7 @@ public sealed class Repeticion
         int soloDesde = VueloDelArmaQueMato(primero, n, victima);
         // Minimum flight in frames at 60 per second: 0.1 s gives 6 frames. This also drops the cut
         // when no knife was in flight near the end, since that returns 0.
-        int vueloMinimo = (int)MathF.Round(SegundosMinimosDeVuelo * 60);
+        int vueloMinimo = (int)MathF.Round(SegundosMinimosDeVuelo * Ajustes.TicksPorSegundo);
         if (soloDesde < vueloMinimo)
         {
             Olvidar();
@@ -864,7 +864,7 @@ public sealed class Repeticion
             return true;
         }
         // La lentitud sale del mismo `Entre` que usan `Zoom` y `Foco`.
-        _cursor += dt * 60f * (1f - (1f - Lentitud) * Drama);
+        _cursor += dt * Ajustes.TicksPorSegundo * (1f - (1f - Lentitud) * Drama);
         int n = _hasta - _desde;
         if (_cursor >= n)
         {
@@ -928,12 +928,12 @@ public sealed class Repeticion
             sim.Cuchillos[k].Pos = clavado ? posB : juntos ? Vector2.Lerp(posA, posB, f) : posA;
             sim.Cuchillos[k].Vel = juntos ? Vector2.Lerp(a0.Vel, b1.Vel, f) : a0.Vel;
             sim.Cuchillos[k].Angulo = juntos ? LerpAngulo(a0.Angulo, b1.Angulo, f) : a0.Angulo;
-            float paso = 28f * (a0.Ardiendo ? 2f : 1f);
+            float paso = Ajustes.GiroCuchillo * (a0.Ardiendo ? 2f : 1f);
             // While the knife flies, its spin counts back from the embedded angle at 28 rad/s (56
             // if burning), so that it lands exactly at that angle. Example: 30 frames left at
             // normal spin gives 14 rad before.
             sim.Cuchillos[k].Giro = k == _cuchilloDelGolpe && a0.Estado == EstadoCuchillo.Volando
-                ? _anguloClavado - paso * ((n - (i + f)) / 60f) // hacia atrás desde el ángulo clavado, por el tiempo que queda
+                ? _anguloClavado - paso * ((n - (i + f)) / Ajustes.TicksPorSegundo) // hacia atrás desde el ángulo clavado, por el tiempo que queda
                 : juntos ? LerpAngulo(a0.Giro, b1.Giro, f) : a0.Giro;
             sim.Cuchillos[k].Estado = a0.Estado;
             sim.Cuchillos[k].Grande = a0.Grande;
