@@ -9,15 +9,15 @@ namespace Stab;
 /// </summary>
 public sealed class Bot
 {
-    private int js, jt;
+    private int _indice, _rivalAsignado;
 
     private const float Grado = MathF.PI / 180f;
     private const float RadioParry = 130f;
 
     public Bot(int indice, int rival = 0)
     {
-        js = indice;
-        jt = rival;
+        _indice = indice;
+        _rivalAsignado = rival;
     }
 
     public Dificultad Dificultad { get; init; } = Dificultad.Normal;
@@ -89,12 +89,12 @@ public sealed class Bot
     };
     private int ElegirObjetivo(Simulacion sim)
     {
-        ref var yo = ref sim.Jugadores[js];
+        ref var yo = ref sim.Jugadores[_indice];
         int mejor = -1;
         float dist = float.MaxValue;
         for (int i = 0; i < sim.Jugadores.Length; i++)
         {
-            if (i == js || sim.Jugadores[i].Fuera) continue;
+            if (i == _indice || sim.Jugadores[i].Fuera) continue;
             // Por equipos nunca se apunta al aliado, en ninguna dificultad.
             if (sim.PorEquipos && sim.Jugadores[i].Equipo == yo.Equipo) continue;
 
@@ -105,12 +105,12 @@ public sealed class Bot
             if (sim.Modo == ModoDeJuego.Supervivencia && sim.Jugadores[i].Vidas == 1) d *= 0.4f;
             // Players whose index parity matches this bot's count as about 0.87 times as far away,
             // from 0.75 on the squared value.
-            if (sim.PorEquipos && (i & 1) == (js & 1)) d *= 0.75f;
+            if (sim.PorEquipos && (i & 1) == (_indice & 1)) d *= 0.75f;
 
             if (d < dist) { dist = d; mejor = i; }
         }
         // Sin nadie a quien elegir se ataca al rival asignado.
-        return mejor >= 0 ? mejor : jt % sim.Jugadores.Length;
+        return mejor >= 0 ? mejor : _rivalAsignado % sim.Jugadores.Length;
     }
 
     private float Sortear(float desde, float hasta) => desde + (float)_azar.NextDouble() * (hasta - desde);
@@ -120,7 +120,7 @@ public sealed class Bot
     /// <summary>Decide la entrada de este cuadro para el jugador controlado.</summary>
     public EntradaJugador Pensar(Simulacion sim, float dt)
     {
-        ref var yo = ref sim.Jugadores[js];
+        ref var yo = ref sim.Jugadores[_indice];
         // While out or paralysed, the bot sends only its current aim, so the facing does not jump
         // once control returns.
         if (yo.Fuera || yo.Paralisis > 0f) return new EntradaJugador { Mira = yo.Mira };
@@ -195,7 +195,7 @@ public sealed class Bot
                 int cuantos = 0;
                 for (int i = 0; i < sim.Jugadores.Length; i++)
                 {
-                    if (i == js || sim.Jugadores[i].Fuera || !sim.Jugadores[i].Armado) continue;
+                    if (i == _indice || sim.Jugadores[i].Fuera || !sim.Jugadores[i].Armado) continue;
                     if (sim.PorEquipos && sim.Jugadores[i].Equipo == yo.Equipo) continue;
                     if (Vector2.DistanceSquared(sim.Jugadores[i].Pos, yo.Pos) > 280f * 280f) continue;
                     suma += sim.Jugadores[i].Pos;
@@ -285,8 +285,8 @@ public sealed class Bot
         // Excluding the attacker stops one player from taking both roles.
         int defensor = MasCercanoDelEquipo(sim, yo.Equipo, arcoPropio, salvo: atacante);
 
-        bool atacoYo = atacante == js;
-        bool defiendoYo = !atacoYo && defensor == js
+        bool atacoYo = atacante == _indice;
+        bool defiendoYo = !atacoYo && defensor == _indice
                        && (pelotaEnMiMitad || Vector2.Distance(pelota, arcoPropio) < ancho * 0.45f);
 
         Vector2 destino;
@@ -390,7 +390,7 @@ public sealed class Bot
     private int OrdenEnMiEquipo(Simulacion sim, int equipo)
     {
         int orden = 0;
-        for (int i = 0; i < js; i++)
+        for (int i = 0; i < _indice; i++)
             if (sim.Jugadores[i].Equipo == equipo) orden++;
         return orden;
     }
@@ -625,10 +625,10 @@ public sealed class Bot
     /// <summary>Si ningún compañero en juego está más cerca del arco que este jugador.</summary>
     private bool SoyElDefensor(Simulacion sim, Vector2 arco)
     {
-        float yoD2 = Vector2.DistanceSquared(sim.Jugadores[js].Pos, arco);
+        float yoD2 = Vector2.DistanceSquared(sim.Jugadores[_indice].Pos, arco);
         for (int i = 0; i < sim.Jugadores.Length; i++)
         {
-            if (i == js || sim.Jugadores[i].Fuera || sim.Jugadores[i].Equipo != sim.Jugadores[js].Equipo) continue;
+            if (i == _indice || sim.Jugadores[i].Fuera || sim.Jugadores[i].Equipo != sim.Jugadores[_indice].Equipo) continue;
             if (Vector2.DistanceSquared(sim.Jugadores[i].Pos, arco) < yoD2) return false;
         }
         return true;
@@ -657,7 +657,7 @@ public sealed class Bot
         for (int i = 0; i < sim.Cuchillos.Length; i++)
         {
             ref var c = ref sim.Cuchillos[i];
-            if (c.Estado != EstadoCuchillo.Volando || c.Lanzador == js) continue;
+            if (c.Estado != EstadoCuchillo.Volando || c.Lanzador == _indice) continue;
 
             Vector2 haciaYo = yo - c.Pos;
             // RadioParry (130) is smaller than every dodge radius, so blocking is only tried once
@@ -687,7 +687,7 @@ public sealed class Bot
             ref var c = ref sim.Cuchillos[i];
             // The flag is cleared as soon as a knife stops flying or belongs to this bot, so the
             // next throw of the same slot gets a fresh roll.
-            if (c.Estado != EstadoCuchillo.Volando || c.Lanzador == js)
+            if (c.Estado != EstadoCuchillo.Volando || c.Lanzador == _indice)
             {
                 _amenazaDecidida[i] = false;
                 continue;

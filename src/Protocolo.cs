@@ -265,7 +265,7 @@ public static class Protocolo
         escritor.Entero(tick);
         escritor.Byte((byte)(Math.Clamp(entrada.EjeX, -1f, 1f) * 100 + 127));
         escritor.Byte((byte)(Math.Clamp(entrada.EjeY, -1f, 1f) * 100 + 127));
-        escritor.Corto(AnguloAcorto(entrada.Mira));
+        escritor.Corto(AnguloACorto(entrada.Mira));
         escritor.Byte(apretonLanzar);
         escritor.Byte(apretonEsquivar);
         escritor.Byte(apretonBloquear);
@@ -281,7 +281,7 @@ public static class Protocolo
         {
             EjeX = (lector.Byte() - 127) / 100f,
             EjeY = (lector.Byte() - 127) / 100f,
-            Mira = CortoAangulo(lector.Corto())
+            Mira = CortoAAngulo(lector.Corto())
         };
         return (tick, entrada, lector.Byte(), lector.Byte(), lector.Byte());
     }
@@ -297,12 +297,12 @@ public static class Protocolo
     private static byte Fraccion(float cuanto, float tope) => (byte)Math.Clamp((int)(cuanto / tope * 255f + 0.5f), 0, 255);
     private static float DeFraccion(byte b, float tope) => b / 255f * tope;
 
-    private static ushort AnguloAcorto(float radianes)
+    private static ushort AnguloACorto(float radianes)
     {
         float llenos = radianes / MathF.Tau % 1f;
         if (llenos < 0) llenos += 1f;
         return (ushort)(llenos * 65535f);
     }
 
-    private static float CortoAangulo(ushort v) => v / 65535f * MathF.Tau;
+    private static float CortoAAngulo(ushort v) => v / 65535f * MathF.Tau;
 }

@@ -692,11 +692,11 @@ public sealed class Repeticion
     /// volando: el más cercano de los que vuelan y, si no hay, el más cercano
     /// a menos de 48 px. De ahí sale la dirección por la que entró.
     /// </summary>
-    private void BuscarElContacto(int primero, int n, int victim, int ultimaVolando)
+    private void BuscarElContacto(int primero, int n, int victima, int ultimaVolando)
     {
         _cuchilloDelGolpe = -1;
         int k0 = (primero + _desde + ultimaVolando) % Largo;
-        Vector2 posVictima = _jugadores[k0, victim].Pos;
+        Vector2 posVictima = _jugadores[k0, victima].Pos;
         // First pass: nearest flying knife. Second pass, only if there was none: nearest knife in
         // any state within 48 px.
         for (int r = 0; r < 2 && _cuchilloDelGolpe < 0; r++)
