@@ -310,10 +310,7 @@ public sealed class Bot
             float ladoBanda = (OrdenEnMiEquipo(sim, yo.Equipo) & 1) == 0 ? 1f : -1f;
             destino = pelota - haciaArco * 160f + perp * ladoBanda * 190f;
             if (!yo.Armado)
-            {
-                var cuchillo = CuchilloMasCercano(sim, yo.Pos);
-                if (cuchillo is { } c) destino = c;
-            }
+                destino = CuchilloMasCercano(sim, yo.Pos) ?? destino;
         }
 
         // The clamps keep targets at least 100 units from the side lines and 150 from the top and
@@ -469,8 +466,7 @@ public sealed class Bot
 
         if (!yo.Armado)
         {
-            var cuchillo = CuchilloMasCercano(sim, yo.Pos);
-            if (cuchillo is { } c) return HaciaAlla(c, ref yo, dt, esquivar);
+            if (CuchilloMasCercano(sim, yo.Pos) is { } c) return HaciaAlla(c, ref yo, dt, esquivar);
             if (!rival.Fuera && rival.Armado)
             {
                 var e = HaciaAlla(rival.Pos, ref yo, dt, esquivar);
@@ -542,8 +538,7 @@ public sealed class Bot
 
         if (!yo.Armado)
         {
-            var cuchillo = CuchilloEnElSuelo(sim, yo.Pos);
-            if (cuchillo is { } c) return HaciaAlla(c, ref yo, dt, false);
+            if (CuchilloEnElSuelo(sim, yo.Pos) is { } c) return HaciaAlla(c, ref yo, dt, false);
             return new EntradaJugador { Mira = yo.Mira };
         }
 

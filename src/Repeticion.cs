@@ -734,7 +734,6 @@ public sealed class Repeticion
     /// </summary>
     private static void AlisarUno(float[] valores, int desde, int hasta, int radio = 6)
     {
-        int r = radio;
         // Reads from a copy so already-smoothed values do not feed into their neighbours. Near the
         // edges fewer samples are averaged, never divided by zero because the centre is always in
         // range.
@@ -743,7 +742,7 @@ public sealed class Repeticion
         {
             float s = 0;
             int c = 0;
-            for (int j = -r; j <= r; j++)
+            for (int j = -radio; j <= radio; j++)
             {
                 int p = i + j;
                 if (p < 0 || p >= viejos.Length) continue;
