@@ -32,7 +32,7 @@ public sealed class DirectorioLan : IDirectorio, IDisposable
         _socket.EnableBroadcast = true;
         // Only the listening side takes the fixed port 7778 that questions are sent to; a searcher
         // binds an ephemeral port and gets the answer there.
-        _socket.Client.Bind(new IPEndPoint(IPAddress.Any, escuchar ? 7778 : 0));
+        _socket.Client.Bind(new IPEndPoint(IPAddress.Any, escuchar ? Ajustes.PuertoDescubrimiento : 0));
         // Non-blocking, because Vaciar is called from the frame loop and must never wait for a
         // packet.
         _socket.Client.Blocking = false;
@@ -83,10 +83,10 @@ public sealed class DirectorioLan : IDirectorio, IDisposable
         esc.Byte((byte)Paquete.Buscar);
         esc.Codigo(_codigo!);
         // Al broadcast de la red local.
-        Mandar(paquete[..esc.Largo], new IPEndPoint(Difusion, 7778));
+        Mandar(paquete[..esc.Largo], new IPEndPoint(Difusion, Ajustes.PuertoDescubrimiento));
 
         // Y a esta misma PC, por si el host corre aqui.
-        Mandar(paquete[..esc.Largo], new IPEndPoint(IPAddress.Loopback, 7778));
+        Mandar(paquete[..esc.Largo], new IPEndPoint(IPAddress.Loopback, Ajustes.PuertoDescubrimiento));
     }
 
     private void Mandar(ReadOnlySpan<byte> datos, IPEndPoint a)

@@ -27,11 +27,11 @@ public static class Logo
         if (_imagen.HasValue) { var img = _imagen.Value; return alto * img.Width / img.Height; }
         // The letter width is 23 cells: four 5-cell glyphs with three 1-cell gaps. A height of 70
         // gives 230 px.
-        return alto / 7 * 23;
+        return alto / Filas * 23;
     }
 
     /// <summary>La caja entera del logo —la letra, el tajo y el subtítulo— para un alto de letra dado.</summary>
-    public static float AltoTotal(float alto) => alto * 10.14f / 7;
+    public static float AltoTotal(float alto) => alto * 10.14f / Filas;
 
     /// <summary>El ancho del subtítulo, de la primera letra a la última.</summary>
     static float AnchoSubtitulo(float celdaSub)
@@ -135,12 +135,12 @@ public static class Logo
             return;
         }
 
-        float celda = alto / 7;
+        float celda = alto / Filas;
         float ancho = Ancho(alto);
         float x0 = centroX - ancho * 0.5f;
         // Each letter step is 6 cells, a 5-cell glyph plus a 1-cell gap. The dagger fills the
         // second slot, after S.
-        float paso = celda * 6;
+        float paso = celda * (Columnas + Separacion);
 
         // El tajo: un rasguño rojo en diagonal, de abajo a la izquierda a arriba a la
         // derecha, que baja más cuando va el subtítulo.
@@ -272,7 +272,7 @@ public static class Logo
     public static void Daga(Vector2 esquina, float celda, Color hoja, Color filo, Color mango, float guarda = 4.6f)
     {
         // The dagger is centred on a 5-cell slot, the same width as a letter.
-        float medio = esquina.X + 5 * celda * 0.5f;
+        float medio = esquina.X + Columnas * celda * 0.5f;
         float y = esquina.Y;
 
         // El pomo y la empuñadura.
@@ -315,7 +315,7 @@ public static class Logo
         float celda = lado / 11;
         Raylib.DrawLineEx(new Vector2(0, lado * 0.82f), new Vector2(lado, lado * 0.3f),
             MathF.Max(2, celda * 0.5f), Paleta.Peligro);
-        Daga(new Vector2(lado * 0.5f - celda * 5 * 0.5f, celda * 3), celda, Hoja, Filo, Mango, 3.8f);
+        Daga(new Vector2(lado * 0.5f - celda * Columnas * 0.5f, celda * 3), celda, Hoja, Filo, Mango, 3.8f);
     }
 
     /* ================================================================ *

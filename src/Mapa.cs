@@ -8,7 +8,7 @@ public sealed class Mapa
     public const int Columnas = 32;
     public const int Filas = 18;
     /// <summary>El tamano del mundo en unidades: 50 por celda.</summary>
-    public const int Ancho = Columnas * 50, Alto = Filas * 50;
+    public const int Ancho = Columnas * Ajustes.Azulejo, Alto = Filas * Ajustes.Azulejo;
     public const int GrosorBorde = 2;
 
     public const int SalaTutorial = -7;
@@ -113,7 +113,7 @@ public sealed class Mapa
     /// </summary>
     public Vector2[] Apariciones(int cuantos)
     {
-        const float c = 50;
+        const float c = Ajustes.Azulejo;
         Vector2[]? diseno = ElDiseno.Spawns;
         if (diseno is { Length: > 0 })
         {
@@ -250,17 +250,17 @@ public sealed class Mapa
         // The centre lies where the four middle tiles meet, at (16*50, 9*50) = (800, 450). It is
         // used only if all four of those tiles are free.
         if (!EsPared(c - 1, f - 1) && !EsPared(c, f - 1) && !EsPared(c - 1, f) && !EsPared(c, f))
-            return new Vector2(c * 50, f * 50);
+            return new Vector2(c * Ajustes.Azulejo, f * Ajustes.Azulejo);
         // Ring r holds the tiles whose Chebyshev distance from (16, 9) is exactly r. The first
         // free one found is returned as the centre of that tile, hence the +0.5.
         for (int r = 0; r < Math.Max(Columnas, Filas); r++)
             for (int df = -r; df <= r; df++)
                 for (int dc = -r; dc <= r; dc++)
                     if (Math.Max(Math.Abs(dc), Math.Abs(df)) == r && !EsPared(c + dc, f + df))
-                        return new Vector2((c + dc + 0.5f) * 50, (f + df + 0.5f) * 50);
+                        return new Vector2((c + dc + 0.5f) * Ajustes.Azulejo, (f + df + 0.5f) * Ajustes.Azulejo);
         // This line is reached only if every ring up to 32 finds a wall. Every tile in the grid
         // lies within that distance, so it runs only when the whole grid is wall.
-        return new Vector2(c * 50, f * 50);
+        return new Vector2(c * Ajustes.Azulejo, f * Ajustes.Azulejo);
     }
 
     private void Pintar(int x0, int y0, int ancho, int alto)
@@ -285,7 +285,7 @@ public sealed class Mapa
                 while (c < Columnas && _pared[c, f]) c++;
                 // Each strip is one row high. Runs are merged only along a row, never across rows,
                 // so a 3x6 block gives six 150x50 rectangles.
-                tiras.Add(new Rectangle(inicio * 50, f * 50, (c - inicio) * 50, 50));
+                tiras.Add(new Rectangle(inicio * Ajustes.Azulejo, f * Ajustes.Azulejo, (c - inicio) * Ajustes.Azulejo, Ajustes.Azulejo));
             }
         }
         return tiras;
@@ -303,7 +303,7 @@ public sealed class Mapa
     /// The floor, rather than a plain cast, makes small negative coordinates fall into column or
     /// row -1, which counts as wall, instead of rounding to 0.
     /// </summary>
-    public bool PuntoEnPared(Vector2 p) => EsPared((int)MathF.Floor(p.X / 50f), (int)MathF.Floor(p.Y / 50f));
+    public bool PuntoEnPared(Vector2 p) => EsPared((int)MathF.Floor(p.X / Ajustes.Azulejo), (int)MathF.Floor(p.Y / Ajustes.Azulejo));
 
     /// <param name="Azulejos">
     /// Piezas pintadas sueltas: casilla (columna, fila) → pieza del kit. El

@@ -90,7 +90,7 @@ public static class Mapas
             foreach (JsonElement s in ss.EnumerateArray())
             {
                 float[] v = s.EnumerateArray().Select(x => (float)x.GetDouble()).ToArray();
-                if (v.Length == 2) spawns.Add(new Vector2(v[0] * 50f, v[1] * 50f));
+                if (v.Length == 2) spawns.Add(new Vector2(v[0] * Ajustes.Azulejo, v[1] * Ajustes.Azulejo));
             }
 
         // las bases del modo cristales: si no vienen, quedan vacias
@@ -99,7 +99,7 @@ public static class Mapas
             foreach (JsonElement c in cs.EnumerateArray())
             {
                 float[] v = c.EnumerateArray().Select(x => (float)x.GetDouble()).ToArray();
-                if (v.Length == 2) cristales.Add(new Vector2(v[0] * 50f, v[1] * 50f));
+                if (v.Length == 2) cristales.Add(new Vector2(v[0] * Ajustes.Azulejo, v[1] * Ajustes.Azulejo));
             }
 
         Vector2[] simples = LeerPuntos(m, "rebotes");
@@ -121,7 +121,7 @@ public static class Mapas
             foreach (JsonElement p in ps.EnumerateArray())
             {
                 float[] v = p.EnumerateArray().Select(x => (float)x.GetDouble()).ToArray();
-                if (v.Length == 2) lista.Add(new Vector2(v[0] * 50f, v[1] * 50f));
+                if (v.Length == 2) lista.Add(new Vector2(v[0] * Ajustes.Azulejo, v[1] * Ajustes.Azulejo));
             }
         return lista.ToArray();
     }
@@ -132,7 +132,7 @@ public static class Mapas
     {
         // A missing or non-numeric x or y falls back to cell 0, so such a slot lands on the arena
         // edge.
-        Vector2 pos = new(Flotante(p, "x") * 50f, Flotante(p, "y") * 50f);
+        Vector2 pos = new(Flotante(p, "x") * Ajustes.Azulejo, Flotante(p, "y") * Ajustes.Azulejo);
 
         // A non-empty "tipo" wins over every other field and always yields a Familia slot with
         // sprite 0.

@@ -105,7 +105,7 @@ public static class Maqueta
         var azar = new Random();
         // A new Random is made on every call, so codes are not repeatable. Five characters from 32
         // give 32^5 possible codes.
-        return new string(Enumerable.Range(0, 5).Select(_ => Letras[azar.Next(Letras.Length)]).ToArray());
+        return new string(Enumerable.Range(0, CodigoSala.Largo).Select(_ => Letras[azar.Next(Letras.Length)]).ToArray());
     }
 
     /// <summary>Separador de miles con la convencion del idioma: es 4.200, en ingles 4,200.</summary>

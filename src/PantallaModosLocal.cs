@@ -1095,10 +1095,10 @@ public sealed class PantallaModosLocal
             ModoInicial = -1;
         }
 
-        if (_modo == 2) // El modo 2 no se ofrece en local: pasa a equipos.
+        if (_modo == (int)ModoDeJuego.Equipos) // El modo 2 no se ofrece en local: pasa a equipos.
         {
-            _modo = 3;
-            _modoArmado = 3;
+            _modo = (int)ModoDeJuego.EquiposTrio;
+            _modoArmado = (int)ModoDeJuego.EquiposTrio;
         }
 
         if (BotsDePrueba > 0)
@@ -2689,7 +2689,7 @@ public sealed class PantallaModosLocal
                             // them, their gaps and the die's larger size.
                             var ladoNivel = MathF.Min(34f, (anchoDentro - 26) / 6.15f);
                             var ladoDado = ladoNivel * 1.15f;
-                            for (var nivel = 0; nivel < 5; nivel++)
+                            for (var nivel = 0; nivel < Dificultades.Cuantas; nivel++)
                             {
                                 var cD = new Rectangle(caja.X + 16 + nivel * (ladoNivel + 4), y, ladoNivel,
                                     ladoNivel);
@@ -2793,7 +2793,7 @@ public sealed class PantallaModosLocal
                             else
                             {
                                 // Levels are clamped to 0..4, not wrapped.
-                                var indice = Math.Clamp((byte)_dificultadBot[s] + horizontalJ, 0, 4);
+                                var indice = Math.Clamp((byte)_dificultadBot[s] + horizontalJ, 0, Dificultades.Cuantas - 1);
                                 if (indice != (byte)_dificultadBot[s])
                                 {
                                     _dificultadBot[s] = (Dificultad)(byte)indice;

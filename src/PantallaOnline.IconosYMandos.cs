@@ -241,7 +241,7 @@ public sealed partial class PantallaOnline
         if (IsKeyPressed(KeyboardKey.K)) return true;
         // Gamepad slots 0 through 3 are checked; the first available pad that pressed the button
         // counts.
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.MiddleRight)) return true;
         return false;
     }
@@ -395,7 +395,7 @@ public sealed partial class PantallaOnline
         {
             // Distance from the strip centre in chip widths: 134 px away gives 1, and anything
             // beyond that counts as fully far.
-            float distancia = MathF.Abs(cxChip - centroTira) / 134f;
+            float distancia = MathF.Abs(cxChip - centroTira) / anchoPaso;
             float cercania = Math.Clamp(1f - distancia, 0f, 1f);
             // Smoothstep of closeness (3c² − 2c³), so the size change eases in and out. At c =
             // 0.5 this gives 0.5, and at c = 0.9 it gives 0.972.
@@ -481,7 +481,7 @@ public sealed partial class PantallaOnline
     static bool AtajoBuscarSala()
     {
         if (IsKeyPressed(KeyboardKey.Tab)) return true;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.LeftTrigger2)) return true;
         return false;
     }
@@ -491,7 +491,7 @@ public sealed partial class PantallaOnline
     {
         if (Navegador.Silencio) return false;
         if (IsKeyPressed(KeyboardKey.O)) return true;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.RightTrigger2)) return true;
         return false;
     }
@@ -500,7 +500,7 @@ public sealed partial class PantallaOnline
     static int HombrosMando()
     {
         if (Navegador.Silencio) return 0;
-        for (int slot = 0; slot < 4; slot++) if (IsGamepadAvailable(slot))
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++) if (IsGamepadAvailable(slot))
         {
             if (IsGamepadButtonPressed(slot, GamepadButton.LeftTrigger1)) return -1;
             if (IsGamepadButtonPressed(slot, GamepadButton.RightTrigger1)) return 1;
@@ -512,7 +512,7 @@ public sealed partial class PantallaOnline
     static bool BotonStick()
     {
         if (Navegador.Silencio) return false;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.RightThumb)) return true;
         return false;
     }
@@ -522,7 +522,7 @@ public sealed partial class PantallaOnline
     {
         if (Navegador.Silencio) return false;
         if (IsKeyPressed(KeyboardKey.X)) return true;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.RightFaceLeft)) return true;
         return false;
     }
@@ -532,7 +532,7 @@ public sealed partial class PantallaOnline
     {
         if (Navegador.Silencio) return false;
         if (IsKeyPressed(KeyboardKey.Y)) return true;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Dispositivos.MaximoControles; slot++)
             if (IsGamepadAvailable(slot) && IsGamepadButtonPressed(slot, GamepadButton.RightFaceUp)) return true;
         return false;
     }

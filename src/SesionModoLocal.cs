@@ -122,9 +122,9 @@ public sealed partial class SesionModoLocal : ISesion
                 _botones[i].Aplicar(ref entradas[i]);
             }
             // Con el piloto, el asiento 0 también lo juega un bot.
-            if (_piloto != null) entradas[0] = _piloto.Pensar(_sim, 1f / 60f);
+            if (_piloto != null) entradas[0] = _piloto.Pensar(_sim, Ajustes.PasoFijo);
             for (int i = 0; i < _bots.Length && i + _humanos < entradas.Length; i++)
-                entradas[i + _humanos] = _bots[i].Pensar(_sim, 1f / 60f);
+                entradas[i + _humanos] = _bots[i].Pensar(_sim, Ajustes.PasoFijo);
             _sim.Avanzar(entradas);
             _eventos.AddRange(_sim.Eventos);
         }
