@@ -101,11 +101,11 @@ public static class Maqueta
     /// <summary>Codigo de sala inventado con pinta de clave real.</summary>
     public static string CodigoDePrueba()
     {
-        const string Letras = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"; // sin I O 0 1, para que se lea
         var azar = new Random();
         // A new Random is made on every call, so codes are not repeatable. Five characters from 32
         // give 32^5 possible codes.
-        return new string(Enumerable.Range(0, CodigoSala.Largo).Select(_ => Letras[azar.Next(Letras.Length)]).ToArray());
+        return new string(Enumerable.Range(0, CodigoSala.Largo)
+            .Select(_ => CodigoSala.Alfabeto[azar.Next(CodigoSala.Alfabeto.Length)]).ToArray());
     }
 
     /// <summary>Separador de miles con la convencion del idioma: es 4.200, en ingles 4,200.</summary>
