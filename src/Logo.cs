@@ -37,11 +37,11 @@ public static class Logo
     static float AnchoSubtitulo(float celdaSub)
     {
         float ancho = 0;
-        foreach (var renglones in Subtitulo)
+        foreach (var palabra in Subtitulo)
         {
             // A null entry is the space between the two words, 3 sub-cells wide.
-            if (renglones is null) { ancho += celdaSub * 3; continue; }
-            foreach (var m in renglones) ancho += (m[0].Length + 1) * celdaSub;
+            if (palabra is null) { ancho += celdaSub * 3; continue; }
+            foreach (var m in palabra) ancho += (m[0].Length + 1) * celdaSub;
         }
         // The trailing gap after the last letter is removed, so the width runs from the first ink
         // to the last.
@@ -158,13 +158,13 @@ public static class Logo
 
         var sombra = Paleta.ConAlfa(Color.Black, 0.55f);
         // The shadow is pushed 0.38 of a cell down and to the right.
-        var en = new Vector2(celda * 0.38f, celda * 0.38f);          // en = nudge
+        var desvioSombra = new Vector2(celda * 0.38f, celda * 0.38f);
 
         // 1) sombra
-        Letra(Ese, new Vector2(x0, arriba) + en, celda, sombra);
-        Letra(A, new Vector2(x0 + paso * 2, arriba) + en, celda, sombra);
-        Letra(Be, new Vector2(x0 + paso * 3, arriba) + en, celda, sombra);
-        Daga(new Vector2(x0 + paso, arriba) + en, celda, sombra, sombra, sombra);
+        Letra(Ese, new Vector2(x0, arriba) + desvioSombra, celda, sombra);
+        Letra(A, new Vector2(x0 + paso * 2, arriba) + desvioSombra, celda, sombra);
+        Letra(Be, new Vector2(x0 + paso * 3, arriba) + desvioSombra, celda, sombra);
+        Daga(new Vector2(x0 + paso, arriba) + desvioSombra, celda, sombra, sombra, sombra);
 
         // 2) borde: la misma silueta ocho veces, desplazada a los lados y en diagonal.
         // En cuanto la celda es tan chica que el trazo saldría por debajo de un píxel,
@@ -198,12 +198,12 @@ public static class Logo
 
         // El SUBTÍTULO va debajo, a 7.9 celdas de lo alto del logo, centrado.
         float celdaSub = celda * Sub;                                 // la tipografía «sub»
-        float en2 = celdaSub * 0.38f;                                 // en = nudge
+        float desvioSombraSub = celdaSub * 0.38f;
         float ySub = arriba + celda * 7.9f;
         float xSub = centroX - AnchoSubtitulo(celdaSub) * 0.5f;
 
         // Igual que las letras de arriba: sombra, borde y el color por último.
-        DibujarSubtitulo(xSub + en2, ySub + en2, celdaSub, sombra);
+        DibujarSubtitulo(xSub + desvioSombraSub, ySub + desvioSombraSub, celdaSub, sombra);
 
         // The subtitle's own outline is skipped below 2.5 px per sub-cell.
         if (celdaSub >= 2.5f)
@@ -225,12 +225,12 @@ public static class Logo
     // El «YOUR FRIENDS» del subtítulo, letra a letra.
     static void DibujarSubtitulo(float x, float y, float celdaSub, Color color)
     {
-        foreach (var renglones in Subtitulo)
+        foreach (var palabra in Subtitulo)
         {
             // El separador.
-            if (renglones is null) { x += celdaSub * 3; continue; }
+            if (palabra is null) { x += celdaSub * 3; continue; }
 
-            foreach (var mapa in renglones)
+            foreach (var mapa in palabra)
             {
                 Letra(mapa, new(x, y), celdaSub, color);
                 // A glyph's width is taken from its first row, so every row of a glyph must be the

@@ -114,13 +114,13 @@ public sealed class Mapa
     public Vector2[] Apariciones(int cuantos)
     {
         const float c = Ajustes.Azulejo;
-        Vector2[]? diseno = ElDiseno.Spawns;
-        if (diseno is { Length: > 0 })
+        Vector2[]? propias = ElDiseno.Spawns;
+        if (propias is { Length: > 0 })
         {
             Vector2[] d = new Vector2[cuantos];
             // Design spawns are reused in turn when there are more players than points. With 2
             // spawns and 5 players, for example, the order is 0, 1, 0, 1, 0.
-            for (int i = 0; i < cuantos; i++) d[i] = LugarLibre(diseno[i % diseno.Length]);
+            for (int i = 0; i < cuantos; i++) d[i] = LugarLibre(propias[i % propias.Length]);
             return d;
         }
         // The fixed points are tile centres in pixels (c = 50 per tile). For example, 2.5*c = 125
@@ -212,10 +212,10 @@ public sealed class Mapa
     {
         get
         {
-            Vector2[]? all = ElDiseno.Cristales;
-            if (all is null || all.Length == 0) return [Centro];
-            Vector2[] salida = new Vector2[all.Length];
-            for (int i = 0; i < all.Length; i++) salida[i] = LugarLibre(all[i]);
+            Vector2[]? delDiseno = ElDiseno.Cristales;
+            if (delDiseno is null || delDiseno.Length == 0) return [Centro];
+            Vector2[] salida = new Vector2[delDiseno.Length];
+            for (int i = 0; i < delDiseno.Length; i++) salida[i] = LugarLibre(delDiseno[i]);
             return salida;
         }
     }
@@ -230,10 +230,10 @@ public sealed class Mapa
     {
         get
         {
-            Vector2[]? all = ElDiseno.Cuchillos;
+            Vector2[]? delDiseno = ElDiseno.Cuchillos;
             // Design knives are returned as given. They are not moved off walls the way crystals
             // and spawns are.
-            if (all is { Length: > 0 }) return all;
+            if (delDiseno is { Length: > 0 }) return delDiseno;
             float[] angulos = [0, 180, 60, 240, 300, 120];
             Vector2[] sitios = new Vector2[angulos.Length];
             for (int i = 0; i < angulos.Length; i++)

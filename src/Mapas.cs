@@ -102,14 +102,14 @@ public static class Mapas
                 if (v.Length == 2) cristales.Add(new Vector2(v[0] * Ajustes.Azulejo, v[1] * Ajustes.Azulejo));
             }
 
-        Vector2[] simples = LeerPuntos(m, "rebotes");
+        Vector2[] rebotes = LeerPuntos(m, "rebotes");
         Vector2[] cuchillos = LeerPuntos(m, "cuchillos");
 
         // The name "CANCHA" turns football on even without the flag; only a literal true sets it,
         // any other value counts as false.
         bool futbol = (m.TryGetProperty("futbol", out JsonElement fb) && fb.ValueKind == JsonValueKind.True)
                       || nombre == "CANCHA";
-        return new Mapa.Diseno(nombre, bloques.ToArray(), espejo, azulejos, ranuras.ToArray(), spawns.ToArray(), cristales.ToArray(), simples, cuchillos, futbol);
+        return new Mapa.Diseno(nombre, bloques.ToArray(), espejo, azulejos, ranuras.ToArray(), spawns.ToArray(), cristales.ToArray(), rebotes, cuchillos, futbol);
     }
 
     // una lista de puntos suelta, como [[x,y],[x,y]] en celdas:

@@ -210,13 +210,13 @@ public sealed class PantallaModosLocal
 
     private bool BotonListo(Rectangle caja, bool listo, bool foco, int semilla, float dt)
     {
-        var presionado = CheckCollisionPointRec(Puntero, caja);
+        var encima = CheckCollisionPointRec(Puntero, caja);
         ref var e = ref _escalaListo[semilla];
         if (e <= 0) e = 1f;
         // Eases toward the target scale. The step is capped at 1, so a long frame snaps to the
         // target instead of overshooting. At 60 fps each tick covers about 23% of the remaining
         // gap.
-        e += ((foco || presionado ? 1.16f : 1f) - e) * MathF.Min(1f, dt * 14f);
+        e += ((foco || encima ? 1.16f : 1f) - e) * MathF.Min(1f, dt * 14f);
         // Grows the box around its centre rather than from its corner.
         caja = new Rectangle(
             caja.X - caja.Width * (e - 1) / 2f, caja.Y - caja.Height * (e - 1) / 2f, caja.Width * e, caja.Height * e);
@@ -232,7 +232,7 @@ public sealed class PantallaModosLocal
         }
         else
         {
-            DrawRectangleRec(caja, Paleta.ConAlfa(Bien, presionado ? 0.22f : 0.08f));
+            DrawRectangleRec(caja, Paleta.ConAlfa(Bien, encima ? 0.22f : 0.08f));
             // Phase runs from 0 to 1 every 2.4 s. The streak travels from 50 px left of the box to
             // 50 px past its right edge, so it enters and leaves out of view.
             var cruce = tiempo % 2.4f / 2.4f;
@@ -249,8 +249,8 @@ public sealed class PantallaModosLocal
             }
 
             DrawRectangleLinesEx(caja,
-                foco || presionado ? 2 : 1.5f,
-                Paleta.ConAlfa(Bien, foco || presionado ? 1f : 0.65f));
+                foco || encima ? 2 : 1.5f,
+                Paleta.ConAlfa(Bien, foco || encima ? 1f : 0.65f));
         }
 
         if (foco)
@@ -272,7 +272,7 @@ public sealed class PantallaModosLocal
             rotulo, (int)(x + aGlifo + (aGlifo > 0 ? 7f : 0f)), (int)(caja.Y + caja.Height / 2f - 8), 16,
             listo ? Color.White : Paleta.Texto);
         // Only mouse clicks are reported. Pad and keyboard presses are handled by the caller.
-        return presionado && IsMouseButtonPressed(MouseButton.Left);
+        return encima && IsMouseButtonPressed(MouseButton.Left);
     }
 
     private void MarcarListo(int s)
@@ -322,13 +322,13 @@ public sealed class PantallaModosLocal
         var em = 0.085f + 0.05f * vaiven;
         DrawRectangleGradientV((int)caja.X, (int)caja.Y, (int)caja.Width, (int)caja.Height,
             Paleta.ConAlfa(tono, em * 0.25f), Paleta.ConAlfa(tono, em));
-        for (var intento = 0; intento < 3; intento++)
+        for (var capa = 0; capa < 3; capa++)
         {
-            var inset = 2 + intento * 4;
+            var inset = 2 + capa * 4;
             DrawRectangleLinesEx(new Rectangle(
                 caja.X + inset, caja.Y + inset, caja.Width - inset * 2, caja.Height - inset * 2),
-                3f - intento,
-                Paleta.ConAlfa(tono, (0.13f - intento * 0.04f) * (0.7f + 0.3f * vaiven)));
+                3f - capa,
+                Paleta.ConAlfa(tono, (0.13f - capa * 0.04f) * (0.7f + 0.3f * vaiven)));
         }
 
         // El destello: una banda inclinada que cruza la tarjeta de punta a punta.
@@ -365,16 +365,16 @@ public sealed class PantallaModosLocal
 
                 // Lower rows are shifted left by 0.45 px per pixel of height, which slants the
                 // band.
-                var ganchar = (caja.Y + caja.Height - y) * 0.45f;
-                var falla = caja.X + pos - ganchar;
+                var desvio = (caja.Y + caja.Height - y) * 0.45f;
+                var frente = caja.X + pos - desvio;
                 // The band's tail sits ida to the left of its leading edge.
-                var rego = falla - ida;
+                var cola = frente - ida;
                 // Rows whose band is entirely off the card are skipped.
-                if (falla <= caja.X || rego >= dcha) continue;
+                if (frente <= caja.X || cola >= dcha) continue;
                 // The peak sits near the leading edge: a long fade in, then a short fade out.
-                var pico = falla - ida * 0.14f;
-                Tramo(rego, pico, 0, 1);
-                Tramo(pico, falla, 1, 0);
+                var pico = frente - ida * 0.14f;
+                Tramo(cola, pico, 0, 1);
+                Tramo(pico, frente, 1, 0);
             }
         }
 
@@ -417,15 +417,17 @@ public sealed class PantallaModosLocal
         var ang = t * t * 540f;
 
         var tono = IconosDificultad.TonoDado();
-        var caja2 = new Rectangle(
+        var cajaCrecida = new Rectangle(
             caja.X - caja.Width * (e - 1) / 2, caja.Y - caja.Height * (e - 1) / 2, caja.Width * e,
             caja.Height * e);
-        BotonDeTarjeta(caja2, tono, false, encima, false);
+        BotonDeTarjeta(cajaCrecida, tono, false, encima, false);
         if (foco)
             DrawRectangleLinesEx(
-                new Rectangle(caja2.X - 3, caja2.Y - 3, caja2.Width + 6, caja2.Height + 6), 2f, Paleta.Acento);
-        IconosDificultad.Dado(new Vector2(caja2.X + caja2.Width / 2, caja2.Y + caja2.Height / 2),
-            caja2.Width * 0.62f, tono, ang);
+                new Rectangle(cajaCrecida.X - 3, cajaCrecida.Y - 3, cajaCrecida.Width + 6, cajaCrecida.Height + 6), 2f,
+                Paleta.Acento);
+        IconosDificultad.Dado(
+            new Vector2(cajaCrecida.X + cajaCrecida.Width / 2, cajaCrecida.Y + cajaCrecida.Height / 2),
+            cajaCrecida.Width * 0.62f, tono, ang);
         return encima && IsMouseButtonPressed(MouseButton.Left);
     }
 
@@ -846,24 +848,26 @@ public sealed class PantallaModosLocal
             // Same easing as the other buttons: at most the full gap per tick.
             _escalaModo[mi] += (meta - _escalaModo[mi]) * MathF.Min(1, dt * 14f);
             var escala = _escalaModo[mi];
-            var cu = new Rectangle(caja.X + ancho * (1f - escala) / 2f, caja.Y + alturaBarra * (1f - escala) / 2f,
+            var cajaEscalada = new Rectangle(
+                caja.X + ancho * (1f - escala) / 2f, caja.Y + alturaBarra * (1f - escala) / 2f,
                 ancho * escala, alturaBarra * escala);
             // Colours and icons come from the online screen, so both lobbies look alike.
             var tono = PantallaOnline.TonoModo[modo];
 
-            DrawRectangleRec(cu, Paleta.ConAlfa(tono, prendido ? 0.16f : hover ? 0.08f : 0.03f));
+            DrawRectangleRec(cajaEscalada, Paleta.ConAlfa(tono, prendido ? 0.16f : hover ? 0.08f : 0.03f));
             DrawRectangleLinesEx(
-                cu, prendido ? 2 : 1, prendido ? tono : hover ? Paleta.ConAlfa(tono, 0.7f) : Paleta.Pared);
+                cajaEscalada, prendido ? 2 : 1, prendido ? tono : hover ? Paleta.ConAlfa(tono, 0.7f) : Paleta.Pared);
 
             var icono = 30f * escala;
             PantallaOnline.IconoModo(
-                new Rectangle(cu.X + cu.Width / 2f - icono / 2f, cu.Y + 8f * escala, icono, icono), modo, tono);
+                new Rectangle(cajaEscalada.X + cajaEscalada.Width / 2f - icono / 2f, cajaEscalada.Y + 8f * escala,
+                    icono, icono), modo, tono);
 
             var txt = NombreModo(modo);
             var t = (int)MathF.Round(14 * escala);
             var a = Texto.Medir(txt, t);
             Texto.Dibujar(
-                txt, (int)(cu.X + cu.Width / 2f - a / 2f), (int)(cu.Y + 42f * escala), t,
+                txt, (int)(cajaEscalada.X + cajaEscalada.Width / 2f - a / 2f), (int)(cajaEscalada.Y + 42f * escala), t,
                 prendido ? Paleta.Texto : Paleta.TextoTenue);
             if (hover) _tipModo = modo;
 
@@ -871,15 +875,15 @@ public sealed class PantallaModosLocal
                 CambiarModo(juego, modo);
         }
 
-        var caja2 = new Rectangle(Ui.Ancho - 16 - AnchoArena, y0, AnchoArena, alturaBarra);
-        var encima2 = CheckCollisionPointRec(Puntero, caja2);
-        Ui.SonarHover(Ui.Id("mlocal-arena", 0), encima2);
-        DrawRectangleRec(caja2, Paleta.ConAlfa(Color.White, encima2 ? 0.06f : 0.02f));
-        DrawRectangleLinesEx(caja2, encima2 ? 2 : 1, encima2 ? Paleta.Acento : Paleta.Pared);
+        var cajaArena = new Rectangle(Ui.Ancho - 16 - AnchoArena, y0, AnchoArena, alturaBarra);
+        var encimaArena = CheckCollisionPointRec(Puntero, cajaArena);
+        Ui.SonarHover(Ui.Id("mlocal-arena", 0), encimaArena);
+        DrawRectangleRec(cajaArena, Paleta.ConAlfa(Color.White, encimaArena ? 0.06f : 0.02f));
+        DrawRectangleLinesEx(cajaArena, encimaArena ? 2 : 1, encimaArena ? Paleta.Acento : Paleta.Pared);
 
         // Football has its own map choice. -1 means random.
         var arena = futbol ? _cancha : _arena;
-        var miniatura = new Rectangle(caja2.X + 8, caja2.Y + 8, 72, 44);
+        var miniatura = new Rectangle(cajaArena.X + 8, cajaArena.Y + 8, 72, 44);
         if (arena == -1)
         {
             DrawRectangleRec(miniatura, Paleta.Piso);
@@ -893,20 +897,20 @@ public sealed class PantallaModosLocal
             PantallaMapa.Miniatura(miniatura, PantallaMapa.Armada(arena));
         }
 
-        Texto.Dibujar(Idioma.T("ARENA"), (int)miniatura.X + 82, (int)caja2.Y + 9, 10,
+        Texto.Dibujar(Idioma.T("ARENA"), (int)miniatura.X + 82, (int)cajaArena.Y + 9, 10,
             Paleta.TextoTenue);
         var nombreArena = arena == -1 ? Idioma.T("ALEATORIO") : Mapa.Disenos[arena].Nombre;
-        Texto.Dibujar(nombreArena, (int)miniatura.X + 82, (int)caja2.Y + 24, 17, Paleta.Texto);
+        Texto.Dibujar(nombreArena, (int)miniatura.X + 82, (int)cajaArena.Y + 24, 17, Paleta.Texto);
         // The star goes right after the name, using the same font size it was drawn with.
         if (arena != -1 && PerfilLocal.EsMapaFavorito(nombreArena))
             SelectorMapas.Estrella(
-                miniatura.X + miniatura.Width + 10 + Texto.Medir(nombreArena, 17) + 12, caja2.Y + 33, 6,
+                miniatura.X + miniatura.Width + 10 + Texto.Medir(nombreArena, 17) + 12, cajaArena.Y + 33, 6,
                 Paleta.Acento, true);
 
         // El botón de elegir lleva el glifo del mando adentro, que es lo que avisa que
         // con la Y también se abre.
         var aGlifo = Glifos.AnchoAtajo("Y");
-        var cajaBoton = new Rectangle(caja2.X + caja2.Width - 122, caja2.Y + 12, 112, 36);
+        var cajaBoton = new Rectangle(cajaArena.X + cajaArena.Width - 122, cajaArena.Y + 12, 112, 36);
         var encimaBoton = CheckCollisionPointRec(Puntero, cajaBoton);
         DrawRectangleRec(cajaBoton, Paleta.ConAlfa(Paleta.Acento, encimaBoton ? 0.22f : 0.08f));
         DrawRectangleLinesEx(
@@ -921,7 +925,7 @@ public sealed class PantallaModosLocal
             encimaBoton ? Paleta.Acento : Paleta.TextoTenue);
 
         // A click anywhere on the arena box opens the selector, not just on the button.
-        if ((encimaBoton || encima2) && IsMouseButtonPressed(MouseButton.Left))
+        if ((encimaBoton || encimaArena) && IsMouseButtonPressed(MouseButton.Left))
             AbrirArena();
     }
 
@@ -942,10 +946,10 @@ public sealed class PantallaModosLocal
         const float reservaArena = AnchoArena + 16;
         var anchoDisponible = Ui.Ancho - x0 - reservaArena - lado - 8;
         var cantidad = ModosLocales.Length;
-        var ancho2 = (anchoDisponible - (cantidad - 1) * 14f) / cantidad;
+        var anchoModo = (anchoDisponible - (cantidad - 1) * 14f) / cantidad;
         var indice = Array.IndexOf(ModosLocales, _tipModo);
         // If the mode isn't in the local list, the tip falls back to the first button's position.
-        var cx = x0 + Math.Max(0, indice) * (ancho2 + 14f) + ancho2 / 2f;
+        var cx = x0 + Math.Max(0, indice) * (anchoModo + 14f) + anchoModo / 2f;
         // Clamped so the box stays 8 px inside the screen.
         var caja = new Rectangle(Math.Clamp(cx - w / 2f, 8, Ui.Ancho - w - 8), 78, w, h);
         DrawRectangleRec(caja, Paleta.Fondo);
@@ -1263,12 +1267,12 @@ public sealed class PantallaModosLocal
 
         var fam = Glifos.Familia;
         var conMando = !OcultaMando && !Glifos.Mudos;
-        var aCaracter = conMando ? Glifos.Ancho("B", fam) + 10 : 0;
-        var enGrupo = Texto.Medir("VOLVER", 16) + aCaracter;
+        var aGlifo = conMando ? Glifos.Ancho("B", fam) + 10 : 0;
+        var aGrupo = Texto.Medir("VOLVER", 16) + aGlifo;
         var cajaVolver = new Rectangle(caja.X + caja.Width / 2f - 90, caja.Y + caja.Height - 46, 180, 36);
         var encimaVolver = CheckCollisionPointRec(Puntero, cajaVolver);
         DrawRectangleLinesEx(cajaVolver, encimaVolver ? 2 : 1, encimaVolver ? Paleta.Texto : Paleta.Pared);
-        var xTexto = cajaVolver.X + cajaVolver.Width / 2f - enGrupo / 2f;
+        var xTexto = cajaVolver.X + cajaVolver.Width / 2f - aGrupo / 2f;
         Texto.Dibujar("VOLVER", (int)xTexto, (int)cajaVolver.Y + 9, 16,
             encimaVolver ? Paleta.Texto : Paleta.TextoTenue);
         if (conMando) Glifos.Dibujar(xTexto + Texto.Medir("VOLVER", 16) + 10, cajaVolver.Y + 5, "B", fam);
@@ -1312,22 +1316,22 @@ public sealed class PantallaModosLocal
 
         // Sin humanos, el primer bot se juega con el mando combinado y su dificultad
         // queda como piloto local.
-        var asCifrado = -1;
+        var asientoPiloto = -1;
         // Finds the first bot seat.
-        for (var s = 0; s < 6 && asCifrado < 0; s++)
-            if (_asiento[s] == Ocupa.Bot) asCifrado = s;
+        for (var s = 0; s < 6 && asientoPiloto < 0; s++)
+            if (_asiento[s] == Ocupa.Bot) asientoPiloto = s;
         // Null unless the all-bot case below sets it.
         juego.PilotoLocal = null;
 
         // With no humans, the first bot takes the human slot and the combined control. Its
         // difficulty is passed on as PilotoLocal.
-        if (invAsp.Count == 0 && asCifrado >= 0)
+        if (invAsp.Count == 0 && asientoPiloto >= 0)
         {
-            invAsp.Add(_pintasBot[asCifrado]);
+            invAsp.Add(_pintasBot[asientoPiloto]);
             invNom.Add(NombresBot.Elegir(0, NombresBot.Semilla()));
-            invEq.Add(_equipos[asCifrado]);
+            invEq.Add(_equipos[asientoPiloto]);
             mandos.Add(new MandoCombinado());
-            juego.PilotoLocal = _dificultadBot[asCifrado];
+            juego.PilotoLocal = _dificultadBot[asientoPiloto];
         }
         else if (invAsp.Count == 0)
         {
@@ -1343,7 +1347,7 @@ public sealed class PantallaModosLocal
         for (var s = 0; s < 6; s++)
         {
             // The bot already used as pilot is not added again as an AI bot.
-            if (_asiento[s] != Ocupa.Bot || (juego.PilotoLocal is { } && s == asCifrado)) continue;
+            if (_asiento[s] != Ocupa.Bot || (juego.PilotoLocal is { } && s == asientoPiloto)) continue;
             invEq.Add(_equipos[s]);
             botAsp.Add(_pintasBot[s]);
             botDif.Add(_dificultadBot[s]);
@@ -1430,16 +1434,17 @@ public sealed class PantallaModosLocal
         var abajo = caja.Y + caja.Height - 16;
         // En una tarjeta angosta entran menos teclas por fila.
         var ancha = caja.Width >= 500;
-        var filas = ancha ? 9 : 6;
-        var llave = ancha ? 56f : 44f;
+        var porFila = ancha ? 9 : 6;
+        var ladoPreferido = ancha ? 56f : 44f;
         // Rows of letters, rounded up: 36 letters give 4 rows of 9 on a wide card, 6 rows of 6 on
         // a narrow one.
-        var alto = (LetrasNombre.Length + filas - 1) / filas;
+        var alto = (LetrasNombre.Length + porFila - 1) / porFila;
         // A key is the smallest of: what fits the width, what fits the height after the 136 px of
         // fixed rows, and the preferred size.
-        var lado = MathF.Min(MathF.Min((ancho - (filas - 1) * 4f) / filas, (abajo - arriba - 136f) / alto - 4), llave);
+        var lado = MathF.Min(MathF.Min((ancho - (porFila - 1) * 4f) / porFila, (abajo - arriba - 136f) / alto - 4),
+            ladoPreferido);
         var paso = lado + 4;
-        var anchoGrid = filas * paso - 4;
+        var anchoGrid = porFila * paso - 4;
         var alturaGrid = 136f + alto * paso;
         var x0 = caja.X + (caja.Width - anchoGrid) / 2;
         // The whole block is centred vertically between the name area and the bottom of the card.
@@ -1456,7 +1461,7 @@ public sealed class PantallaModosLocal
         Texto.Dibujar(txtNombre, (int)(cajaNombre.X + cajaNombre.Width / 2f - aNombre / 2f), (int)cajaNombre.Y + 5, 16,
             Paleta.Texto);
 
-        var filasTeclas = (LetrasNombre.Length + filas - 1) / filas;
+        var filasTeclas = (LetrasNombre.Length + porFila - 1) / porFila;
         var filasTotales = filasTeclas + 2;
         var direccion = nav?.Vertical() ?? 0;
         // The clamp upper bound is filasTotales, the GUARDAR row.
@@ -1466,7 +1471,7 @@ public sealed class PantallaModosLocal
         int columnas = _tecFila[s] == 0 ? 1 :
             _tecFila[s] == filasTotales - 1 ? 3 :
             _tecFila[s] > filasTotales - 1 ? 1 :
-            Math.Min(filas, LetrasNombre.Length - (_tecFila[s] - 1) * filas);
+            Math.Min(porFila, LetrasNombre.Length - (_tecFila[s] - 1) * porFila);
         var derecha = nav?.Horizontal() ?? 0;
         // Left and right wrap within the row.
         if (derecha != 0) _tecCol[s] = ((_tecCol[s] + derecha) % columnas + columnas) % columnas;
@@ -1478,13 +1483,13 @@ public sealed class PantallaModosLocal
 
         for (var i = 0; i < LetrasNombre.Length; i++)
         {
-            var fila = i / filas;
-            var col = i % filas;
-            var caja2 = new Rectangle(x0 + col * paso, yGrid + fila * paso, lado, lado);
-            var encima = _tecFila[s] == fila + 1 && _tecCol[s] == col && !OcultaMando;
-            bool presionado = CheckCollisionPointRec(Puntero, caja2);
-            Tecla(caja2, LetrasNombre[i].ToString(), encima, presionado);
-            if ((presionado && IsMouseButtonPressed(MouseButton.Left)) || (encima && confirmar))
+            var fila = i / porFila;
+            var col = i % porFila;
+            var cajaLetra = new Rectangle(x0 + col * paso, yGrid + fila * paso, lado, lado);
+            var foco = _tecFila[s] == fila + 1 && _tecCol[s] == col && !OcultaMando;
+            bool encima = CheckCollisionPointRec(Puntero, cajaLetra);
+            Tecla(cajaLetra, LetrasNombre[i].ToString(), foco, encima);
+            if ((encima && IsMouseButtonPressed(MouseButton.Left)) || (foco && confirmar))
             {
                 // The name is capped at LargoNombre (10) characters. Extra presses are ignored.
                 if (_nombreInv[s].Length < LargoNombre)
@@ -1496,12 +1501,12 @@ public sealed class PantallaModosLocal
         }
 
         var cajaGuardados = new Rectangle(x0, yGuardar, anchoGrid, 30);
-        var encimaGuardados = _tecFila[s] == 0 && !OcultaMando;
-        bool guardadoPresionado = CheckCollisionPointRec(Puntero, cajaGuardados);
-        Tecla(cajaGuardados, Idioma.T("NOMBRES GUARDADOS"), encimaGuardados,
-            guardadoPresionado, 12);
-        if (guardadoPresionado && IsMouseButtonPressed(MouseButton.Left) ||
-            encimaGuardados && confirmar)
+        var focoGuardados = _tecFila[s] == 0 && !OcultaMando;
+        bool encimaGuardados = CheckCollisionPointRec(Puntero, cajaGuardados);
+        Tecla(cajaGuardados, Idioma.T("NOMBRES GUARDADOS"), focoGuardados,
+            encimaGuardados, 12);
+        if (encimaGuardados && IsMouseButtonPressed(MouseButton.Left) ||
+            focoGuardados && confirmar)
         {
             _verLibreta[s] = true;
             _libretaSel[s] = 0;
@@ -1519,24 +1524,24 @@ public sealed class PantallaModosLocal
         for (var i = 0; i < 3; i++)
         {
             var cajaTecla = new Rectangle(x0 + i * (cajaW + 4), yFila, cajaW, 30);
-            var encimaTecla = _tecFila[s] == filasTeclas + 1 && _tecCol[s] == i && !OcultaMando;
-            bool presionadoTecla = CheckCollisionPointRec(Puntero, cajaTecla);
+            var focoTecla = _tecFila[s] == filasTeclas + 1 && _tecCol[s] == i && !OcultaMando;
+            bool encimaTecla = CheckCollisionPointRec(Puntero, cajaTecla);
             Tecla(cajaTecla, i switch
             {
                 0 => Idioma.T("BORRAR"),
                 1 => Idioma.T("ESPACIO"),
                 _ => "OK"
-            }, encimaTecla, presionadoTecla, 12);
+            }, focoTecla, encimaTecla, 12);
             if (i == 0)
             {
                 // BORRAR counts as held with the pad's A or Enter, or the mouse button down.
                 // Holding it is tracked apart from the single press.
-                if ((encimaTecla && SostieneConfirmar(s, esTeclado)) ||
-                    (presionadoTecla && IsMouseButtonDown(MouseButton.Left)))
+                if ((focoTecla && SostieneConfirmar(s, esTeclado)) ||
+                    (encimaTecla && IsMouseButtonDown(MouseButton.Left)))
                     sostieneBorrar = true;
             }
 
-            if ((presionadoTecla && IsMouseButtonPressed(MouseButton.Left)) || (encimaTecla && confirmar))
+            if ((encimaTecla && IsMouseButtonPressed(MouseButton.Left)) || (focoTecla && confirmar))
             {
                 // A press removes one character. An empty name stays empty.
                 if (i == 0 && _nombreInv[s].Length > 0) _nombreInv[s] = _nombreInv[s][..^1];
@@ -1559,8 +1564,8 @@ public sealed class PantallaModosLocal
         }
 
         var cajaOk = new Rectangle(x0, yFila + 34, anchoMitad, 30);
-        var encimaOk = _tecFila[s] == filasTeclas + 2 && !OcultaMando;
-        bool presionadoOk = CheckCollisionPointRec(Puntero, cajaOk);
+        var focoOk = _tecFila[s] == filasTeclas + 2 && !OcultaMando;
+        bool encimaOk = CheckCollisionPointRec(Puntero, cajaOk);
         // Recién guardado: verde y parpadeo.
         if (_avisoGuardado[s] > 0)
         {
@@ -1576,8 +1581,8 @@ public sealed class PantallaModosLocal
             Texto.Dibujar(guardado, (int)(cajaOk.X + cajaOk.Width / 2 - aGuardado / 2f),
                 (int)(cajaOk.Y + cajaOk.Height / 2 - 6), 12, Paleta.ConAlfa(Bien, 0.55f + 0.45f * fuerza));
         }
-        else Tecla(cajaOk, Idioma.T("GUARDAR NOMBRES"), encimaOk, presionadoOk, 12);
-        if ((presionadoOk && IsMouseButtonPressed(MouseButton.Left)) || (encimaOk && confirmar))
+        else Tecla(cajaOk, Idioma.T("GUARDAR NOMBRES"), focoOk, encimaOk, 12);
+        if ((encimaOk && IsMouseButtonPressed(MouseButton.Left)) || (focoOk && confirmar))
         {
             // The notice shows only when the profile accepted the name.
             if (PerfilLocal.GuardarEnLibreta(_nombreInv[s])) _avisoGuardado[s] = 1.1f;
@@ -1700,10 +1705,10 @@ public sealed class PantallaModosLocal
                 (int)yAviso + 8, 11, Paleta.TextoTenue);
         }
 
-        var cajaClosed = new Rectangle(x0, caja.Y + caja.Height - 46, ancho, 30);
-        var encimaClosed = CheckCollisionPointRec(Puntero, cajaClosed);
-        Tecla(cajaClosed, Idioma.T("VOLVER"), false, encimaClosed, 12);
-        if (encimaClosed && IsMouseButtonPressed(MouseButton.Left)) _verLibreta[s] = false;
+        var cajaVolver = new Rectangle(x0, caja.Y + caja.Height - 46, ancho, 30);
+        var encimaVolver = CheckCollisionPointRec(Puntero, cajaVolver);
+        Tecla(cajaVolver, Idioma.T("VOLVER"), false, encimaVolver, 12);
+        if (encimaVolver && IsMouseButtonPressed(MouseButton.Left)) _verLibreta[s] = false;
     }
 
     // Confirmación antes de borrar un nombre de la libreta.
@@ -1724,14 +1729,14 @@ public sealed class PantallaModosLocal
             new Vector2(centroX, cajaNombre.Y + cajaNombre.Height / 2f), tamaño,
             new Pinta(Paleta.Peligro, Paleta.Mezclar(Paleta.Peligro, Color.Black, 0.7f)));
 
-        var caja2 = MathF.Min((caja.Width - 36f) / 2f, 150);
+        var anchoBoton = MathF.Min((caja.Width - 36f) / 2f, 150);
         var referenciaY = cajaNombre.Y + cajaNombre.Height + 22;
-        var buttonSi = new Rectangle(centroX - caja2 - 6, referenciaY, caja2, 36);
-        var buttonNo = new Rectangle(centroX + 6, referenciaY, caja2, 36);
-        var encimaSi = CheckCollisionPointRec(Puntero, buttonSi);
-        var encimaNo = CheckCollisionPointRec(Puntero, buttonNo);
-        RespuestaConGlifo(buttonSi, "A", Idioma.T("SI"), Paleta.Peligro, encimaSi);
-        RespuestaConGlifo(buttonNo, "B", "NO", Paleta.Texto, encimaNo);
+        var botonSi = new Rectangle(centroX - anchoBoton - 6, referenciaY, anchoBoton, 36);
+        var botonNo = new Rectangle(centroX + 6, referenciaY, anchoBoton, 36);
+        var encimaSi = CheckCollisionPointRec(Puntero, botonSi);
+        var encimaNo = CheckCollisionPointRec(Puntero, botonNo);
+        RespuestaConGlifo(botonSi, "A", Idioma.T("SI"), Paleta.Peligro, encimaSi);
+        RespuestaConGlifo(botonNo, "B", "NO", Paleta.Texto, encimaNo);
         if (encimaSi && IsMouseButtonPressed(MouseButton.Left) ||
             nav?.Confirmar() == true && TomarA(_pad[s]))
         {
@@ -1837,11 +1842,11 @@ public sealed class PantallaModosLocal
         paso = 0;
         var total = CuantasDe(que);
         var tipo = que == Item.Color ? 0 : que == Item.Cuchillo ? 1 : 2;
-        var presionado = foco || CheckCollisionPointRec(Puntero, caja);
+        var resaltado = foco || CheckCollisionPointRec(Puntero, caja);
         // One scale per seat and row kind, so cards animate independently.
         ref var e = ref _escalaPinta[asiento, tipo];
         if (e <= 0) e = 1f;
-        e += ((presionado ? 1.05f : 1f) - e) * MathF.Min(1f, dt * 14f);
+        e += ((resaltado ? 1.05f : 1f) - e) * MathF.Min(1f, dt * 14f);
         caja = new Rectangle(caja.X - caja.Width * (e - 1) / 2f, caja.Y - caja.Height * (e - 1) / 2f, caja.Width * e,
             caja.Height * e);
         // El pop: el anillo que se abre al elegir la opción del centro.
@@ -1877,38 +1882,39 @@ public sealed class PantallaModosLocal
             // Subtracting the slide shifts every option by the pending offset. It eases back to
             // its slot as d decays.
             var f = delta - d;
-            // tta is 0 at the centre and 1 at the outermost slot; it drives shrinking and fading.
-            var tta = MathF.Min(1f, MathF.Abs(f) / tramos);
+            // lejania is 0 at the centre and 1 at the outermost slot; it drives shrinking and fading.
+            var lejania = MathF.Min(1f, MathF.Abs(f) / tramos);
             // La del centro late apenas; las de los lados se achican y se apagan.
             var cerca = 1f - MathF.Min(1f, MathF.Abs(f));
             var vivo = 1f + MathF.Sin((float)GetTime() * 3.2f) * 0.035f * cerca;
             // While the pop lasts, the centre option bounces in size.
-            var color = delta == 0 && p > 0 ? 1f + p * MathF.Sin(p * MathF.PI * 3) * 0.45f : 1f;
-            var escala = (1f - tta * 0.62f) * (1f + cerca * 0.1f) * vivo * color;
-            var alfa2 = 1f - tta * 0.75f;
-            var t2 = tamaño * escala;
+            var rebote = delta == 0 && p > 0 ? 1f + p * MathF.Sin(p * MathF.PI * 3) * 0.45f : 1f;
+            var escala = (1f - lejania * 0.62f) * (1f + cerca * 0.1f) * vivo * rebote;
+            var alfaOpcion = 1f - lejania * 0.75f;
+            var ladoOpcion = tamaño * escala;
             var xOpcion = cx + f * separación;
             // Options entirely outside the box are skipped.
-            if (xOpcion < caja.X - t2 || xOpcion > caja.X + caja.Width + t2) continue;
-            var caja2 = new Rectangle(xOpcion - t2 / 2, cy - t2 / 2, t2, t2);
+            if (xOpcion < caja.X - ladoOpcion || xOpcion > caja.X + caja.Width + ladoOpcion) continue;
+            var cajaOpcion = new Rectangle(xOpcion - ladoOpcion / 2, cy - ladoOpcion / 2, ladoOpcion, ladoOpcion);
 
             // The shown value wraps round the total.
             var valor = ((pos + delta) % total + total) % total;
             // El halo de detrás y el anillo del pop, antes que la opción.
             if (delta == 0)
-                DrawRectangleRounded(new Rectangle(caja2.X - 4, caja2.Y - 4, t2 + 8, t2 + 8), 0.35f, 8,
+                DrawRectangleRounded(
+                    new Rectangle(cajaOpcion.X - 4, cajaOpcion.Y - 4, ladoOpcion + 8, ladoOpcion + 8), 0.35f, 8,
                     Paleta.ConAlfa(_tonoPinta, 0.22f));
             if (delta == 0 && p > 0)
             {
-                var t = t2 * (0.55f + (1 - p) * 0.8f);
-                DrawRing(new Vector2(caja2.X + t2 / 2, caja2.Y + t2 / 2), t - 2.5f, t,
+                var t = ladoOpcion * (0.55f + (1 - p) * 0.8f);
+                DrawRing(new Vector2(cajaOpcion.X + ladoOpcion / 2, cajaOpcion.Y + ladoOpcion / 2), t - 2.5f, t,
                     0, 360, 28, Paleta.ConAlfa(_tonoPinta, p * 0.75f));
             }
 
-            DibujarOpcion(caja2, que, valor, alfa2);
+            DibujarOpcion(cajaOpcion, que, valor, alfaOpcion);
 
             // Con mouse, una opción lateral da el paso; la del centro festeja.
-            if (!_listo[asiento] && CheckCollisionPointRec(Puntero, caja2) &&
+            if (!_listo[asiento] && CheckCollisionPointRec(Puntero, cajaOpcion) &&
                 IsMouseButtonPressed(MouseButton.Left))
             {
                 if (delta != 0) paso = delta;
@@ -2042,13 +2048,13 @@ public sealed class PantallaModosLocal
         }
         else if (sumaMandoMaster)
         {
-            var nudo = navMaster.Hombros();
-            if (nudo != 0)
+            var salto = navMaster.Hombros();
+            if (salto != 0)
             {
                 _masterZona = 0;
                 // Shoulders skip cards held by other humans and stop on the master's own or the
                 // next free or bot card.
-                _masterEn = ParadaSiguiente(_masterEn < 0 ? master : _masterEn, nudo, cupo, master);
+                _masterEn = ParadaSiguiente(_masterEn < 0 ? master : _masterEn, salto, cupo, master);
                 // -1 is the master's own card. Only other cards get their focus reset.
                 if (_masterEn >= 0)
                 {
@@ -2318,16 +2324,16 @@ public sealed class PantallaModosLocal
             _cartaAncha = caja.Width >= 500;
             var altoPinta = _cartaAncha ? 68f : 52f;
             var pasoPinta = altoPinta + 10f;
-            var bajo = 0f;
+            var altoRenglones = 0f;
             // Total height of the rows from the bottom up. The character preview gets whatever is
             // left above.
             foreach (var l in items)
-                bajo += l == Item.Nombre ? 0f
+                altoRenglones += l == Item.Nombre ? 0f
                     : EsPinta(l) ? pasoPinta
                     : l == Item.Listo ? 46f
                     : l == Item.Dificultad ? 42f
                     : 34f;
-            var piso = caja.Y + caja.Height - 23f - bajo;
+            var piso = caja.Y + caja.Height - 23f - altoRenglones;
             if (asientoT != Ocupa.Vacio)
             {
                 int colorP, cuchilloP, sombreroP;
@@ -2417,7 +2423,7 @@ public sealed class PantallaModosLocal
                     _navego[s] = false;
                 }
 
-                var pinta = duenoEnEsta ? juego.Color : _pintasInv[s].Color;
+                var color = duenoEnEsta ? juego.Color : _pintasInv[s].Color;
                 var cuchillo = duenoEnEsta ? juego.Skin : _pintasInv[s].Skin;
                 var sombrero = duenoEnEsta ? juego.Sombrero : _pintasInv[s].Sombrero;
                 // Changes are collected in locals first and written once after the rows, so two
@@ -2427,22 +2433,22 @@ public sealed class PantallaModosLocal
                 for (var i = 0; i < items.Count; i++)
                 {
                     var focoItem = conFoco && _focoTarjeta[s] == i;
-                    var caja2 = new Rectangle(caja.X + 16, y, anchoDentro, EsPinta(items[i]) ? altoPinta : 30);
+                    var cajaRenglon = new Rectangle(caja.X + 16, y, anchoDentro, EsPinta(items[i]) ? altoPinta : 30);
                     switch (items[i])
                     {
                         case Item.Color:
-                            if (Carrusel(caja2, Item.Color, s, pinta, focoItem, dt, out var pasoColor))
+                            if (Carrusel(cajaRenglon, Item.Color, s, color, focoItem, dt, out var pasoColor))
                             {
                                 // Adding the length before the modulo keeps a -1 step from going
                                 // negative.
-                                pinta = (pinta + pasoColor + Paleta.Personajes.Length) % Paleta.Personajes.Length;
+                                color = (color + pasoColor + Paleta.Personajes.Length) % Paleta.Personajes.Length;
                                 Deslizar(s, Item.Color, pasoColor);
                                 cambiaPinta = true;
                             }
 
                             break;
                         case Item.Cuchillo:
-                            if (Carrusel(caja2, Item.Cuchillo, s, cuchillo, focoItem, dt,
+                            if (Carrusel(cajaRenglon, Item.Cuchillo, s, cuchillo, focoItem, dt,
                                     out var pasoCuchillo))
                             {
                                 cuchillo = (cuchillo + pasoCuchillo + Paleta.Cuchillos.Length) % Paleta.Cuchillos.Length;
@@ -2452,7 +2458,7 @@ public sealed class PantallaModosLocal
 
                             break;
                         case Item.Sombrero:
-                            if (Carrusel(caja2, Item.Sombrero, s,
+                            if (Carrusel(cajaRenglon, Item.Sombrero, s,
                                     PosDeValor(Item.Sombrero, sombrero), focoItem, dt, out var pasoSombrero))
                             {
                                 sombrero = PasarSombrero(sombrero, pasoSombrero);
@@ -2464,10 +2470,10 @@ public sealed class PantallaModosLocal
                         case Item.Equipo:
                             for (var ce = 0; ce < 2; ce++)
                             {
-                                var colorT = new Rectangle(caja.X + 16 + ce * (anchoDentro / 2f), y,
+                                var cajaEquipo = new Rectangle(caja.X + 16 + ce * (anchoDentro / 2f), y,
                                     anchoDentro / 2 - 4, 30);
-                                var encimaT = CheckCollisionPointRec(Puntero, colorT);
-                                Banderita(colorT, ce, _equipos[s] == ce, encimaT,
+                                var encimaT = CheckCollisionPointRec(Puntero, cajaEquipo);
+                                Banderita(cajaEquipo, ce, _equipos[s] == ce, encimaT,
                                     juego.Tiempo + s);
                                 if (encimaT && IsMouseButtonPressed(MouseButton.Left) &&
                                     _equipos[s] != ce && !_listo[s])
@@ -2482,7 +2488,8 @@ public sealed class PantallaModosLocal
 
                             if (focoItem)
                                 DrawRectangleLinesEx(new Rectangle(
-                                    caja2.X - 3, caja2.Y - 3, caja2.Width + 6, caja2.Height + 6), 2f,
+                                    cajaRenglon.X - 3, cajaRenglon.Y - 3, cajaRenglon.Width + 6,
+                                    cajaRenglon.Height + 6), 2f,
                                     Paleta.Acento);
                             break;
                         case Item.Listo:
@@ -2491,18 +2498,18 @@ public sealed class PantallaModosLocal
                             var ap = Texto.Medir(Idioma.T("LISTO"), 16);
                             var ag = Glifos.AnchoAtajo("START");
                             var anchoRotulo = MathF.Max(ap + 44, ag > 0 ? ag + 7 + ap + 18 : 0);
-                            var anchoBoton = MathF.Max(caja2.Width * 0.55f,
-                                MathF.Min(caja2.Width, anchoRotulo));
-                            var alturaBoton = caja2.Height * 1.4f;
+                            var anchoBoton = MathF.Max(cajaRenglon.Width * 0.55f,
+                                MathF.Min(cajaRenglon.Width, anchoRotulo));
+                            var alturaBoton = cajaRenglon.Height * 1.4f;
                             // Gap above the button: 10 px after a carousel, 4 px after a plain
                             // row.
-                            var ultimo = i > 0 ? EsPinta(items[i - 1]) ? 10f : 4f : 0f;
-                            var hastaAbajo = caja.Y + caja.Height - caja2.Y - alturaBoton;
+                            var hueco = i > 0 ? EsPinta(items[i - 1]) ? 10f : 4f : 0f;
+                            var hastaAbajo = caja.Y + caja.Height - cajaRenglon.Y - alturaBoton;
                             // Centres the button in the space left down to the bottom of the card,
                             // never above its own row.
-                            var desde = MathF.Max(0f, (hastaAbajo - ultimo) / 2);
-                            var cajaBoton = new Rectangle(caja2.X + (caja2.Width - anchoBoton) / 2,
-                                caja2.Y + desde, anchoBoton, alturaBoton);
+                            var desde = MathF.Max(0f, (hastaAbajo - hueco) / 2);
+                            var cajaBoton = new Rectangle(cajaRenglon.X + (cajaRenglon.Width - anchoBoton) / 2,
+                                cajaRenglon.Y + desde, anchoBoton, alturaBoton);
                             if (BotonListo(cajaBoton, _listo[s], focoItem, s, dt))
                             {
                                 if (_listo[s]) DesmarcarListo(s);
@@ -2521,13 +2528,13 @@ public sealed class PantallaModosLocal
                 {
                     if (duenoEnEsta)
                     {
-                        juego.Color = pinta;
+                        juego.Color = color;
                         juego.Skin = cuchillo;
                         juego.Sombrero = sombrero;
                     }
                     else
                     {
-                        _pintasInv[s] = new Aspecto(pinta, cuchillo, sombrero);
+                        _pintasInv[s] = new Aspecto(color, cuchillo, sombrero);
                         // A guest's look is saved to the profile at once, so it is remembered next
                         // time.
                         PerfilLocal.GuardarPintaInvitado(s, _pintasInv[s]);
@@ -2574,12 +2581,12 @@ public sealed class PantallaModosLocal
                         var item = items[_focoTarjeta[s]];
                         if (horizontal != 0)
                         {
-                            var nuevoColor = pinta;
+                            var nuevoColor = color;
                             var nuevoCuchillo = cuchillo;
                             var nuevoSombrero = sombrero;
                             if (item == Item.Color)
                             {
-                                nuevoColor = (pinta + horizontal + Paleta.Personajes.Length) %
+                                nuevoColor = (color + horizontal + Paleta.Personajes.Length) %
                                              Paleta.Personajes.Length;
                                 Deslizar(s, item, horizontal);
                             }
@@ -2613,7 +2620,7 @@ public sealed class PantallaModosLocal
                                 }
                             }
 
-                            if (nuevoColor != pinta || nuevoCuchillo != cuchillo || nuevoSombrero != sombrero)
+                            if (nuevoColor != color || nuevoCuchillo != cuchillo || nuevoSombrero != sombrero)
                             {
                                 if (duenoEnEsta)
                                 {
@@ -2679,7 +2686,7 @@ public sealed class PantallaModosLocal
                 for (var i = 0; i < items.Count; i++)
                 {
                     var focoItem = mirando && _focoTarjeta[s] == i;
-                    var caja2 = new Rectangle(caja.X + 16, y, anchoDentro, 30);
+                    var cajaRenglon = new Rectangle(caja.X + 16, y, anchoDentro, 30);
                     switch (items[i])
                     {
                         case Item.Dificultad:
@@ -2711,7 +2718,7 @@ public sealed class PantallaModosLocal
                             // The focus frame is on the level buttons or on the die, never both.
                             if (focoItem && !_enDado[s])
                                 DrawRectangleLinesEx(
-                                    new Rectangle(caja2.X - 3, y - 3, 5 * ladoNivel + 16 + 6, ladoNivel + 6), 2f,
+                                    new Rectangle(cajaRenglon.X - 3, y - 3, 5 * ladoNivel + 16 + 6, ladoNivel + 6), 2f,
                                     Paleta.Acento);
                             var dado = new Rectangle(caja.X + 16 + anchoDentro - ladoDado,
                                 y + (ladoNivel - ladoDado) / 2, ladoDado, ladoDado);
@@ -2735,11 +2742,12 @@ public sealed class PantallaModosLocal
 
                             if (focoItem)
                                 DrawRectangleLinesEx(
-                                    new Rectangle(caja2.X - 3, caja2.Y - 3, caja2.Width + 6, caja2.Height + 6), 2f,
+                                    new Rectangle(cajaRenglon.X - 3, cajaRenglon.Y - 3, cajaRenglon.Width + 6,
+                                        cajaRenglon.Height + 6), 2f,
                                     Paleta.Acento);
                             break;
                         case Item.Quitar:
-                            if (BotonFranja(caja2, Idioma.T("QUITAR EL BOT"), Paleta.Peligro, false, focoItem))
+                            if (BotonFranja(cajaRenglon, Idioma.T("QUITAR EL BOT"), Paleta.Peligro, false, focoItem))
                             {
                                 _asiento[s] = Ocupa.Vacio;
                                 Sonidos.Reproducir("mover");
@@ -2941,11 +2949,11 @@ public sealed class PantallaModosLocal
             var n = Math.Min(Paleta.Personajes.Length, 14);
             var chip = CajaChip(cualEq);
             // The strip always sits right of the second chip, for either team.
-            var rombo = new Rectangle(CajaChip(1).X + 130, chip.Y, n * 30 + 8, 36);
-            DrawRectangleRec(rombo, Paleta.Fondo);
-            DrawRectangleLinesEx(rombo, 2, Paleta.Personaje(_colorEq[cualEq]).Tono);
+            var cajaPaleta = new Rectangle(CajaChip(1).X + 130, chip.Y, n * 30 + 8, 36);
+            DrawRectangleRec(cajaPaleta, Paleta.Fondo);
+            DrawRectangleLinesEx(cajaPaleta, 2, Paleta.Personaje(_colorEq[cualEq]).Tono);
             var clic = IsMouseButtonPressed(MouseButton.Left);
-            var zonaPaleta = CheckCollisionPointRec(Puntero, rombo) ||
+            var zonaPaleta = CheckCollisionPointRec(Puntero, cajaPaleta) ||
                              CheckCollisionPointRec(Puntero, chip);
             var elegidoAca = false;
             if (_paletaConMando)
@@ -2981,29 +2989,29 @@ public sealed class PantallaModosLocal
             {
                 for (var i = 0; i < n; i++)
                 {
-                    var caja2 = new Rectangle(rombo.X + 6 + i * 30, rombo.Y + 5, 26, 26);
+                    var cajaColor = new Rectangle(cajaPaleta.X + 6 + i * 30, cajaPaleta.Y + 5, 26, 26);
                     // The other team's colour is crossed out and can't be chosen, so the two teams
                     // never share a colour.
                     var ocupado = i == _colorEq[1 - cualEq];
-                    var encima = CheckCollisionPointRec(Puntero, caja2);
-                    DrawRectangleRec(caja2, Paleta.Personaje(i).Tono);
+                    var encima = CheckCollisionPointRec(Puntero, cajaColor);
+                    DrawRectangleRec(cajaColor, Paleta.Personaje(i).Tono);
                     if (ocupado)
                     {
-                        DrawRectangleRec(caja2, Paleta.ConAlfa(Paleta.Fondo, 0.55f));
-                        DrawLineEx(new Vector2(caja2.X + 4, caja2.Y + 4),
-                            new Vector2(caja2.X + 22, caja2.Y + 22), 3f,
+                        DrawRectangleRec(cajaColor, Paleta.ConAlfa(Paleta.Fondo, 0.55f));
+                        DrawLineEx(new Vector2(cajaColor.X + 4, cajaColor.Y + 4),
+                            new Vector2(cajaColor.X + 22, cajaColor.Y + 22), 3f,
                             Paleta.ConAlfa(Color.White, 0.85f));
                     }
 
                     if (i == _colorEq[cualEq])
-                        DrawRectangleLinesEx(new Rectangle(caja2.X - 2, caja2.Y - 2, 30, 30), 2f,
+                        DrawRectangleLinesEx(new Rectangle(cajaColor.X - 2, cajaColor.Y - 2, 30, 30), 2f,
                             Color.White);
                     else if (encima && !ocupado)
-                        DrawRectangleLinesEx(caja2, 2, Color.White);
+                        DrawRectangleLinesEx(cajaColor, 2, Color.White);
 
                     if (_paletaConMando && i == _paletaSel)
                         DrawRectangleLinesEx(
-                            new Rectangle(caja2.X - 4, caja2.Y - 4, 34, 34), 2f, Paleta.Acento);
+                            new Rectangle(cajaColor.X - 4, cajaColor.Y - 4, 34, 34), 2f, Paleta.Acento);
 
                     if ((encima && clic) || (elegidoAca && i == _paletaSel))
                     {

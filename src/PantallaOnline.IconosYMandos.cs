@@ -71,7 +71,7 @@ public sealed partial class PantallaOnline
             float y = contenido.Y + 8;
             for (int i = 0; i < charlas.Length; i++)
             {
-                var (nombre, ultimo, hora, sin) = charlas[i];
+                var (nombre, ultimo, hora, sinLeer) = charlas[i];
                 var caja = new Rectangle(contenido.X, y, contenido.Width, 56);
                 bool seleccionada = !_enAccion && _fila == i;
                 bool encima = CheckCollisionPointRec(Ui.Mouse, caja);
@@ -82,11 +82,11 @@ public sealed partial class PantallaOnline
                 Texto.Dibujar(ultimo, (int)caja.X + 16, (int)caja.Y + 34, 12, Paleta.TextoTenue);
                 int wh = Texto.Medir(hora, 12);
                 Texto.Dibujar(hora, (int)(caja.X + caja.Width) - wh - 14, (int)caja.Y + 10, 12, Paleta.ConAlfa(Paleta.TextoTenue, 0.7f));
-                if (sin > 0)
+                if (sinLeer > 0)
                 {
                     var burbuja = new Rectangle(caja.X + caja.Width - 40, caja.Y + 30, 24, 18);
                     DrawRectangleRec(burbuja, Paleta.Acento);
-                    Texto.Dibujar($"{sin}", (int)burbuja.X + 8, (int)burbuja.Y + 3, 12, Paleta.Fondo);
+                    Texto.Dibujar($"{sinLeer}", (int)burbuja.X + 8, (int)burbuja.Y + 3, 12, Paleta.Fondo);
                 }
                 if ((seleccionada && _nav.Confirmar()) || (encima && IsMouseButtonPressed(MouseButton.Left)))
                 { AbrirCharla(i); return; }
@@ -251,12 +251,12 @@ public sealed partial class PantallaOnline
         var centro = new Vector2(c.X + c.Width / 2, c.Y + c.Height / 2);
         // The radius leaves 2 px of margin inside the smaller side of the box; the six teeth are
         // spaced 60 degrees apart and rotate together with the given angle.
-        float from = MathF.Min(c.Width, c.Height) * 0.5f - 2f;
+        float radio = MathF.Min(c.Width, c.Height) * 0.5f - 2f;
         for (int d = 0; d < 6; d++)
-            DrawRectanglePro(new Rectangle(centro.X, centro.Y, from * 0.44f, from * 2f),
-                new Vector2(from * 0.22f, from), giro + d * 60, tono);
-        DrawCircleV(centro, from * 0.62f, tono);
-        DrawCircleV(centro, from * 0.30f, Paleta.Fondo);
+            DrawRectanglePro(new Rectangle(centro.X, centro.Y, radio * 0.44f, radio * 2f),
+                new Vector2(radio * 0.22f, radio), giro + d * 60, tono);
+        DrawCircleV(centro, radio * 0.62f, tono);
+        DrawCircleV(centro, radio * 0.30f, Paleta.Fondo);
     }
 
     /// <summary>Un visto bueno pequeño.</summary>
@@ -326,17 +326,17 @@ public sealed partial class PantallaOnline
             if (HombrosMando() is var hm && hm != 0)
                 elegido = ((elegido + hm) % etiquetas.Length + etiquetas.Length) % etiquetas.Length;
 
-        float hChip = zona.Height, cascoH = hChip + 12;
+        float hChip = zona.Height, altoTira = hChip + 12;
         bool hayMouse = Ui.MandaElMouse;
         // With the mouse in charge the sides hold clickable arrows 30 px wide; otherwise they hold
         // LB/RB glyphs sized to their own width.
-        float hIzq = hayMouse ? 30f : Glifos.AnchoAtajo("LB");
-        float hDer = hayMouse ? 30f : Glifos.AnchoAtajo("RB");
+        float anchoIzq = hayMouse ? 30f : Glifos.AnchoAtajo("LB");
+        float anchoDer = hayMouse ? 30f : Glifos.AnchoAtajo("RB");
         if (hayMouse)
         {
             int delta = 0;
-            if (Flecha(new Rectangle(zona.X, zona.Y, hIzq, hChip), -1)) delta = -1;
-            if (Flecha(new Rectangle(zona.X + zona.Width - hDer, zona.Y, hDer, hChip), 1)) delta = 1;
+            if (Flecha(new Rectangle(zona.X, zona.Y, anchoIzq, hChip), -1)) delta = -1;
+            if (Flecha(new Rectangle(zona.X + zona.Width - anchoDer, zona.Y, anchoDer, hChip), 1)) delta = 1;
             if (delta != 0)
             {
                 elegido = ((elegido + delta) % etiquetas.Length + etiquetas.Length) % etiquetas.Length;
@@ -346,9 +346,9 @@ public sealed partial class PantallaOnline
         else
         {
             Glifos.Atajo(zona.X, zona.Y + 8, "LB", false);
-            Glifos.Atajo(zona.X + zona.Width - hDer, zona.Y + 8, "RB", false);
+            Glifos.Atajo(zona.X + zona.Width - anchoDer, zona.Y + 8, "RB", false);
         }
-        var tira = new Rectangle(zona.X + hIzq + 8, zona.Y - (cascoH - hChip) / 2, zona.Width - hIzq - hDer - 16, cascoH);
+        var tira = new Rectangle(zona.X + anchoIzq + 8, zona.Y - (altoTira - hChip) / 2, zona.Width - anchoIzq - anchoDer - 16, altoTira);
 
         float centroTira = tira.X + tira.Width / 2;
         const float anchoPaso = 134;                            // chip + hueco, en pixeles de pantalla

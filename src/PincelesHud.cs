@@ -80,8 +80,8 @@ public static class PincelesHud
         // A zero width means the load failed, and that image is skipped like a missing file.
         if (imagen.Width == 0) return null;
         int ancho = imagen.Width, alto = imagen.Height;
-        var alfa = Raylib.ImageCopy(imagen);
-        var pintura = Raylib.ImageCopy(imagen);
+        var relleno = Raylib.ImageCopy(imagen);
+        var borde = Raylib.ImageCopy(imagen);
         for (int y = 0; y < alto; y++)
         for (int x = 0; x < ancho; x++)
         {
@@ -90,24 +90,24 @@ public static class PincelesHud
             // never reaches either one.
             bool opaco = px.A >= Opaco;
             // Claro: los tres canales a Claro o más.
-            bool contraste = opaco && !(Math.Min(px.R, Math.Min(px.G, px.B)) < Claro);
+            bool esClaro = opaco && !(Math.Min(px.R, Math.Min(px.G, px.B)) < Claro);
             // Both layers keep the source alpha in white, so the tint passed at draw time sets the
             // final colour.
             var blanco = new Color((byte)255, (byte)255, (byte)255, px.A);
-            Raylib.ImageDrawPixel(ref alfa, x, y, contraste ? blanco : Color.Blank);
-            Raylib.ImageDrawPixel(ref pintura, x, y, opaco && !contraste ? blanco : Color.Blank);
+            Raylib.ImageDrawPixel(ref relleno, x, y, esClaro ? blanco : Color.Blank);
+            Raylib.ImageDrawPixel(ref borde, x, y, opaco && !esClaro ? blanco : Color.Blank);
         }
-        var texAlfa = Raylib.LoadTextureFromImage(alfa);
-        var texPintura = Raylib.LoadTextureFromImage(pintura);
+        var texRelleno = Raylib.LoadTextureFromImage(relleno);
+        var texBorde = Raylib.LoadTextureFromImage(borde);
         // Point filtering keeps the pixel edges hard when a stamp is scaled up.
-        Raylib.SetTextureFilter(texAlfa, TextureFilter.Point);
-        Raylib.SetTextureFilter(texPintura, TextureFilter.Point);
+        Raylib.SetTextureFilter(texRelleno, TextureFilter.Point);
+        Raylib.SetTextureFilter(texBorde, TextureFilter.Point);
         // The CPU images are no longer needed once the textures exist. Only the textures are kept,
         // and Descargar frees them.
-        Raylib.UnloadImage(alfa);
-        Raylib.UnloadImage(pintura);
+        Raylib.UnloadImage(relleno);
+        Raylib.UnloadImage(borde);
         Raylib.UnloadImage(imagen);
-        return new Capas(texAlfa, texPintura, ancho, alto);
+        return new Capas(texRelleno, texBorde, ancho, alto);
     }
 
     public static void Descargar()

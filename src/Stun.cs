@@ -151,8 +151,8 @@ public static class Stun
             // An attribute that claims more bytes than remain ends parsing, so a truncated reply
             // never reads past the buffer.
             if (datos + largoAtributo > fin) break;
-            bool real = tipo == 0x0020;   // XOR-MAPPED-ADDRESS: el que manda cualquiera seria
-            if (real || tipo == 0x0001)   // MAPPED-ADDRESS: el de siempre
+            bool esXor = tipo == 0x0020;   // XOR-MAPPED-ADDRESS: el que manda cualquiera seria
+            if (esXor || tipo == 0x0001)   // MAPPED-ADDRESS: el de siempre
             {
                 // Byte 0 of the value is reserved and byte 1 is the family, where 0x01 means IPv4;
                 // IPv6 entries are skipped.
@@ -160,7 +160,7 @@ public static class Stun
                 {
                     int puerto = BinaryPrimitives.ReadUInt16BigEndian(mensaje[(datos + 2)..]);
                     uint ip = BinaryPrimitives.ReadUInt32BigEndian(mensaje[(datos + 4)..]);
-                    if (real)   // XOR-MAPPED: para que cajas que reescriben IPs no lo estropeen
+                    if (esXor)   // XOR-MAPPED: para que cajas que reescriben IPs no lo estropeen
                     {
                         // The port is XORed with the top 16 bits of the cookie (0x2112) and the
                         // address with the whole cookie.
