@@ -326,7 +326,7 @@ public static class Logo
     static readonly string[] A = [".###.", "#...#", "#...#", "#####", "#...#", "#...#", "#...#"];
     static readonly string[] Be = ["####.", "#...#", "#...#", "####.", "#...#", "#...#", "####."];
     // Dos diagonales que se juntan a media altura, y el tronco por debajo.
-    static readonly string[] Ygr = ["#...#", "#...#", ".#.#.", "..#..", "..#..", "..#..", "..#.."];
+    static readonly string[] Ye = ["#...#", "#...#", ".#.#.", "..#..", "..#..", "..#..", "..#.."];
     static readonly string[] O = [".###.", "#...#", "#...#", "#...#", "#...#", "#...#", ".###."];
     static readonly string[] U = ["#...#", "#...#", "#...#", "#...#", "#...#", "#...#", ".###."];
     static readonly string[] Erre = ["####.", "#...#", "#...#", "####.", "#.#..", "#..#.", "#...#"];
@@ -347,7 +347,7 @@ public static class Logo
     static readonly string[][][] Subtitulo =
     [
         // «YOUR»
-        [Ygr, O, U, Erre],
+        [Ye, O, U, Erre],
         // El separador
         null,
         // «FRIENDS»

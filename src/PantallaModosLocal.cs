@@ -208,10 +208,10 @@ public sealed class PantallaModosLocal
         }
     }
 
-    private bool BotonListo(Rectangle caja, bool listo, bool foco, int semilla, float dt)
+    private bool BotonListo(Rectangle caja, bool listo, bool foco, int asiento, float dt)
     {
         var encima = CheckCollisionPointRec(Puntero, caja);
-        ref var e = ref _escalaListo[semilla];
+        ref var e = ref _escalaListo[asiento];
         if (e <= 0) e = 1f;
         // Eases toward the target scale. The step is capped at 1, so a long frame snaps to the
         // target instead of overshooting. At 60 fps each tick covers about 23% of the remaining
@@ -222,7 +222,7 @@ public sealed class PantallaModosLocal
             caja.X - caja.Width * (e - 1) / 2f, caja.Y - caja.Height * (e - 1) / 2f, caja.Width * e, caja.Height * e);
 
         // Listo: la barra respira en verde. Si no, una franja de luz la cruza de vez en cuando.
-        var tiempo = (float)GetTime() + semilla * 0.37f;
+        var tiempo = (float)GetTime() + asiento * 0.37f;
         if (listo)
         {
             var vaiven = 0.5f + 0.5f * MathF.Sin(tiempo * 3.4f);
@@ -347,15 +347,15 @@ public sealed class PantallaModosLocal
             {
                 // The last row is shortened so it never draws below the card.
                 var h = (int)MathF.Ceiling(MathF.Min(3f, caja.Y + caja.Height - y));
-                void Tramo(float falla, float rego, float izq, float der)
+                void Tramo(float desde, float hasta, float izq, float der)
                 {
-                    var a = MathF.Max(caja.X, falla);
-                    var b = MathF.Min(dcha, rego);
-                    if (b <= a || rego <= falla) return;
+                    var a = MathF.Max(caja.X, desde);
+                    var b = MathF.Min(dcha, hasta);
+                    if (b <= a || hasta <= desde) return;
                     // vi and vd are where the clipped ends fall along the segment, so the gradient
                     // stays continuous after clipping.
-                    var vi = (a - falla) / (rego - falla);
-                    var vd = (b - falla) / (rego - falla);
+                    var vi = (a - desde) / (hasta - desde);
+                    var vd = (b - desde) / (hasta - desde);
                     var vIzq = izq + (der - izq) * vi;
                     var vDer = izq + (der - izq) * vd;
                     DrawRectangleGradientH((int)a, (int)y, (int)MathF.Ceiling(b - a), h,
@@ -1776,9 +1776,9 @@ public sealed class PantallaModosLocal
         return pad >= 0 && IsGamepadButtonDown(pad, GamepadButton.RightFaceDown);
     }
 
-    private static void Tecla(Rectangle caja, string texto, bool bajo, bool encima, int tamaño = 14)
+    private static void Tecla(Rectangle caja, string texto, bool foco, bool encima, int tamaño = 14)
     {
-        var activa = bajo || encima;
+        var activa = foco || encima;
         DrawRectangleRec(caja, activa ? Paleta.ConAlfa(Paleta.Acento, 0.18f) : Paleta.ConAlfa(Color.White, 0.05f));
         DrawRectangleLinesEx(
             caja, activa ? 2 : 1,
