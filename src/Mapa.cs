@@ -74,8 +74,7 @@ public sealed class Mapa
         // fall back to the last entry and an arena would be taken for a pitch.
         if (arenas.Count == 0 || canchas.Count == 0)
         { Console.WriteLine("[stab] mapas.json necesita al menos una arena y una cancha de futbol: uso las de fabrica"); return; }
-        Diseno[] juntas = [.. arenas, .. canchas];
-        Disenos = juntas;
+        Disenos = [.. arenas, .. canchas];
     }
 
     /// <summary>La cancha de fútbol = la del primer diseño con Futbol: true; si no hubiera, la última.</summary>

@@ -843,8 +843,7 @@ public sealed class PantallaModosLocal
             var prendido = _modo == modo;
             var encima = CheckCollisionPointRec(Puntero, caja);
             Ui.SonarHover(Ui.Id("mlocal-modo", modo), encima);
-            var hover = encima;
-            var meta = 1f + (prendido ? 0.07f : 0) + (hover ? 0.06f : 0);
+            var meta = 1f + (prendido ? 0.07f : 0) + (encima ? 0.06f : 0);
             // Same easing as the other buttons: at most the full gap per tick.
             _escalaModo[mi] += (meta - _escalaModo[mi]) * MathF.Min(1, dt * 14f);
             var escala = _escalaModo[mi];
@@ -854,9 +853,9 @@ public sealed class PantallaModosLocal
             // Colours and icons come from the online screen, so both lobbies look alike.
             var tono = PantallaOnline.TonoModo[modo];
 
-            DrawRectangleRec(cajaEscalada, Paleta.ConAlfa(tono, prendido ? 0.16f : hover ? 0.08f : 0.03f));
+            DrawRectangleRec(cajaEscalada, Paleta.ConAlfa(tono, prendido ? 0.16f : encima ? 0.08f : 0.03f));
             DrawRectangleLinesEx(
-                cajaEscalada, prendido ? 2 : 1, prendido ? tono : hover ? Paleta.ConAlfa(tono, 0.7f) : Paleta.Pared);
+                cajaEscalada, prendido ? 2 : 1, prendido ? tono : encima ? Paleta.ConAlfa(tono, 0.7f) : Paleta.Pared);
 
             var icono = 30f * escala;
             PantallaOnline.IconoModo(
@@ -869,9 +868,9 @@ public sealed class PantallaModosLocal
             Texto.Dibujar(
                 txt, (int)(cajaEscalada.X + cajaEscalada.Width / 2f - a / 2f), (int)(cajaEscalada.Y + 42f * escala), t,
                 prendido ? Paleta.Texto : Paleta.TextoTenue);
-            if (hover) _tipModo = modo;
+            if (encima) _tipModo = modo;
 
-            if (hover && IsMouseButtonPressed(MouseButton.Left))
+            if (encima && IsMouseButtonPressed(MouseButton.Left))
                 CambiarModo(juego, modo);
         }
 
@@ -1517,9 +1516,8 @@ public sealed class PantallaModosLocal
         }
 
         // Fila BORRAR / ESPACIO / OK.
-        var anchoMitad = anchoGrid;
         var yFila = yGrid + filasTeclas * paso + 4;
-        var cajaW = (anchoMitad - 8) / 3f;
+        var cajaW = (anchoGrid - 8) / 3f;
         var sostieneBorrar = false;
         for (var i = 0; i < 3; i++)
         {
@@ -1563,7 +1561,7 @@ public sealed class PantallaModosLocal
             Sonidos.Reproducir("mover");
         }
 
-        var cajaOk = new Rectangle(x0, yFila + 34, anchoMitad, 30);
+        var cajaOk = new Rectangle(x0, yFila + 34, anchoGrid, 30);
         var focoOk = _tecFila[s] == filasTeclas + 2 && !OcultaMando;
         bool encimaOk = CheckCollisionPointRec(Puntero, cajaOk);
         // Recién guardado: verde y parpadeo.

@@ -325,7 +325,7 @@ public static class Programa
         finally
         {
             // Textures go back while the window (and its GL context) still exists.
-            (juego as IDisposable)?.Dispose();
+            juego.Dispose();
         }
         Raylib.CloseWindow();
         return 0;
