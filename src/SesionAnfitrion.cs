@@ -1291,11 +1291,11 @@ namespace Stab
             Sim.TerminarPorAbandono(ganador);
         }
 
-        /// <summary>El asiento del primer humano presente distinto de <paramref name="menosEste"/>; 0 es el host.</summary>
+        /// <summary>El asiento del primer humano presente y aún no eliminado distinto de <paramref name="menosEste"/>; 0 es el host.</summary>
         private int PrimerAsientoPresente(Invitado menosEste)
         {
             foreach (Invitado inv in _invitados)
-                if (inv != menosEste && !inv.Ausente) return inv.Asiento;
+                if (inv != menosEste && !inv.Ausente && inv.Asiento >= 0 && inv.Asiento < Sim.Jugadores.Length && !Sim.Jugadores[inv.Asiento].Fuera) return inv.Asiento;
             return _dedicado ? -1 : 0; //en local el host está siempre
         }
 

@@ -100,6 +100,25 @@ public sealed class RedTests(RedLocal red)
     }
 
     [Fact]
+    public void SiSeVaElUltimoRivalVivoGanaElAnfitrionYNoUnEliminado()
+    {
+        int puerto = PuertoLibre();
+        using var host = new SesionAnfitrion(new Aspecto(1, 1, -1), "Hosty", "TEST4", "http://127.0.0.1:1/sala.php", 0,
+            ModoDeJuego.Supervivencia, null, true, true, 4, false, puerto, "");
+        using var a = Invitado(puerto, "TEST4");
+        var b = Invitado(puerto, "TEST4");
+        Assert.True(Hasta(() => a.AsientoOcupado(b.Yo) && b.AsientoOcupado(a.Yo) && b.Yo > 0, 5f, Pasos(0, host, a, b)));
+        host.Arrancar();
+        Assert.True(Hasta(() => a.Estado == EstadoSesion.Jugando && b.Estado == EstadoSesion.Jugando, 10f, Pasos(0, host, a, b)));
+
+        // Ana is out but still connected; Bob, the last rival alive, leaves
+        host.Sim.Jugadores[a.Yo].Fuera = true;
+        b.Dispose();
+        Assert.True(Hasta(() => host.Sim.Fase == FasePartida.Terminada, 3f, Pasos(0, host, a)));
+        Assert.Equal(0, host.Sim.Ganador);
+    }
+
+    [Fact]
     public async Task AlEmpezarLaPartidaCadaLadoAnotaAlOtroConCuentaEntreLosRecientes()
     {
         Assert.Equal("", await CuentaLocal.Crear($"{Guid.NewGuid():N}@prueba.example", "clave1", "ANA", "TESTTEST"));
